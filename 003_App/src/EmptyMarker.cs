@@ -1,0 +1,6 @@
+/// <summary>
+/// Type with no members, whose only content is its identity.
+/// </summary>
+internal sealed class EmptyMarker
+{
+}

@@ -1,0 +1,6 @@
+internal abstract class ModelBase
+{
+    protected ModelBase()
+    {
+    }
+}

@@ -1,0 +1,36 @@
+/*
+ * Maps a log entry's kind to an image string for a WPF binding, choosing between two values
+ * fetched through xc.ifv.
+ */
+namespace b {
+    using System;
+    using System.Windows.Data;
+    using CommonLogic.Components;
+
+    public sealed class dje_q94HKD35BJEQ7C2DT22K39JPS8AVKCRU22XCKBZ9HR7L94X9KHXAN7C2GPSHMS4TL4BYU7WNJ2PFCS_ejd : IValueConverter {
+        /// <summary>
+        /// Converts a Log Type to the expected Log image
+        /// </summary>
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
+            try {
+                var logType = (Logger.logType)value;
+
+                // default(Logger.logType) is the kind whose underlying value is zero; every other
+                // kind takes this branch.
+                if (logType != default(Logger.logType)) {
+                    return (string)xc.ifv(730606149);
+                }
+                return (string)xc.ifv(730606168);
+            } catch {
+                // A null or non-logType value makes the cast throw, so it gets the zero kind's
+                // image.
+                return (string)xc.ifv(730606168);
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
+            // The binding is one-way, so a log kind is never recovered from an image.
+            return string.Empty;
+        }
+    }
+}
