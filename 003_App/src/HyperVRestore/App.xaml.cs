@@ -50,7 +50,7 @@ namespace HyperVRestore
             Console.WriteLine("Sender value: ");
             Console.WriteLine("");
             Logger.error("Unhanlded Exception:" +  exceptionobject.Message);
-            ErrorWindow fmex = new ErrorWindow();
+            App.Ui.CrashReportWindow fmex = new App.Ui.CrashReportWindow();
             fmex.ShowDialog();
             Environment.Exit(0);
         }
@@ -60,7 +60,7 @@ namespace HyperVRestore
             Logger.alert("GUI abnormal termination");
             Logger.error(exceptionobject);
             Console.WriteLine("Unhanlded Exception:" + Translator.GetTrad("_uProblem") + ";" + exceptionobject.Message);
-            ErrorWindow fmex = new ErrorWindow();
+            App.Ui.CrashReportWindow fmex = new App.Ui.CrashReportWindow();
             fmex.ShowDialog();
             Environment.Exit(0);
         }
@@ -167,7 +167,7 @@ namespace HyperVRestore
                             Feedback.sendFeedback("_uK", "_uPDF");
                         else
                             Feedback.sendFeedback("_uK", "_uADM");
-                        BackupWindow wind2 = new BackupWindow(BackupWindow.BackupOperation.ndip, string.Empty, string.Empty);
+                        BackupWindow wind2 = new BackupWindow(BackupWindow.BackupOperation.NewBackupSet, string.Empty, string.Empty);
                         wind2.backupSetPath = args[6];
                         wind2.callingWindow = (IntPtr)Convert.ToInt32(args[5]);
                         UraniumConsole.SetWindowHandle(args[5]);
@@ -186,7 +186,7 @@ namespace HyperVRestore
                             Application.Current.Shutdown();
                         }
 
-                        BackupWindow wind3 = new BackupWindow(BackupWindow.BackupOperation.nop, args[6], args[7]);
+                        BackupWindow wind3 = new BackupWindow(BackupWindow.BackupOperation.EditBackupSet, args[6], args[7]);
                         wind3.backupSetPath = args[6];
                         wind3.callingWindow = (IntPtr)Convert.ToInt32(args[5]);
                         UraniumConsole.SetWindowHandle(args[5]);
@@ -207,7 +207,7 @@ namespace HyperVRestore
                         else
                             Feedback.sendFeedback("_uK", "_uADMShadow");
                         
-                            new BackupWindow(BackupWindow.BackupOperation.console, args[6], args[7]);
+                            new BackupWindow(BackupWindow.BackupOperation.RunBackup, args[6], args[7]);
 
                             // wait 2s
                             Thread.Sleep(2000);

@@ -1209,11 +1209,11 @@ public sealed partial class CloudExplorerWindow : Window
                     }
                     try
                     {
-                        foreach (transferDetails detail in transferList.Items)
+                        foreach (transferDetails queued in transferList.Items)
                         {
-                            if (detail.remotePath == remotePath)
+                            if (queued.remotePath == remotePath)
                             {
-                                if (detail.status == transferDetails.currentStatus.Uploading || detail.status == transferDetails.currentStatus.Preparing)
+                                if (queued.status == transferDetails.currentStatus.Uploading || queued.status == transferDetails.currentStatus.Preparing)
                                 {
                                     alreadyQueued = true;
                                 }

@@ -107,7 +107,7 @@ namespace HyperVRestore
 
         public LinkItemControl()
         {
-            PlatformSupport.akdx();
+            NetworkGuard.RequireVistaOrLater();
             this.DataContext = this;
             InitializeComponent();
             radioButton.Click += radioButton_Click;
@@ -125,7 +125,7 @@ namespace HyperVRestore
         {
             get
             {
-                return PlatformSupport.akdw();
+                return NetworkGuard.IsVistaOrLater();
             }
         }
     }

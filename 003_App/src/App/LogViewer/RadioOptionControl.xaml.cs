@@ -24,13 +24,13 @@ namespace App.LogViewer
 		{
 			get
 			{
-				return NetworkGuard.IsSupported();
+				return NetworkGuard.IsVistaOrLater();
 			}
 		}
 
 		public RadioOptionControl()
 		{
-			NetworkGuard.Initialize();
+			NetworkGuard.RequireVistaOrLater();
 
 			this.DataContext = this;
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using CommonLogic;
-using ServiceLogic;
 using CommonLogic.Components;
 
 namespace App.Reporting
