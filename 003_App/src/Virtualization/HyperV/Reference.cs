@@ -56,10 +56,10 @@ namespace Virtualization.HyperV {
         bool FileExists(string myToken, string path);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Uranium_Remote_Service/UraniumServiceClient/ListVMs", ReplyAction="http://Uranium_Remote_Service/UraniumServiceClient/ListVMsResponse")]
-        Virtualization.HyperV.SerializableVirtualMachine[] ListVMs(string uniqueID);
+        Virtualization.HyperV.HyperVClassSerializableVirtualMachine[] ListVMs(string uniqueID);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Uranium_Remote_Service/UraniumServiceClient/SetBackup", ReplyAction="http://Uranium_Remote_Service/UraniumServiceClient/SetBackupResponse")]
-        string SetBackup(Virtualization.HyperV.VirtualMachine[] VMList, string uniqueID);
+        string SetBackup(Virtualization.HyperV.HyperVClassVirtualMachine[] VMList, string uniqueID);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Uranium_Remote_Service/UraniumServiceClient/GetFileList", ReplyAction="http://Uranium_Remote_Service/UraniumServiceClient/GetFileListResponse")]
         Virtualization.HyperV.SingleVMFileInfo[] GetFileList(string token, string uniqueID);
