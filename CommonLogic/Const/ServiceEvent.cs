@@ -20,6 +20,9 @@ namespace CommonLogic.Const
         Progress,
         JobDone,
         JobError,
-        JobProgress
+        JobProgress,
+        // values the 003 windows and the logger use
+        MessageBox, GUI, SENDING, ErrorInformed, FileFailed, GenerateToken, Paused, ResumeButtonPressed, Resumed,
+        ServiceStopped, StatusInformed, StatusMessage, TransferProgress, WritingFile
     }
 }
