@@ -39,3 +39,10 @@ internal static class ResourceLookup
     public static string GetString(int id) { return "str_" + id; }
     public static string con(int id) { return "str_" + id; }
 }
+
+// Formats a message text fetched through ResourceLookup (a placeholder here): the text, then the arguments.
+internal static class TextFormatter
+{
+    public static string iht(string text) { return text; }
+    public static string ihs(string text, object[] args) { return text + ": " + string.Join(", ", args); }
+}
