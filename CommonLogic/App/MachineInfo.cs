@@ -18,6 +18,21 @@ namespace CommonLogic.Components
             Logger.message("Machine: " + Environment.MachineName + " " + currentOS);
         }
 
+        /// <summary>Logs whether the .NET Framework 4.5+ the backup needs is installed (registry "Release" value).</summary>
+        public static bool checkFrameworkAndRedist()
+        {
+            object release = null;
+            try
+            {
+                release = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", null);
+            }
+            catch (Exception) { }
+            bool ok = release is int && (int)release >= 378389;
+            if (!ok)
+                Logger.alert(".NET Framework 4.5 or later not found");
+            return ok;
+        }
+
         public static bool IsWindows8OrGreater(bool serverOnly)
         {
             OperatingSystem os = Environment.OSVersion;
