@@ -69,11 +69,11 @@ namespace CommonLogic.Components
             write(logType.error, ex.ToString(), ServiceEvent.Unknown, string.Empty);
         }
 
-        public static void triggerEvent(ServiceEvent ev, string id, string text, float progress)
+        public static void triggerEvent(ServiceEvent ev, string id, string text, double progress)
         {
             EventHandler<StatusEventArgs> handler = StatusEvent;
             if (handler != null)
-                handler(null, new StatusEventArgs(ev, progress, id, text));
+                handler(null, new StatusEventArgs(ev, (float)progress, id, text));
         }
 
         public static string getUniqueID(string source)

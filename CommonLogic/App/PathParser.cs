@@ -9,6 +9,11 @@ namespace CommonLogic.Components
         public string VM = null;
         private readonly DateTime started = DateTime.Now;
 
+        public string GetCurrentTime(string format)
+        {
+            return started.ToString(format);
+        }
+
         public string ParsePath(string path)
         {
             string result = Environment.ExpandEnvironmentVariables(path ?? string.Empty);

@@ -283,10 +283,10 @@ public sealed partial class CloudExplorerWindow : Window
             UploadSlots = new AdjustableSemaphore(uploadSlotCount);
             if (Username == null)
             {
-                AccountSelectorWindow selector = new AccountSelectorWindow(programDataPath, IsPremium);
+                App.Reporting.AccountListWindow selector = new App.Reporting.AccountListWindow(programDataPath, IsPremium);
                 selector.Owner = this;
                 selector.ShowDialog();
-                LoginClass login = selector.GetResultLogin();
+                LoginClass login = selector.GetSelectedAccount();
                 if (login == null)
                 {
                     return;
@@ -363,10 +363,10 @@ public sealed partial class CloudExplorerWindow : Window
         private void OnLoginClick(object sender, RoutedEventArgs e)
         {
             Logger.message("Opening the account selector.", ServiceEvent.Event, String.Empty);
-            AccountSelectorWindow selector = new AccountSelectorWindow(programDataPath, IsPremium);
+            App.Reporting.AccountListWindow selector = new App.Reporting.AccountListWindow(programDataPath, IsPremium);
             selector.Owner = this;
             selector.ShowDialog();
-            LoginClass login = selector.GetResultLogin();
+            LoginClass login = selector.GetSelectedAccount();
             if (login == null)
             {
                 return;
@@ -732,15 +732,15 @@ public sealed partial class CloudExplorerWindow : Window
 
         private void OnAddContainerClick(object sender, RoutedEventArgs e)
         {
-            NameInputDialog dialog = new NameInputDialog(Translator.GetTrad("insert_container_name"), Translator.GetTrad("add"), IsPremium);
+            InputDialog dialog = new InputDialog(Translator.GetTrad("insert_container_name"), Translator.GetTrad("add"), IsPremium);
             dialog.Owner = this;
             dialog.ShowDialog();
 
-            if (dialog.akvi().Length > 0)
+            if (dialog.ResultText.Length > 0)
             {
                 try
                 {
-                    if (currentCloud.addContainer(dialog.akvi()))
+                    if (currentCloud.addContainer(dialog.ResultText))
                     {
                         LoadContainers(false);
                         return;
@@ -802,11 +802,11 @@ public sealed partial class CloudExplorerWindow : Window
                 {
                     return;
                 }
-                NameInputDialog dialog = new NameInputDialog(Translator.GetTrad("insert_folder_name"), Translator.GetTrad("add"), IsPremium);
+                InputDialog dialog = new InputDialog(Translator.GetTrad("insert_folder_name"), Translator.GetTrad("add"), IsPremium);
                 dialog.Owner = this;
                 dialog.ShowDialog();
 
-                if (dialog.akvi().Length == 0)
+                if (dialog.ResultText.Length == 0)
                 {
                     return;
                 }
@@ -818,7 +818,7 @@ public sealed partial class CloudExplorerWindow : Window
                 }
                 try
                 {
-                    if (currentCloud.addFolder(folderPath + dialog.akvi()))
+                    if (currentCloud.addFolder(folderPath + dialog.ResultText))
                     {
                         LoadFiles(containerList.SelectedValue.ToString(), String.Empty);
                     }
@@ -1399,24 +1399,24 @@ public sealed partial class CloudExplorerWindow : Window
                                     }
                                     continue;
                                 }
-                                FileConflictDialog fileExists = new FileConflictDialog(current.details, localInfo, IsPremium);
+                                App.LogViewer.FileComparisonWindow fileExists = new App.LogViewer.FileComparisonWindow(current.details, localInfo, IsPremium);
                                 fileExists.WindowStartupLocation = WindowStartupLocation.Manual;
                                 fileExists.Top = WindowTop + 100;
                                 fileExists.Left = WindowLeft + 100;
                                 fileExists.ShowDialog();
-                                if (fileExists.amge == 1)
+                                if (fileExists.RememberDecision == 1)
                                 {
                                     rememberChoice = true;
                                 }
-                                if (fileExists.amge == 0)
+                                if (fileExists.RememberDecision == 0)
                                 {
                                     rememberChoice = false;
                                 }
-                                if (fileExists.amgd == 1)
+                                if (fileExists.Decision == 1)
                                 {
                                     overwrite = true;
                                 }
-                                if(fileExists.amgd == 0)
+                                if(fileExists.Decision == 0)
                                 {
                                     overwrite = false;
                                     transferList.Dispatcher.BeginInvoke(new System.Action(
@@ -1672,24 +1672,24 @@ public sealed partial class CloudExplorerWindow : Window
                         if (!rememberChoice)
                         {
                             remoteInfo = currentCloud.getFileInfo(current.remotePath);
-                            FileConflictDialog fileExists = new FileConflictDialog(current.details, remoteInfo, IsPremium);
+                            App.LogViewer.FileComparisonWindow fileExists = new App.LogViewer.FileComparisonWindow(current.details, remoteInfo, IsPremium);
                             fileExists.WindowStartupLocation = WindowStartupLocation.Manual;
                             fileExists.Top = WindowTop + 100;
                             fileExists.Left = WindowLeft + 100;
                             fileExists.ShowDialog();
-                            if (fileExists.amge == 1)
+                            if (fileExists.RememberDecision == 1)
                             {
                                 rememberChoice = true;
                             }
-                            if (fileExists.amge == 0)
+                            if (fileExists.RememberDecision == 0)
                             {
                                 rememberChoice = false;
                             }
-                            if (fileExists.amgd == 1)
+                            if (fileExists.Decision == 1)
                             {
                                 overwrite = true;
                             }
-                            if (fileExists.amgd == 0)
+                            if (fileExists.Decision == 0)
                             {
                                 overwrite = false;
                                 transferList.Dispatcher.BeginInvoke(new System.Action(
@@ -2144,7 +2144,7 @@ public sealed partial class CloudExplorerWindow : Window
 
         private void OnAboutClick(object sender, RoutedEventArgs e)
         {
-            AboutDialog about = new AboutDialog(IsPremium);
+            App.RemoteDisks.AboutWindow about = new App.RemoteDisks.AboutWindow(IsPremium);
             about.Owner = this;
             about.ShowDialog();
         }

@@ -756,7 +756,7 @@ namespace HyperVRestore
                     if (!isXml)
                     {
                         Logger.message("Copying file " + elem.fileName, LogEvent);
-                        ProgressStream input = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFile, Alphaleonis.Win32.Filesystem.FileMode.Open, Alphaleonis.Win32.Filesystem.FileAccess.Read));
+                        ProgressStream input = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read));
                         if (File.Exists(destFile))
                             File.Delete(destFile);
                         FileStream output = File.Create(destFile);
@@ -1096,7 +1096,7 @@ namespace HyperVRestore
                             }
                             if (upload)
                             {
-                                ProgressStream input = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFile, Alphaleonis.Win32.Filesystem.FileMode.Open, Alphaleonis.Win32.Filesystem.FileAccess.Read));
+                                ProgressStream input = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read));
                                 try
                                 {
                                     input.setMsToWait(300);

@@ -564,7 +564,7 @@ namespace HyperVRestore
                     {
                         Logger.message("Sauvegarde du fichier " + element.fileName , ServiceEvent.Information, String.Empty);
 
-                        ProgressStream sourceStream = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFilePath, Alphaleonis.Win32.Filesystem.FileMode.Open, Alphaleonis.Win32.Filesystem.FileAccess.Read));
+                        ProgressStream sourceStream = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read));
 
                         if (File.Exists(originalFilePath))
                             File.Delete(originalFilePath);
