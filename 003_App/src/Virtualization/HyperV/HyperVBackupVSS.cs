@@ -9,7 +9,7 @@ namespace Virtualization.HyperV
 {
     /// <summary>
     /// Local backup of Hyper-V VMs through a shadow copy. Each run of a VM goes to its own folder
-    /// "&lt;backup path&gt;/&lt;VM name&gt;_&lt;yyyyMMddHHmmss&gt;" holding "&lt;VM name&gt;.xml" (the HyperVBackupInformation the restore
+    /// "&lt;backup path&gt;/&lt;VM name&gt;_&lt;yyyyMMddHHmmssfff&gt;" holding "&lt;VM name&gt;.xml" (the HyperVBackupInformation the restore
     /// opens) and "&lt;VM name&gt;/" with the configuration and "&lt;VM name&gt;/&lt;drive&gt;/" with each disk.
     /// </summary>
     public partial class HyperVBackupVSS
@@ -46,7 +46,7 @@ namespace Virtualization.HyperV
                 {
                     if (aborted)
                         return;
-                    string runFolder = Path.Combine(backupPath, vm.Name + "_" + DateTime.Now.ToString("yyyyMMddHHmmss"));
+                    string runFolder = Path.Combine(backupPath, vm.Name + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                     HyperVBackupInformation information = new HyperVBackupInformation();
                     information.name = vm.Name;
                     information.Originalname = vm.Name;
