@@ -70,7 +70,7 @@ namespace Uranium.Tests.App
                     HyperVClassVirtualMachine chosen = new HyperVClassVirtualMachine { backupEnabled = true, GUID = listed.GUID, Name = listed.Name, XmlPath = listed.XmlPath, settingsPath = listed.settingsPath, snapshotPath = listed.snapshotPath, hdList = listed.hdList, observableHdList = listed.observableHdList };
 
                     string backupId = client.SetBackup(new[] { chosen }, uid);
-                    Assert.Equal(2, client.GetFileList(token, backupId).Length);
+                    Assert.Equal(3, client.GetFileList(token, backupId).Length);
 
                     Dictionary<string, byte[]> received = new Dictionary<string, byte[]>();
                     ServiceFileStreamClient stream = service.FileStream();
@@ -92,6 +92,7 @@ namespace Uranium.Tests.App
                     stream.Close();
                     Assert.Equal(disk, received["VM2.avhdx"]);
                     Assert.Contains("77C1E0AA.xml", received.Keys);
+                    Assert.Contains("VM2.xml", received.Keys);
                     lock (service.Received.Status)
                         Assert.Contains("Backup ready", service.Received.Status);
                 }
