@@ -116,8 +116,19 @@ namespace Virtualization.HyperV {
                 base(binding, remoteAddress) {
         }
 
+        // Mono's streamed net.tcp channel carries one request only (the next one fails with "Preamble Ack Record is
+        // expected"): there every call takes a new channel of the factory.
+        private new Virtualization.HyperV.IServiceFileStream Channel {
+            get {
+                if (System.Type.GetType("Mono.Runtime") != null) {
+                    return base.ChannelFactory.CreateChannel();
+                }
+                return base.Channel;
+            }
+        }
+
         Virtualization.HyperV.UploadResponse Virtualization.HyperV.IServiceFileStream.Upload(Virtualization.HyperV.UploadRequest request) {
-            return base.Channel.Upload(request);
+            return this.Channel.Upload(request);
         }
 
         public bool Upload(string FileName, string token, System.IO.Stream FileByteStream) {
@@ -127,7 +138,7 @@ namespace Virtualization.HyperV {
         }
 
         Virtualization.HyperV.RemoteFileInfo Virtualization.HyperV.IServiceFileStream.GetNextFile(Virtualization.HyperV.GUIDSetting request) {
-            return base.Channel.GetNextFile(request);
+            return this.Channel.GetNextFile(request);
         }
 
         public void GetNextFile(string Guid, string token, out string FileName, out long Length, out string LogFolder, out string LogDate, out string VMGUID, out System.IO.Stream FileByteStream) {
@@ -142,7 +153,7 @@ namespace Virtualization.HyperV {
         }
 
         public Virtualization.HyperV.RemoteFileResume ResumeFile(Virtualization.HyperV.RemoteFileResumeInfo request) {
-            return base.Channel.ResumeFile(request);
+            return this.Channel.ResumeFile(request);
         }
     }
 }
