@@ -197,10 +197,10 @@ public sealed class BackupServiceClient
                 else
                 {
                     Virtualization.HyperV.ServiceFileStreamClient serviceFileStreamClient = this.CreateFileStreamClient(host, uraniumServiceClientClient.Endpoint.Address.Uri.Port);
-                    UpdateProgressWindow updateWindow = new UpdateProgressWindow(uraniumServiceClientClient, serviceFileStreamClient, instanceContext);
+                    HyperVRestore.UpdateWindow updateWindow = new HyperVRestore.UpdateWindow(uraniumServiceClientClient, serviceFileStreamClient, instanceContext);
                     updateWindow.ShowDialog();
                     uraniumServiceClientClient = null;
-                    if (updateWindow.Result == UpdateProgressWindow.UpdateResult.Updated)
+                    if (updateWindow.UpdateRetVal == HyperVRestore.UpdateResult.Done)
                     {
                         long startTicks = DateTime.Now.Ticks;
                         while (uraniumServiceClientClient == null && startTicks > DateTime.Now.AddMinutes(-1.0).Ticks)
@@ -456,9 +456,9 @@ public sealed class BackupServiceClient
                 }
                 else
                 {
-                    NoticeWindow noticeWindow = new NoticeWindow(NoticeWindow.DialogMode.Error);
-                    noticeWindow.MessageText = serviceHelper.DisplayInstallError(ex3.Message);
-                    noticeWindow.ActionTarget = serviceHelper.GenerateInstallerLink();
+                    App.RemoteDisks.LinkPromptWindow noticeWindow = new App.RemoteDisks.LinkPromptWindow(App.RemoteDisks.LinkPromptWindow.LinkAction.OpenLink);
+                    noticeWindow.Message = serviceHelper.DisplayInstallError(ex3.Message);
+                    noticeWindow.LinkUrl = serviceHelper.GenerateInstallerLink();
                     noticeWindow.ShowDialog();
                 }
                 return null;
@@ -509,9 +509,9 @@ public sealed class BackupServiceClient
                             }
                             else
                             {
-                                NoticeWindow noticeWindow2 = new NoticeWindow(NoticeWindow.DialogMode.Error);
-                                noticeWindow2.MessageText = string.Format(CommonLogic.Components.Translator.GetTrad("RemoteConnectionUnableToConnectToInstalledService"), host + Environment.NewLine + CommonLogic.Components.Translator.GetTrad("CheckYouHavePermission"));
-                                noticeWindow2.ActionTarget = serviceHelper.GenerateInstallerLink();
+                                App.RemoteDisks.LinkPromptWindow noticeWindow2 = new App.RemoteDisks.LinkPromptWindow(App.RemoteDisks.LinkPromptWindow.LinkAction.OpenLink);
+                                noticeWindow2.Message = string.Format(CommonLogic.Components.Translator.GetTrad("RemoteConnectionUnableToConnectToInstalledService"), host + Environment.NewLine + CommonLogic.Components.Translator.GetTrad("CheckYouHavePermission"));
+                                noticeWindow2.LinkUrl = serviceHelper.GenerateInstallerLink();
                                 noticeWindow2.ShowDialog();
                             }
                             CommonLogic.Components.Logger.alert("AntCouldntconnectServiceafterInstall" + host, CommonLogic.Const.ServiceEvent.System, string.Empty);

@@ -7,6 +7,19 @@ namespace CommonLogic.Components
     /// <summary>Connects to and disconnects from a remote share (Windows WNet API). Returns null on success, else the error text.</summary>
     public static partial class PinvokeWindowsNetworking
     {
+        /// <summary>An error of a network call: its code and text.</summary>
+        public class ErrorClass
+        {
+            public int num;
+            public string message;
+
+            public ErrorClass(int num, string message)
+            {
+                this.num = num;
+                this.message = message;
+            }
+        }
+
         private const int RESOURCETYPE_DISK = 0x1;
         private const int CONNECT_UPDATE_PROFILE = 0x1;
 
@@ -66,6 +79,16 @@ namespace CommonLogic.Components
         {
             string account = string.IsNullOrEmpty(domain) ? user : domain + "\\" + user;
             return PinvokeWindowsNetworking.connectToRemote("\\\\" + host + "\\IPC$", account, password);
+        }
+
+        /// <summary>Checks a logon on a host (connects to its IPC$ share and leaves it again); null when it is accepted.</summary>
+        public static PinvokeWindowsNetworking.ErrorClass TestLocalCredentials(string host, string domain, string user, string password)
+        {
+            string error = Authenticate(host, user, password, domain);
+            if (error != null)
+                return new PinvokeWindowsNetworking.ErrorClass(-1, error);
+            RemoteAuth(host);
+            return null;
         }
 
         public static void RemoteAuth(string host)

@@ -34,6 +34,7 @@ namespace CommonLogic.Const
         WritingFile,
         // the error report window (App.Ui.CrashReportWindow) and the other versions
         GUI,
+        AppInformation,
         SENDING
     }
 }

@@ -14,6 +14,7 @@ using System.Windows.Threading;
 using System.ServiceModel;
 using System.ComponentModel;
 using System.ServiceProcess;
+using Virtualization.HyperV;
 
 namespace HyperVRestore
 {

@@ -1,0 +1,5 @@
+namespace HyperVRestore
+{
+    /// <summary>Outcome of the service update run by UpdateWindow.</summary>
+    public enum UpdateResult { Unset, Done, Failed, AccessDenied }
+}
