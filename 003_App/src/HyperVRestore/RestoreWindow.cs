@@ -55,7 +55,7 @@ namespace HyperVRestore
         private string remotePath = String.Empty;
         public string UniqueId = string.Empty;
         private string remoteUniqueID = string.Empty;
-        private ServiceClientFactory wcfproxy = new ServiceClientFactory();
+        private BackupServiceClient wcfproxy = new BackupServiceClient();
         private HyperVBackupInformation information = new HyperVBackupInformation();
         private double progESize = 0;
 
@@ -355,16 +355,16 @@ namespace HyperVRestore
 
             }
 
-            ServiceConnectDialog picker = new ServiceConnectDialog(size);
+            App.Reporting.DiskSelectionWindow picker = new App.Reporting.DiskSelectionWindow(size);
             picker.Owner = this;
             picker.ShowDialog();
 
-            if (picker.nextStep)
+            if (picker.Accepted)
             {
 
-                destinationDrive = picker.selectedDrive;
-                machineName = picker.selectedMachine;
-                fileServerPort = picker.selectedPort;
+                destinationDrive = picker.SelectedPath;
+                machineName = picker.ConnectedHost;
+                fileServerPort = picker.ConnectedPort;
 
                 return "DstDriver:" + machineName + "->" + destinationDrive;
             }
@@ -457,20 +457,20 @@ namespace HyperVRestore
             }
             remoteHost = host;
 
-            CredentialsDialog dialog = new CredentialsDialog("Credentials for " + host, SourceBox.Text);
+            App.Reporting.CredentialsWindow dialog = new App.Reporting.CredentialsWindow("Credentials for " + host, SourceBox.Text);
             if (remoteUser != null)
-                dialog.SetUser(remoteUser);
+                dialog.SetUserName(remoteUser);
             if (remotePass != null)
                 dialog.SetPassword(remotePass);
             if (remoteDomain != null)
                 dialog.SetDomain(remoteDomain);
-            dialog.SetUseCurrentCredentials(remoteToken);
+            dialog.SetUseCustomCredentials(remoteToken);
             dialog.ShowDialog();
-            if (dialog.Accepted)
+            if (dialog.IsConfirmed)
             {
-                if (!dialog.GetUseCurrentCredentials())
+                if (!dialog.GetUseCustomCredentials())
                 {
-                    remoteUser = dialog.GetUser();
+                    remoteUser = dialog.GetUserName();
                     remotePass = dialog.GetPassword();
                     remoteDomain = dialog.GetDomain();
                     remoteToken = false;
@@ -900,7 +900,7 @@ namespace HyperVRestore
             Logger.message("Connecting to " + machineName, LogEvent);
             try
             {
-                service = wcfproxy.CreateServiceClient(machineName, fileServerPort.ToString(), new InstanceContext(this), 1);
+                service = wcfproxy.OpenServiceClient(machineName, fileServerPort.ToString(), new InstanceContext(this), 1);
             }
             catch (Exception exc)
             {
@@ -912,7 +912,7 @@ namespace HyperVRestore
                         Console.WriteLine("Warning: " + CommonLogic.Components.Translator.GetTrad("#RemoteWarning"));
                     }
                     ServiceHelper sh = new ServiceHelper();
-                    fileServerPort = wcfproxy.SubscribeTransfer(machineName, new InstanceContext(this));
+                    fileServerPort = wcfproxy.GetServicePortNumber(machineName, new InstanceContext(this));
                     if (fileServerPort == 0)
                     {
                         throw exc;
@@ -927,7 +927,7 @@ namespace HyperVRestore
                 }
                 try
                 {
-                    service = wcfproxy.CreateServiceClient(machineName, fileServerPort.ToString(), new InstanceContext(this), 1);
+                    service = wcfproxy.OpenServiceClient(machineName, fileServerPort.ToString(), new InstanceContext(this), 1);
                 }
                 catch (Exception exce)
                 {
@@ -1229,7 +1229,7 @@ namespace HyperVRestore
                 {
                     try { service.Close(); }
                     catch { }
-                    service = wcfproxy.CreateServiceClient(machineName, fileServerPort.ToString(), new InstanceContext(this), 1);
+                    service = wcfproxy.OpenServiceClient(machineName, fileServerPort.ToString(), new InstanceContext(this), 1);
                     service.Subscribe(remoteUniqueID);
                 }
                 catch (Exception ex)

@@ -93,7 +93,7 @@ namespace HyperVRestore {
 
         private string sessionKey = string.Empty;
 
-        private ServiceClientFactory serviceFactory = new ServiceClientFactory();
+        private BackupServiceClient serviceFactory = new BackupServiceClient();
 
         private Dictionary<string, string> renamedSettings = new Dictionary<string, string>();
 
@@ -209,7 +209,7 @@ namespace HyperVRestore {
                         this.CallbackContext = new InstanceContext(this);
                         try
                         {
-                            this.serviceClient = this.serviceFactory.adtz(selectedServiceOrUser, this.GetServicePort().ToString(), this.CallbackContext, 1);
+                            this.serviceClient = this.serviceFactory.OpenServiceClient(selectedServiceOrUser, this.GetServicePort().ToString(), this.CallbackContext, 1);
                         }
                         catch (Exception excep)
                         {
@@ -220,7 +220,7 @@ namespace HyperVRestore {
                                     Console.WriteLine("195360043" + Translator.GetTrad("5417"));
                                 }
                                 ServiceLogic.ServiceHelper svchelp = new ServiceLogic.ServiceHelper();
-                                this.SetServicePort(this.serviceFactory.aduc(selectedServiceOrUser, new InstanceContext(this)));
+                                this.SetServicePort(this.serviceFactory.GetServicePortNumber(selectedServiceOrUser, new InstanceContext(this)));
                                 if ((this.GetServicePort() == 0))
                                 {
                                     throw excep;
@@ -236,7 +236,7 @@ namespace HyperVRestore {
                             }
                             inif.IniWriteValue(("server.logFile." + selectedServiceOrUser), "5403", this.GetServicePort().ToString());
                         }
-                        getCurrentDirResult = this.serviceFactory.adua(this.serviceClient, selectedServiceOrUser);
+                        getCurrentDirResult = this.serviceFactory.CheckServiceVersion(this.serviceClient, selectedServiceOrUser);
                         if ((getCurrentDirResult.Length != 0))
                         {
                             Console.WriteLine("105999747" + getCurrentDirResult);
@@ -810,11 +810,11 @@ namespace HyperVRestore {
             {
                 portReader = new RemotePortReader();
                 portReader.Owner = this;
-                this.serviceFactory = new ServiceClientFactory();
-                this.serviceFactory.adtu(new EventHandler<ServiceClientFactory.ServiceMessageEventArgs>(this.ServiceFactory_Message));
-                this.serviceFactory.adtp = true;
-                this.serviceFactory.adtq = this.WindowTop;
-                this.serviceFactory.adtr = this.WindowLeft;
+                this.serviceFactory = new BackupServiceClient();
+                this.serviceFactory.AddStatusHandler(new EventHandler<BackupServiceClient.StatusMessageEventArgs>(this.ServiceFactory_Message));
+                this.serviceFactory.useManualWindowPosition = true;
+                this.serviceFactory.windowTop = this.WindowTop;
+                this.serviceFactory.windowLeft = this.WindowLeft;
                 portReader.RemotePort = 0;
                 this.TextPort.Dispatcher.Invoke(new Action(portReader.ReadPortFromText));
                 portReader.HostLocked = false;
@@ -824,25 +824,25 @@ namespace HyperVRestore {
                     portReader.HostLocked = true;
                 }
                 this.TextServer.Dispatcher.Invoke(new Action(portReader.MarkHostLocked));
-                this.serviceClient = this.serviceFactory.adub(this.selectedServer, new InstanceContext(this), portReader.RemotePort, portReader.HostLocked);
+                this.serviceClient = this.serviceFactory.EnsureServiceConnection(this.selectedServer, new InstanceContext(this), portReader.RemotePort, portReader.HostLocked);
                 portReader.RemotePort = 0;
                 try
                 {
                     this.TextPort.Dispatcher.Invoke(new Action(portReader.ReadPortOrZero));
                     if (((this.serviceClient != null) 
-                                && (portReader.RemotePort != Convert.ToInt32(this.serviceFactory.adto))))
+                                && (portReader.RemotePort != Convert.ToInt32(this.serviceFactory.servicePort))))
                     {
                         this.TextPort.Dispatcher.Invoke(
                             (Action)(() =>
                             {
-                                this.TextPort.Text = this.serviceFactory.adto;
+                                this.TextPort.Text = this.serviceFactory.servicePort;
                             }));
                     }
                 }
                 catch
                 {
                 }
-                if ((this.serviceFactory.adtn == false || (this.serviceClient == null)))
+                if ((this.serviceFactory.serviceConnected == false || (this.serviceClient == null)))
                 {
                     this.BorderBusy.Dispatcher.Invoke(
                         (Action)(() =>
@@ -857,7 +857,7 @@ namespace HyperVRestore {
                     return;
                 }
                 this.SetConnectedHost(this.selectedServer);
-                this.SetServicePort(Convert.ToInt32(this.serviceFactory.adto));
+                this.SetServicePort(Convert.ToInt32(this.serviceFactory.servicePort));
                 this.LastConnectedHost = this.GetConnectedHost();
             }
             if (logInit)
@@ -953,7 +953,7 @@ namespace HyperVRestore {
                             {
                             }
                             System.Threading.Thread.Sleep(1000);
-                            this.serviceClient = this.serviceFactory.adtz(this.GetConnectedHost(), this.GetServicePort().ToString(), new InstanceContext(this), 1);
+                            this.serviceClient = this.serviceFactory.OpenServiceClient(this.GetConnectedHost(), this.GetServicePort().ToString(), new InstanceContext(this), 1);
                         }
                     }
                     if ((this.isRemote == true))
@@ -1105,7 +1105,7 @@ namespace HyperVRestore {
             }
         }
 
-        private void ServiceFactory_Message(object sender, ServiceClientFactory.ServiceMessageEventArgs e)
+        private void ServiceFactory_Message(object sender, BackupServiceClient.StatusMessageEventArgs e)
         {
             StatusLabelUpdater updater;
             updater = new StatusLabelUpdater();
@@ -1289,7 +1289,7 @@ namespace HyperVRestore {
                                catch
                                {
                                    this.serviceClient.Close();
-                                   this.serviceClient = this.serviceFactory.adtz(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
+                                   this.serviceClient = this.serviceFactory.OpenServiceClient(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
                                    this.serviceClient.Subscribe(this.statusId);
                                }
                                System.Threading.Thread.Sleep(60000);
@@ -1479,7 +1479,7 @@ namespace HyperVRestore {
                     catch
                     {
                     }
-                    this.serviceClient = this.serviceFactory.adtz(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
+                    this.serviceClient = this.serviceFactory.OpenServiceClient(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
                     this.serviceClient.Subscribe(this.statusId);
                     SingleVMFileInfo[] fileList;
                     fileList = this.serviceClient.GetFileList(callbackID, this.RemoteBackupId);
@@ -1503,10 +1503,10 @@ namespace HyperVRestore {
                     catch
                     {
                     }
-                    this.serviceClient = this.serviceFactory.adtz(this.backupHostName, this.GetServicePort().ToString(), this.CallbackContext, 1);
+                    this.serviceClient = this.serviceFactory.OpenServiceClient(this.backupHostName, this.GetServicePort().ToString(), this.CallbackContext, 1);
                     this.serviceClient.Subscribe(this.statusId);
                     ServiceFileStreamClient stream;
-                    stream = this.serviceFactory.adty(this.GetConnectedHost(), this.GetServicePort());
+                    stream = this.serviceFactory.CreateFileStreamClient(this.GetConnectedHost(), this.GetServicePort());
                     List<SingleVMFileInfo> files;
                     files = fileList.OfType<SingleVMFileInfo>().ToList();
                     foreach (SingleVMFileInfo file in files)
@@ -2499,30 +2499,30 @@ namespace HyperVRestore {
             {
                 logfileServer = this.TextServer.Text;
             }
-            dje_qYPG7WM69K99HETTYQD375F6VHTKM6J779AAQWB6V59WYDY2J7Y65A7Z7D588USTUW52LULHBUEPP5_ejd propertyForm;
-            propertyForm = new dje_qYPG7WM69K99HETTYQD375F6VHTKM6J779AAQWB6V59WYDY2J7Y65A7Z7D588USTUW52LULHBUEPP5_ejd(("server.logFile." + logfileServer), this.TextUncPath.Text);
+            App.Reporting.CredentialsWindow propertyForm;
+            propertyForm = new App.Reporting.CredentialsWindow(("server.logFile." + logfileServer), this.TextUncPath.Text);
             if ((this.GetNetworkDomain() != null))
             {
-                propertyForm.amio(this.GetNetworkDomain());
+                propertyForm.SetDomain(this.GetNetworkDomain());
             }
             if ((this.GetNetworkUser() != null))
             {
-                propertyForm.amik(this.GetNetworkUser());
+                propertyForm.SetUserName(this.GetNetworkUser());
             }
             if ((this.GetNetworkPassword() != null))
             {
-                propertyForm.amim(this.GetNetworkPassword());
+                propertyForm.SetPassword(this.GetNetworkPassword());
             }
-            propertyForm.amiq(this.GetUseCurrentCredentials());
+            propertyForm.SetUseCustomCredentials(this.GetUseCurrentCredentials());
             propertyForm.Owner = this;
             propertyForm.ShowDialog();
-            if ((propertyForm.amhg == true))
+            if ((propertyForm.IsConfirmed == true))
             {
-                if ((propertyForm.amip() == false))
+                if ((propertyForm.GetUseCustomCredentials() == false))
                 {
-                    this.SetNetworkDomain(propertyForm.amin());
-                    this.SetNetworkUser(propertyForm.amij());
-                    this.SetNetworkPassword(propertyForm.amil());
+                    this.SetNetworkDomain(propertyForm.GetDomain());
+                    this.SetNetworkUser(propertyForm.GetUserName());
+                    this.SetNetworkPassword(propertyForm.GetPassword());
                     this.SetUseCurrentCredentials(false);
                 }
                 else
@@ -2976,11 +2976,11 @@ namespace HyperVRestore {
         {
             public BackupWindow Owner;
 
-            public ServiceClientFactory.ServiceMessageEventArgs EventArgs;
+            public BackupServiceClient.StatusMessageEventArgs EventArgs;
 
             public void ShowMessage()
             {
-                this.Owner.LabelStatus.Content = this.EventArgs.adug();
+                this.Owner.LabelStatus.Content = this.EventArgs.GetMessage();
             }
         }
 

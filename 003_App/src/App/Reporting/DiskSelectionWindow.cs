@@ -12,6 +12,7 @@ using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using CommonLogic.Objects;
 using CommonLogic.Components;
+using Const = CommonLogic.Const;
 
 namespace App.Reporting
 {
@@ -33,7 +34,7 @@ namespace App.Reporting
         private int port = 0;
 
         private string subscriberId = string.Empty;
-        private BackupServiceProxy serviceProxy = new BackupServiceProxy();
+        private BackupServiceClient serviceProxy = new BackupServiceClient();
 
         private Thread searchThread;
 
@@ -131,16 +132,16 @@ namespace App.Reporting
                 MessageBox.Show(string.Format(Translator.GetTrad(StringTable.afot(1499630302)), hostText)+StringTable.afot(1499630127)+Translator.GetTrad(StringTable.afot(1499630103)),Translator.GetTrad(StringTable.afot(1499645643)),MessageBoxButton.OK,MessageBoxImage.Hand);
                 return false;
             }
-            serviceProxy = new BackupServiceProxy();
-            serviceProxy.kwl(delegate(object sender, BackupServiceProxy.HostEventArgs e)
+            serviceProxy = new BackupServiceClient();
+            serviceProxy.AddStatusHandler(delegate(object sender, BackupServiceClient.StatusMessageEventArgs e)
                 {                    
-                    ProgressLabel.Dispatcher.Invoke(new Action(() => ProgressLabel.Content = e.kwx()));                    
+                    ProgressLabel.Dispatcher.Invoke(new Action(() => ProgressLabel.Content = e.GetMessage()));                    
                 }
             );
-            serviceClient = serviceProxy.kws(host, new InstanceContext(this), port, false);
+            serviceClient = serviceProxy.EnsureServiceConnection(host, new InstanceContext(this), port, false);
 
             int attempts = 3;
-            while (serviceProxy.kwe == false && attempts > 0)
+            while (serviceProxy.serviceConnected == false && attempts > 0)
             {
                 try
                 {
@@ -162,10 +163,10 @@ namespace App.Reporting
                     }
                     catch{}
                     Thread.Sleep(1000);
-                    serviceClient = serviceProxy.kwq(host,port.ToString(),new InstanceContext(this),1);
+                    serviceClient = serviceProxy.OpenServiceClient(host,port.ToString(),new InstanceContext(this),1);
                 }
             }
-            if (serviceProxy.kwe == false)
+            if (serviceProxy.serviceConnected == false)
             {
                 HideProgress();
                 EnableControls();
@@ -173,7 +174,7 @@ namespace App.Reporting
             }
 
             resolvedHost = host;
-            port = Convert.ToInt32(serviceProxy.kwf);
+            port = Convert.ToInt32(serviceProxy.servicePort);
 
             return true;
         }

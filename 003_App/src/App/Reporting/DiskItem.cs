@@ -1,0 +1,30 @@
+namespace App.Reporting
+{
+    /// <summary>A row of the disk list of DiskSelectionWindow: the drive (akrr), its display name and sizes.</summary>
+    public sealed class DiskItem
+    {
+        private readonly string drive;
+
+        public DiskItem(string drive, string name, string freeSpace, string totalSpace)
+        {
+            this.drive = drive;
+            Name = name;
+            FreeSpace = freeSpace;
+            TotalSpace = totalSpace;
+        }
+
+        public string Name { get; private set; }
+        public string FreeSpace { get; private set; }
+        public string TotalSpace { get; private set; }
+
+        public string akrr()
+        {
+            return drive;
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+}
