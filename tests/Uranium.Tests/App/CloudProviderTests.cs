@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using CommonLogic.Components;
+using CommonLogic.Objects;
+using Microsoft.WindowsAzure.Storage;
+using Xunit;
+
+namespace Uranium.Tests.App
+{
+    /// <summary>
+    /// Issue 9: the Azure Blob provider against the Azure Storage emulator (azurite on 127.0.0.1:10000, started by .ci/run),
+    /// with the emulator's well-known development account.
+    /// </summary>
+    public class CloudProviderTests
+    {
+        private const string Account = "devstoreaccount1";
+        private const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+
+        private static LocalCloudProvider Connect(string key)
+        {
+            Environment.SetEnvironmentVariable("URANIUM_BLOB_ENDPOINT", "http://127.0.0.1:10000/{0}");
+            LocalCloudProvider cloud = new LocalCloudProvider();
+            cloud.setLoginParameters(Account, key);
+            cloud.connect();
+            return cloud;
+        }
+
+        private static transferDetails Transfer(LocalCloudProvider cloud, string localPath, string remotePath, transferDetails.transferType type)
+        {
+            return new transferDetails { cloudIstance = cloud, localPath = localPath, remotePath = remotePath, tranType = type, status = transferDetails.currentStatus.Preparing };
+        }
+
+        [Fact]
+        public void ProviderUploadsListsDownloadsAndDeletes()
+        {
+            LocalCloudProvider cloud = Connect(Key);
+            string container = "c" + Guid.NewGuid().ToString("N");
+            string folder = Path.Combine(Path.GetTempPath(), container);
+            Directory.CreateDirectory(folder);
+            try
+            {
+                Assert.True(cloud.addContainer(container));
+                Assert.Contains(container, cloud.getContainers());
+                string local = Path.Combine(folder, "report.bin");
+                byte[] data = new byte[3 * 1024 * 1024 + 17];
+                new Random(7).NextBytes(data);
+                File.WriteAllBytes(local, data);
+
+                transferDetails upload = Transfer(cloud, local, container + "/backups/report.bin", transferDetails.transferType.UPLOAD);
+                cloud.Upload(upload);
+                Assert.Equal(transferDetails.currentStatus.Completed, upload.status);
+                Assert.Equal(data.Length, cloud.currentFileByteDone);
+                Assert.True(cloud.fileExists(container + "/backups/report.bin"));
+
+                List<FileDetails> top = cloud.getFileList(container + "/", false, true);
+                FileDetails backups = Assert.Single(top);
+                Assert.Equal("backups", backups.fileName);
+                Assert.Null(backups.size);
+                FileDetails file = Assert.Single(cloud.getFileList(container + "/backups/", true, false));
+                Assert.Equal(data.Length, file.fileSize);
+                Assert.Equal(container + "/backups/report.bin", file.fullPath);
+
+                transferDetails download = Transfer(cloud, Path.Combine(folder, "back.bin"), file.fullPath, transferDetails.transferType.DOWNLOAD);
+                cloud.Download(download);
+                Assert.Equal(transferDetails.currentStatus.Completed, download.status);
+                Assert.Equal(data, File.ReadAllBytes(download.localPath));
+
+                Assert.True(cloud.delete(container + "/backups", true));
+                Assert.False(cloud.fileExists(container + "/backups/report.bin"));
+                Assert.True(cloud.deleteContainer(container));
+                Assert.DoesNotContain(container, cloud.getContainers());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AWrongAccountKeyIsRefusedOnConnect()
+        {
+            Assert.Throws<StorageException>(() => Connect(Convert.ToBase64String(new byte[64])));
+        }
+    }
+}
