@@ -183,11 +183,11 @@ namespace App.Reporting {
         }
         
         private void AddButton_Click(object sender, System.Windows.RoutedEventArgs e) {
-            AccountEditDialog popup = new AccountEditDialog(CommonLogic.Components.Translator.GetTrad("7633ZS7A/Account_name").Replace('.', ' '), CommonLogic.Components.Translator.GetTrad("MRNY34RE/Account_type"), this.useAlternateIcon);
+            HyperVRestore.InputDialog popup = new HyperVRestore.InputDialog(CommonLogic.Components.Translator.GetTrad("7633ZS7A/Account_name").Replace('.', ' '), CommonLogic.Components.Translator.GetTrad("MRNY34RE/Account_type"), this.useAlternateIcon);
             popup.Owner = this;
             popup.ShowDialog();
-            string accountName = popup.amez;
-            string engine = popup.amfa;
+            string accountName = popup.ResultText;
+            string engine = popup.param2;
             if ((accountName.Length == 0)) {
                 return;
             }
