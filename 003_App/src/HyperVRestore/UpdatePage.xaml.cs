@@ -66,13 +66,13 @@ namespace HyperVRestore
                 try
                 {
                     WebClient wc = new WebClient();
-                    string servicestring = wc.DownloadString(@"http://updates.example/api/v" + ServiceVersion.GetSmallServiceVersion() + "/check_version");
+                    string servicestring = wc.DownloadString(WebSettings.UpdateServer + "/api/v" + ServiceVersion.GetSmallServiceVersion() + "/check_version");
                     servicestring = PelvavioCryptoUtils.AES128_Decrypt(servicestring, KeyCollector.RequestKey(KeyCollector.KeyType.AESWCF_Verfication));
 
                     string[] infos = servicestring.Split('|');
                     this.totalbytes = Convert.ToInt64(infos[0]);
 
-                    using (ProgressStream pgs = new ProgressStream(wc.OpenRead(@"http://updates.example/api/v" + ServiceVersion.GetSmallServiceVersion())))
+                    using (ProgressStream pgs = new ProgressStream(wc.OpenRead(WebSettings.UpdateServer + "/api/v" + ServiceVersion.GetSmallServiceVersion())))
                     {
                         pgs.setMsToWait(100);
                         pgs.ProgressChanged += (PC);

@@ -101,7 +101,7 @@ namespace App.Ui
 
                     try
                     {
-                        response = wb.UploadValues("http://reports.example/saveBug.php", "POST", data);
+                        response = wb.UploadValues(WebSettings.ReportServer + "/saveBug.php", "POST", data);
 
                         if (System.Text.Encoding.UTF8.GetString(response).Contains("FAILURE"))
                         {
