@@ -12,6 +12,8 @@ namespace HyperVRestore
         private string selectedPath = string.Empty;
 
         public bool IsFolderPicker { get { return folderMode; } set { folderMode = value; } }
+        public string Title { get { return title; } set { title = value; } }
+        public string FileName { get { return selectedPath; } }
         public void SetPickFolders(bool value) { folderMode = value; }
         public void SetFolderMode(bool value) { folderMode = value; }
         public void ahxs(bool value) { folderMode = value; }
