@@ -46,3 +46,13 @@ internal static class TextFormatter
     public static string iht(string text) { return text; }
     public static string ihs(string text, object[] args) { return text + ": " + string.Join(", ", args); }
 }
+
+internal static class xc
+{
+    public static object ifv(int id) { return "str_" + id; }
+}
+
+internal static class blg
+{
+    public static string ubt(int id) { return "str_" + id; }
+}
