@@ -71,7 +71,7 @@ namespace HyperVRestore
             if (args.Length == 14 && args[0].ToUpper() == Constants.command_send)
                 return true;
             else if (args.Length == 11 && args[0].ToUpper() == Constants.command_copy)
-                return false;
+                return true;
             else if ((args.Length == 10 || args.Length == 12) && (args[0].ToUpper() == Constants.command_admin || args[0].ToUpper() == Constants.command_copyconsole))
                 return true;
             else if (args.Length == 9 && (args[0].ToUpper() == Constants.command_restore || args[0].ToUpper() == Constants.command_ls) || args.Length == 5)
