@@ -77,6 +77,61 @@ namespace Uranium.Tests.App
             }
         }
 
+        /// <summary>The copy mode's loop: walk the sources, make the remote path, ask the rules, upload.</summary>
+        private static int CopyPass(LocalCloudProvider cloud, string sources, string container, UraniumBridge bridge, List<string> missing)
+        {
+            int written = 0;
+            cleaner call = new cleaner(sources);
+            foreach (CommonLogic.Objects.ClassessUtils.DoubleString error in call.elementErrors)
+                missing.Add(error.first);
+            for (string current = call.threadlessGetNext(); current != cleaner.EndOfList; current = call.threadlessGetNext())
+            {
+                FileDetails local = new FileDetails();
+                Assert.True(local.getLocalFileInfo(current));
+                string remotePath = cloud.generateRemotePath(container, current, call.currentScanningElement);
+                if (!bridge.ShouldWrite(local, cloud.fileExists(remotePath) ? cloud.getFileInfo(remotePath) : null))
+                    continue;
+                transferDetails transfer = Transfer(cloud, current, remotePath, transferDetails.transferType.UPLOAD);
+                cloud.Upload(transfer);
+                Assert.Equal(transferDetails.currentStatus.Completed, transfer.status);
+                written++;
+            }
+            return written;
+        }
+
+        [Fact]
+        public void CopyModeUploadsAFolderAndSkipsWhatTheCloudAlreadyHas()
+        {
+            LocalCloudProvider cloud = Connect(Key);
+            string container = "c" + Guid.NewGuid().ToString("N");
+            string source = Path.Combine(Path.Combine(Path.GetTempPath(), container), "data");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            try
+            {
+                File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+                File.WriteAllText(Path.Combine(Path.Combine(source, "sub"), "b.txt"), "beta");
+                cloud.addContainer(container);
+                UraniumBridge bridge = new UraniumBridge("-BCMP");
+                bridge.SetOverwriteFromNumber("1");
+                List<string> missing = new List<string>();
+                string nowhere = Path.Combine(source, "nowhere");
+
+                Assert.Equal(2, CopyPass(cloud, source + "|" + nowhere, container, bridge, missing));
+                Assert.Equal(new[] { nowhere }, missing);
+                List<FileDetails> uploaded = cloud.getFileList(container + "/", true, false);
+                Assert.Equal(new[] { container + "/data/a.txt", container + "/data/sub/b.txt" }, uploaded.ConvertAll(f => f.fullPath).ToArray());
+
+                Assert.Equal(0, CopyPass(cloud, source, container, bridge, missing));
+                File.WriteAllText(Path.Combine(source, "a.txt"), "alpha, longer");
+                Assert.Equal(1, CopyPass(cloud, source, container, bridge, missing));
+            }
+            finally
+            {
+                cloud.deleteContainer(container);
+                Directory.Delete(Path.GetDirectoryName(source), true);
+            }
+        }
+
         [Fact]
         public void AWrongAccountKeyIsRefusedOnConnect()
         {
