@@ -1,7 +1,8 @@
 // Stand-in for the backup Windows service that the program reaches over WCF (contract Virtualization.HyperV.UraniumServiceClient,
 // duplex, and IServiceFileStream, streamed). It does the real file work on this machine: lists the VMs of the Hyper-V
 // stand-in, backs them up into a staging folder and streams the files out, takes uploaded files and registers a restored VM.
-// Tokens are issued by GetToken and required by the calls that take one; Windows logons are the settings
+// Tokens are issued by GetToken for a challenge of GenerateString signed with the shared key (setting URANIUM_SERVICE_KEY;
+// none set: every request is refused) and required by the calls that take one; Windows logons are the settings
 // URANIUM_SERVICE_USER / URANIUM_SERVICE_PASSWORD (none set: every logon is refused).
 using System;
 using System.Collections.Generic;
@@ -36,6 +37,7 @@ namespace BackupServiceStandIn
         private readonly string workFolder;
         private readonly Dictionary<string, UraniumServiceClientCallback> subscribers = new Dictionary<string, UraniumServiceClientCallback>();
         private readonly HashSet<string> tokens = new HashSet<string>();
+        private readonly HashSet<string> challenges = new HashSet<string>();
         private readonly Dictionary<string, RemoteBackup> backups = new Dictionary<string, RemoteBackup>();
         private readonly Dictionary<string, RemoteHyperVBackupInformation> restores = new Dictionary<string, RemoteHyperVBackupInformation>();
         private readonly Dictionary<string, DateTime> beats = new Dictionary<string, DateTime>();
@@ -96,12 +98,16 @@ namespace BackupServiceStandIn
 
         public string GetToken(string legitString)
         {
-            if (string.IsNullOrEmpty(legitString))
-                throw new FaultException("Token request refused");
+            string key = Environment.GetEnvironmentVariable("URANIUM_SERVICE_KEY");
+            string challenge = string.IsNullOrEmpty(key) ? null : Token.VerifyServiceCall(key, legitString);
             string token = Guid.NewGuid().ToString("N");
             lock (sync)
+            {
+                if (challenge == null || !challenges.Remove(challenge))
+                    throw new FaultException("Token request refused");
                 tokens.Add(token);
-            return token;
+            }
+            return Token.EncodeToken(token);
         }
 
         public string GetTimeToken(string legitString, int minutes)
@@ -114,7 +120,10 @@ namespace BackupServiceStandIn
             byte[] random = new byte[16];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
                 rng.GetBytes(random);
-            return Convert.ToBase64String(random);
+            string challenge = Convert.ToBase64String(random);
+            lock (sync)
+                challenges.Add(challenge);
+            return challenge;
         }
 
         public void SendBeat(string uniqueID)

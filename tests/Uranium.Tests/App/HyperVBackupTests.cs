@@ -62,7 +62,7 @@ namespace Uranium.Tests.App
                 using (ServiceStandIn service = new ServiceStandIn(host.Folder("service")))
                 {
                     UraniumServiceClientClient client = service.Client;
-                    string token = client.GetToken(client.GenerateString());
+                    string token = service.GetToken();
                     string uid = client.GetUID("test");
                     client.Subscribe(uid);
                     HyperVClassSerializableVirtualMachine listed = Assert.Single(client.ListVMs(uid));

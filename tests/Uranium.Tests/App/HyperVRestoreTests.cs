@@ -73,7 +73,7 @@ namespace Uranium.Tests.App
                 using (ServiceStandIn service = new ServiceStandIn(host.Folder("service")))
                 {
                     UraniumServiceClientClient client = service.Client;
-                    string token = client.GetToken(client.GenerateString());
+                    string token = service.GetToken();
                     string uid = client.GetUID("RestoreApp");
                     client.Subscribe(uid);
                     client.SetRestore(HyperVClass.ConvertToRemoteBackupInfo(information), uid);

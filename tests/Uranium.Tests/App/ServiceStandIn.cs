@@ -33,9 +33,18 @@ namespace Uranium.Tests.App
             probe.Stop();
             if (Port == ushort.MaxValue)
                 Port--;
+            Environment.SetEnvironmentVariable("URANIUM_SERVICE_KEY", Key);
             host = BackupServiceStandIn.Program.Open(Port, workFolder);
             Client = new UraniumServiceClientClient(new InstanceContext(Received), new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://127.0.0.1:" + Port + "/UraniumService"));
             Client.Open();
+        }
+
+        public const string Key = "test key";
+
+        /// <summary>A token as the program asks for one.</summary>
+        public string GetToken()
+        {
+            return CommonLogic.Objects.Token.DecodeToken(Client.GetToken(CommonLogic.Objects.Token.CallServiceForToken(Key, Client.GenerateString())));
         }
 
         public ServiceFileStreamClient FileStream()
