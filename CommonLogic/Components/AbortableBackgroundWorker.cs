@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace CommonLogic.Components
 {
-    /// <summary>A BackgroundWorker whose running work can be stopped at once (Abort) when the explorer leaves a listing.</summary>
+    /// <summary>A BackgroundWorker whose running work can be stopped at once (Abort), not only asked to cancel.</summary>
     public partial class AbortableBackgroundWorker : BackgroundWorker
     {
         private Thread workerThread;
@@ -20,15 +20,17 @@ namespace CommonLogic.Components
                 e.Cancel = true;
                 Thread.ResetAbort();
             }
+            finally
+            {
+                workerThread = null;
+            }
         }
 
         public void Abort()
         {
-            if (workerThread != null)
-            {
-                workerThread.Abort();
-                workerThread = null;
-            }
+            Thread thread = workerThread;
+            if (thread != null)
+                thread.Abort();
         }
     }
 }
