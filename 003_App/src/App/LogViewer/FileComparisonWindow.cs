@@ -42,11 +42,11 @@ namespace App.LogViewer {
             l_source_file_name.Content = file1.fileName;
             FirstFullPathLabel.Content = file1.fullPath;
             FirstSizeLabel.Content = Translator.GetTrad("SIZE") + " : " +file1.size;
-            FirstModifiedLabel.Content = Translator.GetTrad("CLI_OVERWRITE_CONFIRM_LAST_EDIT") + " : " + file1.lastEdit.ToLocalTime().ToString();
+            FirstModifiedLabel.Content = Translator.GetTrad("CLI_OVERWRITE_CONFIRM_LAST_EDIT") + " : " + file1.lastModified.ToLocalTime().ToString();
             SecondFileNameLabel.Content = file2.fileName;
             SecondFullPathLabel.Content = file2.fullPath;
             SecondSizeLabel.Content = Translator.GetTrad("SIZE") + " : " + file2.size;
-            SecondModifiedLabel.Content = Translator.GetTrad("CLI_OVERWRITE_CONFIRM_LAST_EDIT") + " : " + file2.lastEdit.ToLocalTime().ToString();
+            SecondModifiedLabel.Content = Translator.GetTrad("CLI_OVERWRITE_CONFIRM_LAST_EDIT") + " : " + file2.lastModified.ToLocalTime().ToString();
             // paste icons (try to load specific icon or use default icon if not found (supress error))
             String extension = string.Empty;
             try

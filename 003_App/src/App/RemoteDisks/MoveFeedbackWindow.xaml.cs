@@ -42,12 +42,12 @@ namespace App.RemoteDisks
             this.ExistingNameValue.Content = filedetail1.fileName;
             this.ExistingPathValue.Content = filedetail1.fullPath;
             this.ExistingSizeValue.Content = Translator.GetTrad("SIZE") + " : " + filedetail1.size;
-            this.ExistingDateValue.Content = Translator.GetTrad("LAST_MODIFICATION") + " : " + filedetail1.lastEdit.ToLocalTime();
+            this.ExistingDateValue.Content = Translator.GetTrad("LAST_MODIFICATION") + " : " + filedetail1.lastModified.ToLocalTime();
 
             this.NewNameValue.Content = filedetail2.fileName;
             this.NewPathValue.Content = filedetail2.fullPath;
             this.NewSizeValue.Content = Translator.GetTrad("SIZE") + " : " + filedetail2.size;
-            this.NewDateValue.Content = Translator.GetTrad("LAST_MODIFICATION") + " : " + filedetail2.lastEdit.ToLocalTime();
+            this.NewDateValue.Content = Translator.GetTrad("LAST_MODIFICATION") + " : " + filedetail2.lastModified.ToLocalTime();
 
             String extension = string.Empty;
             try

@@ -196,7 +196,7 @@ namespace App.Reporting {
                 return;
             }
             CommonLogic.Objects.LoginClass lc = new CommonLogic.Objects.LoginClass();
-            lc.accountName = accountName;
+            lc.username = accountName;
             lc.cloudEngine = engine;
             lc.cloudIcon = this.GetEngineIcon(lc.cloudEngine);
             lc.localEmulator = false;
