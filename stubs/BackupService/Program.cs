@@ -28,6 +28,7 @@ namespace BackupServiceStandIn
             TcpTransportBindingElement tcp = new TcpTransportBindingElement();
             tcp.TransferMode = TransferMode.Streamed;
             tcp.MaxReceivedMessageSize = long.MaxValue;
+            tcp.HostNameComparisonMode = HostNameComparisonMode.Exact;
             MessageEncodingBindingElement encoding = RunsOnMono ? (MessageEncodingBindingElement)new BinaryMessageEncodingBindingElement() : new MtomMessageEncodingBindingElement();
             CustomBinding binding = new CustomBinding(encoding, tcp);
             binding.ReceiveTimeout = new TimeSpan(48, 0, 0);
@@ -43,7 +44,9 @@ namespace BackupServiceStandIn
         public static ServiceHost Open(int port, string workFolder)
         {
             ServiceHost host = new ServiceHost(new BackupServiceStandIn(workFolder));
-            host.AddServiceEndpoint(typeof(UraniumServiceClient), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + port + "/UraniumService");
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
+            host.AddServiceEndpoint(typeof(UraniumServiceClient), binding, "net.tcp://127.0.0.1:" + port + "/UraniumService");
             host.AddServiceEndpoint(typeof(IServiceFileStream), CreateFileStreamBinding(), "net.tcp://127.0.0.1:" + FileStreamPort(port) + "/UraniumService_fs");
             host.Open();
             return host;

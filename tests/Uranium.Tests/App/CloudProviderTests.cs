@@ -135,7 +135,8 @@ namespace Uranium.Tests.App
         [Fact]
         public void AWrongAccountKeyIsRefusedOnConnect()
         {
-            Assert.Throws<StorageException>(() => Connect(Convert.ToBase64String(new byte[64])));
+            StorageException refused = Assert.Throws<StorageException>(() => Connect(Convert.ToBase64String(new byte[64])));
+            Assert.Equal(403, refused.RequestInformation.HttpStatusCode);
         }
     }
 }
