@@ -124,6 +124,14 @@ namespace Uranium.Tests.App
                 Assert.Equal(0, CopyPass(cloud, source, container, bridge, missing));
                 File.WriteAllText(Path.Combine(source, "a.txt"), "alpha, longer");
                 Assert.Equal(1, CopyPass(cloud, source, container, bridge, missing));
+
+                // the "stop" file aborts the running transfer: nothing is left in the cloud
+                File.WriteAllText(Path.Combine(source, "c.txt"), "gamma");
+                transferDetails stopped = Transfer(cloud, Path.Combine(source, "c.txt"), container + "/data/c.txt", transferDetails.transferType.UPLOAD);
+                stopped.aborted = true;
+                cloud.Upload(stopped);
+                Assert.Equal(transferDetails.currentStatus.Aborted, stopped.status);
+                Assert.False(cloud.fileExists(container + "/data/c.txt"));
             }
             finally
             {
