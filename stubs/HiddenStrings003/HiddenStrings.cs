@@ -56,3 +56,9 @@ internal static class blg
 {
     public static string ubt(int id) { return "str_" + id; }
 }
+
+// Error texts of the merged fragments (hidden strings): a placeholder built from the method name.
+internal static class ErrorMessages
+{
+    public static string wjl() { return "str_wjl"; }
+}
