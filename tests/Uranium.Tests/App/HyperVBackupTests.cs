@@ -1,3 +1,4 @@
+extern alias standin;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
@@ -78,7 +79,7 @@ namespace Uranium.Tests.App
                     long size;
                     Stream data;
                     stream.GetNextFile(backupId, token, out fileName, out size, out logFolder, out logDate, out vmGuid, out data);
-                    while (logDate != BackupServiceStandIn.BackupServiceStandIn.EndOfBackup)
+                    while (logDate != standin::BackupServiceStandIn.BackupServiceStandIn.EndOfBackup)
                     {
                         MemoryStream copy = new MemoryStream();
                         data.CopyTo(copy);

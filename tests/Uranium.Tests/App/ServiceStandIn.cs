@@ -1,3 +1,4 @@
+extern alias standin;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -34,7 +35,7 @@ namespace Uranium.Tests.App
             if (Port == ushort.MaxValue)
                 Port--;
             Environment.SetEnvironmentVariable("URANIUM_SERVICE_KEY", Key);
-            host = BackupServiceStandIn.Program.Open(Port, workFolder);
+            host = standin::BackupServiceStandIn.Program.Open(Port, workFolder);
             Client = new UraniumServiceClientClient(new InstanceContext(Received), new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://127.0.0.1:" + Port + "/UraniumService"));
             Client.Open();
         }
@@ -49,7 +50,7 @@ namespace Uranium.Tests.App
 
         public ServiceFileStreamClient FileStream()
         {
-            return new ServiceFileStreamClient(BackupServiceStandIn.Program.CreateFileStreamBinding(), new EndpointAddress("net.tcp://127.0.0.1:" + BackupServiceStandIn.Program.FileStreamPort(Port) + "/UraniumService_fs"));
+            return new ServiceFileStreamClient(standin::BackupServiceStandIn.Program.CreateFileStreamBinding(), new EndpointAddress("net.tcp://127.0.0.1:" + standin::BackupServiceStandIn.Program.FileStreamPort(Port) + "/UraniumService_fs"));
         }
 
         public void Dispose()
