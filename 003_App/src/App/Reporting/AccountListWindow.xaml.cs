@@ -196,7 +196,7 @@ namespace App.Reporting {
                 return;
             }
             CommonLogic.Objects.LoginClass lc = new CommonLogic.Objects.LoginClass();
-            lc.username = accountName;
+            lc.accountName = accountName;
             lc.cloudEngine = engine;
             lc.cloudIcon = this.GetEngineIcon(lc.cloudEngine);
             lc.localEmulator = false;
