@@ -6,7 +6,7 @@ using System.Text;
 namespace CommonLogic.Components
 {
     /// <summary>A backup-set INI file read and written the way the Windows private-profile API does
-    /// (sections "[name]", lines "key=value"; a missing key reads as an empty string), in managed code.</summary>
+    /// (sections "[name]", lines "key=value", the system code page; a missing key reads as an empty string), in managed code.</summary>
     public partial class IniFile
     {
         public string path;
@@ -21,7 +21,7 @@ namespace CommonLogic.Components
             if (!File.Exists(path))
                 return string.Empty;
             string current = null;
-            foreach (string raw in File.ReadAllLines(path))
+            foreach (string raw in File.ReadAllLines(path, Encoding.Default))
             {
                 string line = raw.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]"))
@@ -49,7 +49,7 @@ namespace CommonLogic.Components
 
         public void IniWriteValue(string Section, string Key, string Value)
         {
-            List<string> lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
+            List<string> lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path, Encoding.Default)) : new List<string>();
             string current = null;
             int sectionEnd = -1;
             for (int i = 0; i < lines.Count; i++)
@@ -70,7 +70,7 @@ namespace CommonLogic.Components
                 if (eq > 0 && string.Equals(line.Substring(0, eq).Trim(), Key, StringComparison.OrdinalIgnoreCase))
                 {
                     lines[i] = Key + "=" + Value;
-                    File.WriteAllLines(path, lines.ToArray(), Encoding.Unicode);
+                    File.WriteAllLines(path, lines.ToArray(), Encoding.Default);
                     return;
                 }
             }
@@ -80,7 +80,7 @@ namespace CommonLogic.Components
                 sectionEnd = lines.Count;
             }
             lines.Insert(sectionEnd, Key + "=" + Value);
-            File.WriteAllLines(path, lines.ToArray(), Encoding.Unicode);
+            File.WriteAllLines(path, lines.ToArray(), Encoding.Default);
         }
     }
 }
