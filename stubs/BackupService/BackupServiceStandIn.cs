@@ -150,26 +150,29 @@ namespace BackupServiceStandIn
 
         public string PrepareUpdate(string myToken, string hash)
         {
-            RequireToken(myToken);
+            lock (sync)
+                if (myToken == null || !tokens.Contains(myToken))
+                    return "DATAFAILED";
             updateFolder = Path.Combine(workFolder, "update");
             Directory.CreateDirectory(updateFolder);
             updateHash = hash;
             return updateFolder;
         }
 
-        /// <summary>Checks the uploaded package against the hash given to PrepareUpdate and writes the script that installs it.</summary>
+        /// <summary>Checks the uploaded package against the hash given to PrepareUpdate (Sha512 of the package, AES128 with the
+        /// AESWCF_Verfication key, as the update window sends it) and writes the script that installs it; answers as the window reads it.</summary>
         public string ExecuteUpdate()
         {
+            if (updateFolder == null)
+                return "UPDATITY_FAILD";
             string package = Path.Combine(updateFolder, "NewVersion.exe");
-            string actual;
-            using (MD5 md5 = MD5.Create())
-            using (FileStream stream = File.OpenRead(package))
-                actual = BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", string.Empty);
-            if (!string.Equals(actual, updateHash, StringComparison.OrdinalIgnoreCase))
-                throw new FaultException("Update package damaged");
-            string script = Path.Combine(updateFolder, "update.bat");
-            File.WriteAllText(script, "\"" + package + "\" /S\r\n");
-            return script;
+            if (!File.Exists(package))
+                return "Update package missing";
+            string expected = PelvavioCryptoUtils.AES128_Decrypt(updateHash, KeyCollector.RequestKey(KeyCollector.KeyType.AESWCF_Verfication));
+            if (HashHelper.Sha512(File.ReadAllBytes(package)) != expected)
+                return "Update package damaged";
+            File.WriteAllText(Path.Combine(updateFolder, "update.bat"), "\"" + package + "\" /S\r\n");
+            return "OVERUPDITY";
         }
 
         public bool FileExists(string myToken, string path)

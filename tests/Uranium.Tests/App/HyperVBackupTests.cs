@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using Alphaleonis.Win32.Vss;
+using CommonLogic.Components;
 using Virtualization.HyperV;
 using Xunit;
 
@@ -97,6 +98,26 @@ namespace Uranium.Tests.App
                     lock (service.Received.Status)
                         Assert.Contains("Backup ready", service.Received.Status);
                 }
+            }
+        }
+
+        [Fact]
+        public void BackupSetFileRunsOnlyWhileItsVmListIsTheOneItsIdWasMadeFrom()
+        {
+            using (HyperVStandInFolder host = new HyperVStandInFolder())
+            {
+                // written as BackupWindow saves a remote backup set, read back as its copyconsole run checks it
+                string section = "server.logFile.HOST1";
+                string vmList = "5A0D3B7E|IDE.0.0|77C1E0AA|SCSI.0.1|";
+                IniFile set = new IniFile(Path.Combine(host.Folder("sets"), "set.ini"));
+                set.IniWriteValue(section, "id", StringHelper.TextAsHex(HashHelper.Sha512(PelvavioCryptoUtils.AES128_Encrypt(vmList, KeyCollector.RequestKey(KeyCollector.KeyType.logfileencryption)))));
+                set.IniWriteValue(section, "5359", vmList);
+                System.Func<bool> runAccepted = () => new IniFile(set.path).IniReadVeryLongValue(section, "id")
+                    == StringHelper.TextAsHex(HashHelper.Sha512(PelvavioCryptoUtils.AES128_Encrypt(new IniFile(set.path).IniReadLongValue(section, "5359"), KeyCollector.RequestKey(KeyCollector.KeyType.logfileencryption))));
+                Assert.True(runAccepted());
+
+                File.WriteAllText(set.path, File.ReadAllText(set.path).Replace("SCSI.0.1", "SCSI.0.2"));
+                Assert.False(runAccepted());
             }
         }
     }
