@@ -98,8 +98,11 @@ namespace BackupServiceStandIn
 
         public string GetToken(string legitString)
         {
-            string key = Environment.GetEnvironmentVariable("URANIUM_SERVICE_KEY");
-            string challenge = string.IsNullOrEmpty(key) ? null : Token.VerifyServiceCall(key, legitString);
+            // the windows sign with different placeholder keys (key_ute, key_GetKey): the setting may list several, ';'-separated
+            string challenge = null;
+            foreach (string key in (Environment.GetEnvironmentVariable("URANIUM_SERVICE_KEY") ?? string.Empty).Split(';'))
+                if (key.Length > 0 && challenge == null)
+                    challenge = Token.VerifyServiceCall(key, legitString);
             string token = Guid.NewGuid().ToString("N");
             lock (sync)
             {
