@@ -25,14 +25,14 @@ public sealed class LicenseChecker
 {
 	public static bool HasFeatureLicense()
 	{
-		if (AppConfig.ServiceContext.ServiceClient.awp().about.fullName.ToUpperInvariant().Contains(StringTable.ni(-651287108)))
+		if (AppConfig.ServiceContext.ServiceClient.GetServiceContent().about.fullName.ToUpperInvariant().Contains(StringTable.ni(-651287108)))
 		{
 			return true;
 		}
 
-		VimApi_60.ManagedObjectReference licenseManager = AppConfig.ServiceContext.ServiceClient.awp().licenseManager;
-		_ = (VimApi_60.ManagedObjectReference)AppConfig.ServiceContext.TaskWaiter.aug(licenseManager, StringTable.ni(-651287122));
-		VimApi_60.LicenseManagerLicenseInfo[] licenses = (VimApi_60.LicenseManagerLicenseInfo[])AppConfig.ServiceContext.TaskWaiter.aug(licenseManager, StringTable.ni(-651287151));
+		VimApi_60.ManagedObjectReference licenseManager = AppConfig.ServiceContext.ServiceClient.GetServiceContent().licenseManager;
+		_ = (VimApi_60.ManagedObjectReference)AppConfig.ServiceContext.TaskWaiter.GetProperty(licenseManager, StringTable.ni(-651287122));
+		VimApi_60.LicenseManagerLicenseInfo[] licenses = (VimApi_60.LicenseManagerLicenseInfo[])AppConfig.ServiceContext.TaskWaiter.GetProperty(licenseManager, StringTable.ni(-651287151));
 		bool found = false;
 		foreach (VimApi_60.KeyAnyValue property in licenses[0].properties)
 		{

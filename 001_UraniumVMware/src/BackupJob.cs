@@ -159,7 +159,7 @@ public sealed class BackupJob
     {
         try
         {
-            return AppConfig.ServiceContext.Connection.awq().QueryChangedDiskAreas(vm, snapshot, deviceKey, startOffset, changeId);
+            return AppConfig.ServiceContext.Connection.GetService().QueryChangedDiskAreas(vm, snapshot, deviceKey, startOffset, changeId);
         }
         catch (Exception error)
         {
@@ -170,13 +170,13 @@ public sealed class BackupJob
             CommonLogic.Components.Logger.message(StringTable.ni(-651288149), default(ServiceEvent), string.Empty);
             try
             {
-                AppConfig.ServiceContext.Connection.awu();
+                AppConfig.ServiceContext.Connection.Disconnect();
             }
             catch (Exception)
             {
             }
-            AppConfig.ServiceContext.Connection.aws();
-            return AppConfig.ServiceContext.Connection.awq().QueryChangedDiskAreas(vm, snapshot, deviceKey, startOffset, changeId);
+            AppConfig.ServiceContext.Connection.Connect();
+            return AppConfig.ServiceContext.Connection.GetService().QueryChangedDiskAreas(vm, snapshot, deviceKey, startOffset, changeId);
         }
     }
 
@@ -185,7 +185,7 @@ public sealed class BackupJob
         BackupIniConfiguration iniConfig = new BackupIniConfiguration();
         startTime = DateTime.Now;
         status = StringTable.ni(-651280570);
-        Thread worker = new Thread(new ThreadStart(ThreadWorker.xa));
+        Thread worker = new Thread(new ThreadStart(ThreadWorker.Work));
         worker.IsBackground = false;
         worker.Start();
         string rootPath = VimObjectLocator.GetInventoryPathWith(selection.rootObject, ref AppConfig.DestinationContext);
@@ -216,7 +216,7 @@ public sealed class BackupJob
         try
         {
             context = null;
-            AboutInfoChecker.xq(VmHandle.FetchName(ref context), AppConfig.DestinationContext.Connection.awp().about);
+            AboutInfoChecker.ValidateAboutInfo(VmHandle.FetchName(ref context), AppConfig.DestinationContext.Connection.GetServiceContent().about);
         }
         catch (ConfigException configError)
         {
@@ -290,10 +290,10 @@ public sealed class BackupJob
                 if (endValue == StringTable.ni(-651288991))
                 {
                     fullBackup = true;
-                    ManagedObjectReference destroyTask = AppConfig.DestinationContext.Connection.awq().Destroy_Task(existingReplica);
+                    ManagedObjectReference destroyTask = AppConfig.DestinationContext.Connection.GetService().Destroy_Task(existingReplica);
                     try
                     {
-                        AppConfig.DestinationContext.Service.jv(destroyTask);
+                        AppConfig.DestinationContext.Service.WaitForTask(destroyTask);
                         replicaDestroyed = true;
                     }
                     catch (Exception destroyError)
@@ -343,7 +343,7 @@ public sealed class BackupJob
                         CommonLogic.Components.Logger.error(StringTable.ni(-651292350) + detailsError.Message, default(ServiceEvent), string.Empty);
                         try
                         {
-                            if (AppConfig.DestinationContext.Connection.acq == AppConfig.ServiceContext.Connection.acq)
+                            if (AppConfig.DestinationContext.Connection.ServerUrl == AppConfig.ServiceContext.Connection.ServerUrl)
                             {
                                 previousDisks = (ThinDiskInfo[])Convert.ChangeType(replica.GetDiskDetails(noFilter, true, ref AppConfig.ServiceContext), typeof(ThinDiskInfo[]));
                             }
@@ -407,8 +407,8 @@ public sealed class BackupJob
                 {
                     throw new ErrorCodeException(22, string.Empty);
                 }
-                reconfigureTask = AppConfig.ServiceContext.Connection.awq().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
-                AppConfig.ServiceContext.Service.jv(reconfigureTask);
+                reconfigureTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
+                AppConfig.ServiceContext.Service.WaitForTask(reconfigureTask);
             }
             if (ResetChangeTracking)
             {
@@ -418,15 +418,15 @@ public sealed class BackupJob
                     configSpec = new VirtualMachineConfigSpec();
                     configSpec.changeTrackingEnabled = false;
                     configSpec.changeTrackingEnabledSpecified = true;
-                    ManagedObjectReference disableTask = AppConfig.ServiceContext.Connection.awq().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
-                    AppConfig.ServiceContext.Service.jv(disableTask);
+                    ManagedObjectReference disableTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
+                    AppConfig.ServiceContext.Service.WaitForTask(disableTask);
                     VmHandle.CreateSnapshot(StringTable.ni(-651280690), StringTable.ni(-651292658), false, KeepSnapshots);
                     VmHandle.RemoveSnapshotsNamed(StringTable.ni(-651280690));
                     configSpec = new VirtualMachineConfigSpec();
                     configSpec.changeTrackingEnabled = true;
                     configSpec.changeTrackingEnabledSpecified = true;
-                    ManagedObjectReference enableTask = AppConfig.ServiceContext.Connection.awq().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
-                    AppConfig.ServiceContext.Service.jv(enableTask);
+                    ManagedObjectReference enableTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
+                    AppConfig.ServiceContext.Service.WaitForTask(enableTask);
                     VmHandle.CreateSnapshot(StringTable.ni(-651280803), StringTable.ni(-651292658), false, KeepSnapshots);
                     VmHandle.RemoveSnapshotsNamed(StringTable.ni(-651280803));
                 }
@@ -435,23 +435,23 @@ public sealed class BackupJob
                     configSpec = new VirtualMachineConfigSpec();
                     configSpec.changeTrackingEnabled = false;
                     configSpec.changeTrackingEnabledSpecified = true;
-                    ManagedObjectReference disableTask = AppConfig.ServiceContext.Connection.awq().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
-                    AppConfig.ServiceContext.Service.jv(disableTask);
+                    ManagedObjectReference disableTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
+                    AppConfig.ServiceContext.Service.WaitForTask(disableTask);
                     configSpec = new VirtualMachineConfigSpec();
                     configSpec.changeTrackingEnabled = true;
                     configSpec.changeTrackingEnabledSpecified = true;
-                    ManagedObjectReference enableTask = AppConfig.ServiceContext.Connection.awq().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
-                    AppConfig.ServiceContext.Service.jv(enableTask);
+                    ManagedObjectReference enableTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
+                    AppConfig.ServiceContext.Service.WaitForTask(enableTask);
                 }
             }
         }
-        if (Microsoft.VisualBasic.Conversion.Val(AppConfig.ServiceContext.Connection.awp().about.apiVersion[0]) >= 4)
+        if (Microsoft.VisualBasic.Conversion.Val(AppConfig.ServiceContext.Connection.GetServiceContent().about.apiVersion[0]) >= 4)
         {
-            AppConfig.ServiceContext.Connection.awq().RefreshStorageInfo(VmHandle.GetReference());
+            AppConfig.ServiceContext.Connection.GetService().RefreshStorageInfo(VmHandle.GetReference());
             Thread.Sleep(1000);
         }
         string[] snapshotFiles;
-        if (Microsoft.VisualBasic.Conversion.Val(AppConfig.ServiceContext.Connection.awp().about.apiVersion[0]) >= 4)
+        if (Microsoft.VisualBasic.Conversion.Val(AppConfig.ServiceContext.Connection.GetServiceContent().about.apiVersion[0]) >= 4)
         {
             snapshotFiles = VmHandle.ListFileNames(UseChangeTracking);
         }
@@ -480,7 +480,7 @@ public sealed class BackupJob
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291712));
         try
         {
-            AppConfig.DestinationContext.Connection.awq().MakeDirectory(AppConfig.DestinationContext.Connection.awp().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, selection.rootObject, false, false);
+            AppConfig.DestinationContext.Connection.GetService().MakeDirectory(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, selection.rootObject, false, false);
         }
         catch (SoapException soapError)
         {
@@ -497,7 +497,7 @@ public sealed class BackupJob
         CommonLogic.Components.Logger.message(StringTable.ni(-651291759) + replicaDirectory, default(ServiceEvent), string.Empty);
         foreach (string snapshotFile in snapshotFiles)
         {
-            journal.asx(snapshotFile, vmInventoryPath);
+            journal.AddEntry(snapshotFile, vmInventoryPath);
         }
         if (CleanUpOnFinish)
         {
@@ -518,7 +518,7 @@ public sealed class BackupJob
             iniConfig.bckType = BackupIniConfiguration.BackupType.Full;
         }
         SnapshotInfo lastSnapshot = (SnapshotInfo)VmHandle.Snapshots[checked(VmHandle.Snapshots.Count - 1)];
-        foreach (VirtualDevice device in (IEnumerable)AppConfig.ServiceContext.Service.aug(lastSnapshot.GetSnapshotReference(), StringTable.ni(-651284054)))
+        foreach (VirtualDevice device in (IEnumerable)AppConfig.ServiceContext.Service.GetProperty(lastSnapshot.GetSnapshotReference(), StringTable.ni(-651284054)))
         {
             if (!(device is VirtualDisk))
             {
@@ -608,12 +608,12 @@ public sealed class BackupJob
         }
         if (existingReplica != null && !replicaDestroyed)
         {
-            AppConfig.DestinationContext.Connection.awq().UnregisterVM(existingReplica);
+            AppConfig.DestinationContext.Connection.GetService().UnregisterVM(existingReplica);
         }
         string probeUrl = string.Empty;
         try
         {
-            probeUrl = AppConfig.DestinationContext.Connection.acq.Replace(StringTable.ni(-651288037), StringTable.ni(-651288047)) + StringTable.ni(-651283197) + UrlHelper.EscapeValue(selection.traversalName) + StringTable.ni(-651288062) + UrlHelper.EscapeValue(rootPath) + StringTable.ni(-651287051) + UrlHelper.EscapeValue(selection.parentName);
+            probeUrl = AppConfig.DestinationContext.Connection.ServerUrl.Replace(StringTable.ni(-651288037), StringTable.ni(-651288047)) + StringTable.ni(-651283197) + UrlHelper.EscapeValue(selection.traversalName) + StringTable.ni(-651288062) + UrlHelper.EscapeValue(rootPath) + StringTable.ni(-651287051) + UrlHelper.EscapeValue(selection.parentName);
             ResumableDownloader.SendProbeRequest(probeUrl, ref AppConfig.DestinationContext);
         }
         catch (Exception probeError)
@@ -621,36 +621,36 @@ public sealed class BackupJob
             CommonLogic.Components.Logger.error(StringTable.ni(-651291844) + probeError.Message + StringTable.ni(-651291876) + probeUrl, default(ServiceEvent), string.Empty);
             throw new ErrorCodeException(11, probeError.Message);
         }
-        ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291890) + journal.azd() + StringTable.ni(-651281275) + selection.traversalName);
+        ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291890) + journal.GetTableName() + StringTable.ni(-651281275) + selection.traversalName);
         CommonLogic.Components.Logger.message(StringTable.ni(-651291899), default(ServiceEvent), string.Empty);
         UploadBatch.UploadFileList(snapshotFiles, vmInventoryPath, false, selection.parentName, rootPath, selection.traversalName);
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291930));
-        AppConfig.DestinationContext.Connection.aws();
-        ManagedObjectReference hostParent = (ManagedObjectReference)AppConfig.DestinationContext.Service.aug(selection.childObject, StringTable.ni(-651283564));
-        ManagedObjectReference resourcePool = (ManagedObjectReference)AppConfig.DestinationContext.Service.aug(hostParent, StringTable.ni(-651291940));
-        ManagedObjectReference vmFolder = (ManagedObjectReference)AppConfig.DestinationContext.Service.aug(selection.rootObject, StringTable.ni(-651291957));
+        AppConfig.DestinationContext.Connection.Connect();
+        ManagedObjectReference hostParent = (ManagedObjectReference)AppConfig.DestinationContext.Service.GetProperty(selection.childObject, StringTable.ni(-651283564));
+        ManagedObjectReference resourcePool = (ManagedObjectReference)AppConfig.DestinationContext.Service.GetProperty(hostParent, StringTable.ni(-651291940));
+        ManagedObjectReference vmFolder = (ManagedObjectReference)AppConfig.DestinationContext.Service.GetProperty(selection.rootObject, StringTable.ni(-651291957));
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291974) + selection.traversalName);
-        string vmxPath = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + journal.ata();
-        ManagedObjectReference registerTask = AppConfig.DestinationContext.Connection.awq().RegisterVM_Task(vmFolder, vmxPath, selection.traversalName, false, resourcePool, selection.childObject);
+        string vmxPath = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + journal.FindMarkedEntry();
+        ManagedObjectReference registerTask = AppConfig.DestinationContext.Connection.GetService().RegisterVM_Task(vmFolder, vmxPath, selection.traversalName, false, resourcePool, selection.childObject);
         try
         {
-            AppConfig.DestinationContext.Service.jv(registerTask);
+            AppConfig.DestinationContext.Service.WaitForTask(registerTask);
         }
         catch (Exception registerError)
         {
             throw new ErrorCodeException(15, registerError.Message);
         }
         replica = new VirtualMachine(selection.traversalName, VimObjectLocator.FindObjectByPath(selection.traversalName, ref AppConfig.DestinationContext, true, true));
-        if (Microsoft.VisualBasic.Conversion.Val(AppConfig.DestinationContext.Connection.awp().about.apiVersion[0]) >= 4)
+        if (Microsoft.VisualBasic.Conversion.Val(AppConfig.DestinationContext.Connection.GetServiceContent().about.apiVersion[0]) >= 4)
         {
-            AppConfig.DestinationContext.Connection.awq().RefreshStorageInfo(replica.GetReference());
+            AppConfig.DestinationContext.Connection.GetService().RefreshStorageInfo(replica.GetReference());
             Thread.Sleep(1000);
         }
         configSpec = new VirtualMachineConfigSpec();
         configSpec.changeTrackingEnabled = false;
         configSpec.changeTrackingEnabledSpecified = true;
-        reconfigureTask = AppConfig.DestinationContext.Connection.awq().ReconfigVM_Task(replica.GetReference(), configSpec);
-        AppConfig.DestinationContext.Service.jv(reconfigureTask);
+        reconfigureTask = AppConfig.DestinationContext.Connection.GetService().ReconfigVM_Task(replica.GetReference(), configSpec);
+        AppConfig.DestinationContext.Service.WaitForTask(reconfigureTask);
         using (MemoryStream infoStream = new MemoryStream())
         using (StreamWriter infoWriter = new StreamWriter(infoStream))
         {
@@ -658,7 +658,7 @@ public sealed class BackupJob
             infoWriter.Write(iniContent);
             infoWriter.Flush();
             infoStream.Position = 0L;
-            downloader.UploadStream(infoWriter.BaseStream, UrlHelper.BuildLegacyUrl(StringTable.ni(-651288894), selection.traversalName, selection.parentName, selection.rootName, AppConfig.DestinationContext), AppConfig.DestinationContext.Connection.acr, AppConfig.DestinationContext.Connection.acs, StringTable.ni(-651287519));
+            downloader.UploadStream(infoWriter.BaseStream, UrlHelper.BuildLegacyUrl(StringTable.ni(-651288894), selection.traversalName, selection.parentName, selection.rootName, AppConfig.DestinationContext), AppConfig.DestinationContext.Connection.Username, AppConfig.DestinationContext.Connection.Password, StringTable.ni(-651287519));
         }
         CommonLogic.Components.Logger.message(StringTable.ni(-651283772), default(ServiceEvent), string.Empty);
         sourceConnection = new ESXiClass();
@@ -760,8 +760,8 @@ public sealed class BackupJob
                 bool restartPass = false;
                 foreach (ThinDiskInfo disk in sourceDisks)
                 {
-                    AppConfig.ServiceContext.Connection.aws();
-                    AppConfig.DestinationContext.Connection.aws();
+                    AppConfig.ServiceContext.Connection.Connect();
+                    AppConfig.DestinationContext.Connection.Connect();
                     BackupConfiguration diskConfig = new BackupConfiguration();
                     CommonLogic.Components.Logger.message(StringTable.ni(-651283113) + disk.diskName, default(ServiceEvent), string.Empty);
                     IntPtr sourceDiskHandle;
@@ -949,7 +949,7 @@ public sealed class BackupJob
                         }
                         try
                         {
-                            object devices = AppConfig.ServiceContext.Service.aug(VmHandle.GetReference(), StringTable.ni(-651284054));
+                            object devices = AppConfig.ServiceContext.Service.GetProperty(VmHandle.GetReference(), StringTable.ni(-651284054));
                             if (devices == null)
                             {
                                 throw new Exception(StringTable.ni(-651286458));
@@ -959,14 +959,14 @@ public sealed class BackupJob
                         {
                             try
                             {
-                                AppConfig.ServiceContext.Connection.awu();
+                                AppConfig.ServiceContext.Connection.Disconnect();
                             }
                             catch (Exception)
                             {
                             }
-                            AppConfig.ServiceContext.Connection.aws();
+                            AppConfig.ServiceContext.Connection.Connect();
                         }
-                        foreach (VirtualDevice device in (IEnumerable)AppConfig.ServiceContext.Service.aug(VmHandle.GetReference(), StringTable.ni(-651284054)))
+                        foreach (VirtualDevice device in (IEnumerable)AppConfig.ServiceContext.Service.GetProperty(VmHandle.GetReference(), StringTable.ni(-651284054)))
                         {
                             if (!(device is VirtualDisk))
                             {
@@ -1004,7 +1004,7 @@ public sealed class BackupJob
                                 diskConfig.thinProvisioned = true;
                             }
                             diskConfig.controller = ControllerType.Unknown;
-                            foreach (VirtualDevice controllerDevice in (IEnumerable)AppConfig.ServiceContext.Service.aug(VmHandle.GetReference(), StringTable.ni(-651284054)))
+                            foreach (VirtualDevice controllerDevice in (IEnumerable)AppConfig.ServiceContext.Service.GetProperty(VmHandle.GetReference(), StringTable.ni(-651284054)))
                             {
                                 if (controllerDevice is VirtualIDEController)
                                 {
@@ -1100,7 +1100,7 @@ public sealed class BackupJob
                         try
                         {
                             CommonLogic.Components.Logger.message(StringTable.ni(-651290636), default(ServiceEvent), string.Empty);
-                            AppConfig.DestinationContext.Connection.awq().MakeDirectory(AppConfig.DestinationContext.Connection.awp().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, selection.rootObject, false, false);
+                            AppConfig.DestinationContext.Connection.GetService().MakeDirectory(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, selection.rootObject, false, false);
                         }
                         catch (Exception directoryError)
                         {
@@ -1129,10 +1129,10 @@ public sealed class BackupJob
                             {
                                 CommonLogic.Components.Logger.alert(StringTable.ni(-651290813) + fault.Message, default(ServiceEvent), string.Empty);
                             }
-                            ManagedObjectReference datastoreBrowser = (ManagedObjectReference)AppConfig.DestinationContext.Service.aug(selection.parentObject, StringTable.ni(-651290841));
-                            ManagedObjectReference searchTask = AppConfig.DestinationContext.Connection.awq().SearchDatastore_Task(datastoreBrowser, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, null);
-                            AppConfig.DestinationContext.Service.jv(searchTask);
-                            TaskInfo searchInfo = (TaskInfo)AppConfig.DestinationContext.Service.aug(searchTask, StringTable.ni(-651287836));
+                            ManagedObjectReference datastoreBrowser = (ManagedObjectReference)AppConfig.DestinationContext.Service.GetProperty(selection.parentObject, StringTable.ni(-651290841));
+                            ManagedObjectReference searchTask = AppConfig.DestinationContext.Connection.GetService().SearchDatastore_Task(datastoreBrowser, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, null);
+                            AppConfig.DestinationContext.Service.WaitForTask(searchTask);
+                            TaskInfo searchInfo = (TaskInfo)AppConfig.DestinationContext.Service.GetProperty(searchTask, StringTable.ni(-651287836));
                             HostDatastoreBrowserSearchResults searchResults = (HostDatastoreBrowserSearchResults)searchInfo.result;
                             foreach (VimApi_60.FileInfo foundFile in searchResults.file)
                             {
@@ -1146,10 +1146,10 @@ public sealed class BackupJob
                                 }
                                 CommonLogic.Components.Logger.alert(StringTable.ni(-651290855) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + foundFile.path + StringTable.ni(-651290887) + diskConfig.diskFileName, default(ServiceEvent), string.Empty);
                                 string foundPath = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + foundFile.path;
-                                ManagedObjectReference deleteTask = AppConfig.DestinationContext.Connection.awq().DeleteDatastoreFile_Task(AppConfig.DestinationContext.Connection.awp().fileManager, foundPath, selection.rootObject);
+                                ManagedObjectReference deleteTask = AppConfig.DestinationContext.Connection.GetService().DeleteDatastoreFile_Task(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, foundPath, selection.rootObject);
                                 try
                                 {
-                                    AppConfig.DestinationContext.Service.jv(deleteTask);
+                                    AppConfig.DestinationContext.Service.WaitForTask(deleteTask);
                                 }
                                 catch (Exception)
                                 {
@@ -1241,8 +1241,8 @@ public sealed class BackupJob
                             ReconfigureDisk(diskConfig, replica, BackupOperation.Add, selection.parentObject, diskFolder, null);
                         }
                     }
-                    AppConfig.ServiceContext.Connection.awu();
-                    AppConfig.DestinationContext.Connection.awu();
+                    AppConfig.ServiceContext.Connection.Disconnect();
+                    AppConfig.DestinationContext.Connection.Disconnect();
                     targetConnection = new ESXiClass();
                     string targetThumbprint = string.Empty;
                     if (VDDKStatic.version == VDDKStatic.VDDKVersion.Esxi40)
@@ -1302,7 +1302,7 @@ public sealed class BackupJob
                     {
                         sourceConnection.CloseConnection(true);
                         Console.WriteLine(replicaError.Message);
-                        if (AbortSettings.arq)
+                        if (AbortSettings.Enabled)
                         {
                             throw new ConfigurationFailureException();
                         }
@@ -1337,7 +1337,7 @@ public sealed class BackupJob
             }
             if (CleanUpOnFinish)
             {
-                AppConfig.ServiceContext.Connection.aws();
+                AppConfig.ServiceContext.Connection.Connect();
                 VmHandle.RemoveLastSnapshot();
                 try
                 {
@@ -1348,7 +1348,7 @@ public sealed class BackupJob
                 catch (Exception)
                 {
                 }
-                AppConfig.ServiceContext.Connection.awu();
+                AppConfig.ServiceContext.Connection.Disconnect();
             }
             throw abortError;
         }
@@ -1365,7 +1365,7 @@ public sealed class BackupJob
             }
             if (CleanUpOnFinish)
             {
-                AppConfig.ServiceContext.Connection.aws();
+                AppConfig.ServiceContext.Connection.Connect();
                 VmHandle.RemoveLastSnapshot();
                 try
                 {
@@ -1376,7 +1376,7 @@ public sealed class BackupJob
                 catch (Exception)
                 {
                 }
-                AppConfig.ServiceContext.Connection.awu();
+                AppConfig.ServiceContext.Connection.Disconnect();
             }
             throw resetError;
         }
@@ -1393,7 +1393,7 @@ public sealed class BackupJob
             }
             if (CleanUpOnFinish)
             {
-                AppConfig.ServiceContext.Connection.aws();
+                AppConfig.ServiceContext.Connection.Connect();
                 VmHandle.RemoveLastSnapshot();
                 try
                 {
@@ -1404,7 +1404,7 @@ public sealed class BackupJob
                 catch (Exception)
                 {
                 }
-                AppConfig.ServiceContext.Connection.awu();
+                AppConfig.ServiceContext.Connection.Disconnect();
             }
             if (!anyDiskReplicated)
             {
@@ -1419,7 +1419,7 @@ public sealed class BackupJob
         {
             CommonLogic.Components.Logger.alert(StringTable.ni(-651284518) + closeError.Message, default(ServiceEvent), string.Empty);
         }
-        AppConfig.ServiceContext.Connection.aws();
+        AppConfig.ServiceContext.Connection.Connect();
         if (CleanUpOnFinish)
         {
             VmHandle.RemoveLastSnapshot();
@@ -1427,10 +1427,10 @@ public sealed class BackupJob
             VmHandle.RemoveSnapshotsNamed(StringTable.ni(-651280625) + snapshotName);
             CommonLogic.Components.Logger.message(StringTable.ni(-651294402), default(ServiceEvent), string.Empty);
         }
-        AppConfig.DestinationContext.Connection.aws();
-        string sourceFullName = AppConfig.ServiceContext.Connection.awp().about.fullName;
+        AppConfig.DestinationContext.Connection.Connect();
+        string sourceFullName = AppConfig.ServiceContext.Connection.GetServiceContent().about.fullName;
         context = null;
-        journal.asx(sourceFullName, VmHandle.FetchName(ref context), false);
+        journal.SetHeader(sourceFullName, VmHandle.FetchName(ref context), false);
         finishTime = DateTime.Now;
         iniContent = iniContent.Replace(StringTable.ni(-651288991), finishTime.Ticks.ToString());
         using (MemoryStream finalStream = new MemoryStream())
@@ -1439,7 +1439,7 @@ public sealed class BackupJob
             finalWriter.Write(iniContent);
             finalWriter.Flush();
             finalStream.Position = 0L;
-            downloader.UploadStream(finalWriter.BaseStream, UrlHelper.BuildLegacyUrl(StringTable.ni(-651288894), selection.traversalName, selection.parentName, selection.rootName, AppConfig.DestinationContext), AppConfig.DestinationContext.Connection.acr, AppConfig.DestinationContext.Connection.acs, StringTable.ni(-651287519));
+            downloader.UploadStream(finalWriter.BaseStream, UrlHelper.BuildLegacyUrl(StringTable.ni(-651288894), selection.traversalName, selection.parentName, selection.rootName, AppConfig.DestinationContext), AppConfig.DestinationContext.Connection.Username, AppConfig.DestinationContext.Connection.Password, StringTable.ni(-651287519));
         }
         status = StringTable.ni(-651284990);
     }
@@ -1449,7 +1449,7 @@ public sealed class BackupJob
         long freeSpace = 0L;
         try
         {
-            AppConfig.DestinationContext.Connection.awq().RefreshDatastoreStorageInfo(datastore);
+            AppConfig.DestinationContext.Connection.GetService().RefreshDatastoreStorageInfo(datastore);
         }
         catch (Exception)
         {
@@ -1544,14 +1544,14 @@ public sealed class BackupJob
         }
         VirtualMachineConfigSpec machineSpec = new VirtualMachineConfigSpec();
         machineSpec.deviceChange = new VirtualDeviceConfigSpec[] { deviceSpec };
-        ManagedObjectReference reconfigureTask = AppConfig.DestinationContext.Connection.awq().ReconfigVM_Task(replica.GetReference(), machineSpec);
-        AppConfig.DestinationContext.Service.jv(reconfigureTask);
+        ManagedObjectReference reconfigureTask = AppConfig.DestinationContext.Connection.GetService().ReconfigVM_Task(replica.GetReference(), machineSpec);
+        AppConfig.DestinationContext.Service.WaitForTask(reconfigureTask);
         if (operation == BackupOperation.Remove)
         {
-            ManagedObjectReference deleteTask = AppConfig.DestinationContext.Connection.awq().DeleteDatastoreFile_Task(AppConfig.DestinationContext.Connection.awp().fileManager, folderPath + diskConfig.name + StringTable.ni(-651286604), datacenter);
+            ManagedObjectReference deleteTask = AppConfig.DestinationContext.Connection.GetService().DeleteDatastoreFile_Task(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, folderPath + diskConfig.name + StringTable.ni(-651286604), datacenter);
             try
             {
-                AppConfig.DestinationContext.Service.jv(deleteTask);
+                AppConfig.DestinationContext.Service.WaitForTask(deleteTask);
             }
             catch (MethodFaultException fault)
             {
@@ -1569,7 +1569,7 @@ public sealed class BackupJob
         {
             ConsoleFileLogger.WriteProgress(currentDiskName, e.bytesDone, totalSectors);
         }
-        if (AbortSettings.arq)
+        if (AbortSettings.Enabled)
         {
             sourceConnection.abort = true;
         }

@@ -6,7 +6,7 @@ using Microsoft.VisualBasic.CompilerServices;
 using CommonLogic.Components;
 using CommonLogic.Const;
 
-public sealed class BackupJournal
+public sealed partial class BackupJournal
 {
 
     #region Variables

@@ -1060,7 +1060,7 @@ public sealed class DiskBackupJob
                         myVMware.ConsolidateDisk(diskHandle);
                         Logger.message("Disk consolidated");
 
-                        FileInfo writtenFile = new FileInfo(targetFile);
+                        System.IO.FileInfo writtenFile = new System.IO.FileInfo(targetFile);
                         if (writtenFile.Length != diskBytes)
                         {
                             Logger.error("Backup file size mismatch. Expected: " + diskBytes.ToString() + " Written: " + writtenFile.Length.ToString());
@@ -1294,7 +1294,7 @@ public sealed class DiskBackupJob
         }
 
         context = null;
-        journal.AddEntry(AppConfig.ServiceContext.ServiceClient.GetServiceContent().about.fullName, targetVm.FetchName(ref context), fullBackup);
+        journal.SetHeader(AppConfig.ServiceContext.ServiceClient.GetServiceContent().about.fullName, targetVm.FetchName(ref context), fullBackup);
 
         int saveAttempts = 30;
         while (saveAttempts > 0)

@@ -73,7 +73,7 @@ public sealed class ResumableDownloader
         }
 
         HttpWebReq = (HttpWebRequest)WebRequest.Create(URL);
-        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
         HttpWebReq.Proxy = null;
         HttpWebReq.KeepAlive = false;
         HttpWebReq.Method = new StringBuilder().Append("GET").ToString();
@@ -119,7 +119,7 @@ public sealed class ResumableDownloader
                                 this.downloadingChecker = false;
                             }
 
-                            if (AbortSettings.arq)
+                            if (AbortSettings.Enabled)
                                 throw new ConfigurationFailureException();
 
                         } while (!((bytesSize <= 0) | (existingLength >= totalLength)));
@@ -162,7 +162,7 @@ public sealed class ResumableDownloader
         }
 
         HttpWebReq = (HttpWebRequest)WebRequest.Create(URL);
-        HttpWebReq.Credentials = new NetworkCredential(ESXiConnectInfo.Connection.acr, ESXiConnectInfo.Connection.acs);
+        HttpWebReq.Credentials = new NetworkCredential(ESXiConnectInfo.Connection.Username, ESXiConnectInfo.Connection.Password);
         HttpWebReq.Proxy = null;
         HttpWebReq.KeepAlive = false;
         HttpWebReq.Method = new StringBuilder().Append("GET").ToString();
@@ -220,7 +220,7 @@ public sealed class ResumableDownloader
                                 this.downloadingChecker = false;
                             }
 
-                            if (AbortSettings.arq)
+                            if (AbortSettings.Enabled)
                                 throw new ConfigurationFailureException();
 
                         } while (!((bytesSize <= 0) | (existingLength >= totalLength)));
@@ -263,7 +263,7 @@ public sealed class ResumableDownloader
         }
 
         HttpWebReq = (HttpWebRequest)WebRequest.Create(URL);
-        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
         HttpWebReq.Proxy = null;
         HttpWebReq.KeepAlive = false;
         HttpWebReq.Method = new StringBuilder().Append("GET").ToString();
@@ -323,7 +323,7 @@ public sealed class ResumableDownloader
                                     this.downloadingChecker = false;
                                 }
 
-                                if (AbortSettings.arq)
+                                if (AbortSettings.Enabled)
                                     throw new ConfigurationFailureException();
 
                             } while (!((bytesSize <= 0) | (existingLength >= totalLength)));
@@ -384,7 +384,7 @@ public sealed class ResumableDownloader
         long existingLength = 0L;
         long totalLength = 0L;
         HttpWebRequest HttpWebReq = (HttpWebRequest)WebRequest.Create(URL);
-        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
         HttpWebReq.Proxy = null;
         HttpWebReq.KeepAlive = false;
         HttpWebReq.Method = "GET";
@@ -444,7 +444,7 @@ public sealed class ResumableDownloader
                 int readSize;
 
                 HttpWebRequest partRequest = (HttpWebRequest)WebRequest.Create(URL);
-                partRequest.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+                partRequest.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
                 partRequest.Proxy = null;
                 partRequest.KeepAlive = false;
                 partRequest.Method = "GET";
@@ -484,7 +484,7 @@ public sealed class ResumableDownloader
 
                                 TempTotalLength = TempTotalLength + bytesSize;
 
-                                if (AbortSettings.arq)
+                                if (AbortSettings.Enabled)
                                     throw new ConfigurationFailureException();
 
                             } while (!(bytesSize <= 0));
@@ -526,7 +526,7 @@ public sealed class ResumableDownloader
             HttpWebRequest HttpWebReq;
 
             HttpWebReq = (HttpWebRequest)WebRequest.Create(URL);
-            HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+            HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
             HttpWebReq.Proxy = new WebProxy();
             HttpWebReq.KeepAlive = false;
             HttpWebReq.Method = "GET";
@@ -566,7 +566,7 @@ public sealed class ResumableDownloader
                                     this.downloadingChecker = false;
                                 }
 
-                                if (AbortSettings.arq)
+                                if (AbortSettings.Enabled)
                                     throw new ConfigurationFailureException();
 
                             } while (!(bytesSize <= 0));
@@ -608,7 +608,7 @@ public sealed class ResumableDownloader
             {
                 // HTTP Request
                 HttpWebRequest restRequest = (HttpWebRequest)WebRequest.Create(URL);
-                restRequest.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+                restRequest.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
                 restRequest.Proxy = new WebProxy();
                 restRequest.KeepAlive = false;
                 restRequest.Method = "PUT";
@@ -636,7 +636,7 @@ public sealed class ResumableDownloader
                             this.downloadingChecker = false;
                         }
 
-                        if (AbortSettings.arq)
+                        if (AbortSettings.Enabled)
                             throw new ConfigurationFailureException();
 
                     } while (!(bytesSize <= 0));
@@ -700,7 +700,7 @@ public sealed class ResumableDownloader
                                 this.downloadingChecker = false;
                             }
 
-                        if (AbortSettings.arq)
+                        if (AbortSettings.Enabled)
                             throw new ConfigurationFailureException();
 
                     } while (!(bytesSize <= 0));
@@ -729,7 +729,7 @@ public sealed class ResumableDownloader
         long existingLength = 0L;
 
         HttpWebRequest restRequest = (HttpWebRequest)WebRequest.Create(URL);
-        restRequest.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+        restRequest.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
         restRequest.Proxy = new WebProxy();
         restRequest.KeepAlive = false;
         restRequest.Method = "PUT";
@@ -763,7 +763,7 @@ public sealed class ResumableDownloader
                             this.downloadingChecker = false;
                         }
 
-                        if (AbortSettings.arq)
+                        if (AbortSettings.Enabled)
                         {
                             try
                             {
@@ -815,7 +815,7 @@ public sealed class ResumableDownloader
         }
 
         HttpWebReq = (HttpWebRequest)WebRequest.Create(URL);
-        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.acr, AppConfig.ServiceContext.Connection.acs);
+        HttpWebReq.Credentials = new NetworkCredential(AppConfig.ServiceContext.Connection.Username, AppConfig.ServiceContext.Connection.Password);
         HttpWebReq.Proxy = null;
         HttpWebReq.KeepAlive = false;
         HttpWebReq.Method = "GET";
@@ -827,7 +827,7 @@ public sealed class ResumableDownloader
             totalLength = HttpWebResp.ContentLength;
 
             uploadRequest = (HttpWebRequest)WebRequest.Create(uploadURL);
-            uploadRequest.Credentials = new NetworkCredential(AppConfig.xz.Connection.acr, AppConfig.xz.Connection.acs);
+            uploadRequest.Credentials = new NetworkCredential(AppConfig.TargetContext.Connection.Username, AppConfig.TargetContext.Connection.Password);
             uploadRequest.Proxy = new WebProxy();
             uploadRequest.KeepAlive = false;
             uploadRequest.Method = "PUT";
@@ -864,7 +864,7 @@ public sealed class ResumableDownloader
                                     this.downloadingChecker = false;
                                 }
 
-                                if (AbortSettings.arq)
+                                if (AbortSettings.Enabled)
                                     throw new ConfigurationFailureException();
 
                             } while (!((bytesSize <= 0) | (existingLength >= totalLength)));
@@ -895,7 +895,7 @@ public sealed class ResumableDownloader
 
         HttpWebRequest WebRequestInformation = (HttpWebRequest)WebRequest.Create(URL);
         WebRequestInformation.Proxy = new WebProxy();
-        WebRequestInformation.Credentials = new NetworkCredential(ESXiConnectInfo.Connection.acr, ESXiConnectInfo.Connection.acs);
+        WebRequestInformation.Credentials = new NetworkCredential(ESXiConnectInfo.Connection.Username, ESXiConnectInfo.Connection.Password);
         WebRequestInformation.PreAuthenticate = true;
         WebRequestInformation.UserAgent = "Mozilla/4.0";
         WebRequestInformation.Method = "HEAD";

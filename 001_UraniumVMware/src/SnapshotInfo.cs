@@ -40,10 +40,10 @@ public sealed class SnapshotInfo
 		this.description = string.Empty;
 		this.snapshotReference = null;
 		this.createTime = default(DateTime);
-		ManagedObjectReference task = AppConfig.ServiceContext.ServiceClient.awq().CreateSnapshot_Task(virtualMachine, snapshotName, snapshotDescription, memory, quiesce);
+		ManagedObjectReference task = AppConfig.ServiceContext.ServiceClient.GetService().CreateSnapshot_Task(virtualMachine, snapshotName, snapshotDescription, memory, quiesce);
 		try
 		{
-			AppConfig.ServiceContext.TaskWaiter.jv(task);
+			AppConfig.ServiceContext.TaskWaiter.WaitForTask(task);
 		}
 		catch (Exception ex)
 		{
@@ -59,7 +59,7 @@ public sealed class SnapshotInfo
 		}
 		this.name = snapshotName;
 		this.description = snapshotDescription;
-		this.snapshotReference = (ManagedObjectReference)AppConfig.ServiceContext.TaskWaiter.aug(task, StringTable.ni(-651293624));
+		this.snapshotReference = (ManagedObjectReference)AppConfig.ServiceContext.TaskWaiter.GetProperty(task, StringTable.ni(-651293624));
 		CommonLogic.Components.Logger.message(StringTable.ni(-651293642) + this.name.ToString() + StringTable.ni(-651293658) + this.snapshotReference.Value + StringTable.ni(-651293672) + this.description, ServiceEvent.Unknown, string.Empty);
 	}
 
@@ -75,10 +75,10 @@ public sealed class SnapshotInfo
 
 	public void RemoveSnapshot()
 	{
-		ManagedObjectReference task = AppConfig.ServiceContext.ServiceClient.awq().RemoveSnapshot_Task(this.snapshotReference, false, false, false);
+		ManagedObjectReference task = AppConfig.ServiceContext.ServiceClient.GetService().RemoveSnapshot_Task(this.snapshotReference, false, false, false);
 		try
 		{
-			AppConfig.ServiceContext.TaskWaiter.jv(task);
+			AppConfig.ServiceContext.TaskWaiter.WaitForTask(task);
 		}
 		catch (Exception ex)
 		{

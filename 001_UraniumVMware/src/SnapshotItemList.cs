@@ -10,22 +10,22 @@ public sealed class SnapshotItemList : System.Collections.ArrayList
     return;
   }
 
-  public void AddSnapshot(VimApi_60.VirtualMachineSnapshotTree vimApi_60VirtualMachineSnapshotTree)
+  public void Add(VimApi_60.VirtualMachineSnapshotTree vimApi_60VirtualMachineSnapshotTree)
   {
     SnapshotInfo @object = new SnapshotInfo(vimApi_60VirtualMachineSnapshotTree);
     this.Add(@object);
   }
 
-  public void AddItem(VimApi_60.ManagedObjectReference vimApi_60ManagedObjectReference, string name, string description, bool flag1, bool flag2, bool flag3)
+  public void Add(VimApi_60.ManagedObjectReference vimApi_60ManagedObjectReference, string name, string description, bool flag1, bool flag2, bool flag3)
   {
     SnapshotInfo @object = new SnapshotInfo(vimApi_60ManagedObjectReference, name, description, flag1, flag2, flag3);
     this.Add(@object);
   }
 
-  public void RemoveItem(SnapshotInfo snapshotInfo)
+  public void Remove(SnapshotInfo snapshotInfo)
   {
     // The snapshot goes first, so if RemoveSnapshot throws, the entry stays in the list.
     snapshotInfo.RemoveSnapshot();
-    this.Remove(snapshotInfo);
+    base.Remove(snapshotInfo);
   }
 }

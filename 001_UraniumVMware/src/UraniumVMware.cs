@@ -14,6 +14,7 @@ using CommonLogic.Components;
 using CommonLogic.Const;
 using Virtualization;
 using Virtualization.ESXi;
+using ESXi = Virtualization.ESXi;
 #pragma warning disable 0105
 
 internal static class AbortSettings
@@ -98,7 +99,7 @@ public sealed class BackupJob2
 				foreach (string s in Directory.GetDirectories(BaseFolder + Conversions.ToString('\\') + VmName))
 				{
 					DirectoryInfo directoryInfo = new DirectoryInfo(s);
-					if(directoryInfo.GetFiles(UraniumVMware.writingIncremental + "*").Length != 0)
+					if(directoryInfo.GetFiles(StartModule.writingIncremental + "*").Length != 0)
 					{
 						directories.Add(s);
 					}						
@@ -113,16 +114,16 @@ public sealed class BackupJob2
 						try
 						{
 							BackupJournal thisvm = BackupReader.OpenBackup(subFolder, true);
-							if (thisvm.GetBackupDate() > newestDate)
+							if (thisvm.GetTimestamp() > newestDate)
 							{
-								newestDate = thisvm.GetBackupDate();
+								newestDate = thisvm.GetTimestamp();
 								result = subFolder;
 							}
 						}
 						catch (Exception ex0)
 						{
 							ProjectData.SetProjectError(ex0);
-							ConsoleFileLogger.WriteLogLine(UraniumVMware.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + subFolder);
+							ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + subFolder);
 							errorit = true;
 							ProjectData.ClearProjectError();
 							break;
@@ -144,7 +145,7 @@ public sealed class BackupJob2
 								try
 								{
 									BackupJournal pvm = BackupReader.OpenBackup(currSnapFolder, true);
-									baseDate = pvm.GetBackupDate();
+									baseDate = pvm.GetTimestamp();
 
 									bool valid = true;
 									List<Disk> folderDisks = new List<Disk>();
@@ -190,8 +191,8 @@ public sealed class BackupJob2
 											else
 											{
 												// this file incremental was lost!!!
-												hash = UraniumVMware.unknowChangeId;
-												oldhash = UraniumVMware.unknowChangeId;
+												hash = StartModule.unknowChangeId;
+												oldhash = StartModule.unknowChangeId;
 											}
 
 										}
@@ -296,7 +297,7 @@ public sealed class BackupJob2
 											bool retvalue = BackupReader.RefreshDiskChangeId(ref thd, fname, diskinfo);
 											if (!retvalue)
 											{
-												ConsoleFileLogger.WriteLogLine(UraniumVMware.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
+												ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 												Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
 												errorit = true;
 												break;
@@ -304,16 +305,16 @@ public sealed class BackupJob2
 										}
 										else
 										{
-											thd.oldChangeId = UraniumVMware.unknowChangeId;
+											thd.oldChangeId = StartModule.unknowChangeId;
 										}
 									}
-									ResultPath = Path.Combine(result, RunDate.ToString(UraniumVMware.shortDate));
+									ResultPath = Path.Combine(result, RunDate.ToString(StartModule.shortDate));
                                     IsPending = false;
                                 }
 								catch (Exception ex3)
 								{
 									ProjectData.SetProjectError(ex3);
-									ConsoleFileLogger.WriteLogLine(UraniumVMware.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
+									ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 									Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
 									errorit = true;
 									ProjectData.ClearProjectError();
@@ -336,7 +337,7 @@ public sealed class BackupJob2
 											if (!File.Exists(changeHash))
 											{
 												haveTheFile = false;
-												thd.oldChangeId = UraniumVMware.unknowChangeId;
+												thd.oldChangeId = StartModule.unknowChangeId;
 											}
 											else
 											{
@@ -349,13 +350,13 @@ public sealed class BackupJob2
 										}
 										if (!haveTheFile)
 										{
-											thd.oldChangeId = UraniumVMware.unknowChangeId;
+											thd.oldChangeId = StartModule.unknowChangeId;
 											continue;
 										}
 										var fname = Path.Combine(baseRef.path, thd.fileName);
 										if (BackupReader.RefreshDiskChangeId(ref thd, fname, diskinfo) == false)
 										{
-											ConsoleFileLogger.WriteLogLine(UraniumVMware.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
+											ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 											Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
 											errorit = true;
 											break;
@@ -365,13 +366,13 @@ public sealed class BackupJob2
 								catch (Exception ex4)
 								{
 									ProjectData.SetProjectError(ex4);
-									ConsoleFileLogger.WriteLogLine(UraniumVMware.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
+									ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 									Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
 									errorit = true;
 									ProjectData.ClearProjectError();
 								}
 
-								ResultPath = Path.Combine(result, RunDate.ToString(UraniumVMware.shortDate));
+								ResultPath = Path.Combine(result, RunDate.ToString(StartModule.shortDate));
 
 								IsPending = false;
 							}
@@ -391,7 +392,7 @@ public sealed class BackupJob2
 										if (!File.Exists(Path.Combine(result, thd.hash) + ".thd-xml"))
 										{
 											haveTheFile = false;
-											thd.oldChangeId = UraniumVMware.unknowChangeId;
+											thd.oldChangeId = StartModule.unknowChangeId;
 										}
 										else
 										{
@@ -406,7 +407,7 @@ public sealed class BackupJob2
 									}
 									if (haveTheFile && !BackupReader.RefreshDiskChangeId(ref thd, destDiskName, diskinfo))
 									{
-										ConsoleFileLogger.WriteLogLine(UraniumVMware.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
+										ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 										Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
 										errorit = true;
 										break;
@@ -415,14 +416,14 @@ public sealed class BackupJob2
 								}
 								if (!errorit)
 								{
-									ResultPath = Path.Combine(result, RunDate.ToString(UraniumVMware.shortDate));
+									ResultPath = Path.Combine(result, RunDate.ToString(StartModule.shortDate));
 									IsPending = false;
 								}
 							}
 							catch (Exception ex5)
 							{
 								ProjectData.SetProjectError(ex5);
-								ConsoleFileLogger.WriteLogLine(UraniumVMware.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
+								ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 								Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
 								errorit = true;
 								ProjectData.ClearProjectError();
@@ -681,7 +682,7 @@ public sealed class BackupReader
 			string[] thdFiles;
 			try
 			{
-				thdFiles = Directory.GetFiles(wFolder, "*.disk.hash.json");
+				thdFiles = Directory.GetFiles(wFolder, "*.xml");
 
 				if (thdFiles.Length != 1)
 				{
@@ -725,7 +726,7 @@ public sealed class BackupReader
 		{
 			incrementalBackupFile = incrementalBackupFile2;
 		}
-		if (File.Exists(incrementalBackupFile) && thdInfo.oldChangeIdDate < diskInfo.GetBackupDate())
+		if (File.Exists(incrementalBackupFile) && thdInfo.oldChangeIdDate < diskInfo.GetTimestamp())
 		{
 			Virtualization.ESXi.BackupConfiguration detail = new ESXi.BackupConfiguration();
 			detail.ReadSaveFile(incrementalBackupFile);

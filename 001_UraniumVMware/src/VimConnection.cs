@@ -62,18 +62,18 @@ public sealed partial class VimConnection
     public HostInfo GetHostInfo()
     {
         HostInfo hostInfo = new HostInfo();
-        using (IEnumerator enumerator = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(this.GetRootFolder(), StringTable.Get(-651287748))).GetEnumerator())
+        IEnumerator enumerator = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(this.GetRootFolder(), StringTable.Get(-651287748))).GetEnumerator();
         {
             while (enumerator.MoveNext())
             {
                 object current = RuntimeHelpers.GetObjectValue(enumerator.Current);
                 VimApi_60.ManagedObjectReference managedObjectReference = (VimApi_60.ManagedObjectReference)AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current, StringTable.Get(-651287766));
-                using (IEnumerator enumerator2 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(managedObjectReference, StringTable.Get(-651287748))).GetEnumerator())
+                IEnumerator enumerator2 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(managedObjectReference, StringTable.Get(-651287748))).GetEnumerator();
                 {
                     while (enumerator2.MoveNext())
                     {
                         object current2 = RuntimeHelpers.GetObjectValue(enumerator2.Current);
-                        using (IEnumerator enumerator3 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current2, StringTable.Get(-651287781))).GetEnumerator())
+                        IEnumerator enumerator3 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current2, StringTable.Get(-651287781))).GetEnumerator();
                         {
                             while (enumerator3.MoveNext())
                             {
@@ -122,18 +122,18 @@ public sealed partial class VimConnection
     public List<ProgressInfo> GetDatastores()
     {
         List<ProgressInfo> datastores = new List<ProgressInfo>();
-        using (IEnumerator enumerator = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(this.GetRootFolder(), StringTable.Get(-651287748))).GetEnumerator())
+        IEnumerator enumerator = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(this.GetRootFolder(), StringTable.Get(-651287748))).GetEnumerator();
         {
             while (enumerator.MoveNext())
             {
                 object current = RuntimeHelpers.GetObjectValue(enumerator.Current);
                 VimApi_60.ManagedObjectReference managedObjectReference = (VimApi_60.ManagedObjectReference)AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current, StringTable.Get(-651287766));
-                using (IEnumerator enumerator2 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(managedObjectReference, StringTable.Get(-651287748))).GetEnumerator())
+                IEnumerator enumerator2 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty(managedObjectReference, StringTable.Get(-651287748))).GetEnumerator();
                 {
                     while (enumerator2.MoveNext())
                     {
                         object current2 = RuntimeHelpers.GetObjectValue(enumerator2.Current);
-                        using (IEnumerator enumerator3 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current2, StringTable.Get(-651287807))).GetEnumerator())
+                        IEnumerator enumerator3 = ((IEnumerable)AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current2, StringTable.Get(-651287807))).GetEnumerator();
                         {
                             while (enumerator3.MoveNext())
                             {

@@ -15,14 +15,14 @@ public sealed class VirtualMachine
 {
     private string name;
     public ManagedObjectReference MoRef;
-    public SnapshotCollection Snapshots;
+    public SnapshotItemList Snapshots;
     private long totalCapacity;
 
     public VirtualMachine(string vmName, ManagedObjectReference moRef)
     {
         this.name = string.Empty;
         this.MoRef = null;
-        this.Snapshots = new SnapshotCollection();
+        this.Snapshots = new SnapshotItemList();
         this.totalCapacity = 0L;
         this.name = vmName;
         this.MoRef = moRef;
@@ -623,12 +623,12 @@ public sealed class VirtualMachine
 
     public bool IsTemplate()
     {
-        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "snapshot.treest"));
+        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.template"));
     }
 
     public bool IsHaEnabled()
     {
-        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "snapshot.diskRevert"));
+        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "capability.changeTrackingSupported"));
     }
 
     private string[] GetLegacyDiskFileNames(ref ServiceContext context)
@@ -650,7 +650,7 @@ public sealed class VirtualMachine
                 string eqVmdkPath = addressPath.Substring(addressPath.LastIndexOf("/") + 1);
                 string[] array = new string[]
                 {
-                    context.Connection.ServiceUrl,
+                    context.Connection.ServerUrl,
                     "/",
                     vmdkName,
                     "?dcPath=",
@@ -661,7 +661,7 @@ public sealed class VirtualMachine
                 string text = string.Concat(array);
                 using (WebClient webClient = new WebClient())
                 {
-                    webClient.Credentials = new NetworkCredential(context.Connection.UserName, context.Connection.Password);
+                    webClient.Credentials = new NetworkCredential(context.Connection.Username, context.Connection.Password);
                     webClient.DownloadFile(text, AppDomain.CurrentDomain.BaseDirectory + "Util/" + eqVmdkPath);
                 }
                 ConfigFileEditor descriptor = new ConfigFileEditor(AppDomain.CurrentDomain.BaseDirectory + "Util/" + eqVmdkPath);

@@ -46,10 +46,10 @@ public sealed class VmReporter
     public VimApi_60.ManagedObjectReference FindAncestorReference(VimApi_60.ManagedObjectReference a)
     {
         VimApi_60.ManagedObjectReference @as =
-            (VimApi_60.ManagedObjectReference) AppConfig.xy.Service.GetPropertyValue(a, StringTable.ni(-651283564));
+            (VimApi_60.ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(a, StringTable.ni(-651283564));
         do
         {
-            @as = (VimApi_60.ManagedObjectReference) AppConfig.xy.Service.GetPropertyValue(@as, StringTable.ni(-651283564));
+            @as = (VimApi_60.ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(@as, StringTable.ni(-651283564));
         } while (!@as.type.Equals(StringTable.ni(-651286809)));
         return @as;
     }
@@ -59,7 +59,7 @@ public sealed class VmReporter
         HostState state;
         try
         {
-            string by = AppConfig.xy.Service.GetPropertyValue(a, StringTable.ni(-651290211)).ToString();
+            string by = AppConfig.ServiceContext.Service.GetProperty(a, StringTable.ni(-651290211)).ToString();
             if (Operators.CompareString(by, StringTable.ni(-651290249), false) == 0)
             {
                 return HostState.NotResponding;
@@ -88,21 +88,21 @@ public sealed class VmReporter
 
     private VmState GetVmState(VimApi_60.ManagedObjectReference a)
     {
-        ci @as = new ci();
+        SnapshotItemList @as = new SnapshotItemList();
         VimApi_60.VirtualMachineSnapshotInfo by =
-            (VimApi_60.VirtualMachineSnapshotInfo) AppConfig.xy.Service.GetPropertyValue(a, StringTable.ni(-651290306));
+            (VimApi_60.VirtualMachineSnapshotInfo) AppConfig.ServiceContext.Service.GetProperty(a, StringTable.ni(-651290306));
         if (by != null)
         {
-            @as.aam(by.rootSnapshotList[0]);
+            @as.Add(by.rootSnapshotList[0]);
             for (VimApi_60.VirtualMachineSnapshotTree[] @do = by.rootSnapshotList[0].childSnapshotList;
                 @do != null;
                 @do = @do[0].childSnapshotList)
             {
-                @as.aam(@do[0]);
+                @as.Add(@do[0]);
             }
         }
 
-        string @if = AppConfig.xy.Service.GetPropertyValue(a, StringTable.ni(-651290319)).ToString();
+        string @if = AppConfig.ServiceContext.Service.GetProperty(a, StringTable.ni(-651290319)).ToString();
         if (Operators.CompareString(@if, StringTable.ni(-651290346), false) == 0)
         {
             if (@as.Count > 0)
@@ -155,12 +155,12 @@ public sealed class VmReporter
     {
         ArrayList hosts;
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651290441));
-        hosts = AppConfig.xy.Service.GetPropertyPairs(null, StringTable.ni(-651290451));
+        hosts = AppConfig.ServiceContext.Service.GetPropertyPairs(null, StringTable.ni(-651290451));
         foreach (object item in hosts)
         {
             object pair = RuntimeHelpers.GetObjectValue(item);
             object hostRef = NewLateBinding.LateIndexGet(pair, new object[] { 0 }, null);
-            object vms = RuntimeHelpers.GetObjectValue(AppConfig.xy.Service.GetPropertyValue(
+            object vms = RuntimeHelpers.GetObjectValue(AppConfig.ServiceContext.Service.GetProperty(
                 (VimApi_60.ManagedObjectReference) hostRef, StringTable.ni(-651290470)));
             if (vms == null)
             {
@@ -178,7 +178,7 @@ public sealed class VmReporter
             string vmData = string.Empty;
             foreach (VimApi_60.ManagedObjectReference vm in (IEnumerable) vms)
             {
-                string vmName = Conversions.ToString(AppConfig.xy.Service.GetPropertyValue(vm, StringTable.ni(-651290492)));
+                string vmName = Conversions.ToString(AppConfig.ServiceContext.Service.GetProperty(vm, StringTable.ni(-651290492)));
                 if (vmName == null)
                 {
                     continue;
@@ -187,7 +187,7 @@ public sealed class VmReporter
                 vmData = vmData + EscapeField(vmName) + StringTable.ni(-651281275);
                 vmData = vmData + EscapeField(Conversions.ToString((int) GetVmState(vm))) + StringTable.ni(-651281275);
                 string diskData = string.Empty;
-                foreach (VimApi_60.VirtualDevice device in (IEnumerable) AppConfig.xy.Service.GetPropertyValue(vm, StringTable.ni(-651284054)))
+                foreach (VimApi_60.VirtualDevice device in (IEnumerable) AppConfig.ServiceContext.Service.GetProperty(vm, StringTable.ni(-651284054)))
                 {
                     if (device is VimApi_60.VirtualDisk)
                     {
@@ -200,17 +200,17 @@ public sealed class VmReporter
                         diskData = Conversions.ToString(Operators.AddObject(diskData, Operators.ConcatenateObject(Operators.ConcatenateObject(
                             EscapeField(Conversions.ToString(NewLateBinding.LateGet(backing, null, StringTable.ni(-651283575), new object[0], null, null, null)))
                             + StringTable.ni(-651281275) + Conversions.ToString(GetDiskKind((VimApi_60.VirtualDisk) device)) + StringTable.ni(-651281275),
-                            AppConfig.xy.Service.GetPropertyValue(vm, StringTable.ni(-651290116))), StringTable.ni(-651281275))));
+                            AppConfig.ServiceContext.Service.GetProperty(vm, StringTable.ni(-651290116))), StringTable.ni(-651281275))));
                     }
                 }
 
-                string datacenterKey = EscapeField(AppConfig.xy.Service.GetPropertyValue(datacenter, StringTable.ni(-651287823)).ToString())
+                string datacenterKey = EscapeField(AppConfig.ServiceContext.Service.GetProperty(datacenter, StringTable.ni(-651287823)).ToString())
                     + StringTable.ni(-651281275) + EscapeField(datacenter.Value);
                 string vmKey = StringTable.ni(-651290510) + EscapeField(vmName);
                 d.ge(datacenterKey, vmKey, diskData.Trim('|'));
             }
 
-            string hostKey = EscapeField(AppConfig.xy.Service.GetPropertyValue(datacenter, StringTable.ni(-651287823)).ToString())
+            string hostKey = EscapeField(AppConfig.ServiceContext.Service.GetProperty(datacenter, StringTable.ni(-651287823)).ToString())
                 + StringTable.ni(-651281275) + EscapeField(datacenter.Value);
             string hostRecord = string.Concat(
                 EscapeField(Conversions.ToString(NewLateBinding.LateIndexGet(pair, new object[] { 1 }, null))),
@@ -223,7 +223,7 @@ public sealed class VmReporter
 
         try
         {
-            CommonLogic.Objects.HostInfo host = AppConfig.xy.Connection.GetHostInfo();
+            CommonLogic.Objects.HostInfo host = AppConfig.ServiceContext.Connection.GetHostInfo();
             Console.WriteLine(StringTable.ni(-651290537) + host.ToCypherString());
         }
         catch (Exception expr_4DE)
@@ -237,32 +237,32 @@ public sealed class VmReporter
     {
         ArrayList hosts;
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651290547));
-        hosts = AppConfig.xy.Service.GetPropertyPairs(null, StringTable.ni(-651290451));
+        hosts = AppConfig.ServiceContext.Service.GetPropertyPairs(null, StringTable.ni(-651290451));
         foreach (object item in hosts)
         {
             object pair = RuntimeHelpers.GetObjectValue(item);
             object hostRef = NewLateBinding.LateIndexGet(pair, new object[] { 0 }, null);
             string text = string.Empty;
             VimApi_60.ManagedObjectReference[] datastores = (VimApi_60.ManagedObjectReference[])
-                AppConfig.xy.Service.GetPropertyValue((VimApi_60.ManagedObjectReference) hostRef, StringTable.ni(-651287807));
+                AppConfig.ServiceContext.Service.GetProperty((VimApi_60.ManagedObjectReference) hostRef, StringTable.ni(-651287807));
             for (int i = 0; i < datastores.Length; i = checked(i + 1))
             {
                 VimApi_60.ManagedObjectReference datastore = datastores[i];
                 text = string.Concat(
                     text,
-                    EscapeField(Conversions.ToString(AppConfig.xy.Service.GetPropertyValue(datastore, StringTable.ni(-651290557)))),
+                    EscapeField(Conversions.ToString(AppConfig.ServiceContext.Service.GetProperty(datastore, StringTable.ni(-651290557)))),
                     StringTable.ni(-651281275),
                     EscapeField(datastore.Value),
                     StringTable.ni(-651290573),
-                    EscapeField(Conversions.ToString(AppConfig.xy.Service.GetPropertyValue(datastore, StringTable.ni(-651290581)))),
+                    EscapeField(Conversions.ToString(AppConfig.ServiceContext.Service.GetProperty(datastore, StringTable.ni(-651290581)))),
                     StringTable.ni(-651281275));
             }
 
             VimApi_60.ManagedObjectReference ancestor = (VimApi_60.ManagedObjectReference)
-                AppConfig.xy.Service.GetPropertyValue((VimApi_60.ManagedObjectReference) hostRef, StringTable.ni(-651283564));
-            ancestor = (VimApi_60.ManagedObjectReference) AppConfig.xy.Service.GetPropertyValue(ancestor, StringTable.ni(-651283564));
-            ancestor = (VimApi_60.ManagedObjectReference) AppConfig.xy.Service.GetPropertyValue(ancestor, StringTable.ni(-651283564));
-            string text3 = EscapeField(Conversions.ToString(AppConfig.xy.Service.GetPropertyValue(ancestor, StringTable.ni(-651287823))))
+                AppConfig.ServiceContext.Service.GetProperty((VimApi_60.ManagedObjectReference) hostRef, StringTable.ni(-651283564));
+            ancestor = (VimApi_60.ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(ancestor, StringTable.ni(-651283564));
+            ancestor = (VimApi_60.ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(ancestor, StringTable.ni(-651283564));
+            string text3 = EscapeField(Conversions.ToString(AppConfig.ServiceContext.Service.GetProperty(ancestor, StringTable.ni(-651287823))))
                 + StringTable.ni(-651281275) + EscapeField(ancestor.Value);
             string text4 = string.Concat(
                 EscapeField(Conversions.ToString(NewLateBinding.LateIndexGet(pair, new object[] { 1 }, null))),
@@ -276,142 +276,7 @@ public sealed class VmReporter
 
     public void WriteHostHeader()
     {
-        d.ge(EscapeField(StringTable.ni(-651290604)), EscapeField(AppConfig.xy.Connection.GetServiceContent().about.version), EscapeField(AppConfig.xy.Connection.GetServiceContent().about.build));
-    }
-}
-
-internal sealed class UnsignedIntValue : MemberBase2
-{
-    private uint value;
-
-    public UnsignedIntValue()
-    {
-    }
-
-    public uint GetValue()
-    {
-        return value;
-    }
-
-    public void SetValue(uint a)
-    {
-        value = a;
-    }
-
-    public override object GetBoxedValue()
-    {
-        return GetValue();
-    }
-
-    public override void SetBoxedValue(object a)
-    {
-        if (a is short)
-        {
-            SetValue((uint) ((short) a));
-            return;
-        }
-
-        if (a is int)
-        {
-            SetValue((uint) ((int) a));
-            return;
-        }
-
-        if (a is long)
-        {
-            SetValue((uint) ((long) a));
-            return;
-        }
-
-        if (a is ulong)
-        {
-            SetValue((uint) ((ulong) a));
-            return;
-        }
-
-        if (a is float)
-        {
-            SetValue((uint) ((float) a));
-            return;
-        }
-
-        if (a is double)
-        {
-            SetValue((uint) ((double) a));
-            return;
-        }
-
-        SetValue(System.Convert.ToUInt32(a));
-    }
-
-    public override MemberBase2 Clone()
-    {
-        UnsignedIntValue a = new UnsignedIntValue();
-        a.SetValue(value);
-        a.adv(adv());
-        return a;
-    }
-
-    public override int GetKind()
-    {
-        return 9;
-    }
-
-    public override MemberBase2 CopyFrom(MemberBase2 a)
-    {
-        adv(a.adv());
-        switch (a.GetKind())
-        {
-            case 24:
-                SetValue(System.Convert.ToByte(((ByteValue) (object) a).aou()));
-                break;
-            case 22:
-                SetValue((uint) ((DecimalValue) (object) a).adx());
-                break;
-            case 2:
-                SetValue((uint) ((Int32Value) (object) a).xx());
-                break;
-            case 11:
-                SetValue((uint) ((LongValue) (object) a).aow());
-                break;
-            case 8:
-                SetValue((uint) ((Int16Value) (object) a).gg());
-                break;
-            case 1:
-                SetValue((uint) ((UShortValue) (object) a).Value());
-                break;
-            case 9:
-                SetValue(((UnsignedIntValue) (object) a).GetValue());
-                break;
-            case 7:
-                SetValue((uint) ((SingleValue2) (object) a).ase());
-                break;
-            case 23:
-                SetValue((uint) ((DateValue) (object) a).aea());
-                break;
-            case 14:
-                SetValue(System.Convert.ToUInt32((object) ((ArrayValue) (object) a).gc()));
-                break;
-            case 10:
-                SetValue(System.Convert.ToUInt32(((ObjectValue) (object) a).Value()));
-                break;
-            case 19:
-                SetValue((uint) (int) ((IntPtrValue) (object) a).aoy());
-                break;
-            case 13:
-                SetValue((uint) (UIntPtr) ((UIntPtrValue) (object) a).asg());
-                break;
-            case 21:
-                SetValue((uint) ((SingleValue) (object) a).Value());
-                break;
-            case 18:
-                SetValue((uint) ((DoubleValue) (object) a).Value());
-                break;
-            default:
-                throw new ArgumentOutOfRangeException();
-        }
-
-        return this;
+        d.ge(EscapeField(StringTable.ni(-651290604)), EscapeField(AppConfig.ServiceContext.Connection.GetServiceContent().about.version), EscapeField(AppConfig.ServiceContext.Connection.GetServiceContent().about.build));
     }
 }
 
@@ -469,90 +334,12 @@ public sealed class StringPair
     }
 }
 
-internal sealed class ArrayElementAccessor : ComplexValueBase
-{
-    private Array array;
-    private long index;
-
-    public ArrayElementAccessor()
-    {
-    }
-
-    public Array GetArray()
-    {
-        return array;
-    }
-
-    public void SetArray(Array a)
-    {
-        array = a;
-    }
-
-    public long GetIndex()
-    {
-        return index;
-    }
-
-    public void SetIndex(long a)
-    {
-        index = a;
-    }
-
-    public override object GetElementValue()
-    {
-        return array.GetValue(index);
-    }
-
-    public override void SetElementValue(object a)
-    {
-        array.SetValue(a, index);
-    }
-
-    public override int GetKind()
-    {
-        return 12;
-    }
-
-    public override MemberBase2 CopyFrom(MemberBase2 a)
-    {
-        adv(a.adv());
-        int @as = a.GetKind();
-        if (@as == 12)
-        {
-            ArrayElementAccessor by = (ArrayElementAccessor) (object) a;
-            SetArray(by.GetArray());
-            SetIndex(by.GetIndex());
-            hg(by.hg());
-        }
-        else
-        {
-            throw new ArgumentOutOfRangeException();
-        }
-
-        return this;
-    }
-
-    public override MemberBase2 Clone()
-    {
-        ArrayElementAccessor a = new ArrayElementAccessor();
-        a.SetArray(array);
-        a.SetIndex(index);
-        a.hg(hg());
-        a.adv(adv());
-        return a;
-    }
-
-    public override bool IsEqualTo(ComplexValueBase a)
-    {
-        ArrayElementAccessor @as = (ArrayElementAccessor) (object) a;
-        return GetIndex() == @as.GetIndex() && ReferenceEquals(GetArray(), @as.GetArray());
-    }
-}
-
 public sealed class ServiceContext
 {
     public VimConnection Connection;
     public PropertyReader Service;
+    public VimConnection ServiceClient { get { return Connection; } }
+    public PropertyReader TaskWaiter { get { return Service; } }
 
     public ServiceContext()
     {

@@ -59,7 +59,7 @@ namespace UraniumVMware
             {
                try
                {
-                  BackupArchive dir = BackupSetLoader.Load(sub, true);
+                  BackupJournal dir = BackupReader.OpenBackup(sub, true);
                   if(dir.GetTimestamp() > newestTimeStamp)
                   {
                      newestTimeStamp = dir.GetTimestamp();
@@ -68,7 +68,7 @@ namespace UraniumVMware
                }
                catch (Exception)
                {
-                  LogWriter.Write("De directory op pad " + "201" + " is niet toegankelijk : " + sub);
+                  ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + sub);
                   foundIncorrect = true;
                   break;
                }
@@ -92,7 +92,7 @@ namespace UraniumVMware
 
                   try
                   {
-                     lastTimeStamp = BackupSetLoader.Load(vmBackup, true).GetTimestamp();
+                     lastTimeStamp = BackupReader.OpenBackup(vmBackup, true).GetTimestamp();
 
                      bool isValid = true;
                      diskArray = new List<Disk>();
@@ -223,7 +223,7 @@ namespace UraniumVMware
                {
                   try
                   {
-                     BackupArchive lastBackupDate = BackupSetLoader.Load(vmSub, true);
+                     BackupJournal lastBackupDate = BackupReader.OpenBackup(vmSub, true);
                      foreach (ThinDiskInfo tdi in Disks)
                      {
                         if (lastIncData != null && !(System.IO.File.Exists(System.IO.Path.Combine(lastIncData.path, tdi.diskName) + "-ctk.vmdk")))
@@ -235,9 +235,9 @@ namespace UraniumVMware
                            ThinDiskInfo diskInfo = tdi;
                            string strThinPath = System.IO.Path.Combine(vmSub, tdi.fileName);
 
-                           if(!BackupSetLoader.Load(ref diskInfo, strThinPath, lastBackupDate))
+                           if(!BackupReader.RefreshDiskChangeId(ref diskInfo, strThinPath, lastBackupDate))
                            {
-                              LogWriter.Write("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
+                              ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
                               CommonLogic.Components.Logger.alert("Fail to configure new BackupVm, check CBT or ESXi Path" + vmSub, ServiceEvent.None, string.Empty);
                               foundIncorrect = true;
                               break;
@@ -250,7 +250,7 @@ namespace UraniumVMware
                   }
                   catch (Exception)
                   {
-                     LogWriter.Write("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
+                     ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
                      CommonLogic.Components.Logger.alert("Fail to configure new BackupVm, check CBT or ESXi Path" + vmSub, ServiceEvent.None, string.Empty);
                      foundIncorrect = true;
                   }
@@ -263,7 +263,7 @@ namespace UraniumVMware
                   // continue the chain from the last valid backup
                   try
                   {
-                     BackupArchive lastBackupDate = BackupSetLoader.Load(vmSub, true);
+                     BackupJournal lastBackupDate = BackupReader.OpenBackup(vmSub, true);
                      foreach (ThinDiskInfo tdi in Disks)
                      {
                         if (!(System.IO.File.Exists(System.IO.Path.Combine(lastIncData.path, tdi.diskName) + "-ctk.vmdk")))
@@ -275,9 +275,9 @@ namespace UraniumVMware
                            ThinDiskInfo diskInfo = tdi;
                            string strThinPath = System.IO.Path.Combine(lastIncData.path, tdi.fileName);
 
-                           if (!(BackupSetLoader.Load(ref diskInfo, strThinPath, lastBackupDate)))
+                           if (!(BackupReader.RefreshDiskChangeId(ref diskInfo, strThinPath, lastBackupDate)))
                            {
-                              LogWriter.Write("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
+                              ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
                               CommonLogic.Components.Logger.alert("Fail to configure new BackupVm, check CBT or ESXi Path" + vmSub, ServiceEvent.None, string.Empty);
                               foundIncorrect = true;
                               break;
@@ -287,7 +287,7 @@ namespace UraniumVMware
                   }
                   catch (Exception)
                   {
-                     LogWriter.Write("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
+                     ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
                      CommonLogic.Components.Logger.alert("Fail to configure new BackupVm, check CBT or ESXi Path" + vmSub, ServiceEvent.None, string.Empty);
                      foundIncorrect = true;
                   }
@@ -299,7 +299,7 @@ namespace UraniumVMware
             {
                try
                {
-                  BackupArchive lastBackupDate = BackupSetLoader.Load(vmSub, true);
+                  BackupJournal lastBackupDate = BackupReader.OpenBackup(vmSub, true);
 
                   foreach (ThinDiskInfo tdi in Disks)
                   {
@@ -311,9 +311,9 @@ namespace UraniumVMware
                      else
                      {
                         ThinDiskInfo diskInfo = tdi;
-                        if(!(BackupSetLoader.Load(ref diskInfo, strThinPath, lastBackupDate)))
+                        if(!(BackupReader.RefreshDiskChangeId(ref diskInfo, strThinPath, lastBackupDate)))
                         {
-                           LogWriter.Write("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
+                           ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
                            CommonLogic.Components.Logger.alert("Fail to configure new BackupVm, check CBT or ESXi Path" + vmSub, ServiceEvent.None, string.Empty);
                            foundIncorrect = true;
                            break;
@@ -323,7 +323,7 @@ namespace UraniumVMware
                }
                catch (Exception)
                {
-                  LogWriter.Write("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
+                  ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);
                   CommonLogic.Components.Logger.alert("Fail to configure new BackupVm, check CBT or ESXi Path" + vmSub, ServiceEvent.None, string.Empty);
                   foundIncorrect = true;
                }
@@ -336,7 +336,7 @@ namespace UraniumVMware
          }
          catch (Exception ex)
          {
-            throw new ServiceException(8, ex.Message);
+            throw new VimException(8, ex.Message);
          }
          return foundIncorrect.ToString();
       }

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.VisualBasic.CompilerServices;
 using Virtualization.ESXi;
-using VimApi_55;
+using VimApi_60;
 
 namespace UraniumVMware
 {
@@ -22,7 +22,7 @@ namespace UraniumVMware
         private string state;
         private string vmName;
         private string dirPath;
-        private BackupArchive currentJobData;
+        private BackupJournal currentJobData;
         private string currentFileName;
         private long currentFileSize;
         private bool bDataProcessing;
@@ -48,10 +48,10 @@ namespace UraniumVMware
         {
             if (bDataProcessing)
             {
-                LogWriter.Data(currentFileName, e.bytesDone, currentFileSize);
+                ConsoleFileLogger.WriteProgress(currentFileName, e.bytesDone, currentFileSize);
             }
 
-            if (ServerModel.VDDKStop)
+            if (AbortSettings.Enabled)
             {
                 esxiClient.abort = true;
             }
@@ -60,7 +60,7 @@ namespace UraniumVMware
         // Prepare exception with version
         public void ThrowVersionError(string version)
         {
-            throw new RestoreException(14, version + ResourceStrings.Get(1700740415) + VSphereContext.Current.Server.GetServiceContent().about.version);
+            throw new ErrorCodeException(14, version + ResourceStrings.Get(1700740415) + AppConfig.ServiceContext.Connection.GetServiceContent().about.version);
         }
 
         // Check version
@@ -68,7 +68,7 @@ namespace UraniumVMware
         {
             try
             {
-                var versionParts = VSphereContext.Current.Server.GetServiceContent().about.version.Split(new char[] {'.'});
+                var versionParts = AppConfig.ServiceContext.Connection.GetServiceContent().about.version.Split(new char[] {'.'});
                 switch (Convert.ToInt32(version.Replace(ResourceStrings.Get(1700734706), string.Empty)))
                 {
                     case 4:
@@ -154,7 +154,7 @@ namespace UraniumVMware
         }
 
         // Restore disk
-        private void RestoreDisk(BackupConfiguration backupConfig, VirtualMachineTarget target, DiskAttachMode mode, ManagedObjectReference destinationDatastore, string vmDirPath)
+        private void RestoreDisk(BackupConfiguration backupConfig, VirtualMachine target, DiskAttachMode mode, ManagedObjectReference destinationDatastore, string vmDirPath)
         {
             var deviceBackingInfo = new VirtualDiskFlatVer2BackingInfo();
             deviceBackingInfo.datastore = destinationDatastore;
@@ -200,8 +200,8 @@ namespace UraniumVMware
 
             var vmspec = new VirtualMachineConfigSpec();
             vmspec.deviceChange = new[] {deviceConfigSpec};
-            var reconfigTask = VSphereContext.Current.Server.GetService().ReconfigVM_Task(target.GetReference(), vmspec);
-            VSphereContext.Current.Helper.WaitForTask(reconfigTask);
+            var reconfigTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(target.GetReference(), vmspec);
+            AppConfig.ServiceContext.Service.WaitForTask(reconfigTask);
         }
 
         // Restore the virtual machine
@@ -214,12 +214,12 @@ namespace UraniumVMware
             bool isIncremental = false;
             startTime = DateTime.Now;
             state = ResourceStrings.Get(1700739130);
-            var thread = new Thread(ConnectionWatcher.Watch)
+            var thread = new Thread(ThreadWorker.Work)
             {
                 IsBackground = true
             };
             thread.Start();
-            string datacenterName = VmNameResolver.Resolve(request.Datacenter);
+            string datacenterName = VimObjectLocator.GetInventoryPath(request.Datacenter);
             string[] snapFiles;
             try
             {
@@ -234,26 +234,26 @@ namespace UraniumVMware
                 ProjectData.SetProjectError(ex1);
                 Exception ex = ex1;
                 CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734632), CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                throw new RestoreException(8, ex.Message);
+                throw new ErrorCodeException(8, ex.Message);
             }
 
-            currentJobData = new BackupArchive();
+            currentJobData = new BackupJournal();
             currentJobData.Load(snapFiles[0]);
-            CheckVersion(currentJobData.GetVersion());
-            LogWriter.Data(ResourceStrings.Get(1700734585));
+            CheckVersion(currentJobData.GetHeaderSecondValue());
+            ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700734585));
             try
             {
-                VSphereContext.Current.Server.GetService().MakeDirectory(VSphereContext.Current.Server.GetServiceContent().fileManager, ResourceStrings.Get(1700733364) + request.DatastoreName + ResourceStrings.Get(1700734563) + request.FolderName, request.Datacenter, false, false);
+                AppConfig.ServiceContext.Connection.GetService().MakeDirectory(AppConfig.ServiceContext.Connection.GetServiceContent().fileManager, ResourceStrings.Get(1700733364) + request.DatastoreName + ResourceStrings.Get(1700734563) + request.FolderName, request.Datacenter, false, false);
             }
             catch (Exception ex1)
             {
                 ProjectData.SetProjectError(ex1);
                 Exception ex = ex1;
-                throw new RestoreException(10, ex.Message);
+                throw new ErrorCodeException(10, ex.Message);
             }
 
-            LogWriter.Data(ResourceStrings.Get(1700734570));
-            if (currentJobData.IsRotating())
+            ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700734570));
+            if (currentJobData.IsHeaderFlagSet())
             {
                 string[] vmList = Directory.GetFiles(dirPath, ResourceStrings.Get(1700734556));
                 foreach (string fragment in vmList)
@@ -288,7 +288,7 @@ namespace UraniumVMware
                     if (!File.Exists(file.Substring(0, checked(file.Length - 9))))
                     {
                         CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734936) + file.Substring(0, checked(file.Length - 9)), CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                        throw new RestoreException(8, ResourceStrings.Get(1700734893) + file.Substring(0, checked(file.Length - 9)));
+                        throw new ErrorCodeException(8, ResourceStrings.Get(1700734893) + file.Substring(0, checked(file.Length - 9)));
                     }
 
                     var backConfig = new BackupConfiguration();
@@ -301,7 +301,7 @@ namespace UraniumVMware
                         ProjectData.SetProjectError(ex1);
                         Exception ex = ex1;
                         CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734853) + ex.Message, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                        throw new RestoreException(8, ex.Message);
+                        throw new ErrorCodeException(8, ex.Message);
                     }
 
                     string changeId = file.Substring(checked(file.LastIndexOf(ResourceStrings.Get(1700739267)) + 1));
@@ -334,14 +334,14 @@ namespace UraniumVMware
                     disk.Add(new Disk(bc.name, bc.changeId, bc.oldChangeId));
                 }
 
-                tempJobData.Add(new IncrementalData(currentJobData.GetName(), disk, true, dirPath));
+                tempJobData.Add(new IncrementalData(currentJobData.GetTimestamp(), disk, true, dirPath));
                 if (isIncremental)
                 {
                     string[] subDirectories = Directory.GetDirectories(vmDirPath);
                     if (subDirectories.Length == 0)
                     {
                         CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734847) + vmDirPath, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                        throw new RestoreException(8, ResourceStrings.Get(1700734801));
+                        throw new ErrorCodeException(8, ResourceStrings.Get(1700734801));
                     }
 
                     foreach (string subDirectory in subDirectories)
@@ -352,11 +352,11 @@ namespace UraniumVMware
                             dir = vmDirPath;
                         }
 
-                        BackupArchive currentData;
+                        BackupJournal currentData;
                         bool bParse = true;
                         try
                         {
-                            currentData = BackupSetLoader.Load(dir, true);
+                            currentData = BackupReader.OpenBackup(dir, true);
                         }
                         catch (Exception ex1)
                         {
@@ -402,11 +402,11 @@ namespace UraniumVMware
 
                         if (bParse)
                         {
-                            tempJobData.Add(new IncrementalData(currentData.GetName(), disk, true, dir));
+                            tempJobData.Add(new IncrementalData(currentData.GetTimestamp(), disk, true, dir));
                         }
                         else
                         {
-                            tempJobData.Add(new IncrementalData(currentData.GetName(), disk, false, dir));
+                            tempJobData.Add(new IncrementalData(currentData.GetTimestamp(), disk, false, dir));
                         }
                     }
 
@@ -430,7 +430,7 @@ namespace UraniumVMware
                             }
 
                             CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734751) + tempBackupJob.backupDate + ResourceStrings.Get(1700735217) + tempBackupJob.path + ResourceStrings.Get(1700735217) + tempBackupJob.valid + ResourceStrings.Get(1700735227) + r2, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                            throw new RestoreException(8, ResourceStrings.Get(1700735213));
+                            throw new ErrorCodeException(8, ResourceStrings.Get(1700735213));
                         }
 
                         var vmListFull = new List<string>();
@@ -450,7 +450,7 @@ namespace UraniumVMware
                     if (!bFound)
                     {
                         CommonLogic.Components.Logger.error(ResourceStrings.Get(1700735139), CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                        throw new RestoreException(8, ResourceStrings.Get(1700735213));
+                        throw new ErrorCodeException(8, ResourceStrings.Get(1700735213));
                     }
 
                     if (iValidRestoreFolders != tempJobData.Count)
@@ -460,7 +460,7 @@ namespace UraniumVMware
                 }
             }
 
-            if (currentJobData.IsRotating())
+            if (currentJobData.IsHeaderFlagSet())
             {
                 string[] fragmentList = Directory.GetFiles(dirPath, ResourceStrings.Get(1700735130));
                 foreach (string fragment in fragmentList)
@@ -480,40 +480,40 @@ namespace UraniumVMware
 
             try
             {
-                CommandRunner.Run(VSphereContext.Current.Server.CommandPath.Replace(ResourceStrings.Get(1700740826), ResourceStrings.Get(1700740812)) + ResourceStrings.Get(1700739411) + ArgumentQuoter.Quote(request.FolderName) + ResourceStrings.Get(1700740787) + ArgumentQuoter.Quote(datacenterName) + ResourceStrings.Get(1700740768) + ArgumentQuoter.Quote(request.DatastoreName));
+                CommandRunner.Run(AppConfig.ServiceContext.Connection.CommandPath.Replace(ResourceStrings.Get(1700740826), ResourceStrings.Get(1700740812)) + ResourceStrings.Get(1700739411) + ArgumentQuoter.Quote(request.FolderName) + ResourceStrings.Get(1700740787) + ArgumentQuoter.Quote(datacenterName) + ResourceStrings.Get(1700740768) + ArgumentQuoter.Quote(request.DatastoreName));
             }
             catch (Exception ex1)
             {
                 ProjectData.SetProjectError(ex1);
                 Exception ex = ex1;
-                throw new RestoreException(11, ex.Message);
+                throw new ErrorCodeException(11, ex.Message);
             }
 
-            VSphereContext.Current.Server.Refresh();
-            LogWriter.Data(ResourceStrings.Get(1700735113) + currentJobData.GetSourceName() + ResourceStrings.Get(1700739291) + vmName);
-            BackupCatalog.Mount(currentJobData.GetSize(dirPath), request.DatastoreName, request.FolderName, datacenterName, currentJobData.IsRotating());
-            LogWriter.Data(ResourceStrings.Get(1700735090));
-            VSphereContext.Current.Server.RefreshViews();
-            var computeResource = (ManagedObjectReference) VSphereContext.Current.Helper.GetEntity(request.Host, ResourceStrings.Get(1700733305));
-            var resourcePool = (ManagedObjectReference) VSphereContext.Current.Helper.GetEntity(computeResource, ResourceStrings.Get(1700735076));
-            var vmFolder = (ManagedObjectReference) VSphereContext.Current.Helper.GetEntity(request.Datacenter, ResourceStrings.Get(1700735057));
-            LogWriter.Data(ResourceStrings.Get(1700735046) + vmName);
+            AppConfig.ServiceContext.Connection.Refresh();
+            ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700735113) + currentJobData.GetTableName() + ResourceStrings.Get(1700739291) + vmName);
+            BackupCatalog.Mount(currentJobData.GetSize(dirPath), request.DatastoreName, request.FolderName, datacenterName, currentJobData.IsHeaderFlagSet());
+            ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700735090));
+            AppConfig.ServiceContext.Connection.RefreshViews();
+            var computeResource = (ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(request.Host, ResourceStrings.Get(1700733305));
+            var resourcePool = (ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(computeResource, ResourceStrings.Get(1700735076));
+            var vmFolder = (ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(request.Datacenter, ResourceStrings.Get(1700735057));
+            ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700735046) + vmName);
             ManagedObjectReference registerTask = null;
-            registerTask = VSphereContext.Current.Server.GetService().RegisterVM_Task(vmFolder, ResourceStrings.Get(1700733364) + request.DatastoreName + ResourceStrings.Get(1700734563) + request.FolderName + ResourceStrings.Get(1700739411) + currentJobData.GetVmxFileName(), vmName, false, resourcePool, request.Host);
+            registerTask = AppConfig.ServiceContext.Connection.GetService().RegisterVM_Task(vmFolder, ResourceStrings.Get(1700733364) + request.DatastoreName + ResourceStrings.Get(1700734563) + request.FolderName + ResourceStrings.Get(1700739411) + currentJobData.FindMarkedEntry(), vmName, false, resourcePool, request.Host);
             try
             {
-                VSphereContext.Current.Helper.WaitForTask(registerTask);
+                AppConfig.ServiceContext.Service.WaitForTask(registerTask);
             }
             catch (Exception ex1)
             {
                 ProjectData.SetProjectError(ex1);
                 Exception registerException = ex1;
-                throw new RestoreException(15, registerException.Message);
+                throw new ErrorCodeException(15, registerException.Message);
             }
 
             if (hasIncrementalBackup)
             {
-                var target = new VirtualMachineTarget(vmName, VmNameResolver.Resolve(vmName));
+                var target = new VirtualMachine(vmName, VimObjectLocator.FindObjectByPath(vmName, ref AppConfig.ServiceContext, true, false));
                 string datastorePath = ResourceStrings.Get(1700733364) + request.DatastoreName + ResourceStrings.Get(1700734563) + request.FolderName + ResourceStrings.Get(1700739411);
                 var backConfigSync = new BackupConfiguration();
                 foreach (var backConfigName in vmFileList)
@@ -523,22 +523,22 @@ namespace UraniumVMware
                     RestoreDisk(backConfigSync, target, DiskAttachMode.Create, request.DatastoreRef, datastorePath);
                 }
 
-                if (Microsoft.VisualBasic.Conversion.Val(VSphereContext.Current.Server.GetServiceContent().about.apiVersion[0]) >= 4)
+                if (Microsoft.VisualBasic.Conversion.Val(AppConfig.ServiceContext.Connection.GetServiceContent().about.apiVersion[0]) >= 4)
                 {
-                    VSphereContext.Current.Server.GetService().RefreshStorageInfo(target.GetReference());
+                    AppConfig.ServiceContext.Connection.GetService().RefreshStorageInfo(target.GetReference());
                     Thread.Sleep(1000);
                 }
 
                 var trackingSpec = new VirtualMachineConfigSpec();
                 trackingSpec.changeTrackingEnabled = false;
                 trackingSpec.changeTrackingEnabledSpecified = true;
-                var trackingTask = VSphereContext.Current.Server.GetService().ReconfigVM_Task(target.GetReference(), trackingSpec);
-                VSphereContext.Current.Helper.WaitForTask(trackingTask);
-                VSphereContext.Current.Server.Refresh();
+                var trackingTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(target.GetReference(), trackingSpec);
+                AppConfig.ServiceContext.Service.WaitForTask(trackingTask);
+                AppConfig.ServiceContext.Connection.Refresh();
                 esxiClient = new ESXiClass(request.VddkPath);
                 try
                 {
-                    esxiClient.InitializeConnection(target.MoRef.Value, null, request.ServerName, request.UserName, request.Password, false, 1u, 0u);
+                    esxiClient.InitializeConnection(target.MoRef.Value, null, request.UserName, request.Password, request.ServerName, false, 1u, 0u);
                 }
                 catch (Exception ex1)
                 {
@@ -546,7 +546,7 @@ namespace UraniumVMware
                     Exception ex = ex1;
                     esxiClient.CloseConnection();
                     Console.WriteLine(ex.Message);
-                    throw new RestoreException(23, ex.Message);
+                    throw new ErrorCodeException(23, ex.Message);
                 }
 
                 esxiClient.ClassEvent += OnClassEvent;
@@ -610,7 +610,7 @@ namespace UraniumVMware
                                     Exception ex = ex1;
                                     esxiClient.CloseConnection();
                                     Console.WriteLine(ex.Message);
-                                    throw new RestoreException(23, ex.Message);
+                                    throw new ErrorCodeException(23, ex.Message);
                                 }
 
                                 bDataProcessing = false;
@@ -624,7 +624,7 @@ namespace UraniumVMware
                 esxiClient.CloseConnection();
             }
 
-            LogWriter.Data(ResourceStrings.Get(1700735051) + vmName);
+            ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700735051) + vmName);
             endTime = DateTime.Now;
             state = ResourceStrings.Get(1700740265);
         }

@@ -1,5 +1,3 @@
-using VmCommon;
-using Vim25Api;
 using CommonLogic;
 using CommonLogic.Components;
 using System;
