@@ -1,0 +1,30 @@
+using Xunit;
+
+namespace Uranium.Tests.VMware
+{
+    public class SnapshotTests
+    {
+        [Fact]
+        public void SnapshotCollectionAddsAndRemovesThroughTheHost()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                AppConfig.ServiceContext.Connection.Connect();
+                ServiceContext context = null;
+                VirtualMachine vm = new VirtualMachine("vm1", VimObjectLocator.FindObjectByPath("vm1", ref context, true, false));
+                host.Host.CreateSnapshot(vm.GetReference(), "keep", "first");
+                host.Host.CreateSnapshot(vm.GetReference(), "Uranium_Backup_x", "second");
+
+                vm.LoadSnapshots();
+                Assert.Equal(2, vm.Snapshots.Count);
+                Assert.IsType<SnapshotInfo>(vm.Snapshots[1]);
+                vm.RemoveSnapshotsNamed("Uranium_Backup_x");
+                Assert.Single(vm.Snapshots);
+
+                vm.LoadSnapshots();
+                Assert.Single(vm.Snapshots);
+                Assert.Equal("keep", ((SnapshotInfo)vm.Snapshots[0]).GetName());
+            }
+        }
+    }
+}
