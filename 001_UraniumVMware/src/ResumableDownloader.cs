@@ -647,7 +647,7 @@ public sealed class ResumableDownloader
                         throw new Exception(new StringBuilder().Append("Downloaded file size is ").Append(existingLength).Append(" and expected file size is ").Append(tempFileSize).ToString());
                 }
 
-                restRequest.GetResponse();
+                restRequest.GetResponse().Close();
             }
         }
         finally
@@ -712,7 +712,7 @@ public sealed class ResumableDownloader
                         throw new Exception(new StringBuilder().Append("Downloaded file size is ").Append(existingLength).Append(" and expected file size is ").Append(tempFileSize).ToString());
                 }
 
-                HttpWebReq.GetResponse();
+                HttpWebReq.GetResponse().Close();
             }
         }
         finally
@@ -786,7 +786,7 @@ public sealed class ResumableDownloader
             }
         }
 
-        restRequest.GetResponse();
+        restRequest.GetResponse().Close();
         downloadingChecker_Timer.Dispose();
     }
 
@@ -875,7 +875,7 @@ public sealed class ResumableDownloader
                 ConsoleFileLogger.WriteProgress(displayName, existingLength, totalLength);
             }
 
-            uploadRequest.GetResponse();
+            uploadRequest.GetResponse().Close();
         }
 
         if (existingLength == totalLength)
@@ -900,6 +900,6 @@ public sealed class ResumableDownloader
         WebRequestInformation.UserAgent = "Mozilla/4.0";
         WebRequestInformation.Method = "HEAD";
         WebRequestInformation.KeepAlive = false;
-        WebRequestInformation.GetResponse();
+        WebRequestInformation.GetResponse().Close();
     }
 }

@@ -482,6 +482,7 @@ namespace EsxiStandIn
                 return;
             }
             HttpListenerResponse response = context.Response;
+            response.ContentLength64 = 0;
             try
             {
                 HttpListenerBasicIdentity id = context.User == null ? null : context.User.Identity as HttpListenerBasicIdentity;
