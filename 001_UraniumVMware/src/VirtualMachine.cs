@@ -44,7 +44,7 @@ public sealed class VirtualMachine
         {
             context = AppConfig.ServiceContext;
         }
-        return Conversions.ToString(context.Service.GetProperty(this.MoRef, "guest.hostName"));
+        return Conversions.ToString(context.Service.GetProperty(this.MoRef, "config.version"));
     }
 
     public byte[] GetScreenshot()
@@ -581,7 +581,7 @@ public sealed class VirtualMachine
                     object lastSlash = NewLateBinding.LateGet(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null), null, "LastIndexOf", new object[] { "/" }, null, null, null);
                     thinPath = Conversions.ToString(NewLateBinding.LateGet(parentFileName, null, "Substring", new object[] { Operators.AddObject(lastSlash, 1) }, null, null, null));
                     thinPath = thinPath.Replace(" ", string.Empty);
-                    list.Add(new ThinDiskInfo(Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null)), virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "deviceName", new object[0], null, null, null)), "-1", thinPath, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, uuid));
+                    list.Add(new ThinDiskInfo(Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null)), virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "contentId", new object[0], null, null, null)), "-1", thinPath, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, uuid));
                 }
             }
         }
@@ -797,7 +797,7 @@ public sealed class VirtualMachine
                         object lastSlash = NewLateBinding.LateGet(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null), null, "LastIndexOf", new object[] { "/" }, null, null, null);
                         text3 = Conversions.ToString(NewLateBinding.LateGet(parentFileName, null, "Substring", new object[] { Operators.AddObject(lastSlash, 1) }, null, null, null));
                         text3 = text3.Replace(" ", string.Empty);
-                        list3.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "deviceName", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
+                        list3.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "contentId", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
                     }
                     bool flag13 = list2.Contains(virtualDevice.key);
                     if (flag13)
@@ -813,7 +813,7 @@ public sealed class VirtualMachine
                         }
                         if (formater)
                         {
-                            list4.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "deviceName", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
+                            list4.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "contentId", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
                         }
                     }
                 }

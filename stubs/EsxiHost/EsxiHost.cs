@@ -229,6 +229,7 @@ namespace EsxiStandIn
             {
                 case "Folder/childEntity": return obj.Value == "ha-folder-root" ? new[] { Ref("Datacenter", "ha-datacenter") } : VmFolders().Select(f => Ref("VirtualMachine", "vm-" + Path.GetFileName(f))).ToArray();
                 case "Folder/name": return obj.Value == "ha-folder-root" ? "Datacenters" : "vm";
+                case "Folder/parent": return obj.Value == "ha-folder-root" ? null : Ref("Datacenter", "ha-datacenter");
                 case "Datacenter/name": return "ha-datacenter";
                 case "Datacenter/vmFolder": return Ref("Folder", "ha-folder-vm");
                 case "Datacenter/hostFolder": return Ref("Folder", "ha-folder-host");
