@@ -107,7 +107,7 @@ public static partial class StartModule
         return new Uri(url).Authority;
     }
 
-    private static void Run(string command, string[] a)
+    internal static void Run(string command, string[] a)
     {
         switch (command)
         {

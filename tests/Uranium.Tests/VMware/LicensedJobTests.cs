@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using Microsoft.VisualBasic.CompilerServices;
+using UraniumVMware;
+using Virtualization.ESXi;
+using Xunit;
+
+namespace Uranium.Tests.VMware
+{
+    /// <summary>The jobs behind the licence check, started the way the start dispatches them. Each
+    /// stops where a hidden string (string-table stand-in) reaches the host or the runtime.</summary>
+    public class LicensedJobTests
+    {
+        private static string[] Args(StandInHost host, params string[] values)
+        {
+            string[] args = new string[values.Length + 4];
+            args[0] = values[0];
+            args[1] = host.Url;
+            args[2] = StandInHost.User;
+            args[3] = StandInHost.Password;
+            Array.Copy(values, 1, args, 4, values.Length - 1);
+            return args;
+        }
+
+        [Fact]
+        public void BackupTurnsTrackingOnThenStopsAtTheHiddenDiskCheck()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                AppConfig.ServiceContext.Connection.Connect();
+                MissingMemberException stop = Assert.Throws<MissingMemberException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "2", "cbt")));
+                ThreadWorker.Stop();
+                Assert.Contains("str_-651290410", stop.Message);
+                Assert.Contains("ctkEnabled = \"TRUE\"", File.ReadAllText(Path.Combine(host.Folder, "vm1", "vm1.vmx")));
+            }
+        }
+
+        [Fact]
+        public void ReplicationStopsAtTheHardwareVersionCheck()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                AppConfig.ServiceContext.Connection.Connect();
+                AppConfig.DestinationContext = new ServiceContext();
+                ErrorCodeException stop = Assert.Throws<ErrorCodeException>(() => StartModule.Run("replicate", Args(host, "replicate", "vm1", host.Url, StandInHost.User, StandInHost.Password, "datastore1", "copy")));
+                ThreadWorker.Stop();
+                Assert.Equal((int)AbortSettings.BackupErrorCode.VMNOTCOMPATIBLE, stop.ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void RestoreStopsWhereItLooksForTheBackupJournal()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                AppConfig.ServiceContext.Connection.Connect();
+                string backup = Path.Combine(host.Folder, "backup");
+                Directory.CreateDirectory(backup);
+                ErrorCodeException stop = Assert.Throws<ErrorCodeException>(() => StartModule.Run("restore", Args(host, "restore", "vm1", backup, "datastore1", "restored")));
+                ThreadWorker.Stop();
+                Assert.Equal((int)AbortSettings.BackupErrorCode.XmlNotFound, stop.ErrorCode);
+                Assert.False(Directory.Exists(Path.Combine(host.Folder, "restored")));
+            }
+        }
+    }
+
+    public class ReportTests
+    {
+        [Fact]
+        public void InventoryWritesTheHostHeaderThenStopsAtTheHiddenObjectType()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                TextWriter console = Console.Out;
+                StringWriter output = new StringWriter();
+                Console.SetOut(output);
+                int code;
+                try
+                {
+                    code = StartModule.Main(new[] { "inventory", host.Url, StandInHost.User, StandInHost.Password });
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                Assert.Equal((int)AbortSettings.BackupErrorCode.GENERIC, code);
+                Assert.Contains("|6.7.0|8169922", output.ToString());
+                Assert.Contains("InvalidType: str_-651290451", output.ToString());
+            }
+        }
+    }
+
+    public class IncrementalChainTests
+    {
+        [Fact]
+        public void ChainResolvesTheLastChangeIdOfTheFullBackup()
+        {
+            string dest = Path.Combine(Path.GetTempPath(), "chain-" + Guid.NewGuid().ToString("N"));
+            string full = Path.Combine(dest, "vm1", "01012026_100000");
+            Directory.CreateDirectory(full);
+            BackupJournal journal = new BackupJournal("vm1");
+            journal.SetHeader("VMware ESXi", "vmx-13", false);
+            journal.Save(Path.Combine(full, "vm1.xml"));
+            ThinDiskInfo disk = new ThinDiskInfo("[datastore1] vm1/vm1.vmdk", 2000, string.Empty, "52 vm1/2", "vm1.vmdk", "0", 1000, "u0");
+            BackupConfiguration saved = new BackupConfiguration();
+            saved.changeId = "52 vm1/1";
+            saved.controller = ControllerType.LsiLogic;
+            File.WriteAllText(Path.Combine(full, disk.hash + MultipartVirtualDisk.ExtraFileExtension), saved.GenerateSaveFile(BackupConfiguration.SettingsSections.HardDiskN, disk.hash));
+
+            BackupJob2 chain = new BackupJob2();
+            chain.BaseFolder = dest;
+            chain.VmName = "vm1";
+            chain.Disks = new[] { disk };
+            chain.MinimumChainLength = 2;
+            chain.RunDate = new DateTime(2026, 1, 2, 10, 0, 0);
+            Assert.Equal("False", chain.ResolveIncremental());
+            Assert.False(chain.IsPending);
+            Assert.Equal("52 vm1/1", disk.oldChangeId);
+            Assert.Equal(Path.Combine(full, "02012026_100000"), chain.ResultPath.Replace('\\', '/'));
+            Directory.Delete(dest, true);
+        }
+    }
+}
