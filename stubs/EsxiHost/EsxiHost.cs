@@ -3,7 +3,7 @@
 // "scsi0:N.fileName" entries are its disks (raw disk bytes). Snapshots keep a copy of the disks under
 // <vm>/.ctk/<n>/ so that changed-block tracking answers the areas really written since a change id.
 // A ".vmx.lck" file marks a powered-on VM. The datastore file service (GET with Range, PUT, HEAD on
-// /folder/...) listens on http://127.0.0.1:<port>/ only. Optional <folder>/host.ini, section [host]:
+// /folder/...; a path without dsName is on datastore1) listens on http://127.0.0.1:<port>/ only. Optional <folder>/host.ini, section [host]:
 // user, password, version, build.
 using System;
 using System.Collections.Generic;
