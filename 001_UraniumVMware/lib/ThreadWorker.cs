@@ -2,7 +2,8 @@ using System.IO;
 using System.Threading;
 
 /// <summary>Watches for an abort request (a file named "abort" next to the program) and sets
-/// AbortSettings.Enabled; ends when the request is seen or when Stop is called.</summary>
+/// AbortSettings.Enabled; ends when the request is seen or once Stop has been called (the
+/// program runs one job, so a stop holds for the rest of the process).</summary>
 public static class ThreadWorker
 {
     private static volatile bool stopped;
@@ -10,7 +11,6 @@ public static class ThreadWorker
 
     public static void Work()
     {
-        stopped = false;
         while (!stopped)
         {
             if (File.Exists(AbortFile))
