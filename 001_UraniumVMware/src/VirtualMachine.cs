@@ -15,14 +15,14 @@ public sealed class VirtualMachine
 {
     private string name;
     public ManagedObjectReference MoRef;
-    public SnapshotCollection Snapshots;
+    public SnapshotItemList Snapshots;
     private long totalCapacity;
 
     public VirtualMachine(string vmName, ManagedObjectReference moRef)
     {
         this.name = string.Empty;
         this.MoRef = null;
-        this.Snapshots = new SnapshotCollection();
+        this.Snapshots = new SnapshotItemList();
         this.totalCapacity = 0L;
         this.name = vmName;
         this.MoRef = moRef;
@@ -44,7 +44,7 @@ public sealed class VirtualMachine
         {
             context = AppConfig.ServiceContext;
         }
-        return Conversions.ToString(context.Service.GetProperty(this.MoRef, "guest.hostName"));
+        return Conversions.ToString(context.Service.GetProperty(this.MoRef, "config.version"));
     }
 
     public byte[] GetScreenshot()
@@ -581,7 +581,7 @@ public sealed class VirtualMachine
                     object lastSlash = NewLateBinding.LateGet(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null), null, "LastIndexOf", new object[] { "/" }, null, null, null);
                     thinPath = Conversions.ToString(NewLateBinding.LateGet(parentFileName, null, "Substring", new object[] { Operators.AddObject(lastSlash, 1) }, null, null, null));
                     thinPath = thinPath.Replace(" ", string.Empty);
-                    list.Add(new ThinDiskInfo(Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null)), virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "deviceName", new object[0], null, null, null)), "-1", thinPath, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, uuid));
+                    list.Add(new ThinDiskInfo(Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null)), virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "contentId", new object[0], null, null, null)), "-1", thinPath, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, uuid));
                 }
             }
         }
@@ -623,12 +623,12 @@ public sealed class VirtualMachine
 
     public bool IsTemplate()
     {
-        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "snapshot.treest"));
+        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.template"));
     }
 
     public bool IsHaEnabled()
     {
-        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "snapshot.diskRevert"));
+        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "capability.changeTrackingSupported"));
     }
 
     private string[] GetLegacyDiskFileNames(ref ServiceContext context)
@@ -650,7 +650,7 @@ public sealed class VirtualMachine
                 string eqVmdkPath = addressPath.Substring(addressPath.LastIndexOf("/") + 1);
                 string[] array = new string[]
                 {
-                    context.Connection.ServiceUrl,
+                    context.Connection.ServerUrl,
                     "/",
                     vmdkName,
                     "?dcPath=",
@@ -661,7 +661,7 @@ public sealed class VirtualMachine
                 string text = string.Concat(array);
                 using (WebClient webClient = new WebClient())
                 {
-                    webClient.Credentials = new NetworkCredential(context.Connection.UserName, context.Connection.Password);
+                    webClient.Credentials = new NetworkCredential(context.Connection.Username, context.Connection.Password);
                     webClient.DownloadFile(text, AppDomain.CurrentDomain.BaseDirectory + "Util/" + eqVmdkPath);
                 }
                 ConfigFileEditor descriptor = new ConfigFileEditor(AppDomain.CurrentDomain.BaseDirectory + "Util/" + eqVmdkPath);
@@ -797,7 +797,7 @@ public sealed class VirtualMachine
                         object lastSlash = NewLateBinding.LateGet(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null), null, "LastIndexOf", new object[] { "/" }, null, null, null);
                         text3 = Conversions.ToString(NewLateBinding.LateGet(parentFileName, null, "Substring", new object[] { Operators.AddObject(lastSlash, 1) }, null, null, null));
                         text3 = text3.Replace(" ", string.Empty);
-                        list3.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "deviceName", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
+                        list3.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "contentId", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
                     }
                     bool flag13 = list2.Contains(virtualDevice.key);
                     if (flag13)
@@ -813,7 +813,7 @@ public sealed class VirtualMachine
                         }
                         if (formater)
                         {
-                            list4.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "deviceName", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
+                            list4.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "contentId", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
                         }
                     }
                 }

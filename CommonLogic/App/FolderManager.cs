@@ -20,7 +20,9 @@ namespace CommonLogic.Components
 
         public static string GetTempDirectory()
         {
-            return Path.Combine(ProgramDataMainPath, "temp");
+            string path = Path.Combine(ProgramDataMainPath, "temp");
+            Directory.CreateDirectory(path);
+            return path;
         }
 
         public static void setEveryonePermission(string path)

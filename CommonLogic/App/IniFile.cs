@@ -47,6 +47,21 @@ namespace CommonLogic.Components
             return IniReadValue(Section, Key);
         }
 
+        /// <summary>The section names in file order.</summary>
+        public List<string> ListSections()
+        {
+            List<string> sections = new List<string>();
+            foreach (string raw in File.Exists(path) ? File.ReadAllLines(path, Encoding.Default) : new string[0])
+            {
+                string line = raw.Trim();
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                {
+                    sections.Add(line.Substring(1, line.Length - 2).Trim());
+                }
+            }
+            return sections;
+        }
+
         public void IniWriteValue(string Section, string Key, string Value)
         {
             List<string> lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path, Encoding.Default)) : new List<string>();

@@ -64,9 +64,9 @@ namespace CommonLogic.Components
             write(logType.error, text, ev, id);
         }
 
-        public static void error(Exception ex)
+        public static void error(Exception ex, ServiceEvent ev = ServiceEvent.Unknown, string id = "")
         {
-            write(logType.error, ex.ToString(), ServiceEvent.Unknown, string.Empty);
+            write(logType.error, ex.ToString(), ev, id);
         }
 
         public static void triggerEvent(ServiceEvent ev, string id, string text, double progress)

@@ -35,6 +35,10 @@ namespace CommonLogic.Const
         // the error report window (App.Ui.CrashReportWindow) and the other versions
         GUI,
         AppInformation,
-        SENDING
+        SENDING,
+        // 001's events
+        Info,
+        aCOMMSG,
+        RestoreWarning
     }
 }

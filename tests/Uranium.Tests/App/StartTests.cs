@@ -37,18 +37,18 @@ namespace Uranium.Tests.App
         public void IniFileWritesAndReadsBackupSetValuesBySection()
         {
             Directory.CreateDirectory(dir);
-            IniFile ini = new IniFile(Path.Combine(dir, "set.ini"));
+            CommonLogic.Components.IniFile ini = new CommonLogic.Components.IniFile(Path.Combine(dir, "set.ini"));
             ini.IniWriteValue("server.logFile.host1", "id", "AA");
             ini.IniWriteValue("server.logFile.host2", "id", "BB");
             ini.IniWriteValue("server.logFile.host1", "id", "CC");
             ini.IniWriteValue("server.logFile.host1", "5359", "x=y");
 
-            IniFile again = new IniFile(Path.Combine(dir, "set.ini"));
+            CommonLogic.Components.IniFile again = new CommonLogic.Components.IniFile(Path.Combine(dir, "set.ini"));
             Assert.Equal("CC", again.IniReadValue("server.logFile.host1", "id"));
             Assert.Equal("BB", again.IniReadValue("server.logFile.host2", "id"));
             Assert.Equal("x=y", again.IniReadLongValue("server.logFile.host1", "5359"));
             Assert.Equal(string.Empty, again.IniReadValue("server.logFile.host2", "5359"));
-            Assert.Equal(string.Empty, new IniFile(Path.Combine(dir, "none.ini")).IniReadValue("a", "b"));
+            Assert.Equal(string.Empty, new CommonLogic.Components.IniFile(Path.Combine(dir, "none.ini")).IniReadValue("a", "b"));
         }
 
         [Fact]
