@@ -623,7 +623,7 @@ public sealed class VirtualMachine
 
     public bool IsTemplate()
     {
-        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.template"));
+        return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.changeTrackingEnabled"));
     }
 
     public bool IsHaEnabled()

@@ -265,7 +265,7 @@ namespace EsxiStandIn
                     case "runtime.powerState": return File.Exists(VmxPath(folder) + ".lck") ? "poweredOn" : "poweredOff";
                     case "config.hardware.device": return Devices(folder, null);
                     case "config.version": return vmx.TryGetValue("virtualHW.version", out value) ? "vmx-" + value : "vmx-13";
-                    case "config.template": return vmx.TryGetValue("templateVM", out value) && value.ToUpperInvariant() == "TRUE";
+                    case "config.changeTrackingEnabled": return vmx.TryGetValue("ctkEnabled", out value) && value.ToUpperInvariant() == "TRUE";
                     case "config.files.vmPathName": return DsPath(VmxPath(folder));
                     case "capability.changeTrackingSupported": return true;
                     case "guest.hostName": return vmx.TryGetValue("guestinfo.hostname", out value) ? value : null;
