@@ -8,6 +8,8 @@ namespace Uranium_Exchange
         public Session(Runspace ExchangePowerShell, string ConfigurationName, string ConnectionUri, string Authentication)
         {
             var Pipeline = ExchangePowerShell.CreatePipeline();
+            // Linux PowerShell has no WSMan client: URANIUM_EXCHANGE_STANDIN names the Exchange stand-in module that answers the session (stubs/ExchangeStandIn)
+            if (Environment.GetEnvironmentVariable("URANIUM_EXCHANGE_STANDIN") is string StandIn) Pipeline.Commands.AddScript("Import-Module \"" + PowerShellString.Escape(StandIn) + "\" -Global");
             Pipeline.Commands.AddScript("$session = New-PSSession –ConfigurationName " + ConfigurationName + " –ConnectionUri \"" + PowerShellString.Escape(ConnectionUri) + "\" -Credential $credential –Authentication " + Authentication);
             Pipeline.Commands.AddScript("Import-PSSession $session");
             try
