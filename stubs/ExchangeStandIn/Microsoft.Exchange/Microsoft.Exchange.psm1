@@ -177,7 +177,7 @@ function Step-StandInRequest($Request) {
         BytesTransferred = (Format-StandInSize $Request.Bytes); FilePath = $Request.FilePath }
 }
 
-function Set-StandInRequestStatus([string]$Kind, $Identity, [string]$From, [string]$To) {
+function Set-StandInRequestStatus([string]$Kind, $Identity, [string[]]$From, [string]$To) {
     $request = Get-StandInRequest $Kind $Identity
     if ($request.Status -in $From) { $request.Status = $To }
 }
