@@ -85,6 +85,26 @@ namespace UraniumExchange.Tests
         }
 
         [Fact]
+        public void AbortFileEndsTheRunningExportAndSkipsTheOtherMailboxes()
+        {
+            string backup = Directory.CreateDirectory(Path.Combine(Root, "backup")).FullName;
+            var steer = new System.Threading.Thread(() =>
+            {
+                while (!File.Exists(Path.Combine(backup, "alice@corp.local.pst"))) System.Threading.Thread.Sleep(50);
+                File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\abort", "");
+            });
+            steer.Start();
+            var lines = Lines(ProgramTests.Run(ProgramTests.Encrypt("export|ex1.corp.local|CORP\\admin|secret|alice@corp.local,shared@corp.local|" + backup)));
+            steer.Join();
+
+            Assert.Equal(new[] {
+                "EXPORT|START|alice@corp.local|" + backup + "\\alice@corp.local.pst",
+                "EXPORT|WORK|50|alice@corp.local|InProgress|5",
+                "EXPORT|ABORT|alice@corp.local" }, lines);
+            Assert.False(File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\abort"));
+        }
+
+        [Fact]
         public void ImportWritesThePstItemsBelowTheTargetRootFolder()
         {
             string pst = Path.Combine(Root, "old.pst");
