@@ -27,11 +27,11 @@ namespace HyperVRestore
             this.bOK.Content = CommonLogic.Components.Translator.GetTrad("OK");
             if (icon)
             {
-                this.dialogWindow.Icon = new BitmapImage(new Uri("pack://application:,,,/Uranium;Component/media/icon/Save.png"));
+                this.dialogWindow.Icon = new BitmapImage(new Uri("pack://application:,,,/media/icon/Save.png"));
             }
             else
             {
-                this.dialogWindow.Icon = new BitmapImage(new Uri("pack://application:,,,/Uranium;Component/media/icon/Blank.png"));
+                this.dialogWindow.Icon = new BitmapImage(new Uri("pack://application:,,,/media/icon/Blank.png"));
             }
         }
 

@@ -1056,10 +1056,7 @@ namespace HyperVRestore
                         return;
                     }
                     uploaded = false;
-                    if (elem.driveType.Length != 0)
-                        sourceFile = selectedVMsBackupPath + "\\" + elem.driveType + "\\" + elem.fileName;
-                    else
-                        sourceFile = selectedVMsBackupPath + "\\" + elem.fileName;
+                    sourceFile = getBackupFile(information, elem);
 
                     if (!destinationDrive.EndsWith("\\"))
                         destinationDrive = destinationDrive + '\\';

@@ -246,7 +246,7 @@ namespace HyperVRestore {
                     }
                     else
                     {
-                        if (((inif.IniReadValue("server.logFile.localhost", "5393") 
+                        if (((inif.IniReadValue("server.logFile.@@local@@", "5393") 
                                     == "205577727")))
                         {
                             this.reportFolders = true;
@@ -372,7 +372,7 @@ namespace HyperVRestore {
                                 }
                                 else
                                 {
-                                    this.backupsToKeep = Convert.ToInt32(inif.IniReadValue("server.logFile.localhost", "5395"));
+                                    this.backupsToKeep = Convert.ToInt32(inif.IniReadValue("server.logFile.@@local@@", "5395"));
                                 }
                             }
                             catch (Exception exce)
@@ -580,7 +580,7 @@ namespace HyperVRestore {
                         }
                         else
                         {
-                            this.backupsToKeep = Convert.ToInt32(inif.IniReadValue("server.logFile.localhost", "5395"));
+                            this.backupsToKeep = Convert.ToInt32(inif.IniReadValue("server.logFile.@@local@@", "5395"));
                         }
                     }
                     catch (Exception exce)

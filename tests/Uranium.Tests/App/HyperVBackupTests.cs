@@ -55,6 +55,35 @@ namespace Uranium.Tests.App
         }
 
         [Fact]
+        public void LocalBackupReportsEachFileItWritesUnderItsUid()
+        {
+            using (HyperVStandInFolder host = new HyperVStandInFolder())
+            {
+                host.AddVM("VM3", "3C0FFEE3", new byte[] { 4, 2 });
+                HyperVClass hyperV = new HyperVClass();
+                List<HyperVClass.VirtualMachine> vms = hyperV.ListVMs();
+                hyperV.LoadHDsFromFile(vms[0]);
+                string uid = Logger.getUniqueID("test");
+                List<string> completed = new List<string>();
+                System.EventHandler<Logger.StatusEventArgs> handler = (sender, e) =>
+                {
+                    if (e.IdString == uid && e.Status == CommonLogic.Const.ServiceEvent.FileCompleted)
+                        completed.Add(e.ErrorText);
+                };
+                Logger.StatusEvent += handler;
+                try
+                {
+                    new HyperVBackupVSS(uid, false).backupHyperV(vms, host.Folder("backup"), VssBackupType.Full, false);
+                }
+                finally
+                {
+                    Logger.StatusEvent -= handler;
+                }
+                Assert.Equal(new[] { "3C0FFEE3.xml", "VM3.avhdx" }, completed);
+            }
+        }
+
+        [Fact]
         public void RemoteBackupThroughTheServiceStandInStreamsTheVmFiles()
         {
             using (HyperVStandInFolder host = new HyperVStandInFolder())

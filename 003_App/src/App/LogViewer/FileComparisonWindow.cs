@@ -24,11 +24,11 @@ namespace App.LogViewer {
             RememberDecision = 0;
             if (isTgtFolder)
             {
-                this.Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("/b;component/Resources/Images/folder_blue.ico", UriKind.Relative));
+                this.Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/Images/folder_blue.ico", UriKind.Relative));
             }
             else
             {
-                this.Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("/b;component/Resources/Images/IconA.ico", UriKind.Relative));
+                this.Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/Images/IconA.ico", UriKind.Relative));
             }
             TitleLabel.Content = Translator.GetTrad("NOTICE");
             MessageLabel.Content = Translator.GetTrad("CLI_OVERWRITE_CONFIRM_ASKING");

@@ -34,11 +34,11 @@ namespace App.Reporting {
             this.InitializeComponent();
             if (useAlternateIcon) {
                 this.useAlternateIcon = true;
-                this.rootWindow.Icon = ((System.Windows.Media.ImageSource)(new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Virtualization;component/Resources/ndush-corp-48x48x32.pn" +
+                this.rootWindow.Icon = ((System.Windows.Media.ImageSource)(new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Resources/ndush-corp-48x48x32.pn" +
                                 "g", UriKind.RelativeOrAbsolute))));
             }
             else {
-                this.rootWindow.Icon = ((System.Windows.Media.ImageSource)(new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Virtualization;component/Resources/ralvotia-corp-48x48x32.png", UriKind.RelativeOrAbsolute))));
+                this.rootWindow.Icon = ((System.Windows.Media.ImageSource)(new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Resources/ralvotia-corp-48x48x32.png", UriKind.RelativeOrAbsolute))));
             }
             this.rootWindow.Title = CommonLogic.Components.Translator.GetTrad("G28PZFV8/Login");
             this.nameColumn.Header = ((object)(CommonLogic.Components.Translator.GetTrad("96DM637F/Account_Name")));
@@ -91,10 +91,10 @@ namespace App.Reporting {
             string uri = string.Empty;
             string koh = engine.ToLower();
             if ((koh == "2bcc2y2c2d2w")) {
-                uri = "pack://application:,,,/Virtualization;component/Resources/icon_android.png";
+                uri = "pack://application:,,,/Resources/icon_android.png";
             }
             else if ((koh == "2bcc2y2c2d2x")) {
-                uri = "pack://application:,,,/Virtualization;component/Resources/icon_cloud.png";
+                uri = "pack://application:,,,/Resources/icon_cloud.png";
             }
             else {
                 return null;

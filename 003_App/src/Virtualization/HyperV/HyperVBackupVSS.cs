@@ -4,6 +4,8 @@ using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
 using Alphaleonis.Win32.Vss;
+using CommonLogic.Components;
+using CommonLogic.Const;
 
 namespace Virtualization.HyperV
 {
@@ -11,6 +13,7 @@ namespace Virtualization.HyperV
     /// Local backup of Hyper-V VMs through a shadow copy. Each run of a VM goes to its own folder
     /// "&lt;backup path&gt;/&lt;VM name&gt;_&lt;yyyyMMddHHmmssfff&gt;" holding "&lt;VM name&gt;.xml" (the HyperVBackupInformation the restore
     /// opens) and "&lt;VM name&gt;/" with the configuration and "&lt;VM name&gt;/&lt;drive&gt;/" with each disk.
+    /// Reports each file and VM to the backup window as Logger status events under UID, as the remote backup does.
     /// </summary>
     public partial class HyperVBackupVSS
     {
@@ -62,16 +65,37 @@ namespace Virtualization.HyperV
                         string folder = Path.GetDirectoryName(hd.path);
                         information.fileList.Add(new HyperVElement { driveType = hd.type + "." + hd.controllerNumber + "." + hd.driveNumber, fileName = Path.GetFileName(hd.path), destPath = folder, originalPath = folder });
                     }
+                    bool success = true;
                     foreach (HyperVElement elem in information.fileList)
                     {
                         if (aborted)
                             return;
                         string target = BackupFilePath(runFolder, information.Originalname, elem);
-                        bool copied = CopyFile(snapshot.Snapshot(Path.Combine(elem.originalPath, elem.fileName)), target);
+                        Logger.message(elem.fileName, ServiceEvent.ActualFile, UID);
+                        Logger.message(string.Empty, ServiceEvent.OpeningFile, UID);
+                        bool copied;
+                        try
+                        {
+                            copied = CopyFile(snapshot.Snapshot(Path.Combine(elem.originalPath, elem.fileName)), target);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.message(elem.fileName + " " + ex.Message, ServiceEvent.FileFailed, UID);
+                            Logger.message(vm.Name + "232361219", ServiceEvent.VirtualMachineResult, UID);
+                            throw;
+                        }
                         localBackupFileList.Add(new KeyValuePair<string, bool>(target.Substring(backupPath.Length).TrimStart(Path.DirectorySeparatorChar), copied));
+                        if (!copied)
+                        {
+                            success = false;
+                            continue;
+                        }
+                        Logger.message(new FileInfo(target).Length.ToString(), ServiceEvent.ActualFileSize, UID);
+                        Logger.message(elem.fileName, ServiceEvent.FileCompleted, UID);
                     }
                     using (FileStream infoFile = File.Create(Path.Combine(runFolder, vm.Name + ".xml")))
                         new XmlSerializer(typeof(HyperVBackupInformation)).Serialize(infoFile, information);
+                    Logger.message(vm.Name + (success ? "219898082" : "232361219"), ServiceEvent.VirtualMachineResult, UID);
                     if (deleteOld)
                         DeleteOldBackups(backupPath, vm.Name, vm.GUID);
                 }
@@ -86,6 +110,7 @@ namespace Virtualization.HyperV
             using (FileStream output = File.Create(target))
             {
                 int count;
+                long length = input.Length;
                 while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     if (paused)
@@ -96,6 +121,7 @@ namespace Virtualization.HyperV
                     if (aborted)
                         return false;
                     output.Write(buffer, 0, count);
+                    Logger.triggerEvent(ServiceEvent.TransferProgress, UID, string.Empty, output.Position * 100.0 / length);
                 }
             }
             return true;
