@@ -112,14 +112,14 @@ public static partial class StartModule
         switch (command)
         {
             case "backup":
-                // backup url user password vm folder [keep] [cbt] [nolock]
-                DiskBackupJob backup = new DiskBackupJob(a[4], a[5], new List<string>(), a.Length > 6 ? int.Parse(a[6]) : 0);
+                // backup url user password vm folder [keep] [chain] [cbt] [nolock]
+                DiskBackupJob backup = new DiskBackupJob(a[4], a[5], new List<string>(), a.Length > 6 ? int.Parse(a[6]) : 1);
                 backup.host = HostAddress(a[1]);
                 backup.userName = a[2];
                 backup.password = a[3];
-                backup.keepCount = a.Length > 6 ? int.Parse(a[6]) : 0;
-                backup.useChangeTracking = a.Length > 7 && a[7] == "cbt";
-                backup.useLock = !(a.Length > 8 && a[8] == "nolock");
+                backup.keepCount = a.Length > 7 ? int.Parse(a[7]) : 0;
+                backup.useChangeTracking = a.Length > 8 && a[8] == "cbt";
+                backup.useLock = !(a.Length > 9 && a[9] == "nolock");
                 backup.Run();
                 ConsoleFileLogger.WriteLogLine(backup.GetStatus());
                 break;

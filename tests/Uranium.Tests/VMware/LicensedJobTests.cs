@@ -28,10 +28,26 @@ namespace Uranium.Tests.VMware
             using (StandInHost host = new StandInHost())
             {
                 AppConfig.ServiceContext.Connection.Connect();
-                MissingMemberException stop = Assert.Throws<MissingMemberException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "2", "cbt")));
+                MissingMemberException stop = Assert.Throws<MissingMemberException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "2", "cbt")));
                 ThreadWorker.Stop();
                 Assert.Contains("str_-651290410", stop.Message);
                 Assert.Contains("ctkEnabled = \"TRUE\"", File.ReadAllText(Path.Combine(host.Folder, "vm1", "vm1.vmx")));
+            }
+        }
+
+        [Fact]
+        public void BackupKeepsWhatItJustWroteWithoutTurningTrackingOn()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                // a VM without disks: the run goes past the hidden disk check to the end
+                string vmx = Path.Combine(host.Folder, "vm1", "vm1.vmx");
+                File.WriteAllText(vmx, "displayName = \"vm1\"\nvirtualHW.version = \"13\"\n");
+                AppConfig.ServiceContext.Connection.Connect();
+                StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "0", "-", "nolock"));
+                ThreadWorker.Stop();
+                Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "dest", "vm1"), "vm1.xml", SearchOption.AllDirectories));
+                Assert.DoesNotContain("ctkEnabled", File.ReadAllText(vmx));
             }
         }
 
