@@ -118,8 +118,8 @@ public static partial class StartModule
                 backup.userName = a[2];
                 backup.password = a[3];
                 backup.keepCount = a.Length > 7 ? int.Parse(a[7]) : 0;
-                backup.useChangeTracking = a.Length > 8 && a[8] == "cbt";
-                backup.useLock = !(a.Length > 9 && a[9] == "nolock");
+                backup.useChangeTracking = a.Length > 8 && a[8] == "cbt" || backup.keepCount > 0;
+                backup.useLock = !(a.Length > 9 && a[9] == "nolock") || backup.useChangeTracking;
                 backup.Run();
                 ConsoleFileLogger.WriteLogLine(backup.GetStatus());
                 break;

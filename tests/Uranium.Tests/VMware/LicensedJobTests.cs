@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Web.Services.Protocols;
 using Microsoft.VisualBasic.CompilerServices;
 using UraniumVMware;
 using Virtualization.ESXi;
@@ -35,19 +36,38 @@ namespace Uranium.Tests.VMware
             }
         }
 
+        /// <summary>Leaves vm1 without disks, so that a backup goes past the hidden disk check; returns its .vmx.</summary>
+        private static string WithoutDisks(StandInHost host)
+        {
+            string vmx = Path.Combine(host.Folder, "vm1", "vm1.vmx");
+            File.WriteAllText(vmx, "displayName = \"vm1\"\nvirtualHW.version = \"13\"\n");
+            AppConfig.ServiceContext.Connection.Connect();
+            return vmx;
+        }
+
         [Fact]
         public void BackupKeepsWhatItJustWroteWithoutTurningTrackingOn()
         {
             using (StandInHost host = new StandInHost())
             {
-                // a VM without disks: the run goes past the hidden disk check to the end
-                string vmx = Path.Combine(host.Folder, "vm1", "vm1.vmx");
-                File.WriteAllText(vmx, "displayName = \"vm1\"\nvirtualHW.version = \"13\"\n");
-                AppConfig.ServiceContext.Connection.Connect();
+                string vmx = WithoutDisks(host);
                 StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "0", "-", "nolock"));
                 ThreadWorker.Stop();
                 Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "dest", "vm1"), "vm1.xml", SearchOption.AllDirectories));
                 Assert.DoesNotContain("ctkEnabled", File.ReadAllText(vmx));
+            }
+        }
+
+        [Fact]
+        public void BackupWithAChainTakesTheSnapshotDespiteNolock()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                WithoutDisks(host);
+                // it stops where the new snapshot's hidden property is read
+                SoapException stop = Assert.Throws<SoapException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "2", "-", "nolock")));
+                ThreadWorker.Stop();
+                Assert.Contains("str_-651293624", stop.Message);
             }
         }
 
