@@ -145,6 +145,7 @@ public static partial class StartModule
                 replication.HostAddress = HostAddress(a[1]);
                 replication.UserName = a[2];
                 replication.Password = a[3];
+                replication.UseChangeTracking = true;
                 replication.RunBackup(selection);
                 ConsoleFileLogger.WriteLogLine(replication.GetLastStatus());
                 break;
