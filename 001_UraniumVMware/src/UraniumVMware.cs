@@ -682,7 +682,8 @@ public sealed class BackupReader
 			string[] thdFiles;
 			try
 			{
-				thdFiles = Directory.GetFiles(wFolder, "*.xml");
+				// the journal only: a disk's <hash>.xml, .thd.xml and .xml.xml files can stand beside it
+				thdFiles = Directory.GetFiles(wFolder, "*.xml").Where(f => !System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(f), "(^[0-9a-f]{32}|\\.thd|\\.xml)\\.xml$")).ToArray();
 
 				if (thdFiles.Length != 1)
 				{
