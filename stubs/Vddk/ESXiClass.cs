@@ -1,7 +1,7 @@
 // Stand-in for the VDDK disk library wrapper (ESXiClass): opens the disks of the stand-in ESXi host
-// (stubs/EsxiHost) and reads/writes them sector by sector. A backup writes the changed areas one after
-// the other into <folder>/<hash>.vmdk and the disk's BackupConfiguration into <hash>.thd-xml; a
-// restore writes a data file's areas back at their offsets.
+// (stubs/EsxiHost) and reads/writes them sector by sector. A backup writes the changed areas (those of
+// every AddDiskSectorInfo call on the disk) one after the other into <folder>/<hash>.vmdk and the disk's
+// BackupConfiguration into <hash>.thd-xml; a restore writes a data file's areas back at their offsets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,8 +59,10 @@ namespace Virtualization.ESXi
 
         public long AddDiskSectorInfo(BackupConfiguration config, IntPtr handle)
         {
-            Get(handle).Config = config;
-            return config.CountChangedAreasBytes();
+            OpenDisk disk = Get(handle);
+            if (disk.Config == null) disk.Config = config;
+            else if (disk.Config != config) disk.Config.changedAreas.AddRange(config.changedAreas);
+            return disk.Config.CountChangedAreasBytes();
         }
 
         private void Copy(Stream from, Stream to, long length)
