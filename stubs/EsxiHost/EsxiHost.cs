@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web.Services.Protocols;
+using System.Xml;
 using CommonLogic.Components;
 using VimApi_60;
 
@@ -93,7 +94,14 @@ namespace EsxiStandIn
             throw new WebException("Unable to connect to the remote server", WebExceptionStatus.ConnectFailure);
         }
 
-        private static SoapException Fault(string message) { return new SoapException(message, SoapException.ServerFaultCode); }
+        /// <summary>A SOAP fault as a host sends it: its detail element names the fault type (as "FileAlreadyExistsFault").</summary>
+        public static SoapException Fault(string type, string message)
+        {
+            XmlDocument document = new XmlDocument();
+            XmlElement detail = document.CreateElement(SoapException.DetailElementName.Name);
+            detail.AppendChild(document.CreateElement(type + "Fault", "urn:vim25"));
+            return new SoapException(message, SoapException.ServerFaultCode, null, detail);
+        }
         private static ManagedObjectReference Ref(string type, string value) { return new ManagedObjectReference(type, value); }
 
         public ServiceContent ServiceContent()
@@ -110,7 +118,7 @@ namespace EsxiStandIn
         public void CheckLogin(string userName, string pass)
         {
             if (userName != user || pass != password)
-                throw Fault("Cannot complete login due to an incorrect user name or password.");
+                throw Fault("InvalidLogin", "Cannot complete login due to an incorrect user name or password.");
         }
 
         // ---- inventory ----
@@ -144,7 +152,7 @@ namespace EsxiStandIn
         {
             string folder = vm == null || vm.type != "VirtualMachine" ? null : Path.Combine(Root, vm.Value.Substring(3));
             if (folder == null || !Directory.Exists(folder) || Directory.GetFiles(folder, "*.vmx").Length == 0)
-                throw Fault("The object has already been deleted or has not been completely created");
+                throw Fault("ManagedObjectNotFound", "The object has already been deleted or has not been completely created");
             return folder;
         }
 
@@ -160,7 +168,7 @@ namespace EsxiStandIn
         public string LocalPath(string dsPath)
         {
             Match m = Regex.Match(dsPath, @"^\[(.*?)\]\s*(.*)$");
-            if (!m.Success || m.Groups[1].Value != DatastoreName) throw Fault("Invalid datastore path '" + dsPath + "'.");
+            if (!m.Success || m.Groups[1].Value != DatastoreName) throw Fault("InvalidDatastorePath", "Invalid datastore path '" + dsPath + "'.");
             return Path.Combine(Root, m.Groups[2].Value);
         }
 
@@ -214,7 +222,7 @@ namespace EsxiStandIn
                 else if (type == "HostSystem") objects.Add(Ref(type, "ha-host"));
                 else if (type == "Datastore") objects.Add(Ref(type, DatastoreName));
                 else if (type == "Datacenter") objects.Add(Ref(type, "ha-datacenter"));
-                else throw Fault("InvalidType: " + type);
+                else throw Fault("InvalidType", "InvalidType: " + type);
             }
             else
             {
@@ -276,7 +284,7 @@ namespace EsxiStandIn
                     case "layoutEx.disk": return Disks(folder).Select(d => new VirtualMachineFileLayoutDiskLayout { key = 2000 + d.Key, diskFile = new[] { DsPath(d.Value) } }).ToArray();
                 }
             }
-            throw Fault("InvalidProperty: " + path);
+            throw Fault("InvalidProperty", "InvalidProperty: " + path);
         }
 
         private VirtualMachineFileLayoutExFileInfo[] LayoutFiles(string folder)
@@ -308,7 +316,7 @@ namespace EsxiStandIn
         private Snap FindSnap(ManagedObjectReference snapshot)
         {
             Snap snap = snapshot == null ? null : snaps.FirstOrDefault(s => "snapshot-" + s.Id == snapshot.Value);
-            if (snap == null) throw Fault("The object has already been deleted or has not been completely created");
+            if (snap == null) throw Fault("ManagedObjectNotFound", "The object has already been deleted or has not been completely created");
             return snap;
         }
 
@@ -360,7 +368,7 @@ namespace EsxiStandIn
             string folder = Vm(vm);
             Snap snap = FindSnap(snapshot);
             KeyValuePair<int, string> disk = Disks(folder).FirstOrDefault(d => 2000 + d.Key == deviceKey);
-            if (disk.Value == null || !CtkEnabled(folder)) throw Fault("Error caused by file " + (disk.Value ?? deviceKey.ToString()));
+            if (disk.Value == null || !CtkEnabled(folder)) throw Fault("FileFault", "Error caused by file " + (disk.Value ?? deviceKey.ToString()));
             byte[] current = File.ReadAllBytes(EpochFile(folder, snap.Epoch, disk.Value));
             byte[] before = null;
             if (changeId != "*")
@@ -368,7 +376,7 @@ namespace EsxiStandIn
                 string prefix = "52 " + Path.GetFileName(folder) + "/";
                 int epoch;
                 if (changeId == null || !changeId.StartsWith(prefix) || !int.TryParse(changeId.Substring(prefix.Length), out epoch) || !File.Exists(EpochFile(folder, epoch, disk.Value)))
-                    throw Fault("A specified parameter was not correct: changeId");
+                    throw Fault("InvalidArgument", "A specified parameter was not correct: changeId");
                 before = File.ReadAllBytes(EpochFile(folder, epoch, disk.Value));
             }
             List<DiskChangeExtent> areas = new List<DiskChangeExtent>();
@@ -418,7 +426,7 @@ namespace EsxiStandIn
         public void MakeDirectory(string dsPath)
         {
             string path = LocalPath(dsPath);
-            if (Directory.Exists(path)) throw Fault("Cannot complete file creation operation.");
+            if (Directory.Exists(path)) throw Fault("FileAlreadyExists", "Cannot complete file creation operation.");
             Directory.CreateDirectory(path);
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the vSphere SDK SOAP proxy VimService (VimApi_60): the calls the code makes, answered
 // in-process by the stand-in ESXi host (stubs/EsxiHost) found from Url. Faults come as SoapException
-// with the messages a real host gives.
+// with the messages a real host gives and a detail element naming the fault type.
 using System;
 using System.Net;
 using System.Web.Services.Protocols;
@@ -26,7 +26,7 @@ namespace VimApi_60
         {
             if (!loggedIn)
             {
-                throw new SoapException("The session is not authenticated.", SoapException.ServerFaultCode);
+                throw EsxiHost.Fault("NotAuthenticated", "The session is not authenticated.");
             }
             return Host();
         }
