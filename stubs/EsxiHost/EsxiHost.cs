@@ -1,6 +1,7 @@
 // Stand-in for a VMware ESXi host, run in-process behind the VimService stand-in. It answers from a
 // folder: the folder is datastore "datastore1", each sub-folder holding a .vmx is a VM, the .vmx
-// "scsi0:N.fileName" entries are its disks (raw disk bytes). Snapshots keep a copy of the disks under
+// "scsi0:N.fileName" entries are its disks (raw disk bytes); a reconfiguration adds, removes or grows them
+// (the disk file and its line). Snapshots keep a copy of the disks under
 // <vm>/.ctk/<n>/ so that changed-block tracking answers the areas really written since a change id.
 // A ".vmx.lck" file marks a powered-on VM. The datastore file service (GET with Range, PUT, HEAD on
 // /folder/...; a path without dsName is on datastore1) listens on http://127.0.0.1:<port>/ only. Optional <folder>/host.ini, section [host]:
@@ -143,7 +144,7 @@ namespace EsxiStandIn
         private static void WriteVmx(string vmx, string key, string value)
         {
             List<string> lines = File.ReadAllLines(vmx).Where(l => !l.StartsWith(key + " ", StringComparison.OrdinalIgnoreCase) && !l.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase)).ToList();
-            lines.Add(key + " = \"" + value + "\"");
+            if (value != null) lines.Add(key + " = \"" + value + "\"");
             File.WriteAllLines(vmx, lines);
         }
 
@@ -360,6 +361,35 @@ namespace EsxiStandIn
                 WriteVmx(VmxPath(folder), "ctkEnabled", spec.changeTrackingEnabled ? "TRUE" : "FALSE");
             }
             if (spec.name != null) WriteVmx(VmxPath(folder), "displayName", spec.name);
+            foreach (VirtualDeviceConfigSpec change in spec.deviceChange ?? new VirtualDeviceConfigSpec[0]) ChangeDisk(folder, change);
+        }
+
+        /// <summary>Adds a disk (making its file with fileOperation create), removes one (deleting its file with destroy)
+        /// or grows one: the disk file and its .vmx line.</summary>
+        private void ChangeDisk(string folder, VirtualDeviceConfigSpec change)
+        {
+            VirtualDisk disk = change.device as VirtualDisk;
+            bool add = change.operation == VirtualDeviceConfigSpecOperation.add;
+            int unit = disk == null ? -1 : add ? disk.unitNumber : disk.key - 2000;
+            string file = Disks(folder).Where(d => d.Key == unit).Select(d => d.Value).FirstOrDefault();
+            bool create = change.fileOperationSpecified && change.fileOperation == VirtualDeviceConfigSpecFileOperation.create;
+            if (disk == null || disk.controllerKey != 1000 || add == (file != null) || change.operation == VirtualDeviceConfigSpecOperation.edit && disk.capacityInKB * 1024 < new System.IO.FileInfo(file).Length)
+                throw Fault("InvalidDeviceSpec", "Invalid configuration for device '" + (disk == null ? 0 : disk.key) + "'.");
+            if (add)
+            {
+                string dsPath = ((VirtualDeviceFileBackingInfo)disk.backing).fileName;
+                file = LocalPath(dsPath);
+                if (create && File.Exists(file)) throw Fault("FileAlreadyExists", "Cannot complete the operation because the file or folder " + dsPath + " already exists");
+                if (!create && !File.Exists(file)) throw new FileNotFoundException("File " + dsPath + " was not found", dsPath);
+                WriteVmx(VmxPath(folder), "scsi0:" + unit + ".fileName", Path.GetDirectoryName(file) == folder ? Path.GetFileName(file) : file);
+            }
+            else if (change.operation == VirtualDeviceConfigSpecOperation.remove)
+            {
+                WriteVmx(VmxPath(folder), "scsi0:" + unit + ".fileName", null);
+                if (change.fileOperationSpecified && change.fileOperation == VirtualDeviceConfigSpecFileOperation.destroy) File.Delete(file);
+            }
+            if (create || change.operation == VirtualDeviceConfigSpecOperation.edit)
+                using (FileStream stream = File.OpenWrite(file)) stream.SetLength(disk.capacityInKB * 1024);
         }
 
         /// <summary>Areas of the snapshot's disk that differ from the disk as it was at changeId ("*": all non-zero areas).</summary>
