@@ -128,7 +128,7 @@ function New-StandInRequest([string]$Kind, [string]$Name, [string]$Mailbox, [str
     $path = ConvertTo-StandInPath $FilePath
     if ($Kind -eq 'Export') {
         $items = @(Get-StandInItems $folder | ForEach-Object { $_.FullName.Substring($folder.Length + 1) })
-        Set-Content -LiteralPath $path -Value 'URANIUM-STANDIN-PST 1' -Encoding utf8
+        try { Set-Content -LiteralPath $path -Value 'URANIUM-STANDIN-PST 1' -Encoding utf8 -ErrorAction Stop } catch { throw $_ }
     } else {
         $lines = @(Get-Content -LiteralPath $path)
         if ($lines.Count -eq 0 -or $lines[0] -ne 'URANIUM-STANDIN-PST 1') { throw "The file '$FilePath' isn't a valid PST file." }
