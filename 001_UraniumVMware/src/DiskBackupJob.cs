@@ -194,7 +194,9 @@ public sealed class DiskBackupJob
             }
         }
 
-        dayBack.Sort();
+        // oldest first: the folder names are ddMMyyyy_HHmmss, compared as yyyyMMdd_HHmmss
+        Func<object, string> dated = dir => Regex.Replace((string)dir, "(..)(..)(....)(_......)$", "$3$2$1$4");
+        dayBack.Sort(Comparer<object>.Create((x, y) => string.CompareOrdinal(dated(x), dated(y))));
 
         if (dayBack.Count > backupPool)
         {

@@ -51,8 +51,12 @@ namespace Uranium.Tests.VMware
             using (StandInHost host = new StandInHost())
             {
                 string vmx = WithoutDisks(host);
+                string older = Path.Combine(host.Folder, "dest", "vm1", "31121999_000000");
+                Directory.CreateDirectory(older);
+                File.WriteAllText(Path.Combine(older, "vm1.xml"), string.Empty);
                 StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "0", "-", "nolock"));
                 ThreadWorker.Stop();
+                Assert.False(Directory.Exists(older));
                 Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "dest", "vm1"), "vm1.xml", SearchOption.AllDirectories));
                 Assert.DoesNotContain("ctkEnabled", File.ReadAllText(vmx));
             }
