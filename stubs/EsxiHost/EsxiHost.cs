@@ -1,6 +1,7 @@
 // Stand-in for a VMware ESXi host, run in-process behind the VimService stand-in. It answers from a
 // folder: the folder is datastore "datastore1", each sub-folder holding a .vmx is a VM, the .vmx
-// "scsi0:N.fileName" entries are its disks (raw disk bytes). Snapshots keep a copy of the disks under
+// "scsi0:N.fileName" entries are its disks (raw disk bytes); a reconfiguration adds, removes or grows them
+// (the disk file and its line). Snapshots keep a copy of the disks under
 // <vm>/.ctk/<n>/ so that changed-block tracking answers the areas really written since a change id.
 // A ".vmx.lck" file marks a powered-on VM. The datastore file service (GET with Range, PUT, HEAD on
 // /folder/...; a path without dsName is on datastore1) listens on http://127.0.0.1:<port>/ only. Optional <folder>/host.ini, section [host]:
@@ -12,6 +13,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web.Services.Protocols;
+using System.Xml;
 using CommonLogic.Components;
 using VimApi_60;
 
@@ -93,7 +95,14 @@ namespace EsxiStandIn
             throw new WebException("Unable to connect to the remote server", WebExceptionStatus.ConnectFailure);
         }
 
-        private static SoapException Fault(string message) { return new SoapException(message, SoapException.ServerFaultCode); }
+        /// <summary>A SOAP fault as a host sends it: its detail element names the fault type (as "FileAlreadyExistsFault").</summary>
+        public static SoapException Fault(string type, string message)
+        {
+            XmlDocument document = new XmlDocument();
+            XmlElement detail = document.CreateElement(SoapException.DetailElementName.Name);
+            detail.AppendChild(document.CreateElement(type + "Fault", "urn:vim25"));
+            return new SoapException(message, SoapException.ServerFaultCode, null, detail);
+        }
         private static ManagedObjectReference Ref(string type, string value) { return new ManagedObjectReference(type, value); }
 
         public ServiceContent ServiceContent()
@@ -110,7 +119,7 @@ namespace EsxiStandIn
         public void CheckLogin(string userName, string pass)
         {
             if (userName != user || pass != password)
-                throw Fault("Cannot complete login due to an incorrect user name or password.");
+                throw Fault("InvalidLogin", "Cannot complete login due to an incorrect user name or password.");
         }
 
         // ---- inventory ----
@@ -135,7 +144,7 @@ namespace EsxiStandIn
         private static void WriteVmx(string vmx, string key, string value)
         {
             List<string> lines = File.ReadAllLines(vmx).Where(l => !l.StartsWith(key + " ", StringComparison.OrdinalIgnoreCase) && !l.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase)).ToList();
-            lines.Add(key + " = \"" + value + "\"");
+            if (value != null) lines.Add(key + " = \"" + value + "\"");
             File.WriteAllLines(vmx, lines);
         }
 
@@ -144,7 +153,7 @@ namespace EsxiStandIn
         {
             string folder = vm == null || vm.type != "VirtualMachine" ? null : Path.Combine(Root, vm.Value.Substring(3));
             if (folder == null || !Directory.Exists(folder) || Directory.GetFiles(folder, "*.vmx").Length == 0)
-                throw Fault("The object has already been deleted or has not been completely created");
+                throw Fault("ManagedObjectNotFound", "The object has already been deleted or has not been completely created");
             return folder;
         }
 
@@ -160,7 +169,7 @@ namespace EsxiStandIn
         public string LocalPath(string dsPath)
         {
             Match m = Regex.Match(dsPath, @"^\[(.*?)\]\s*(.*)$");
-            if (!m.Success || m.Groups[1].Value != DatastoreName) throw Fault("Invalid datastore path '" + dsPath + "'.");
+            if (!m.Success || m.Groups[1].Value != DatastoreName) throw Fault("InvalidDatastorePath", "Invalid datastore path '" + dsPath + "'.");
             return Path.Combine(Root, m.Groups[2].Value);
         }
 
@@ -214,7 +223,7 @@ namespace EsxiStandIn
                 else if (type == "HostSystem") objects.Add(Ref(type, "ha-host"));
                 else if (type == "Datastore") objects.Add(Ref(type, DatastoreName));
                 else if (type == "Datacenter") objects.Add(Ref(type, "ha-datacenter"));
-                else throw Fault("InvalidType: " + type);
+                else throw Fault("InvalidType", "InvalidType: " + type);
             }
             else
             {
@@ -276,7 +285,7 @@ namespace EsxiStandIn
                     case "layoutEx.disk": return Disks(folder).Select(d => new VirtualMachineFileLayoutDiskLayout { key = 2000 + d.Key, diskFile = new[] { DsPath(d.Value) } }).ToArray();
                 }
             }
-            throw Fault("InvalidProperty: " + path);
+            throw Fault("InvalidProperty", "InvalidProperty: " + path);
         }
 
         private VirtualMachineFileLayoutExFileInfo[] LayoutFiles(string folder)
@@ -308,7 +317,7 @@ namespace EsxiStandIn
         private Snap FindSnap(ManagedObjectReference snapshot)
         {
             Snap snap = snapshot == null ? null : snaps.FirstOrDefault(s => "snapshot-" + s.Id == snapshot.Value);
-            if (snap == null) throw Fault("The object has already been deleted or has not been completely created");
+            if (snap == null) throw Fault("ManagedObjectNotFound", "The object has already been deleted or has not been completely created");
             return snap;
         }
 
@@ -352,6 +361,35 @@ namespace EsxiStandIn
                 WriteVmx(VmxPath(folder), "ctkEnabled", spec.changeTrackingEnabled ? "TRUE" : "FALSE");
             }
             if (spec.name != null) WriteVmx(VmxPath(folder), "displayName", spec.name);
+            foreach (VirtualDeviceConfigSpec change in spec.deviceChange ?? new VirtualDeviceConfigSpec[0]) ChangeDisk(folder, change);
+        }
+
+        /// <summary>Adds a disk (making its file with fileOperation create), removes one (deleting its file with destroy)
+        /// or grows one: the disk file and its .vmx line.</summary>
+        private void ChangeDisk(string folder, VirtualDeviceConfigSpec change)
+        {
+            VirtualDisk disk = change.device as VirtualDisk;
+            bool add = change.operation == VirtualDeviceConfigSpecOperation.add;
+            int unit = disk == null ? -1 : add ? disk.unitNumber : disk.key - 2000;
+            string file = Disks(folder).Where(d => d.Key == unit).Select(d => d.Value).FirstOrDefault();
+            bool create = change.fileOperationSpecified && change.fileOperation == VirtualDeviceConfigSpecFileOperation.create;
+            if (disk == null || disk.controllerKey != 1000 || add == (file != null) || change.operation == VirtualDeviceConfigSpecOperation.edit && disk.capacityInKB * 1024 < new System.IO.FileInfo(file).Length)
+                throw Fault("InvalidDeviceSpec", "Invalid configuration for device '" + (disk == null ? 0 : disk.key) + "'.");
+            if (add)
+            {
+                string dsPath = ((VirtualDeviceFileBackingInfo)disk.backing).fileName;
+                file = LocalPath(dsPath);
+                if (create && File.Exists(file)) throw Fault("FileAlreadyExists", "Cannot complete the operation because the file or folder " + dsPath + " already exists");
+                if (!create && !File.Exists(file)) throw new FileNotFoundException("File " + dsPath + " was not found", dsPath);
+                WriteVmx(VmxPath(folder), "scsi0:" + unit + ".fileName", Path.GetDirectoryName(file) == folder ? Path.GetFileName(file) : file);
+            }
+            else if (change.operation == VirtualDeviceConfigSpecOperation.remove)
+            {
+                WriteVmx(VmxPath(folder), "scsi0:" + unit + ".fileName", null);
+                if (change.fileOperationSpecified && change.fileOperation == VirtualDeviceConfigSpecFileOperation.destroy) File.Delete(file);
+            }
+            if (create || change.operation == VirtualDeviceConfigSpecOperation.edit)
+                using (FileStream stream = File.OpenWrite(file)) stream.SetLength(disk.capacityInKB * 1024);
         }
 
         /// <summary>Areas of the snapshot's disk that differ from the disk as it was at changeId ("*": all non-zero areas).</summary>
@@ -360,7 +398,7 @@ namespace EsxiStandIn
             string folder = Vm(vm);
             Snap snap = FindSnap(snapshot);
             KeyValuePair<int, string> disk = Disks(folder).FirstOrDefault(d => 2000 + d.Key == deviceKey);
-            if (disk.Value == null || !CtkEnabled(folder)) throw Fault("Error caused by file " + (disk.Value ?? deviceKey.ToString()));
+            if (disk.Value == null || !CtkEnabled(folder)) throw Fault("FileFault", "Error caused by file " + (disk.Value ?? deviceKey.ToString()));
             byte[] current = File.ReadAllBytes(EpochFile(folder, snap.Epoch, disk.Value));
             byte[] before = null;
             if (changeId != "*")
@@ -368,7 +406,7 @@ namespace EsxiStandIn
                 string prefix = "52 " + Path.GetFileName(folder) + "/";
                 int epoch;
                 if (changeId == null || !changeId.StartsWith(prefix) || !int.TryParse(changeId.Substring(prefix.Length), out epoch) || !File.Exists(EpochFile(folder, epoch, disk.Value)))
-                    throw Fault("A specified parameter was not correct: changeId");
+                    throw Fault("InvalidArgument", "A specified parameter was not correct: changeId");
                 before = File.ReadAllBytes(EpochFile(folder, epoch, disk.Value));
             }
             List<DiskChangeExtent> areas = new List<DiskChangeExtent>();
@@ -418,7 +456,7 @@ namespace EsxiStandIn
         public void MakeDirectory(string dsPath)
         {
             string path = LocalPath(dsPath);
-            if (Directory.Exists(path)) throw Fault("Cannot complete file creation operation.");
+            if (Directory.Exists(path)) throw Fault("FileAlreadyExists", "Cannot complete file creation operation.");
             Directory.CreateDirectory(path);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Web.Services.Protocols;
 using Microsoft.VisualBasic.CompilerServices;
 using UraniumVMware;
 using Virtualization.ESXi;
@@ -28,10 +29,49 @@ namespace Uranium.Tests.VMware
             using (StandInHost host = new StandInHost())
             {
                 AppConfig.ServiceContext.Connection.Connect();
-                MissingMemberException stop = Assert.Throws<MissingMemberException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "2", "cbt")));
+                MissingMemberException stop = Assert.Throws<MissingMemberException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "2", "cbt")));
                 ThreadWorker.Stop();
                 Assert.Contains("str_-651290410", stop.Message);
                 Assert.Contains("ctkEnabled = \"TRUE\"", File.ReadAllText(Path.Combine(host.Folder, "vm1", "vm1.vmx")));
+            }
+        }
+
+        /// <summary>Leaves vm1 without disks, so that a backup goes past the hidden disk check; returns its .vmx.</summary>
+        private static string WithoutDisks(StandInHost host)
+        {
+            string vmx = Path.Combine(host.Folder, "vm1", "vm1.vmx");
+            File.WriteAllText(vmx, "displayName = \"vm1\"\nvirtualHW.version = \"13\"\n");
+            AppConfig.ServiceContext.Connection.Connect();
+            return vmx;
+        }
+
+        [Fact]
+        public void BackupKeepsWhatItJustWroteWithoutTurningTrackingOn()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                string vmx = WithoutDisks(host);
+                string older = Path.Combine(host.Folder, "dest", "vm1", "31121999_000000");
+                Directory.CreateDirectory(older);
+                File.WriteAllText(Path.Combine(older, "vm1.xml"), string.Empty);
+                StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "0", "-", "nolock"));
+                ThreadWorker.Stop();
+                Assert.False(Directory.Exists(older));
+                Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "dest", "vm1"), "vm1.xml", SearchOption.AllDirectories));
+                Assert.DoesNotContain("ctkEnabled", File.ReadAllText(vmx));
+            }
+        }
+
+        [Fact]
+        public void BackupWithAChainTakesTheSnapshotDespiteNolock()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                WithoutDisks(host);
+                // it stops where the new snapshot's hidden property is read
+                SoapException stop = Assert.Throws<SoapException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", Path.Combine(host.Folder, "dest"), "1", "2", "-", "nolock")));
+                ThreadWorker.Stop();
+                Assert.Contains("str_-651293624", stop.Message);
             }
         }
 
