@@ -12,11 +12,13 @@ public sealed class ConsoleFileLogger
 		string path = AppDomain.CurrentDomain.BaseDirectory + StringTable.ni(-651290613);
 		try
 		{
-			StreamWriter writer = new StreamWriter(path, true);
-			writer.Write(DateAndTime.Now.ToString(StringTable.ni(-651289616)) + StringTable.ni(-651281275));
-			writer.WriteLine(message);
-			writer.Flush();
-			writer.Close();
+			using (StreamWriter writer = new StreamWriter(path, true))
+			{
+				writer.Write(DateAndTime.Now.ToString(StringTable.ni(-651289616)) + StringTable.ni(-651281275));
+				writer.WriteLine(message);
+				writer.Flush();
+				writer.Close();
+			}
 			Console.Write(DateAndTime.Now.ToString(StringTable.ni(-651289616)) + StringTable.ni(-651281275));
 			Console.WriteLine(message);
 		}
