@@ -553,17 +553,26 @@ namespace UraniumVMware
                 foreach (var diskConfig in bcBackupList)
                 {
                     long totalBytes = 0L;
-                    foreach (var data in tempJobData)
+                    try
                     {
-                        string[] configFiles = Directory.GetFiles(data.path, ResourceStrings.Get(1700734773));
-                        foreach (string configFile in configFiles)
+                        foreach (var data in tempJobData)
                         {
-                            backConfigSync.ReadSaveFile(configFile);
-                            if (diskConfig.diskFileName == backConfigSync.diskFileName)
+                            string[] configFiles = Directory.GetFiles(data.path, ResourceStrings.Get(1700734773));
+                            foreach (string configFile in configFiles)
                             {
-                                totalBytes = checked(totalBytes + backConfigSync.CountChangedAreasBytes());
+                                backConfigSync.ReadSaveFile(configFile);
+                                if (diskConfig.diskFileName == backConfigSync.diskFileName)
+                                {
+                                    totalBytes = checked(totalBytes + backConfigSync.CountChangedAreasBytes());
+                                }
                             }
                         }
+                    }
+                    catch (Exception ex1)
+                    {
+                        ProjectData.SetProjectError(ex1);
+                        esxiClient.CloseConnection();
+                        throw;
                     }
 
                     currentFileSize = totalBytes;
@@ -576,7 +585,17 @@ namespace UraniumVMware
                         string[] configFiles = Directory.GetFiles(data.path, ResourceStrings.Get(1700734773));
                         foreach (string configFile in configFiles)
                         {
-                            backConfigSync.ReadSaveFile(configFile);
+                            try
+                            {
+                                backConfigSync.ReadSaveFile(configFile);
+                            }
+                            catch (Exception ex1)
+                            {
+                                ProjectData.SetProjectError(ex1);
+                                esxiClient.CloseConnection();
+                                throw;
+                            }
+
                             if (diskConfig.diskFileName == backConfigSync.diskFileName)
                             {
                                 if (!diskOpened)
@@ -596,7 +615,16 @@ namespace UraniumVMware
                                 }
                                 else
                                 {
-                                    esxiClient.InitNextRestoreFile(configFile.Substring(0, checked(configFile.Length - 9)));
+                                    try
+                                    {
+                                        esxiClient.InitNextRestoreFile(configFile.Substring(0, checked(configFile.Length - 9)));
+                                    }
+                                    catch (Exception ex1)
+                                    {
+                                        ProjectData.SetProjectError(ex1);
+                                        esxiClient.CloseConnection();
+                                        throw;
+                                    }
                                 }
 
                                 bDataProcessing = true;
@@ -618,7 +646,16 @@ namespace UraniumVMware
                         }
                     }
 
-                    esxiClient.ConsolidateDisk(diskHandle);
+                    try
+                    {
+                        esxiClient.ConsolidateDisk(diskHandle);
+                    }
+                    catch (Exception ex1)
+                    {
+                        ProjectData.SetProjectError(ex1);
+                        esxiClient.CloseConnection();
+                        throw;
+                    }
                 }
 
                 esxiClient.CloseConnection();
