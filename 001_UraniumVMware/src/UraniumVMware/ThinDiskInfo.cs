@@ -89,7 +89,7 @@ namespace UraniumVMware
         public static bool IsSameUnit(ThinDiskInfo first, BackupConfiguration second)
         {
             var ckey = second.controllerKey;
-            if (ckey.Equals(first.controllerKey) & second.unitNumber.Equals(Convert.ToInt32(first.unitNumber)) & second.deviceKey.Equals(first.key))
+            if (first.unitNumber != "" && ckey.Equals(first.controllerKey) & second.unitNumber.Equals(Convert.ToInt32(first.unitNumber)) & second.deviceKey.Equals(first.key))
                 return true;
             return false;
         }
