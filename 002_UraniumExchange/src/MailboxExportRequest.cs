@@ -28,7 +28,9 @@ namespace Uranium_Exchange
             var results = Pipeline.Invoke();
             if (Pipeline.Error.Count > 0)
             {
-                throw new System.Exception(Pipeline.Error.Read().ToString());
+                var error = Pipeline.Error.Read().ToString();
+                Pipeline.Dispose();
+                throw new System.Exception(error);
             }
             Pipeline.Dispose();
             if (results.Count == 1)
