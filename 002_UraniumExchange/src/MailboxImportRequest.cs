@@ -35,7 +35,9 @@ namespace Uranium_Exchange
             var results = Pipeline.Invoke();
             if (Pipeline.Error.Count > 0)
             {
-                throw new System.Exception(Pipeline.Error.Read().ToString());
+                string ErrorText = Pipeline.Error.Read().ToString();
+                Pipeline.Dispose();
+                throw new System.Exception(ErrorText);
             }
             Pipeline.Dispose();
             if (results.Count == 1)
