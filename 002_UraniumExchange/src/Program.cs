@@ -120,15 +120,25 @@ namespace Uranium_Exchange
             credential.Login(ExchangePowerShell);
             var session = new Session(ExchangePowerShell, "Microsoft.Exchange", "http://" + FQDN + "/PowerShell/?SerializationLevel=Full", "Kerberos");
 
-            StreamWriter SW = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\MailboxList.txt", false, Encoding.UTF8);
-            foreach (var mailbox in server.GetMailboxList(ExchangePowerShell))
+            StreamWriter SW = null;
+            try
             {
-                SW.WriteLine(mailbox.DatabaseName + "|" + mailbox.PrimarySmtpAddress + "|" + mailbox.TotalItemSize);
+                SW = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\MailboxList.txt", false, Encoding.UTF8);
+                foreach (var mailbox in server.GetMailboxList(ExchangePowerShell))
+                {
+                    SW.WriteLine(mailbox.DatabaseName + "|" + mailbox.PrimarySmtpAddress + "|" + mailbox.TotalItemSize);
+                }
             }
-            SW.Close();
+            finally
+            {
+                if (SW != null)
+                {
+                    SW.Close();
+                }
 
-            session.Close(ExchangePowerShell);
-            ExchangePowerShell.Close();
+                session.Close(ExchangePowerShell);
+                ExchangePowerShell.Close();
+            }
 
             Console.WriteLine("LIST|COMPLETED");
         }
@@ -138,41 +148,50 @@ namespace Uranium_Exchange
             var ExchangePowerShell = RunspaceFactory.CreateRunspace();
             ExchangePowerShell.Open();
 
-            var server = new Server(FQDN);
-            var credential = new Credential(Username, Password);
-            credential.Login(ExchangePowerShell);
-            var session = new Session(ExchangePowerShell, "Microsoft.Exchange", "http://" + FQDN + "/PowerShell/?SerializationLevel=Full", "Kerberos");
-
-            server.AssignImportExportRole(ExchangePowerShell, Username);
-
-            string TaskName = "UraniumBackup-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-
-            if (MailboxListCsv == "ALLMAILBOXES")
+            Session session = null;
+            try
             {
-                var PrepMailboxList = new List<Mailbox>();
-                PrepMailboxList = server.GetMailboxList(ExchangePowerShell);
-                MailboxListCsv = string.Join(",", PrepMailboxList);
-            }
+                var server = new Server(FQDN);
+                var credential = new Credential(Username, Password);
+                credential.Login(ExchangePowerShell);
+                session = new Session(ExchangePowerShell, "Microsoft.Exchange", "http://" + FQDN + "/PowerShell/?SerializationLevel=Full", "Kerberos");
 
-            foreach (var Mailbox in MailboxListCsv.Split(','))
+                server.AssignImportExportRole(ExchangePowerShell, Username);
+
+                string TaskName = "UraniumBackup-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+
+                if (MailboxListCsv == "ALLMAILBOXES")
+                {
+                    var PrepMailboxList = new List<Mailbox>();
+                    PrepMailboxList = server.GetMailboxList(ExchangePowerShell);
+                    MailboxListCsv = string.Join(",", PrepMailboxList);
+                }
+
+                foreach (var Mailbox in MailboxListCsv.Split(','))
+                {
+                    try
+                    {
+                        SingleExport(ExchangePowerShell, TaskName, Mailbox, NetworkFolder);
+                    }
+                    catch (System.Exception ex)
+                    {
+                        Console.WriteLine("EXPORT|ERROR|" + ex.Message);
+                    }
+                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\abort"))
+                    {
+                        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\abort");
+                        break;
+                    }
+                }
+            }
+            finally
             {
-                try
+                if (session != null)
                 {
-                    SingleExport(ExchangePowerShell, TaskName, Mailbox, NetworkFolder);
+                    session.Close(ExchangePowerShell);
                 }
-                catch (System.Exception ex)
-                {
-                    Console.WriteLine("EXPORT|ERROR|" + ex.Message);
-                }
-                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\abort"))
-                {
-                    File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\abort");
-                    break;
-                }
+                ExchangePowerShell.Close();
             }
-
-            session.Close(ExchangePowerShell);
-            ExchangePowerShell.Close();
         }
 
         static void Import(string FQDN, string Username, string Password, string NetworkFilePath, string Mailbox, string TargetRootFolder)
@@ -263,6 +282,7 @@ namespace Uranium_Exchange
 
             //wait until export request completed, this time use 5 sec
             int MilliSecondsToSleep = 5000;
+            int RefreshFailures = 0;
             do
             {
                 Thread.Sleep(MilliSecondsToSleep);
@@ -270,8 +290,16 @@ namespace Uranium_Exchange
                 try
                 {
                     mailboxExportRequest.RefreshStatistics();
+                    RefreshFailures = 0;
                 }
-                catch { }
+                catch
+                {
+                    RefreshFailures++;
+                    if (RefreshFailures >= 10)
+                    {
+                        throw;
+                    }
+                }
                 
                 Console.WriteLine("EXPORT|WORK|" + mailboxExportRequest.PercentComplete + "|" + Mailbox + "|" + mailboxExportRequest.Status + "|" + mailboxExportRequest.BytesTransferred);
 
