@@ -175,6 +175,12 @@ namespace App.Converters
                 }
                 catch (Exception e)
                 {
+                    try
+                    {
+                        client.Close();
+                    }
+                    catch
+                    { }
                     this.EnableInputControls();
                     Logger.error("An error occured during the installation  - res: " + e.Message);
                 }
@@ -230,6 +236,12 @@ namespace App.Converters
             }
             if (r2.itg == false)
             {
+                try
+                {
+                    client.Close();
+                }
+                catch
+                { }
                 this.HideProgress();
                 this.EnableInputControls();
                 return false;
@@ -300,20 +312,20 @@ namespace App.Converters
         private void txtServerIP_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (this.disksView.SelectedItem != null && isIpAddressValid(this.txtSourcePath.Text))
-                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + this.txtSourcePath.Text.Substring(3);
+                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + this.txtSourcePath.Text.Substring(Math.Min(3, this.txtSourcePath.Text.Length));
         }
         private void disksView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (this.disksView.SelectedItem == null)
                 return;
             if (isIpAddressValid(this.txtSourcePath.Text))
-                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + this.txtSourcePath.Text.Substring(3);
+                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + this.txtSourcePath.Text.Substring(Math.Min(3, this.txtSourcePath.Text.Length));
             else
                 txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + @"\";
         }
         private bool isIpAddressValid(string networkPath)
         {
-            var pattern = "(\\w):(\\\\*)";
+            var pattern = "^(\\w):(\\\\*)";
             Regex reg = new Regex(pattern);
             if (reg.IsMatch(networkPath))
                 return true;
