@@ -313,6 +313,7 @@ namespace App.LogViewer
                         {
                             Logger.error(StringTable.con(-925659787) + error.num.ToString() + StringTable.con(-925659997) + error.message, ServiceEvent.genericEvent, string.Empty);
                             Console.WriteLine(StringTable.con(-925657728) + Translator.GetTrad(StringTable.con(-925659971)) + StringTable.con(-925656228) + error.message + StringTable.con(-925730186) + error.num + StringTable.con(-925731449));
+                            this.isBackupOperation = false;
                             return;
                         }
                         if ((error != null) && (error.num == 1219))
@@ -1093,6 +1094,7 @@ namespace App.LogViewer
                     }
                     guid = Logger.getUniqueID(StringTable.con(-925660622));
                     vssClassHyper.UID = guid;
+                    Logger.StatusEvent -= new EventHandler<Logger.StatusEventArgs>(this.logStatusEvent);
                     Logger.StatusEvent += new EventHandler<Logger.StatusEventArgs>(this.logStatusEvent);
                     this.localFilesProcessed = 0;
                     this.localBytesProcessed = 0L;
@@ -1553,6 +1555,20 @@ namespace App.LogViewer
                             hasErrors = true;
                             currentMachine.success = false;
                             this.errorLog.AppendLine(exception.Message);
+                            try
+                            {
+                                progressStream.Close();
+                            }
+                            catch
+                            {
+                            }
+                            try
+                            {
+                                remoteStream.Close();
+                            }
+                            catch
+                            {
+                            }
                             break;
                         }
                         Logger.message(fileName, ServiceEvent.fileEvent, guid);
@@ -1570,9 +1586,13 @@ namespace App.LogViewer
                                 {
                                     try
                                     {
-                                        while (read > 0)
+                                        while (read != 0)
                                         {
-                                            localStream.Write(buffer, 0, read);
+                                            if (read > 0)
+                                            {
+                                                localStream.Write(buffer, 0, read);
+                                            }
+                                            read = -1;
                                             read = progressStream.Read(buffer, 0, buffer.Length);
                                             processedBytes += read;
                                             retries = 3;
