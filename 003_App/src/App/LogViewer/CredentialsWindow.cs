@@ -43,7 +43,7 @@ namespace App.LogViewer {
             {
                 this.radioButtonCurrentUserAccount.IsChecked = true;
                 this.ComputerNameLabel.Content = "???";
-                this.SharePathLabel.Content = "(" + IPAddress;
+                this.SharePathLabel.Content = "\\\\" + IPAddress;
                 SetFieldsLocked(false);
             }
             else
@@ -156,6 +156,10 @@ namespace App.LogViewer {
                         SetSavedDomain(this.textBoxDomain.Text);
                     }
                 }
+                else
+                {
+                    SetSavedDomain(this.textBoxDomain.Text);
+                }
                 SetSavedUserName(this.UserNameTextBox.Text);
                 SetSavedPassword(this.PasswordBox.Password);
             }
@@ -227,6 +231,7 @@ namespace App.LogViewer {
                 MessageBox.Show(Translator.GetTrad("UNURANIUM_EXCEPTION_CREDENTIALS_MISSING_IP"));
                 return;
             }
+            Guid requestGuid = Guid.NewGuid();
             bw = new AbortableBackgroundWorker();
             bw.WorkerSupportsCancellation = true;
             bw.DoWork += delegate(object s, DoWorkEventArgs args) {
@@ -278,13 +283,18 @@ namespace App.LogViewer {
                             }
                         }
                     }
-                } catch {}
+                } catch {
+                    if (args.Error != null && this.checkingCredentials && requestGuid == this.checkingCredentialsGuid)
+                    {
+                        MessageBox.Show(Translator.GetTrad("UNURANIUM_CONNEXION_FAILURE") + " : " + args.Error.Message, Translator.GetTrad("UNURANIUM_CONNEXION_FAILURE"), MessageBoxButton.OK, MessageBoxImage.Hand);
+                    }
+                }
                 this.checkingCredentials = false;
                 this.TestButton.Content = "   " + Translator.GetTrad("PROP_LOCAL_SHARE_TEST_CREDENTIALS") + "   ";
             };
 
             // start testing credentials
-            this.checkingCredentialsGuid = Guid.NewGuid();
+            this.checkingCredentialsGuid = requestGuid;
             bw.RunWorkerAsync(new CredentialRequest(myLocPath, GetSavedDomain(), GetSavedUserName(), GetSavedPassword(), checkingCredentialsGuid));
             this.checkingCredentials = true;
             this.TestButton.Content = "   " + Translator.GetTrad("CANCEL") + "   ";
