@@ -108,6 +108,11 @@ namespace App.LogViewer
 
 		private void initList()
 		{
+			if ( processListThread != null && processListThread.IsAlive )
+			{
+				return;
+			}
+
 			_ip = hostTextBox.Text;
 			try
 			{
@@ -175,6 +180,7 @@ namespace App.LogViewer
 				}
 				catch ( Exception error )
 				{
+					releaseLink();
 					EnableInput();
 					Logger.error( "List Thread Error: " + error.Message );
 				}
@@ -263,6 +269,7 @@ namespace App.LogViewer
 
 			if ( !_link.IsConnected )
 			{
+				releaseLink();
 				ShowProgress();
 				EnableInput();
 
@@ -279,6 +286,19 @@ namespace App.LogViewer
 		private void Link_UraniumStatus( object sender, BackupServiceProxy.BackupStatusArgs e )
 		{
 			statusLabel.Dispatcher.Invoke( ( Action )( () => { statusLabel.Content = e.GetMessage(); } ), null );
+		}
+
+		private void releaseLink()
+		{
+			_link.UraniumStatus -= Link_UraniumStatus;
+
+			try
+			{
+				client.Close();
+			}
+			catch
+			{
+			}
 		}
 
 
