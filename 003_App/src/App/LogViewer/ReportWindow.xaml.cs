@@ -16,7 +16,7 @@ namespace App.LogViewer {
             ReportListView.ItemsSource = Logger.reportList;
 
             //Automatically scroll to the bottom when the report list is updated
-            ((System.Collections.ObjectModel.ObservableCollection<singleReport>)Logger.reportList).CollectionChanged += delegate
+            System.Collections.Specialized.NotifyCollectionChangedEventHandler scrollHandler = delegate
             {
                 try
                 {
@@ -28,6 +28,8 @@ namespace App.LogViewer {
                 }
                 catch (Exception) { }
             };
+            ((System.Collections.ObjectModel.ObservableCollection<singleReport>)Logger.reportList).CollectionChanged += scrollHandler;
+            this.Closed += delegate { ((System.Collections.ObjectModel.ObservableCollection<singleReport>)Logger.reportList).CollectionChanged -= scrollHandler; };
         }
         #endregion
 
@@ -39,7 +41,7 @@ namespace App.LogViewer {
             }
             set
             {
-                Logger.advancedLog = !this.AdvancedLog;
+                Logger.advancedLog = value;
             }
         }
         #endregion
