@@ -86,14 +86,16 @@ namespace App.LogViewer
                 driveListView.ItemsSource = loadedVMs;
 
                 uniqueId = Logger.getUniqueID("MigraineWindow");
-                Logger.StatusEvent += (sender, eventArgs) =>
-                    {
-                        if (eventArgs.IdString == uniqueId)
-                        {
-                            NotifyEvent(eventArgs);
-                        }
-                    };
+                Logger.StatusEvent += Logger_StatusEvent;
 
+            }
+
+        private void Logger_StatusEvent(object sender, Logger.StatusEventArgs eventArgs)
+            {
+                if (eventArgs.IdString == uniqueId)
+                {
+                    NotifyEvent(eventArgs);
+                }
             }
 
          #endregion
@@ -168,7 +170,7 @@ namespace App.LogViewer
                 switch (e.Status)
                 {
                     case CommonLogic.Const.ServiceEvent.fatal:
-                        this.statusLabel.Content = Translator.GetTrad(e.ErrorText);
+                        this.statusLabel.Dispatcher.Invoke(new Action(() => this.statusLabel.Content = Translator.GetTrad(e.ErrorText)));
                     break;
                     case CommonLogic.Const.ServiceEvent.error:
                         this.errorString.AppendLine(Translator.GetTrad(e.ErrorText));
@@ -178,7 +180,7 @@ namespace App.LogViewer
                         this.statusLabel.Dispatcher.Invoke(new Action(() => statusLabel.Content = Translator.GetTrad("MIGButtonLabelText") + ": " + Translator.GetTrad(e.ErrorText)));
                         break;
                     case CommonLogic.Const.ServiceEvent.failure:
-                        this.statusLabel.Content = Translator.GetTrad("MIGButtonFailureText");
+                        this.statusLabel.Dispatcher.Invoke(new Action(() => this.statusLabel.Content = Translator.GetTrad("MIGButtonFailureText")));
                         System.Windows.MessageBox.Show(Translator.GetTrad("MIGButtonFailureText"), Translator.GetTrad("MIGWindowError"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                         break;
                     case CommonLogic.Const.ServiceEvent.message:
@@ -442,13 +444,14 @@ namespace App.LogViewer
                         {
                             Logger.message("Copying file: " + item.fileName);
                             ProgressStream source = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(NewTgt, Alphaleonis.Win32.Filesystem.FileMode.Open, Alphaleonis.Win32.Filesystem.FileAccess.Read));
-                            if (System.IO.File.Exists(newPath))
-                            {
-                                System.IO.File.Delete(newPath);
-                            }
-                            System.IO.FileStream target = System.IO.File.Create(newPath);
+                            System.IO.FileStream target = null;
                             try
                             {
+                                if (System.IO.File.Exists(newPath))
+                                {
+                                    System.IO.File.Delete(newPath);
+                                }
+                                target = System.IO.File.Create(newPath);
                                 source.setMsToWait(1000);
                                 source.ProgressChanged += OnProgressChanged;
                                 source.Seek(0, System.IO.SeekOrigin.Begin);
@@ -457,12 +460,14 @@ namespace App.LogViewer
                             }
                             finally
                             {
-                                target.Close();
+                                if (target != null)
+                                    target.Close();
                                 source.Close();
                             }
                         }
                         else if (item.fileName.ToUpperInvariant().EndsWith(".VMCX") || item.fileName.ToUpperInvariant().EndsWith(".XML"))
                         {
+                            configSourcePath = NewTgt;
                             configTargetPath = newPath;
                         }
                         xmlContent = xmlContent.Replace(item.originalPath + "\\" + item.fileName, newPath);
@@ -484,7 +489,7 @@ namespace App.LogViewer
                         System.IO.File.Copy(configSourcePath, configTargetPath);
 
 
-                        System.IO.File.Copy(configSourcePath.Replace(".VHDX", ".VMCRS"), configTargetPath.Replace(".VHDX", ".VMCRS"));
+                        System.IO.File.Copy(System.IO.Path.ChangeExtension(configSourcePath, ".VMCRS"), System.IO.Path.ChangeExtension(configTargetPath, ".VMCRS"));
 
                     }
                     else //Win 7 or 8
@@ -541,6 +546,11 @@ namespace App.LogViewer
                         errorOccurred = true;
                         errorString.Append(Translator.GetTrad("SINFOInvalidVirtualMachineState"));
                         openLogOnFailure = true;
+                    }
+                    else
+                    {
+                        errorOccurred = true;
+                        errorString.Append(err.Message);
                     }
                 }
 
@@ -779,6 +789,7 @@ namespace App.LogViewer
                                     else
                                     {
                                         Logger.message("file:" + item.fileName + " is in the system! skipping");
+                                        filecopyOK = true;
                                     }
                                 }
                                 else
@@ -830,7 +841,7 @@ namespace App.LogViewer
                     string fileSourceDupXmlPath = string.Empty;
                     string dupAuthTempDir = string.Empty;
                     //and the XML File
-                    if (configSourcePath.ToUpperInvariant().EndsWith(".VMCX"))
+                    if (configSourcePath.ToUpperInvariant().EndsWith(".XML"))
                     {
 
                         Logger.message("Copy XML file and translate");
@@ -1161,6 +1172,7 @@ namespace App.LogViewer
             {
                 #region cleanLogger
                 Logger.killUniqueID(uniqueId);
+                Logger.StatusEvent -= Logger_StatusEvent;
                 #endregion
 
                 #region Revert Auth if set
@@ -1234,7 +1246,7 @@ namespace App.LogViewer
                         {
                             foreach (SelectableDrive drive in loadedVMs)
                             {
-                                if (element.driveType == drive.filePath)
+                                if (element.destPath == drive.filePath && element.fileName == drive.fileName)
                                 {
                                     if (!drive.selectedForBackup)
                                         includeFile = false;
@@ -1246,8 +1258,14 @@ namespace App.LogViewer
                             selectedFiles.Add(element);
                     }
                     m_hyperVinfo.fileList = selectedFiles;
-                    size = HyperVClass.BackupSize(m_hyperVinfo, this.backupPathTextBox.Text.Substring(0, this.backupPathTextBox.Text.LastIndexOf('\\')));
-                    m_hyperVinfo.fileList = allFiles;
+                    try
+                    {
+                        size = HyperVClass.BackupSize(m_hyperVinfo, this.backupPathTextBox.Text.Substring(0, this.backupPathTextBox.Text.LastIndexOf('\\')));
+                    }
+                    finally
+                    {
+                        m_hyperVinfo.fileList = allFiles;
+                    }
                 }
                 catch { }
 
@@ -1329,11 +1347,14 @@ namespace App.LogViewer
                     bool fileOpened = false;
                     try
                     {
-                        System.IO.Stream stream = System.IO.File.Open(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                        fileOpened = true;
-                        XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
-                        HyperVBackupInformation loadedInfo = (HyperVBackupInformation)serializer.Deserialize(XmlReader.Create(stream));
-                        stream.Close();
+                        HyperVBackupInformation loadedInfo;
+                        using (System.IO.Stream stream = System.IO.File.Open(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                        {
+                            fileOpened = true;
+                            XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
+                            loadedInfo = (HyperVBackupInformation)serializer.Deserialize(XmlReader.Create(stream));
+                            stream.Close();
+                        }
                         if (!HasPlainPathSegments(loadedInfo))
                         {
                             throw new System.IO.InvalidDataException("Backup information contains an invalid file or folder name");
