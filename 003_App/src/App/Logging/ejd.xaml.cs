@@ -21,14 +21,14 @@ namespace App.Logging
     public sealed partial class ReportWindow : Window 
     {
         /// <summary>
-        /// The change handler is attached to the shared collection and never detached, so it runs
-        /// for every change made anywhere to Logger.reportList.
+        /// The change handler is attached to the shared collection until the window closes, so it
+        /// runs for every change made anywhere to Logger.reportList while the window is open.
         /// </summary>
         public ReportWindow()
         {
             InitializeComponent();
             reportListView.ItemsSource = Logger.reportList;
-            ((ObservableCollection<singleReport>)Logger.reportList).CollectionChanged += delegate(Object sender, NotifyCollectionChangedEventArgs e)
+            NotifyCollectionChangedEventHandler handler = delegate(Object sender, NotifyCollectionChangedEventArgs e)
             {
                 try
                 {
@@ -59,6 +59,11 @@ namespace App.Logging
                 }
 
                 
+            };
+            ((ObservableCollection<singleReport>)Logger.reportList).CollectionChanged += handler;
+            this.Closed += delegate
+            {
+                ((ObservableCollection<singleReport>)Logger.reportList).CollectionChanged -= handler;
             };
 
         }
