@@ -176,6 +176,7 @@ namespace App.RemoteDisks
                 {
                     // CancelAsync only raises a flag that BwCredentialTestDoWork never checks, so
                     // a busy worker is aborted outright.
+                    _bwCredentialTestUid = Guid.NewGuid();
                     _bwCredentialTest.CancelAsync();
                     if (_bwCredentialTest.IsBusy)
                     {
@@ -221,6 +222,7 @@ namespace App.RemoteDisks
                 return;
             }
 
+            var requestId = Guid.NewGuid();
             _bwCredentialTest = new AbortableBackgroundWorker();
             _bwCredentialTest.WorkerSupportsCancellation = true;
             _bwCredentialTest.DoWork += BwCredentialTestDoWork;
@@ -228,6 +230,11 @@ namespace App.RemoteDisks
             // are dropped.
             _bwCredentialTest.RunWorkerCompleted += (send, e1) =>
             {
+                if (requestId != _bwCredentialTestUid)
+                {
+                    return;
+                }
+
                 try
                 {
                     // Any failure in the cast or the message is swallowed, so the button state
@@ -253,6 +260,10 @@ namespace App.RemoteDisks
                 }
                 catch
                 {
+                    if (e1.Error != null)
+                    {
+                        MessageBox.Show(Translator.GetTrad(misc.STR_cant_connect) + misc.txt_two_point_space + e1.Error.Message, Translator.GetTrad(misc.STR_cant_connect), MessageBoxButton.OK, MessageBoxImage.Hand);
+                    }
                 }
 
                 _isTesting = false;
@@ -260,7 +271,7 @@ namespace App.RemoteDisks
             };
             // The new id must be stored before the worker starts, so that the completion check
             // compares against this run.
-            _bwCredentialTestUid = Guid.NewGuid();
+            _bwCredentialTestUid = requestId;
             _bwCredentialTest.RunWorkerAsync(new ConnectRequest(host, GetDomain(), GetUserName(), GetPassword(), _bwCredentialTestUid));
             _isTesting = true;
             ButtonAttach.Content = misc.txt_space + Translator.GetTrad(misc.STR_stop) + misc.txt_space;
