@@ -236,6 +236,7 @@ namespace App.RemoteDisks {
 								if (GetPort() == 0) {
 									throw ex;
 								}
+								client = remoteManager.cye(hostName, GetPort().ToString(), instanceContext, 1);
 							}
 							catch (Exception fallbackEx) {
 								Console.WriteLine(StringLookup.vrc(1400702348) + Translator.GetTrad(StringLookup.vrc(1400701678)) + StringLookup.vrc(1400733864) + hostName);
@@ -321,6 +322,7 @@ namespace App.RemoteDisks {
 						if (connectError != null && connectError.num != 1219) {
 							Logger.error(StringLookup.vrc(1400708435) + connectError.num.ToString() + StringLookup.vrc(1400708249) + connectError.message, ServiceEvent.Error, string.Empty);
 							Console.WriteLine(StringLookup.vrc(1400702348) + Translator.GetTrad(StringLookup.vrc(1400708267)) + StringLookup.vrc(1400703824) + connectError.message + StringLookup.vrc(1400695418) + connectError.num + StringLookup.vrc(1400694155));
+							isRunning = false;
 							return;
 						}
 
@@ -1037,6 +1039,7 @@ namespace App.RemoteDisks {
 				uid = Logger.getUniqueID(StringLookup.vrc(1400707827));
 				backup.UID = uid;
 
+				Logger.StatusEvent -= HandleLogEvent;
 				Logger.StatusEvent += HandleLogEvent;
 
 				fileNumber = 0;
@@ -1156,6 +1159,7 @@ namespace App.RemoteDisks {
 
 		private void RunRemoteBackup(bool withGui) {
 			errors = new StringBuilder();
+			backupHostName = GetHostName();
 
 			string token = string.Empty;
 			uniqueClientId = client.GenerateString();
@@ -1229,6 +1233,7 @@ namespace App.RemoteDisks {
 				isoVms[indexVM] = cleanVm;
 				indexVM++;
 			}
+			Array.Resize(ref isoVms, indexVM);
 
 			// None of the selected machines had a logical drive, so nothing is sent to the
 			// service.
@@ -1286,6 +1291,14 @@ namespace App.RemoteDisks {
 				catch (Exception e) {
 					backupIsRunning = false;
 					Console.WriteLine(StringLookup.vrc(1400702348) + e.Message);
+				}
+				try {
+					client.Close();
+				}
+				catch {
+				}
+				lock (syncLock) {
+					heartbeatRunning = false;
 				}
 				return;
 			}
@@ -1367,6 +1380,11 @@ namespace App.RemoteDisks {
 				Console.WriteLine(StringLookup.vrc(1400702348) + Translator.GetTrad(StringLookup.vrc(1400706363)));
 				try {
 					client.Close();
+				}
+				catch {
+				}
+				try {
+					streamClient.Close();
 				}
 				catch {
 				}
@@ -1593,7 +1611,7 @@ namespace App.RemoteDisks {
 							mayProcessError = true;
 							currentSingleInfo.success = false;
 							errors.AppendLine(exx.Message);
-							throw;
+							break;
 						}
 					}
 					finally {
@@ -1642,6 +1660,12 @@ namespace App.RemoteDisks {
 
 			try {
 				client.Close();
+			}
+			catch {
+			}
+
+			try {
+				streamClient.Close();
 			}
 			catch {
 			}
@@ -1930,6 +1954,7 @@ namespace App.RemoteDisks {
 					ProcessCommandFiles();
 				}
 			}
+			watcher.Dispose();
 		}
 
 		private static void OnCommandFileCreated(object sender, FileSystemEventArgs e) {
@@ -2105,7 +2130,9 @@ namespace App.RemoteDisks {
 							Console.WriteLine(StringLookup.vrc(1400701779) + Translator.GetTrad(e.ErrorText));
 						}
 						else {
-							statusLabel.Content = Translator.GetTrad(e.ErrorText);
+							statusLabel.Dispatcher.BeginInvoke(new Action(() => {
+								statusLabel.Content = Translator.GetTrad(e.ErrorText);
+							}));
 						}
 						break;
 					case ServiceEvent.SetProgress:
@@ -2113,7 +2140,9 @@ namespace App.RemoteDisks {
 							Console.WriteLine(StringLookup.vrc(1400705491) + fileNumber.ToString() + StringLookup.vrc(1400707642) + totalFileSize.ToString() + StringLookup.vrc(1400707642) + lastFileDone + StringLookup.vrc(1400707642) + e.Progress.ToString());
 						}
 						else {
-							backupProgressBar.Value = (double)e.Progress;
+							backupProgressBar.Dispatcher.BeginInvoke(new Action(() => {
+								backupProgressBar.Value = (double)e.Progress;
+							}));
 						}
 						break;
 					case ServiceEvent.CancelTransfer:
