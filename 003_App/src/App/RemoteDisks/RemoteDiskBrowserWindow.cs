@@ -198,6 +198,8 @@ namespace App.RemoteDisks
                 }
                 catch (Exception e)
                 {
+                    if (serviceClient != null) serviceClient.Abort();
+
                     EnableInputs();
                     
                     CommonLogic.Components.Logger.error("Connection Error: " + e.Message, CommonLogic.Const.ServiceEvent.Service_Information);
@@ -410,9 +412,9 @@ namespace App.RemoteDisks
 
         private bool IsValidPath(string path)
         {
-            // The pattern has no anchors, so it matches "X:\" anywhere in the text, and only for
-            // uppercase letters. "data C:\x" passes, while "c:\x" does not.
-            if (Regex.IsMatch(path, @"[A-Z]:\\{1}"))
+            // The pattern is anchored, so the text must start with a drive root such as "X:\",
+            // in either letter case. "c:\x" passes, while "data C:\x" does not.
+            if (Regex.IsMatch(path, @"^[A-Za-z]:\\"))
             {
                 return true;
             }
@@ -441,6 +443,7 @@ namespace App.RemoteDisks
             }
 
             if (e.Key != Key.Return) return;
+            if ((connectThread != null) && connectThread.IsAlive) return;
             Connect();
         }
 
