@@ -340,6 +340,7 @@ namespace App.Reporting
       award.Filter = StringTable.afot(1499645047);
       award.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
       award.IncludeSubdirectories = false;
+      currentTransfer = new transferDetails();
       award.EnableRaisingEvents = true;
       award.Created += new FileSystemEventHandler(OnCommandFileCreated);
       Thread theTh = new Thread(ReportProgress);
@@ -377,7 +378,13 @@ namespace App.Reporting
           cloudService.consoleError = string.Empty;
           lfile = new FileDetails();
           lfile.loadFlag = false;
-          currentTransfer = new transferDetails();
+          lock (pauseLock)
+          {
+            bool pendingPause = currentTransfer.pause;
+            currentTransfer = new transferDetails();
+            currentTransfer.pause = pendingPause;
+          }
+
           lfile.getFileInfoError = string.Empty;
           bool loadResult = lfile.getLocalFileInfo(nextEl);
           if (loadResult == true)
@@ -745,6 +752,10 @@ namespace App.Reporting
         Console.WriteLine(StringTable.afot(1499645854));
         currentTransfer.aborted = true;
         keepRunning = false;
+        if (currentTransfer.pause)
+        {
+          currentTransfer.pauseSemaphore.Release();
+        }
       }
 
       if (pause)
