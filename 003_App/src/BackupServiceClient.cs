@@ -233,6 +233,10 @@ public sealed class BackupServiceClient
         }
         catch
         {
+            if (uraniumServiceClientClient != null)
+            {
+                uraniumServiceClientClient.Abort();
+            }
             this.serviceConnected = false;
             return null;
         }
@@ -277,6 +281,10 @@ public sealed class BackupServiceClient
         }
         try
         {
+            if (this.servicePort == "devug")
+            {
+                throw new Exception();
+            }
             try
             {
                 Convert.ToInt32(this.servicePort);
@@ -293,10 +301,6 @@ public sealed class BackupServiceClient
                     MessageBox.Show(this.servicePort, CommonLogic.Components.Translator.GetTrad("UraniumErrorHeader"), MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
                 return null;
-            }
-            if (this.servicePort == "devug")
-            {
-                throw new Exception();
             }
             this.statusHandler(null, new BackupServiceClient.StatusMessageEventArgs(CommonLogic.Components.Translator.GetTrad("RemoteConnectionAlreadyInstalledService") + "\n" + host + ":" + this.servicePort));
             CommonLogic.Components.Logger.message("Tryingtoconnect" + host + ":" + this.servicePort, CommonLogic.Const.ServiceEvent.System, string.Empty);
@@ -372,6 +376,7 @@ public sealed class BackupServiceClient
         }
         catch (Exception ex)
         {
+            this.serviceConnected = false;
             if (ex.InnerException == null)
             {
                 CommonLogic.Components.Logger.message("ConnectionError" + host + ":" + this.servicePort + " - Error : " + ex.Message, CommonLogic.Const.ServiceEvent.System, string.Empty);
@@ -450,6 +455,13 @@ public sealed class BackupServiceClient
             }
             catch (Exception ex3)
             {
+                try
+                {
+                    NativeFileExtractor.CleanupNativeFiles();
+                }
+                catch
+                {
+                }
                 if (this.UseConsole)
                 {
                     Console.WriteLine(serviceHelper.DisplayInstallError(ex3.Message));
@@ -536,27 +548,31 @@ public sealed class BackupServiceClient
                             foundPort,
                             "/UraniumService"
                         }));
-                        uraniumServiceClientClient = new Virtualization.HyperV.UraniumServiceClientClient(instanceContext, binding3, remoteAddress3);
-                        uraniumServiceClientClient.Endpoint.Address = new EndpointAddress(new Uri(string.Concat(new string[]
-                        {
-                            "net.tcp://",
-                            host,
-                            ":",
-                            foundPort,
-                            "/UraniumService"
-                        })), new AddressHeader[0]);
-                        uraniumServiceClientClient.Endpoint.ListenUriMode = System.ServiceModel.Description.ListenUriMode.Unique;
-                        uraniumServiceClientClient.Endpoint.Name = "Endpoint";
                         while (num > 0)
                         {
                             try
                             {
+                                uraniumServiceClientClient = new Virtualization.HyperV.UraniumServiceClientClient(instanceContext, binding3, remoteAddress3);
+                                uraniumServiceClientClient.Endpoint.Address = new EndpointAddress(new Uri(string.Concat(new string[]
+                                {
+                                    "net.tcp://",
+                                    host,
+                                    ":",
+                                    foundPort,
+                                    "/UraniumService"
+                                })), new AddressHeader[0]);
+                                uraniumServiceClientClient.Endpoint.ListenUriMode = System.ServiceModel.Description.ListenUriMode.Unique;
+                                uraniumServiceClientClient.Endpoint.Name = "Endpoint";
                                 uraniumServiceClientClient.Open();
                                 this.serviceConnected = true;
                                 num = 0;
                             }
                             catch (Exception ex4)
                             {
+                                if (uraniumServiceClientClient != null)
+                                {
+                                    uraniumServiceClientClient.Abort();
+                                }
                                 num--;
                                 if (num < 1)
                                 {
