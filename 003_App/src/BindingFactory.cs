@@ -139,6 +139,13 @@ internal sealed class BindingFactory
         }
 
         var descriptor = root.rhv();
+
+        if (descriptor == null)
+        {
+            throw new ParseException(
+                ErrorMessages.xmc());
+        }
+
         return bpv.tok(descriptor);
     }
 }
