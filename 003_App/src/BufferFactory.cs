@@ -9,9 +9,10 @@ internal static class BufferFactory
 
     private static cim TryCreateNativeBuffer()
     {
+        m buffer = null;
         try
         {
-            m buffer = new m();
+            buffer = new m();
             if (!PassesSelfTest(buffer))
             {
                 buffer.Dispose();
@@ -22,6 +23,11 @@ internal static class BufferFactory
         }
         catch (Exception ex) when (!IsCriticalException(ex))
         {
+            if (buffer != null)
+            {
+                buffer.Dispose();
+            }
+
             return null;
         }
     }
