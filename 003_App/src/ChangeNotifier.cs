@@ -65,9 +65,10 @@ internal abstract class ChangeNotifier : asp
         {
             return ;
         }
-        if (changed != null)
+        EventHandler handler = changed;
+        if (handler != null)
         {
-            changed(this, EventArgs.Empty);
+            handler(this, EventArgs.Empty);
         }
     }
     
