@@ -14,8 +14,9 @@ internal static class ComInstanceHolder
             {
                 if (ComInstanceHolder.instance == null)
                 {
-                    ComInstanceHolder.instance = (btp)new cjc();
-                    ComInstanceHolder.instance.HrInit();
+                    btp created = (btp)new cjc();
+                    created.HrInit();
+                    ComInstanceHolder.instance = created;
                 }
             }
         }
