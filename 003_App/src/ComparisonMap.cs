@@ -49,6 +49,11 @@ internal abstract class ComparisonMap<TKey, TValue>
     
     public override ComparisonMap<TKey, TValue> Insert( TKey key, TValue value )
     {
+      if( root == null )
+      {
+        return new ComparisonMap<TKey, TValue>.SingleEntryMap( comparer, key, value );
+      }
+      
       if( root.Size > 10 )
       {
         return new ComparisonMap<TKey, TValue>.HashedMap( comparer, root, key, value );
