@@ -1370,7 +1370,7 @@ namespace Converters
                 {
                     // Up to three attempts. Each failure closes the client, waits a second and
                     // reconnects with the stored host and port. The third failure is rethrown to
-                    // the outer catch, which logs it and shows a message box.
+                    // the outer catch, which logs it and, in the window, shows a message box.
                     int retries = 3;
                     bool loaded = false;
                     Virtualization.HyperV.SerializableVirtualMachine[] remoteVms = null;
@@ -1509,7 +1509,10 @@ namespace Converters
                 catch (Exception ex)
                 {
                     Logger.error(Translator.GetTrad(at.ecz(690703364)) + at.ecz(690693969) + ex.Message, ServiceEvent.General, string.Empty);
-                    MessageBox.Show(at.ecz(690703431) + ex.Message);
+                    if (interactive)
+                    {
+                        MessageBox.Show(at.ecz(690703431) + ex.Message);
+                    }
                 }
             }
 
@@ -1550,7 +1553,7 @@ namespace Converters
                     }
                 }
                 IniFile iniFile = new IniFile(this.backupSetPath);
-                string selectedItems = iniFile.IniReadLongValue(at.ecz(690701770) + this.GetHostName(), at.ecz(690701315));
+                string selectedItems = iniFile.IniReadLongValue(at.ecz(690701770) + (this.remoteMode ? this.GetHostName() : at.ecz(690693792)), at.ecz(690701315));
 
                 foreach (string selectedItem in selectedItems.Split(new char[]
                 {
@@ -1641,11 +1644,10 @@ namespace Converters
                     {
                         this.copyOnlyRadio.Dispatcher.Invoke(new Action(delegate
                         {
-                            // Checking copyOnlyRadio selects Incremental. fullBackupRadio is never
-                            // read, so Copy is used whenever copyOnlyRadio is not checked.
-                            if (this.copyOnlyRadio.IsChecked != null)
+                            // Checking fullBackupRadio selects Incremental; otherwise Copy is kept.
+                            if (this.fullBackupRadio.IsChecked != null)
                             {
-                                if ((bool)this.copyOnlyRadio.IsChecked)
+                                if ((bool)this.fullBackupRadio.IsChecked)
                                 {
                                     Logger.alert(at.ecz(690701622), ServiceEvent.General, string.Empty);
                                     vssBackupType = VssBackupType.Incremental;
@@ -1682,6 +1684,7 @@ namespace Converters
                     // HandleStatus. It is released again once the engine returns.
                     HyperVBackupWindow.uniqueId = Logger.getUniqueID(at.ecz(690703522));
                     HyperVBackupWindow.backupVss.UID = HyperVBackupWindow.uniqueId;
+                    Logger.StatusEvent -= this.Logger_StatusEvent;
                     Logger.StatusEvent += this.Logger_StatusEvent;
                     // Console totals start from zero for each local run.
                     this.fileCount = 0;
@@ -1797,6 +1800,12 @@ namespace Converters
 
             // From here on the backup is remote.
             this.errorLog = new StringBuilder();
+            // Reconnects below use the connected host and this window's callback context.
+            this.backupHostName = this.GetHostName();
+            if (this.instanceContext == null)
+            {
+                this.instanceContext = new InstanceContext(this);
+            }
             string token = string.Empty;
             // Token handshake: the service's generated string and the seed bytes are combined by
             // CallServiceForToken, sent to GetToken, and the answer is decoded. The result is
@@ -1823,10 +1832,18 @@ namespace Converters
             this.heartbeatThread.SetApartmentState(ApartmentState.STA);
             this.heartbeatThread.IsBackground = true;
             this.heartbeatThread.Start();
-            // Two token values are treated as a refusal and end the run with an exception.
+            // Two token values are treated as a refusal and end the run: the heartbeat is stopped,
+            // and outside the window an exception is thrown.
             if (token == at.ecz(690704159) || token == at.ecz(690722328))
             {
                 Logger.message(at.ecz(690704131) + token, ServiceEvent.General, string.Empty);
+                this.StopHeartbeat();
+                if (interactive)
+                {
+                    Logger.error(Translator.GetTrad(at.ecz(690704167)), ServiceEvent.General, string.Empty);
+                    this.startBackupButton.Dispatcher.Invoke(new Action(this.EnableStartButton), new object[0]);
+                    return;
+                }
                 throw new Exception(Translator.GetTrad(at.ecz(690704167)));
             }
 
@@ -1951,10 +1968,12 @@ namespace Converters
                 }
             }
 
-            // No checked machine with a disk: print the notice and close the client.
+            // No checked machine with a disk: print the notice, stop the heartbeat and close the
+            // client.
             if (vmCount == 0)
             {
                 Console.WriteLine(at.ecz(690704198));
+                this.StopHeartbeat();
 
                 try
                 {
@@ -1977,6 +1996,7 @@ namespace Converters
             {
                 Logger.error(at.ecz(690704248) + ex.Message, ServiceEvent.General, string.Empty);
                 Console.WriteLine(at.ecz(690693840) + Translator.GetTrad(at.ecz(690704167)) + at.ecz(690693969) + ex.Message);
+                this.StopHeartbeat();
 
                 try
                 {
@@ -2005,8 +2025,8 @@ namespace Converters
             if (serviceRemotePathReachability == ServiceRemotePathReachability.ReachableWrite)
             {
                 HyperVBackupWindow.currentBackupType = BackupMethod.vss;
-                // Set to the array length; each VmCompleted event takes one off.
-                HyperVBackupWindow.remainingVms = selectedVms.Count<Virtualization.HyperV.VirtualMachine>();
+                // Set to the number of filled slots; each VmCompleted event takes one off.
+                HyperVBackupWindow.remainingVms = vmCount;
                 HyperVBackupWindow.serviceClient.StartLocalBackup(token, HyperVBackupWindow.uniqueId, this.backupsToKeep);
                 HyperVBackupWindow.remoteBackupRunning = true;
                 try
@@ -2022,6 +2042,7 @@ namespace Converters
                     HyperVBackupWindow.remoteBackupRunning = false;
                     Console.WriteLine(at.ecz(690693840) + ex.Message);
                 }
+                this.StopHeartbeat();
                 return;
             }
 
@@ -2278,6 +2299,12 @@ namespace Converters
                             {
                                 try
                                 {
+                                    // A negative count means the stream still has to be resumed.
+                                    if (read < 0)
+                                    {
+                                        throw new IOException();
+                                    }
+
                                     while (read > 0)
                                     {
                                         output.Write(buffer, 0, read);
@@ -2321,6 +2348,14 @@ namespace Converters
 
                                     Logger.message(at.ecz(690704019) + retries.ToString() + at.ecz(690588139), ServiceEvent.General, string.Empty);
 
+                                    // The last chunk is fetched again, so received goes back to
+                                    // its start.
+                                    if (read > 0)
+                                    {
+                                        received -= read;
+                                    }
+                                    read = -1;
+
                                     // Before resuming, the control client is pinged. If that
                                     // fails, it is rebuilt and resubscribed, with a two-second
                                     // wait if even that fails.
@@ -2344,17 +2379,21 @@ namespace Converters
 
                                     try
                                     {
-                                        // Asks the service to continue this file from the byte
-                                        // offset already received, and wraps the new stream for
-                                        // progress.
+                                        // Rewinds the file to the byte offset in received, asks
+                                        // the service to continue this file from there, wraps the
+                                        // new stream for progress and reads its first chunk.
+                                        output.Position = received;
                                         serviceFileStreamClient.ResumeFile(this.backupGuid, token, fileId, received, out remoteStream);
                                         progressStream = new ProgressStream(remoteStream);
                                         progressStream.setMsToWait(5000L);
                                         progressStream.ProgressChanged += this.ProgressStream_ProgressChanged;
+                                        read = progressStream.Read(buffer, 0, buffer.Length);
+                                        received += read;
                                         Logger.message(at.ecz(690704096), ServiceEvent.General, string.Empty);
                                     }
                                     catch
                                     {
+                                        read = -1;
                                         Thread.Sleep(2000);
                                     }
                                 }
@@ -3094,7 +3133,10 @@ namespace Converters
                             }
                             else
                             {
-                                this.statusLabel.Content = Translator.GetTrad(a.ErrorText);
+                                this.statusLabel.Dispatcher.BeginInvoke(new Action(delegate
+                                {
+                                    this.statusLabel.Content = Translator.GetTrad(a.ErrorText);
+                                }), new object[0]);
                             }
 
                             break;
@@ -3109,7 +3151,10 @@ namespace Converters
                             }
                             else
                             {
-                                this.backupProgressBar.Value = a.Progress;
+                                this.backupProgressBar.Dispatcher.BeginInvoke(new Action(delegate
+                                {
+                                    this.backupProgressBar.Value = a.Progress;
+                                }), new object[0]);
                             }
                             break;
                         }
@@ -3124,9 +3169,9 @@ namespace Converters
                         {
                             MessageBox.Show(at.ecz(690705228) + Translator.GetTrad(a.ErrorText));
                         }
-                        // The conditional binds before +, so in console mode only the first fixed
-                        // text is logged, and the error text is added only in window mode.
-                        Logger.error(this.consoleMode ? at.ecz(690705255) : at.ecz(690705266) + Translator.GetTrad(a.ErrorText), ServiceEvent.General, string.Empty);
+                        // The fixed text depends on the mode, and the error text follows it in
+                        // both.
+                        Logger.error((this.consoleMode ? at.ecz(690705255) : at.ecz(690705266)) + Translator.GetTrad(a.ErrorText), ServiceEvent.General, string.Empty);
                         break;
                     case ServiceEvent.FileCompleted:
                         {
@@ -3815,7 +3860,7 @@ namespace Converters
             if (e.DataObject.GetDataPresent(typeof(string)))
             {
                 string pastedText = (string)e.DataObject.GetData(typeof(string));
-                if (!HyperVBackupWindow.IsRejectedPortText(pastedText))
+                if (HyperVBackupWindow.IsRejectedPortText(pastedText))
                 {
                     e.CancelCommand();
                 }
@@ -4214,6 +4259,18 @@ namespace Converters
         private void ReenableStartButton()
         {
             this.startBackupButton.IsEnabled = true;
+        }
+
+        /// <summary>
+        /// Clears heartbeatActive under heartbeatLock, so HeartbeatLoop ends after its current
+        /// sleep.
+        /// </summary>
+        private void StopHeartbeat()
+        {
+            lock (this.heartbeatLock)
+            {
+                this.heartbeatActive = false;
+            }
         }
 
         /// <summary>
