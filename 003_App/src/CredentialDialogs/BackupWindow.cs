@@ -1147,6 +1147,7 @@ namespace CredentialDialogs
                     }
                     uniqueId = Logger.getUniqueID(StringDecoder.nzz(-1487141342));
                     vssBackup.UID = uniqueId;
+                    Logger.StatusEvent -= OnLoggerStatus;
                     Logger.StatusEvent += OnLoggerStatus;
                     processedVmCount = 0;
                     totalSize = 0;
@@ -1242,6 +1243,10 @@ namespace CredentialDialogs
                 if (token == StringDecoder.nzz(-1487140473) || token == StringDecoder.nzz(-1487140469))
                 {
                     Logger.message(StringDecoder.nzz(-1487140417) + token, ServiceEvent.NullEvent, string.Empty);
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     throw new Exception(Translator.GetTrad(StringDecoder.nzz(-1487140397)));
                 }
                 int selectedCount = 0;
@@ -1347,6 +1352,10 @@ namespace CredentialDialogs
                 }
                 if (selectedCount == 0)
                 {
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     Console.WriteLine(StringDecoder.nzz(-1487140366));
                     try
                     {
@@ -1363,6 +1372,10 @@ namespace CredentialDialogs
                 catch (Exception ex)
                 {
                     Logger.error(StringDecoder.nzz(-1487140588) + ex.Message, ServiceEvent.NullEvent, string.Empty);
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     Console.WriteLine(StringDecoder.nzz(-1487136368) + Translator.GetTrad(StringDecoder.nzz(-1487140397)) + StringDecoder.nzz(-1487136948) + ex.Message);
                     try
                     {
@@ -1408,6 +1421,10 @@ namespace CredentialDialogs
                         waitingForRemoteBackup = false;
                         Console.WriteLine(StringDecoder.nzz(-1487136368) + ex.Message);
                     }
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     return;
                 }
                 currentBackupType = BackupMethod.streamed;
@@ -1439,6 +1456,10 @@ namespace CredentialDialogs
                 SingleVMFileInfo[] fileInfos = serviceClient.GetFileList(token, backupGuid);
                 if (fileInfos == null || fileInfos.Length == 0)
                 {
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     try
                     {
                         serviceClient.Close();
@@ -1458,7 +1479,7 @@ namespace CredentialDialogs
                 }
                 catch
                 { }
-                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), instanceContext, 1);
+                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
                 serviceClient.Subscribe(uniqueId);
                 ServiceFileStreamClient streamClient = serviceManager.npp(GetHostKey(), GetServicePort());
                 List<SingleVMFileInfo> files = fileInfos.OfType<SingleVMFileInfo>().ToList();
@@ -2235,7 +2256,7 @@ namespace CredentialDialogs
                         }
                         else
                         {
-                            backupStatusLabel.Content = Translator.GetTrad(a.ErrorText);
+                            backupStatusLabel.Dispatcher.Invoke(new Action(() => backupStatusLabel.Content = Translator.GetTrad(a.ErrorText)));
                         }
                         break;
                     case ServiceEvent.AdvancedHyperVBackupProgressMessage:
@@ -2245,7 +2266,7 @@ namespace CredentialDialogs
                         }
                         else
                         {
-                            backupProgressBar.Value = a.Progress;
+                            backupProgressBar.Dispatcher.Invoke(new Action(() => backupProgressBar.Value = a.Progress));
                         }
                         break;
                     case ServiceEvent.AdvancedHyperVBackupErrorMessage:
@@ -2776,7 +2797,7 @@ namespace CredentialDialogs
             if (e.DataObject.GetDataPresent(typeof(string)))
             {
                 string text = (string)e.DataObject.GetData(typeof(string));
-                if (IsBlockedPortInput(text) == false)
+                if (IsBlockedPortInput(text))
                 {
                     e.CancelCommand();
                 }
