@@ -277,6 +277,14 @@ namespace CredentialDialogs
             }
             catch
             {
+                if (e.Error != null)
+                {
+                    if (sender != testWorker)
+                    {
+                        return;
+                    }
+                    MessageBox.Show(Translator.GetTrad(StringDecoder.nzz(-1487140242)) + StringDecoder.nzz(-1487136948) + e.Error.Message, Translator.GetTrad(StringDecoder.nzz(-1487140242)), System.Windows.MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
             }
             isTesting = false;
             TestButton.Content = (StringDecoder.nzz(-1487038866) + Translator.GetTrad(StringDecoder.nzz(-1486887658)) + StringDecoder.nzz(-1487038866));
@@ -404,6 +412,10 @@ namespace CredentialDialogs
                     {
                         SetUserName(UserNameBox.Text);
                     }
+                }
+                else
+                {
+                    SetUserName(UserNameBox.Text);
                 }
                 SetDomain(DomainBox.Text);
                 SetPassword(PasswordInput.Password);
