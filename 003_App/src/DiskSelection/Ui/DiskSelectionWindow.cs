@@ -190,6 +190,14 @@ namespace DiskSelection.Ui
                     EnableInputs();
                     Logger.error("DiskSelectionWindow::doIt error :"+ex.Message);
                 }
+                finally
+                {
+                    try
+                    {
+                        serviceClient.Close();
+                    }
+                    catch { }
+                }
 
                 HideProgress();
 
@@ -311,7 +319,7 @@ namespace DiskSelection.Ui
             if (listDevices.SelectedItem == null)
                 return;
 
-            if(isValidUriIP(SelectedPathTextBox.Text))
+            if(SelectedPathTextBox.Text.Length >= 3 && isValidUriIP(SelectedPathTextBox.Text))
             {
                 SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).sgh() + SelectedPathTextBox.Text.Substring(3);
             }
@@ -323,7 +331,7 @@ namespace DiskSelection.Ui
 
         private void SelectedPathTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (listDevices.SelectedItem != null &&  isValidUriIP(SelectedPathTextBox.Text))
+            if (listDevices.SelectedItem != null && SelectedPathTextBox.Text.Length >= 3 && isValidUriIP(SelectedPathTextBox.Text))
             {
                 SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).sgh() + SelectedPathTextBox.Text.Substring(3);
             }
@@ -331,7 +339,7 @@ namespace DiskSelection.Ui
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            if (isValidUriIP(SelectedPathTextBox.Text))
+            if (isValidUriIP(SelectedPathTextBox.Text) || System.Text.RegularExpressions.Regex.IsMatch(SelectedPathTextBox.Text, @"^[A-Za-z]:\\"))
             {
                 SelectedPath = SelectedPathTextBox.Text;
             }
