@@ -56,9 +56,11 @@ namespace DiskSelection.Ui
             try
             {
                 progressBar.Dispatcher.Invoke(new Action(ResetProgress), new object[0]);
+                _serviceData = new MemoryStream();
+                WebClient webClient = null;
                 try
                 {
-                    WebClient webClient = new WebClient();
+                    webClient = new WebClient();
                     string text3 = webClient.DownloadString("https://updates.example/checksum/UraniumService_" + ServiceVersion.GetSmallServiceVersion() + ".txt");
                     text3 = PelvavioCryptoUtils.AES128_Decrypt(text3, KeyCollector.RequestKey(KeyCollector.KeyType.PELVAVIO_KEY));
                     string[] array = text3.Split(new char[]
@@ -109,6 +111,13 @@ namespace DiskSelection.Ui
                 {
                     _serviceData = new MemoryStream(ServiceInstallerLogic.Properties.Resources.Uranium_Remote_Service);
                     _totalSize = ServiceInstallerLogic.Properties.Resources.Uranium_Remote_Service.Length;
+                }
+                finally
+                {
+                    if (webClient != null)
+                    {
+                        webClient.Dispose();
+                    }
                 }
                 progressBar.Dispatcher.Invoke(new Action(delegate()
                 {
@@ -195,11 +204,18 @@ namespace DiskSelection.Ui
                 {
                     statusText.Text = Translator.GetTrad("25c87056f29d5878");
                 }), new object[0]);
+                ServiceController serviceController = null;
                 try
                 {
-                    ServiceController serviceController = new ServiceController("UpdateHostService", text);
+                    serviceController = new ServiceController("UpdateHostService", text);
                     serviceController.Start();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                    try
+                    {
+                        serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                    }
                     if (serviceController.Status != ServiceControllerStatus.Running)
                     {
                         try
@@ -216,6 +232,13 @@ namespace DiskSelection.Ui
                 {
                     Logger.alert("Can't restart the service after update - Error : " + ex2.Message, ServiceEvent.None, string.Empty);
                     Thread.Sleep(10000);
+                }
+                finally
+                {
+                    if (serviceController != null)
+                    {
+                        serviceController.Dispose();
+                    }
                 }
                 progressBar.Dispatcher.Invoke(new Action(delegate()
                 {
