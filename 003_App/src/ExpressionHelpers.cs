@@ -155,7 +155,7 @@ using System.Linq;
                 }
                 if (firstType != null)
                 {
-                    if (NameFormatter.rjo(node.__n18d25ca6e28286cfbe3b96d6().__nfc5ca7854d9355f8c675ef84()) == NameFormatter.rjo(firstType))
+                    if (node.__n18d25ca6e28286cfbe3b96d6() != null && NameFormatter.rjo(node.__n18d25ca6e28286cfbe3b96d6().__nfc5ca7854d9355f8c675ef84()) == NameFormatter.rjo(firstType))
                     {
                         continue;
                     }
