@@ -16,6 +16,7 @@ namespace HyperVRestore
             InitializeComponent();
             ReportList.ItemsSource = Logger.reportList;
             Logger.reportList.CollectionChanged += OnReportsChanged;
+            Closed += (s, e) => Logger.reportList.CollectionChanged -= OnReportsChanged;
         }
 
         public bool AdvancedLog
@@ -26,7 +27,7 @@ namespace HyperVRestore
             }
             set
             {
-                Logger.advancedLog = !AdvancedLog;
+                Logger.advancedLog = value;
             }
         }
 
