@@ -181,8 +181,10 @@ namespace HyperVRestore
         {
             if (id == this.remoteUniqueID)
             {
-                DoHandle(new Logger.StatusEventArgs(serviceEvent, progress, id, text));
-                this.mainUIThread.Post(delegate { }, this.remoteUniqueID);
+                this.mainUIThread.Post(delegate
+                {
+                    DoHandle(new Logger.StatusEventArgs(serviceEvent, progress, id, text));
+                }, this.remoteUniqueID);
             }
         }
         #endregion
@@ -268,7 +270,7 @@ namespace HyperVRestore
                 // Open document
                 var fileName = dlg.FileNames;
                 string filePath = fileName[0];
-                System.IO.Stream stream;
+                System.IO.Stream stream = null;
                 try
                 {
                     stream= System.IO.File.Open(filePath, FileMode.Open);
@@ -283,6 +285,8 @@ namespace HyperVRestore
                 }
                 catch (Exception ex)
                 {
+                    if (stream != null)
+                        stream.Close();
                     Logger.alert("No se ha podido abrir el fichero XML de la copia seleccionada. El fichero, o bien está corrupto, o está en uso por otro programa. Detalles: " + ex.Message, LogEvent);
                     System.Windows.MessageBox.Show(CommonLogic.Components.Translator.GetTrad("#0000012"));
                     return;
@@ -328,7 +332,7 @@ namespace HyperVRestore
                     {
                         foreach (SelectableDrive drive in loadedVMs)
                         {
-                            if (elem.driveType == drive.filePath)
+                            if (elem.fileName == drive.fileName && elem.destPath == drive.filePath)
                             {
                                 if (drive.selectedForBackup)
                                     break;
@@ -757,9 +761,18 @@ namespace HyperVRestore
                     {
                         Logger.message("Copying file " + elem.fileName, LogEvent);
                         ProgressStream input = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read));
-                        if (File.Exists(destFile))
-                            File.Delete(destFile);
-                        FileStream output = File.Create(destFile);
+                        FileStream output = null;
+                        try
+                        {
+                            if (File.Exists(destFile))
+                                File.Delete(destFile);
+                            output = File.Create(destFile);
+                        }
+                        catch
+                        {
+                            input.Close();
+                            throw;
+                        }
                         try
                         {
                             input.setMsToWait(1000);
@@ -945,7 +958,12 @@ namespace HyperVRestore
 
             if (firstToken == ServiceLogic.Variables.getDenyToken() || firstToken == ServiceLogic.Variables.getInvalidToken())
             {
-                throw new Exception(CommonLogic.Components.Translator.GetTrad("#0000057"));
+                Logger.error(CommonLogic.Components.Translator.GetTrad("#0000057"), LogEvent);
+                System.Windows.MessageBox.Show(CommonLogic.Components.Translator.GetTrad("#0000057"), CommonLogic.Components.Translator.GetTrad("#0000025"), MessageBoxButton.OK, MessageBoxImage.Error);
+                try { service.Close(); }
+                catch { }
+                EnableControls(CommonLogic.Components.Translator.GetTrad("#0000057"));
+                return;
             }
 
             Logger.message("Enviando Halvorsen", LogEvent);
@@ -1005,6 +1023,7 @@ namespace HyperVRestore
             Logger.message("Uploading files", LogEvent);
 
             string remoteFolder = string.Empty;
+            ServiceFileStreamClient fileClient = null;
             try
             {
                 List<HyperVElement> unselectedElements = new List<HyperVElement>();
@@ -1027,7 +1046,7 @@ namespace HyperVRestore
                     information.fileList.Remove(elem);
                 }
 
-                ServiceFileStreamClient fileClient = wcfproxy.CreateFileStreamClient(machineName, fileServerPort);
+                fileClient = wcfproxy.CreateFileStreamClient(machineName, fileServerPort);
                 bool uploaded = false;
                 string sourceFile = string.Empty;
                 string destFile = string.Empty;
@@ -1053,6 +1072,10 @@ namespace HyperVRestore
                         });
                         EnableControls(bugreport.ToString().Trim());
                         bugreport.Clear();
+                        try { fileClient.Close(); }
+                        catch { }
+                        try { service.Close(); }
+                        catch { }
                         return;
                     }
                     uploaded = false;
@@ -1111,10 +1134,14 @@ namespace HyperVRestore
                                 }
                                 Logger.message("File " + elem.fileName + " uploaded", LogEvent);
                             }
-                            if (!uploaded)
+                            if (upload && !uploaded)
                             {
                                 Logger.error("File upload failed", LogEvent);
                                 EnableControls(CommonLogic.Components.Translator.GetTrad("#UploadFailed"));
+                                try { fileClient.Close(); }
+                                catch { }
+                                try { service.Close(); }
+                                catch { }
                                 return;
                             }
                             replacements.Add(new DoubleString(Path.Combine(elem.originalPath, elem.fileName), destFile));
@@ -1176,6 +1203,10 @@ namespace HyperVRestore
                 {
                     Logger.error("Configuration upload failed", LogEvent);
                     EnableControls(CommonLogic.Components.Translator.GetTrad("#UploadFailed"));
+                    try { fileClient.Close(); }
+                    catch { }
+                    try { service.Close(); }
+                    catch { }
                     return;
                 }
                 try
@@ -1193,6 +1224,11 @@ namespace HyperVRestore
             catch (Exception ex)
             {
                 Logger.error("ERROR:" + ex.Message, LogEvent);
+                if (fileClient != null)
+                {
+                    try { fileClient.Close(); }
+                    catch { }
+                }
                 System.Windows.MessageBox.Show(ex.Message, CommonLogic.Components.Translator.GetTrad("#0000025"), MessageBoxButton.OK, MessageBoxImage.Error);
                 try { service.Close(); }
                 catch { }
