@@ -60,11 +60,13 @@ namespace HyperVRestore
             componentID = Logger.getUniqueID("Job HyperV.");
 
 
-            Logger.StatusEvent += (s, e) =>
-            {
-                if (e.IdString == componentID)
-                    temp_LoggerCallback(e);
-            };
+            Logger.StatusEvent += Logger_StatusEvent;
+        }
+
+        private void Logger_StatusEvent(object s, Logger.StatusEventArgs e)
+        {
+            if (e.IdString == componentID)
+                temp_LoggerCallback(e);
         }
 
         #region Implémentation de INotifyPropertyChanged
@@ -119,7 +121,12 @@ namespace HyperVRestore
                 switch (a.Status)
                 {
                     case ServiceEvent.JobDone:
-                        statusLabel.Content = a.ErrorText;
+                        this.statusLabel.Dispatcher.Invoke(
+                            (Action)(() =>
+                            {
+                                statusLabel.Content = a.ErrorText;
+                            })
+                        );
                         break;
                     case ServiceEvent.JobError:
                         hadErrors = true;
@@ -161,6 +168,7 @@ namespace HyperVRestore
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
+            Logger.StatusEvent -= Logger_StatusEvent;
             Logger.killUniqueID(componentID);
         }
 
@@ -175,10 +183,12 @@ namespace HyperVRestore
                 string fileName = fileDialog.FileNames[0];
                 try
                 {
-                    Stream stream = File.Open(fileName, FileMode.Open);
-                    XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
-                    VMinfo = (HyperVBackupInformation)serializer.Deserialize(stream);
-                    stream.Close();
+                    using (Stream stream = File.Open(fileName, FileMode.Open))
+                    {
+                        XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
+                        VMinfo = (HyperVBackupInformation)serializer.Deserialize(stream);
+                        stream.Close();
+                    }
                     path = fileName.Substring(0, fileName.LastIndexOf('\\'));
                     backupFileBox.Text = fileName;
                 }
@@ -441,6 +451,8 @@ namespace HyperVRestore
             doc.XmlResolver = null;
             xmlPath = path + "\\" + VMinfo.Originalname + VMinfo.xmlPath.Substring(VMinfo.xmlPath.LastIndexOf('\\'));
 
+            try
+            {
             if (!File.Exists(xmlPath))
             {
                 Logger.error("Erreur: Le fichier de configuration sélectionnée : " + xmlPath + " n'a pas été trouvé dans le dossier source pour la machine virtuelle " + VMinfo.name + ".", ServiceEvent.Information, String.Empty);
@@ -523,6 +535,30 @@ namespace HyperVRestore
                     return;
                 }
             }
+            }
+            catch (Exception e)
+            {
+                Logger.error("Erreur durant la restauration de la machine virtuelle" + VMinfo.name + " : " + e.Message, ServiceEvent.Information, String.Empty);
+                this.startRestoreButton.Dispatcher.Invoke(
+                            (Action)(() =>
+                            {
+                                startRestoreButton.IsEnabled = true;
+                            })
+                        );
+                this.progressBar.Dispatcher.Invoke(
+                            (Action)(() =>
+                            {
+                                progressBar.Value = 0;
+                            })
+                        );
+                this.statusLabel.Dispatcher.Invoke(
+                            (Action)(() =>
+                            {
+                                statusLabel.Content = Translator.GetTrad("Erreur") + " : " + e.Message;
+                            })
+                        );
+                return;
+            }
 
             String xmlApdated = doc.InnerXml;
             String restoredXmlPath = String.Empty;
@@ -566,9 +602,18 @@ namespace HyperVRestore
 
                         ProgressStream sourceStream = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read));
 
-                        if (File.Exists(originalFilePath))
-                            File.Delete(originalFilePath);
-                        FileStream destinationFile = File.Create(originalFilePath);
+                        FileStream destinationFile;
+                        try
+                        {
+                            if (File.Exists(originalFilePath))
+                                File.Delete(originalFilePath);
+                            destinationFile = File.Create(originalFilePath);
+                        }
+                        catch
+                        {
+                            sourceStream.Close();
+                            throw;
+                        }
                         try
                         {
                             sourceStream.setMsToWait(1000);
@@ -694,6 +739,7 @@ namespace HyperVRestore
             if (!HVClass.RestoreFromBackup(doc, VMinfo, anotherPath, doRestore))
             {
                 Logger.error("The Restore Process Fail for " + VMinfo.name + ResourceStrings.xzs(-1037818716), ServiceEvent.Information, String.Empty);
+                hadErrors = true;
                 this.statusLabel.Dispatcher.Invoke(
                             (Action)(() =>
                             {
