@@ -29,12 +29,13 @@ namespace HyperVRestore
             }
             else if (td.lastProgress == 0 && (double)args.NewValue == 100)
             {
+                (sender as System.Windows.Controls.ProgressBar).BeginAnimation(System.Windows.Controls.Primitives.RangeBase.ValueProperty, null);
                 (sender as System.Windows.Controls.ProgressBar).Value = 100;
             }
             else
             {
                 DoubleAnimation doubleAnimation = new DoubleAnimation(td.lastProgress, (double)args.NewValue, new Duration(new TimeSpan(0, 0, 0, 0, 300)));
-                (sender as System.Windows.Controls.ProgressBar).BeginAnimation(System.Windows.Controls.Primitives.RangeBase.ValueProperty, doubleAnimation, HandoffBehavior.Compose);
+                (sender as System.Windows.Controls.ProgressBar).BeginAnimation(System.Windows.Controls.Primitives.RangeBase.ValueProperty, doubleAnimation, HandoffBehavior.SnapshotAndReplace);
             }
             td.lastProgress = td.progress;
         }
