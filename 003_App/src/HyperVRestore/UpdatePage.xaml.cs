@@ -80,6 +80,7 @@ namespace HyperVRestore
                         Logger.message("Téléchargement de la version " + ServiceVersion.GetSmallServiceVersion(), ServiceEvent.MessageBox);
 
                         this.txtBlockServiceConnection.Dispatcher.Invoke((Action)(() => { this.txtBlockServiceConnection.Text = Translator.GetTrad("Téléchargement-..."); }));
+                        this.UpdatePhastStream = new MemoryStream();
                         pgs.CopyTo(UpdatePhastStream);
                     }
 
