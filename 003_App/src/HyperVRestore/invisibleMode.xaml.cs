@@ -360,6 +360,7 @@ namespace HyperVRestore {
                                 if ((exitCode != null))
                                 {
                                     Console.WriteLine("105999747" + exitCode);
+                                    this.IsRunning = false;
                                     return;
                                 }
                             }
@@ -1171,10 +1172,11 @@ namespace HyperVRestore {
                     {
                         if (this.choosenBackupPath.EndsWith("\\"))
                         {
-                            this.choosenBackupPath.Substring(0, (this.choosenBackupPath.Length - 1));
+                            this.choosenBackupPath = this.choosenBackupPath.Substring(0, (this.choosenBackupPath.Length - 1));
                         }
                         this.statusId = CommonLogic.Components.Logger.getUniqueID("41529476");
                         BackupWindow.VssBackup.UID = this.statusId;
+                        CommonLogic.Components.Logger.StatusEvent -= new EventHandler<CommonLogic.Components.Logger.StatusEventArgs>(this.Logger_StatusEvent);
                         CommonLogic.Components.Logger.StatusEvent += new EventHandler<CommonLogic.Components.Logger.StatusEventArgs>(this.Logger_StatusEvent);
                         this.completedFiles = 0;
                         this.transferredBytes = 0;
@@ -1618,6 +1620,20 @@ namespace HyperVRestore {
                                 errorOccourred = true;
                                 tmpSingleVMFileInfo.success = false;
                                 this.errorMessages.AppendLine(exce.Message);
+                                try
+                                {
+                                    progressFileData.Close();
+                                }
+                                catch
+                                {
+                                }
+                                try
+                                {
+                                    fileData.Close();
+                                }
+                                catch
+                                {
+                                }
                                 break;
                             }
                             CommonLogic.Components.Logger.message(filePathAndName, CommonLogic.Const.ServiceEvent.ActualFile, this.statusId);
@@ -2135,7 +2151,11 @@ namespace HyperVRestore {
                         }
                         else
                         {
-                            this.LabelProgress.Content = Translator.GetTrad(e.ErrorText);
+                            this.LabelProgress.Dispatcher.Invoke(
+                                (Action)(() =>
+                                {
+                                    this.LabelProgress.Content = Translator.GetTrad(e.ErrorText);
+                                }));
                         }
                         break;
                     case CommonLogic.Const.ServiceEvent.TransferProgress:
@@ -2145,7 +2165,11 @@ namespace HyperVRestore {
                         }
                         else
                         {
-                            this.ProgressBackup.Value = e.Progress;
+                            this.ProgressBackup.Dispatcher.Invoke(
+                                (Action)(() =>
+                                {
+                                    this.ProgressBackup.Value = e.Progress;
+                                }));
                         }
                         break;
                     case CommonLogic.Const.ServiceEvent.Error:
@@ -2665,7 +2689,7 @@ namespace HyperVRestore {
             {
                 string text;
                 text = ((string)(e.DataObject.GetData(typeof(string))));
-                if ((BackupWindow.MatchesPortFilter(text) == false))
+                if ((BackupWindow.MatchesPortFilter(text) == true))
                 {
                     e.CancelCommand();
                 }
