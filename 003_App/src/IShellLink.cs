@@ -29,7 +29,7 @@ internal interface IShellLink
     void SetHotKey(short hotKey);
     void GetShowCmd(out uint showCommand);
     void SetShowCmd(uint showCommand);
-    void GetIconLocation([MarshalAs(UnmanagedType.LPWStr)] out StringBuilder iconPath, int maxPath, out int iconIndex);
+    void GetIconLocation([Out][MarshalAs(UnmanagedType.LPWStr)] StringBuilder iconPath, int maxPath, out int iconIndex);
     void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string iconPath, int iconIndex);
     void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string relativePath, uint reserved);
     void Resolve(System.IntPtr window, uint flags);
