@@ -92,10 +92,11 @@ public struct IconInfo
 		{
 			throw new ArgumentException(LocalizedStrings.GetMessage29(), ResourceLookup.con(-925631038));
 		}
-		// If the port then fails to parse, the host has already been replaced, while port and text
-		// keep their old values.
+		// The port is parsed before anything is assigned, so if it fails to parse, host, port and
+		// text keep their old values.
+		int newPort = int.Parse(parts[1], CultureInfo.InvariantCulture);
 		SetHost(parts[0]);
-		SetPort(int.Parse(parts[1], CultureInfo.InvariantCulture));
+		SetPort(newPort);
 		text = value;
 	}
 
@@ -116,8 +117,8 @@ public struct IconInfo
 
 	public override int GetHashCode()
 	{
-		int num = host.GetHashCode();
-		num = num * 31 + text.GetHashCode();
+		int num = host == null ? 0 : host.GetHashCode();
+		num = num * 31 + (text == null ? 0 : text.GetHashCode());
 		return num * 31 + GetPort().GetHashCode();
 	}
 
