@@ -5,10 +5,14 @@
  */
 using System;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Text;
 
 internal static class NetworkGuard
 {
+    [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool FreeLibrary(IntPtr hModule);
     public static bool IsWindowsNt()
     {
         // Requires the NT platform and major version 5 or higher.
@@ -61,19 +65,26 @@ internal static class NetworkGuard
         libraryPath = Environment.ExpandEnvironmentVariables(libraryPath);
 
         IntPtr libraryHandle = NativeMethods2.LoadLibrary(libraryPath);
+        try
+        {
+            parts[1] = parts[1].Replace(ResourceLookup.GetString(-925730676), string.Empty);
+            // The id is parsed with the invariant culture, so digit formatting does not depend on the
+            // current locale.
+            int resourceId = int.Parse(parts[1], CultureInfo.InvariantCulture);
 
-        parts[1] = parts[1].Replace(ResourceLookup.GetString(-925730676), string.Empty);
-        // The id is parsed with the invariant culture, so digit formatting does not depend on the
-        // current locale.
-        int resourceId = int.Parse(parts[1], CultureInfo.InvariantCulture);
+            StringBuilder buffer = new StringBuilder(255);
+            // LoadString copies up to 255 characters into the buffer; a return of 0 yields null rather
+            // than an empty string.
+            int length = NativeMethods2.LoadString(libraryHandle, resourceId, buffer, 255);
+            if (length == 0)
+                return null;
 
-        StringBuilder buffer = new StringBuilder(255);
-        // LoadString copies up to 255 characters into the buffer; a return of 0 yields null rather
-        // than an empty string.
-        int length = NativeMethods2.LoadString(libraryHandle, resourceId, buffer, 255);
-        if (length == 0)
-            return null;
-
-        return buffer.ToString();
+            return buffer.ToString();
+        }
+        finally
+        {
+            if (libraryHandle != IntPtr.Zero)
+                FreeLibrary(libraryHandle);
+        }
     }
 }
