@@ -53,9 +53,9 @@ using System.Collections.Generic;
          List<MemberReference> resolvedTargets = new List<MemberReference>();
          parent = GetRoot();
          toBeParent = null;
-         // lWriter is the source matched by the previous step; it starts at the target's own type
+         // lWriter is the source matched by the previous step; it starts at the target's source
          // and is replaced after each step.
-         ISourceNode lWriter = target.GetTargetType();
+         ISourceNode lWriter = target.GetSourceType();
          // For example, "A/B" gives ["A","B"]; a leading, trailing or doubled slash gives an empty
          // element, and the loop throws on it.
          string[] path = target.GetDescriptor().GetPath().Split('/');
