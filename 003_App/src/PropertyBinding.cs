@@ -1,7 +1,7 @@
 /// <summary>
 /// Links a descriptor to source and target type tokens, with the member array attached later
 /// through SetMembers. isBuiltIn is computed once in the constructor as true when the descriptor
-/// kind is not CustomProperty, and IsCustom returns that flag.
+/// kind is not CustomProperty, and IsCustom returns the negation of that flag.
 /// </summary>
 internal sealed class PropertyBinding
 {
@@ -44,7 +44,7 @@ internal sealed class PropertyBinding
 
     internal bool IsCustom()
     {
-        return isBuiltIn;
+        return !isBuiltIn;
     }
 
     internal void SetMembers(MemberReference[] value)
