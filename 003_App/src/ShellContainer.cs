@@ -46,8 +46,11 @@ public abstract class ShellContainer : ShellObject, IEnumerable<ShellObject>, IE
 
     protected override void Dispose(bool disposing) {
         if (this.boundFolder != null) {
-            // Each field is set to null after release, so a second Dispose skips it.
-            Marshal.ReleaseComObject(this.boundFolder);
+            // Each field is set to null after release, so a second Dispose skips it; a bound
+            // field that shares the desktop folder is released through the desktop field.
+            if (this.boundFolder != this.desktopFolder) {
+                Marshal.ReleaseComObject(this.boundFolder);
+            }
             this.boundFolder = null;
         }
         if (this.desktopFolder != null) {
