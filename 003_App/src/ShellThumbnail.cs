@@ -83,7 +83,7 @@ public sealed class ShellThumbnail
         {
             // Builds the icon through GetHicon from a bitmap at the current size, so it follows
             // the same size and format rules as GetBitmap.
-            return Icon.FromHandle(GetBitmap().GetHicon());
+            return ToOwnedIcon(GetBitmap());
         }
     }
     
@@ -99,7 +99,7 @@ public sealed class ShellThumbnail
     
     public Icon GetSmallIcon()
     {
-        return Icon.FromHandle(GetSmallBitmap().GetHicon());
+        return ToOwnedIcon(GetSmallBitmap());
     }
     
     public Bitmap GetMediumBitmap()
@@ -114,7 +114,7 @@ public sealed class ShellThumbnail
     
     public Icon GetMediumIcon()
     {
-        return Icon.FromHandle(GetMediumBitmap().GetHicon());
+        return ToOwnedIcon(GetMediumBitmap());
     }
     
     public Bitmap GetLargeBitmap()
@@ -129,7 +129,7 @@ public sealed class ShellThumbnail
     
     public Icon GetLargeIcon()
     {
-        return Icon.FromHandle(GetLargeBitmap().GetHicon());
+        return ToOwnedIcon(GetLargeBitmap());
     }
     
     public Bitmap GetExtraLargeBitmap()
@@ -144,7 +144,30 @@ public sealed class ShellThumbnail
     
     public Icon GetExtraLargeIcon()
     {
-        return Icon.FromHandle(GetExtraLargeBitmap().GetHicon());
+        return ToOwnedIcon(GetExtraLargeBitmap());
+    }
+    
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool DestroyIcon(IntPtr hIcon);
+    
+    private static Icon ToOwnedIcon(Bitmap bitmap)
+    {
+        using (bitmap)
+        {
+            IntPtr hIcon = bitmap.GetHicon();
+            try
+            {
+                using (Icon temp = Icon.FromHandle(hIcon))
+                {
+                    return (Icon)temp.Clone();
+                }
+            }
+            finally
+            {
+                DestroyIcon(hIcon);
+            }
+        }
     }
     
     public ci GetOptions()
