@@ -91,7 +91,7 @@ internal abstract class SyndicationReaderBase : FeedParserBase
             {
                 return value;
             }
-            if (DateTimeOffset.TryParseExact(text, "yyyy-MM-dd\\THH:mm:ss.Zzz", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value))
+            if (DateTimeOffset.TryParseExact(text, "yyyy-MM-dd\\THH:mm:ss\\Z", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value))
             {
                 return value;
             }
