@@ -333,6 +333,7 @@ namespace Uranium.Net.Forms.HyperV
                         if (err != null)
                         {
                             Console.WriteLine("ERROR - " + err);
+                            anyBackupEnabled = false;
                             return;
                         }
                     }
@@ -386,15 +387,20 @@ namespace Uranium.Net.Forms.HyperV
 
                     // The backup runs on this thread and blocks until it finishes; false makes
                     // errors go to the console and avoids any Dispatcher call.
-                    createSnapShotBackup(false);
-
-                    // Clearing the flag ends BackupThreadWatch after its current 5 second sleep.
-                    anyBackupEnabled = false;
-
-                    // Only a connection opened above is closed, using the same server name.
-                    if (!useCurrentCredentials)
+                    try
                     {
-                        PinvokeWindowsNetworking.disconnectRemote(@"\\" + host);
+                        createSnapShotBackup(false);
+                    }
+                    finally
+                    {
+                        // Clearing the flag ends BackupThreadWatch after its current 5 second sleep.
+                        anyBackupEnabled = false;
+
+                        // Only a connection opened above is closed, using the same server name.
+                        if (!useCurrentCredentials)
+                        {
+                            PinvokeWindowsNetworking.disconnectRemote(@"\\" + host);
+                        }
                     }
                 }
 
@@ -723,8 +729,8 @@ namespace Uranium.Net.Forms.HyperV
         }
 
         /// <summary>
-        /// Host name used when the remote backup steps and KeepAliveLoop reconnect; only the
-        /// constructor sets it.
+        /// Host name used when the remote backup steps and KeepAliveLoop reconnect; set by the
+        /// constructor and by each successful connection in tickBusySign.
         /// </summary>
         public string backupHostName
         {
@@ -1058,6 +1064,7 @@ namespace Uranium.Net.Forms.HyperV
                 currentHostName = requestedHostName;
                 currentHostPort = Convert.ToInt32(serviceFactory.zjr);
                 lastConnectedHost = currentHostName;
+                backupHostName = currentHostName;
             }
 
             if (useDispatcher)
@@ -1438,6 +1445,7 @@ namespace Uranium.Net.Forms.HyperV
                     uniqueLogID = Logger.getUniqueID("uidsnapback");
                     backupEngine.UID = uniqueLogID;
 
+                    Logger.StatusEvent -= Logger_StatusEvent;
                     Logger.StatusEvent += Logger_StatusEvent;
 
                     // logEventTreatment updates these counters in console mode and the summary
@@ -2711,7 +2719,13 @@ namespace Uranium.Net.Forms.HyperV
                 }
                 catch
                 {
-                    shareProxy.Close();
+                    try
+                    {
+                        shareProxy.Close();
+                    }
+                    catch
+                    {
+                    }
                     shareProxy = serviceFactory.zkc(backupHostName, currentHostPort.ToString(), new InstanceContext(this), 20);
                     shareProxy.Subscribe(uniqueLogID);
                 }
