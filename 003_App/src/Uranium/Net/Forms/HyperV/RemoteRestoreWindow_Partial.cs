@@ -87,18 +87,22 @@ namespace Uranium.Net.Forms.HyperV {
             driveListView.ItemsSource = loadedVMs;
             // init the needed values
             LoggerUniqueId = Logger.getUniqueID("RemoteRestore");
-            Logger.StatusEvent += (sender, e) => {
-                if (e.IdString == this.LoggerUniqueId) {
-                    btnLogger_statusEvent(e);
-                }
-            };
+            Logger.StatusEvent += Logger_StatusEvent;
+        }
+
+        private void Logger_StatusEvent(object sender, Logger.StatusEventArgs e) {
+            if (e.IdString == this.LoggerUniqueId) {
+                btnLogger_statusEvent(e);
+            }
         }
 
         private void btnLogger_statusEvent(Logger.StatusEventArgs e) {
             try {
                 switch (e.Status) {
                     case ServiceEvent.warn:
-                        label1.Content = Translator.GetTrad(e.ErrorText);
+                        label1.Dispatcher.Invoke(new Action(() => {
+                            label1.Content = Translator.GetTrad(e.ErrorText);
+                        }));
                         break;
                     case ServiceEvent.error:
                         errorMessage.AppendLine(Translator.GetTrad(e.ErrorText));
@@ -171,6 +175,7 @@ namespace Uranium.Net.Forms.HyperV {
             }
         }
         private void RemoteRestoreWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
+            Logger.StatusEvent -= Logger_StatusEvent;
             Logger.killUniqueID(this.LoggerUniqueId);
             try {
                 NetworkOperations.RemoteAuth(this._server);
@@ -220,7 +225,7 @@ namespace Uranium.Net.Forms.HyperV {
                     add = true;
                     if (item.driveType.Length > 0) {
                         foreach (SelectableDrive i in loadedVMs) {
-                            if (item.driveType == i.filePath) {
+                            if (item.fileName == i.fileName && item.destPath == i.filePath) {
                                 if (!i.selectedForBackup) {
                                     add = false;
                                     break;
@@ -281,13 +286,13 @@ namespace Uranium.Net.Forms.HyperV {
             } else {
                 Feedback.sendFeedback("HyperVRestore", "remote");
             }
+            throwsError = false;
+            errorMessage = new StringBuilder();
             CreateWorkerThread();
             thr.SetApartmentState(ApartmentState.STA);
             thr.IsBackground = true;
             thr.Start();
             disableWhileRunning();
-            throwsError = false;
-            errorMessage = new StringBuilder();
         }
         private void radio_local_Checked(object sender, RoutedEventArgs e) {
             try {
@@ -322,10 +327,11 @@ namespace Uranium.Net.Forms.HyperV {
             if (dialog.ShowDialog() == true) {
                 string fileName = dialog.FileNames[0];
                 try {
-                    System.IO.Stream stream = System.IO.File.Open(fileName, System.IO.FileMode.Open);
-                    XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
-                    restore = (HyperVBackupInformation)serializer.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }));
-                    stream.Close();
+                    using (System.IO.Stream stream = System.IO.File.Open(fileName, System.IO.FileMode.Open)) {
+                        XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
+                        restore = (HyperVBackupInformation)serializer.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }));
+                        stream.Close();
+                    }
                     xmlFolder = fileName.Substring(0, fileName.LastIndexOf('\\'));
                     textBox_source.Text = fileName;
                 } catch (Exception err) {
@@ -358,7 +364,7 @@ namespace Uranium.Net.Forms.HyperV {
                 index = result.IndexOf('\\');
             } catch {
             }
-            if (index != 0)
+            if (index > 0)
                 result = result.Substring(0, index);
             _server = result;
             AuthenticationDialog login = new AuthenticationDialog(@"\\" + result, textBox_source.Text);
@@ -395,7 +401,7 @@ namespace Uranium.Net.Forms.HyperV {
             }
         }
         private void chargeName() {
-            if (textBox_source.Text.StartsWith("//") && textBox_source.Text.Length > 2) {
+            if (textBox_source.Text.StartsWith(@"\\") && textBox_source.Text.Length > 2) {
                 button_user.IsEnabled = true;
             } else {
                 button_user.IsEnabled = false;
@@ -570,18 +576,21 @@ namespace Uranium.Net.Forms.HyperV {
                         if (!isXml) {
                             Logger.message("[restore] copying " + item.fileName);
                             ProgressStream stream = new ProgressStream(Alphaleonis.Win32.Filesystem.File.Open(sourceFile, Alphaleonis.Win32.Filesystem.FileMode.Open, Alphaleonis.Win32.Filesystem.FileAccess.Read));
-                            if (System.IO.File.Exists(targetFile)) {
-                                System.IO.File.Delete(targetFile);
-                            }
-                            System.IO.FileStream target = System.IO.File.Create(targetFile);
+                            System.IO.FileStream target = null;
                             try {
+                                if (System.IO.File.Exists(targetFile)) {
+                                    System.IO.File.Delete(targetFile);
+                                }
+                                target = System.IO.File.Create(targetFile);
                                 stream.setMsToWait(1000);
                                 stream.ProgressChanged += progressBar_ChangeValue;
                                 stream.Seek(0, System.IO.SeekOrigin.Begin);
                                 label1.Dispatcher.Invoke(new Action(() => { label1.Content = "Copying : " + item.fileName; }));
                                 stream.CopyTo(target);
                             } finally {
-                                target.Close();
+                                if (target != null) {
+                                    target.Close();
+                                }
                                 stream.Close();
                             }
                         } else {
@@ -763,13 +772,21 @@ namespace Uranium.Net.Forms.HyperV {
                         progressBar.Dispatcher.Invoke(new Action(() => { progressBar.Value = 0; }));
                         unlockButton(errorMessage.ToString().Trim());
                         errorMessage.Clear();
+                        try {
+                            fileStream.Close();
+                        } catch {
+                        }
+                        try {
+                            client.Close();
+                        } catch {
+                        }
                         return;
                     }
                     fileUploaded = false;
                     if (item.driveType.Length != 0) {
-                        sourcePath = this.xmlFolder + "\\" + item.driveType + "\\" + item.fileName;
+                        sourcePath = this.xmlFolder + "\\" + restore.Originalname + "\\" + item.driveType + "\\" + item.fileName;
                     } else {
-                        sourcePath = this.xmlFolder + "\\" + item.fileName;
+                        sourcePath = this.xmlFolder + "\\" + restore.Originalname + "\\" + item.fileName;
                     }
                     if (!remotePath.EndsWith("\\")) {
                         remotePath = remotePath + '\\';
@@ -809,9 +826,17 @@ namespace Uranium.Net.Forms.HyperV {
                                 }
                                 Logger.message("[restore] file " + item.fileName + " uploaded");
                             }
-                            if (!fileUploaded) {
+                            if (replaceFile && !fileUploaded) {
                                 Logger.error("[restore] file not uploaded");
                                 unlockButton(Translator.GetTrad("errorUpload"));
+                                try {
+                                    fileStream.Close();
+                                } catch {
+                                }
+                                try {
+                                    client.Close();
+                                } catch {
+                                }
                                 return;
                             }
                             replace.Add(new DoubleString(System.IO.Path.Combine(item.originalPath, item.fileName), destPath));
