@@ -60,11 +60,13 @@ internal sealed class ValueBox : ValueNode
           System.Type type = ReadBoxed().GetType();
           if( obj != null && !type.IsPrimitive && !type.IsEnum && type.IsAssignableFrom( obj.GetType() ) )
           {
+            object target = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue( ReadBoxed() );
             foreach( System.Reflection.FieldInfo field in type.GetFields( System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.SetField | System.Reflection.BindingFlags.FlattenHierarchy ) )
             {
-              field.SetValue( ReadBoxed(), field.GetValue( obj ) );
+              field.SetValue( target, field.GetValue( obj ) );
             }
             
+            WriteBoxed( target );
             break;
           }
           
