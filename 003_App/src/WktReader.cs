@@ -76,7 +76,7 @@ internal sealed class WktReader : ReaderBase2<TextReader>
       {
          while (tokenizer.MoveNextToken())
          {
-            if (!tokenizer.GetCurrentToken().Matches(WhiteSpaceKind, string.Empty, StringComparison.Ordinal))
+            if (!tokenizer.GetCurrentToken().Matches(WhiteSpaceKind, null, StringComparison.Ordinal))
             {
                return true;
             }
