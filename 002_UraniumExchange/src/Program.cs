@@ -199,59 +199,77 @@ namespace Uranium_Exchange
             var ExchangePowerShell = RunspaceFactory.CreateRunspace();
             ExchangePowerShell.Open();
 
-            var server = new Server(FQDN);
-            var credential = new Credential(Username, Password);
-            credential.Login(ExchangePowerShell);
-            var session = new Session(ExchangePowerShell, "Microsoft.Exchange", "http://" + FQDN + "/PowerShell/?SerializationLevel=Full", "Kerberos");
-
-            server.AssignImportExportRole(ExchangePowerShell, Username);
-
-            string TaskName = "UraniumBackup-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-
-            Console.WriteLine("IMPORT|START|" + NetworkFilePath + "|" + Mailbox);
-            var mailboxImportRequest = new MailboxImportRequest(ExchangePowerShell, TaskName, NetworkFilePath, Mailbox, TargetRootFolder);
-            mailboxImportRequest.Start();
-
-            //wait until import request completed, this time use 5 sec
-            int MilliSecondsToSleep = 5000;
-            do
+            Session session = null;
+            try
             {
-                Thread.Sleep(MilliSecondsToSleep);
+                var server = new Server(FQDN);
+                var credential = new Credential(Username, Password);
+                credential.Login(ExchangePowerShell);
+                session = new Session(ExchangePowerShell, "Microsoft.Exchange", "http://" + FQDN + "/PowerShell/?SerializationLevel=Full", "Kerberos");
 
-                try
+                server.AssignImportExportRole(ExchangePowerShell, Username);
+
+                string TaskName = "UraniumBackup-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+
+                Console.WriteLine("IMPORT|START|" + NetworkFilePath + "|" + Mailbox);
+                var mailboxImportRequest = new MailboxImportRequest(ExchangePowerShell, TaskName, NetworkFilePath, Mailbox, TargetRootFolder);
+                mailboxImportRequest.Start();
+
+                //wait until import request completed, this time use 5 sec
+                int MilliSecondsToSleep = 5000;
+                int RefreshFailures = 0;
+                do
                 {
-                    mailboxImportRequest.RefreshStatistics();
-                }
-                catch { }
+                    Thread.Sleep(MilliSecondsToSleep);
 
-                Console.WriteLine("IMPORT|WORK|" + mailboxImportRequest.PercentComplete + "|" + Mailbox + "|" + mailboxImportRequest.Status + "|" + mailboxImportRequest.BytesTransferred);
+                    try
+                    {
+                        mailboxImportRequest.RefreshStatistics();
+                        RefreshFailures = 0;
+                    }
+                    catch
+                    {
+                        RefreshFailures++;
+                        if (RefreshFailures >= 10)
+                        {
+                            throw;
+                        }
+                    }
 
-                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\suspend"))
+                    Console.WriteLine("IMPORT|WORK|" + mailboxImportRequest.PercentComplete + "|" + Mailbox + "|" + mailboxImportRequest.Status + "|" + mailboxImportRequest.BytesTransferred);
+
+                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\suspend"))
+                    {
+                        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\suspend");
+                        mailboxImportRequest.Suspend();
+                    }
+
+                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\resume"))
+                    {
+                        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\resume");
+                        mailboxImportRequest.Resume();
+                    }
+
+                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\abort"))
+                    {
+                        mailboxImportRequest.Abort();
+                        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\abort");
+                        break;
+                    }
+                } while (mailboxImportRequest.Status != "Completed" && mailboxImportRequest.Status != "CompletedWithWarning" && mailboxImportRequest.Status != "Failed");
+
+                mailboxImportRequest.Remove();
+
+                Console.WriteLine("IMPORT|" + mailboxImportRequest.Status.ToUpper() + "|" + Mailbox);
+            }
+            finally
+            {
+                if (session != null)
                 {
-                    File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\suspend");
-                    mailboxImportRequest.Suspend();
+                    session.Close(ExchangePowerShell);
                 }
-
-                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\resume"))
-                {
-                    File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\resume");
-                    mailboxImportRequest.Resume();
-                }
-
-                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\abort"))
-                {
-                    mailboxImportRequest.Abort();
-                    File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\abort");
-                    break;
-                }
-            } while (mailboxImportRequest.Status != "Completed" && mailboxImportRequest.Status != "CompletedWithWarning" && mailboxImportRequest.Status != "Failed");
-
-            mailboxImportRequest.Remove();
-
-            Console.WriteLine("IMPORT|" + mailboxImportRequest.Status.ToUpper() + "|" + Mailbox);
-
-            session.Close(ExchangePowerShell);
-            ExchangePowerShell.Close();
+                ExchangePowerShell.Close();
+            }
         }
 
         static void SingleExport(Runspace ExchangePowerShell, string TaskName, string Mailbox, string NetworkFolder)
