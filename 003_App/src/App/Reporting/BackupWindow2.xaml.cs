@@ -82,13 +82,15 @@ namespace App.Reporting
             vmListView.ItemsSource = loadedVMs;
 
             uniqueID = Logger.getUniqueID(StringTable.afot(1499642191));
-            Logger.StatusEvent += delegate(object sender, Logger.StatusEventArgs e)
-                                      {
-                                          if (e.IdString == uniqueID)
-                                          {
-                                              NotifyStatusEvent(e);
-                                          }
-                                      };
+            Logger.StatusEvent += Logger_StatusEvent;
+        }
+
+        private void Logger_StatusEvent(object sender, Logger.StatusEventArgs e)
+        {
+            if (e.IdString == uniqueID)
+            {
+                NotifyStatusEvent(e);
+            }
         }
 
         public ObservableCollection<SelectableDrive> _loadedVMs { get; set; }
@@ -115,7 +117,7 @@ namespace App.Reporting
                 {
                     case ServiceEvent.SERVICE_STATUS_EVENT:
                         {
-                            statusLabel.Content = Translator.GetTrad(e.ErrorText);
+                            statusLabel.Dispatcher.Invoke(new Action(() => { statusLabel.Content = Translator.GetTrad(e.ErrorText); }));
                             break;
                         }
                     case ServiceEvent.SERVICE_ERROR_EVENT:
@@ -134,7 +136,7 @@ namespace App.Reporting
                         }
                     case ServiceEvent.SERVICE_ALERT_EVENT:
                         {
-                            statusLabel.Content = Translator.GetTrad(StringTable.afot(1499636353));
+                            statusLabel.Dispatcher.Invoke(new Action(() => { statusLabel.Content = Translator.GetTrad(StringTable.afot(1499636353)); }));
                             MessageBox.Show(Translator.GetTrad(StringTable.afot(1499636353)),
                                             Translator.GetTrad(StringTable.afot(1499645643)),
                                             MessageBoxButton.OK,
@@ -814,6 +816,7 @@ namespace App.Reporting
                                 else
                                 {
                                     Logger.message(StringTable.afot(1499641837) + el.fileName + StringTable.afot(1499641817));
+                                    uploaded = true;
                                 }
                             }
                             else
@@ -1063,6 +1066,7 @@ namespace App.Reporting
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             Logger.killUniqueID(uniqueID);
+            Logger.StatusEvent -= Logger_StatusEvent;
             try
             {
                 NetworkOperations.RemoteAuth(myServer);
@@ -1159,8 +1163,14 @@ namespace App.Reporting
                     success = true;
                     XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
 
-                    wmh = (HyperVBackupInformation)serializer.Deserialize(_fileStream);
-                    _fileStream.Close();
+                    try
+                    {
+                        wmh = (HyperVBackupInformation)serializer.Deserialize(_fileStream);
+                    }
+                    finally
+                    {
+                        _fileStream.Close();
+                    }
                     destPath = xmlPath.Substring(0, xmlPath.LastIndexOf('\\'));
                     sourceBox.Text = xmlPath;
                 }
@@ -1253,7 +1263,7 @@ namespace App.Reporting
                     {
                         foreach (SelectableDrive d in loadedVMs)
                         {
-                            if (el.driveType == d.filePath)
+                            if (el.destPath == d.filePath && el.fileName == d.fileName)
                             {
                                 if (!d.selectedForBackup)
                                 {
@@ -1269,8 +1279,14 @@ namespace App.Reporting
                     }
                 }
                 wmh.fileList = selectedElements;
-                size = HyperVClass.BackupSize(wmh, sourceBox.Text.Substring(0, sourceBox.Text.LastIndexOf('\\')));
-                wmh.fileList = allElements;
+                try
+                {
+                    size = HyperVClass.BackupSize(wmh, sourceBox.Text.Substring(0, sourceBox.Text.LastIndexOf('\\')));
+                }
+                finally
+                {
+                    wmh.fileList = allElements;
+                }
             }
             catch
             {
