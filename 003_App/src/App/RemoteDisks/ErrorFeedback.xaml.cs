@@ -17,6 +17,7 @@ namespace App.RemoteDisks
             InitializeComponent();
             this.ReportListView.ItemsSource = Logger.reportList;
             Logger.reportList.CollectionChanged += sc_CollectionChanged;
+            Closed += (s, e) => Logger.reportList.CollectionChanged -= sc_CollectionChanged;
         }
 
         private void sc_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -38,7 +39,7 @@ namespace App.RemoteDisks
         public Boolean AdvancedLogEnabled
         {
             get { return Logger.advancedLog == true; }
-            set { Logger.advancedLog = !this.AdvancedLogEnabled; }
+            set { Logger.advancedLog = value; }
         }
 
         protected Boolean IsItemVisibleInView(FrameworkElement element, FrameworkElement container)//Check if element is visible in the container

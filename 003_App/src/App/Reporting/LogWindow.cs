@@ -19,6 +19,7 @@ namespace App.Reporting {
             ReportListView.ItemsSource = Logger.reportList;
             
             Logger.reportList.CollectionChanged += new NotifyCollectionChangedEventHandler(ReportList_CollectionChanged);
+            Closed += (s, e) => Logger.reportList.CollectionChanged -= ReportList_CollectionChanged;
         }
 
         public bool AdvancedLogging {
@@ -27,7 +28,7 @@ namespace App.Reporting {
             }
 
             set {
-                Logger.advancedLog = !AdvancedLogging;
+                Logger.advancedLog = value;
             }
         }
 
