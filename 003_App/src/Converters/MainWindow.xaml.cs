@@ -829,6 +829,7 @@ namespace Converters
                         {
                             Logger.error(at.ecz(690701895) + errorClass.num.ToString() + at.ecz(690701981) + errorClass.message, ServiceEvent.General, string.Empty);
                             Console.WriteLine(at.ecz(690693840) + Translator.GetTrad(at.ecz(690701967)) + at.ecz(690693969) + errorClass.message + at.ecz(690588154) + errorClass.num + at.ecz(690588139));
+                            this.watchFiles = false;
                             return;
                         }
 

@@ -474,6 +474,7 @@ namespace CredentialDialogs
                                 StringDecoder.nzz(-1487013481)
                             };
                             Console.WriteLine(string.Concat(messageParts));
+                            watchingControlFiles = false;
                             return;
                         }
                         if ((connectError != null) && (connectError.num == 1219))
