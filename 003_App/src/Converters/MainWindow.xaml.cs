@@ -2274,6 +2274,13 @@ namespace Converters
                         failed = true;
                         currentVmFile.success = false;
                         this.errorLog.AppendLine(ex.Message);
+                        try
+                        {
+                            remoteStream.Close();
+                        }
+                        catch
+                        {
+                        }
                         break;
                     }
                     // FileStarted and TransferStarted feed the console lines that HandleStatus
