@@ -1015,7 +1015,10 @@ namespace CredentialDialogs
                 catch (Exception ex)
                 {
                     Logger.error(Translator.GetTrad(StringDecoder.nzz(-1487141244)) + StringDecoder.nzz(-1487136948) + ex.Message, ServiceEvent.NullEvent, string.Empty);
-                    MessageBox.Show(StringDecoder.nzz(-1487141177) + ex.Message);
+                    if (fromGui)
+                    {
+                        MessageBox.Show(StringDecoder.nzz(-1487141177) + ex.Message);
+                    }
                 }
             }
             if (fromGui)
@@ -1041,7 +1044,7 @@ namespace CredentialDialogs
                     }
                 }
                 IniFile settings = new IniFile(backupSetPath);
-                string selection = settings.IniReadLongValue(StringDecoder.nzz(-1487134782) + GetHostKey(), StringDecoder.nzz(-1487134927));
+                string selection = settings.IniReadLongValue(StringDecoder.nzz(-1487134782) + (remoteMode ? GetHostKey() : StringDecoder.nzz(-1487137184)), StringDecoder.nzz(-1487134927));
                 char[] vmSeparator = new char[] {
                     '|'
                 };
@@ -1229,6 +1232,7 @@ namespace CredentialDialogs
             else
             {
                 errorLog = new StringBuilder();
+                backupHostName = GetHostKey();
                 string token = string.Empty;
                 serviceChallenge = serviceClient.GenerateString();
                 string keyText = Encoding.Default.GetString(KeyProvider.pfc());
@@ -1247,6 +1251,12 @@ namespace CredentialDialogs
                     lock (beatLock)
                     {
                         keepBeating = false;
+                    }
+                    if (fromGui)
+                    {
+                        Logger.error(Translator.GetTrad(StringDecoder.nzz(-1487140397)), ServiceEvent.NullEvent, string.Empty);
+                        startButton.Dispatcher.Invoke(new Action(EnableStartButton));
+                        return;
                     }
                     throw new Exception(Translator.GetTrad(StringDecoder.nzz(-1487140397)));
                 }
@@ -1406,7 +1416,7 @@ namespace CredentialDialogs
                 if (reachability == ServiceRemotePathReachability.Reachable)
                 {
                     currentBackupType = BackupMethod.remote;
-                    remainingVms = vmsToBackup.Length;
+                    remainingVms = selectedCount;
                     serviceClient.StartLocalBackup(token, uniqueId, backupsToKeep);
                     waitingForRemoteBackup = true;
                     try
@@ -1592,6 +1602,12 @@ namespace CredentialDialogs
                             failed = true;
                             currentVm.success = false;
                             errorLog.AppendLine(ex.Message);
+                            try
+                            {
+                                remoteStream.Close();
+                            }
+                            catch
+                            { }
                             break;
                         }
                         Logger.message(fileName, ServiceEvent.AdvancedHyperVBackupVMGUIDMessage, uniqueId);
@@ -1609,6 +1625,10 @@ namespace CredentialDialogs
                                 {
                                     try
                                     {
+                                        if (read < 0)
+                                        {
+                                            throw new IOException();
+                                        }
                                         while (read > 0)
                                         {
                                             localStream.Write(buffer, 0, read);
@@ -1638,6 +1658,11 @@ namespace CredentialDialogs
                                             throw;
                                         }
                                         Logger.message(StringDecoder.nzz(-1487140803) + retries.ToString() + StringDecoder.nzz(-1487013481), ServiceEvent.NullEvent, string.Empty);
+                                        if (read > 0)
+                                        {
+                                            received -= read;
+                                        }
+                                        read = -1;
                                         try
                                         {
                                             serviceClient.Ping();
@@ -1646,7 +1671,7 @@ namespace CredentialDialogs
                                         {
                                             try
                                             {
-                                                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), instanceContext, 1);
+                                                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
                                                 serviceClient.Subscribe(uniqueId);
                                                 Logger.message(StringDecoder.nzz(-1487140766), ServiceEvent.NullEvent, string.Empty);
                                             }
@@ -1657,14 +1682,18 @@ namespace CredentialDialogs
                                         }
                                         try
                                         {
+                                            localStream.Position = received;
                                             streamClient.ResumeFile(backupGuid, token, fileKey, received, out remoteStream);
                                             progressStream = new ProgressStream(remoteStream);
                                             progressStream.setMsToWait(5000);
                                             progressStream.ProgressChanged += OnProgressChanged;
+                                            read = progressStream.Read(buffer, 0, buffer.Length);
+                                            received += read;
                                             Logger.message(StringDecoder.nzz(-1487139966), ServiceEvent.NullEvent, string.Empty);
                                         }
                                         catch
                                         {
+                                            read = -1;
                                             Thread.Sleep(2000);
                                         }
                                     }
