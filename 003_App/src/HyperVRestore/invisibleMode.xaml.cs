@@ -1027,7 +1027,10 @@ namespace HyperVRestore {
                 catch (Exception exeption)
                 {
                     CommonLogic.Components.Logger.error(CommonLogic.Components.Translator.GetTrad("904941") + "108708721" + exeption.Message, CommonLogic.Const.ServiceEvent.Unknown, string.Empty);
-                    System.Windows.MessageBox.Show(("186456311" + exeption.Message));
+                    if (logInit)
+                    {
+                        System.Windows.MessageBox.Show(("186456311" + exeption.Message));
+                    }
                 }
             }
             if (logInit)
