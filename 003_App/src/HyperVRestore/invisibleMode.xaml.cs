@@ -1058,7 +1058,7 @@ namespace HyperVRestore {
                 }
                 {
                     CommonLogic.Components.IniFile inif = new CommonLogic.Components.IniFile(this.backupSetPath);
-                    string configStr = inif.IniReadLongValue(("server.logFile." + this.GetConnectedHost()), "5359");
+                    string configStr = inif.IniReadLongValue(("server.logFile." + (this.isRemote ? this.GetConnectedHost() : "@@local@@")), "5359");
                     char[] obj = { '|' };
                     {
                         string[] configSplit = configStr.Split(obj);
