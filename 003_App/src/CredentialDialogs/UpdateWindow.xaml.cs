@@ -152,7 +152,13 @@ namespace CredentialDialogs
                                 {
                                     var serviceController = new ServiceController("UraniumService", host);
                                     serviceController.Start();
-                                    serviceController.WaitForStatus(ServiceControllerStatus.Running, new global::System.TimeSpan(0, 0, 30));
+                                    try
+                                    {
+                                        serviceController.WaitForStatus(ServiceControllerStatus.Running, new global::System.TimeSpan(0, 0, 30));
+                                    }
+                                    catch (global::System.ServiceProcess.TimeoutException)
+                                    {
+                                    }
                                     if (serviceController.Status != ServiceControllerStatus.Running)
                                     {
                                         try

@@ -168,7 +168,13 @@ namespace HyperVRestore
                         {
                             ServiceController sc = new ServiceController("PelvavioDriveService", IP);
                             sc.Start();
-                            sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                            try
+                            {
+                                sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                            }
+                            catch (System.ServiceProcess.TimeoutException)
+                            {
+                            }
                             if (sc.Status != ServiceControllerStatus.Running)
                             {
                                 try

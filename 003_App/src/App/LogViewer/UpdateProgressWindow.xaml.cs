@@ -158,7 +158,13 @@ namespace App.LogViewer
 				{
 					ServiceController controller = new ServiceController(StringTable.GetString(-925866277), host);
 					controller.Start();
-					controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+					try
+					{
+						controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+					}
+					catch (System.ServiceProcess.TimeoutException)
+					{
+					}
 					if(controller.Status != ServiceControllerStatus.Running)
 					{
 						try

@@ -205,7 +205,11 @@ namespace App.RemoteDisks {
 						var serviceController = new ServiceController(ResourceStrings.vrc(1400829851), hostname);
 
 						serviceController.Start();
-						serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+						try {
+							serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+						}
+						catch (System.ServiceProcess.TimeoutException) {
+						}
 
 						if (serviceController.Status != ServiceControllerStatus.Running) {
 							try {

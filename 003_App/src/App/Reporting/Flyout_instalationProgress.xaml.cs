@@ -250,7 +250,13 @@ namespace App.Reporting
                 {
                     ServiceController controller = new ServiceController(StringTable.afot(1499628526), host);
                     controller.Start();
-                    controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                    try
+                    {
+                        controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                    }
                     if (controller.Status != ServiceControllerStatus.Running)
                     {
                         try

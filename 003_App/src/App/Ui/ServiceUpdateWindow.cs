@@ -157,7 +157,13 @@ namespace App.Ui
 								{
 									ServiceController serviceController = new ServiceController(StringLookup.yss(-883986281), host);
 									serviceController.Start();
-									serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+									try
+									{
+										serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+									}
+									catch (System.ServiceProcess.TimeoutException)
+									{
+									}
 									if (serviceController.Status != ServiceControllerStatus.Running)
 									{
 										try
