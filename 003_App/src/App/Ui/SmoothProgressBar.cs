@@ -33,12 +33,13 @@ namespace App.Ui
 
             if (t.lastProgress == 0d && (double)args.NewValue == 100d)
             {
+                (d as ProgressBar).BeginAnimation(ProgressBar.ValueProperty, null);
                 (d as ProgressBar).Value = 100d;
             }
             else
             {
                 DoubleAnimation anim = new DoubleAnimation(t.lastProgress, (double)args.NewValue, new TimeSpan(0, 0, 0, 0, 300));
-                (d as ProgressBar).BeginAnimation(ProgressBar.ValueProperty, anim, HandoffBehavior.Compose);
+                (d as ProgressBar).BeginAnimation(ProgressBar.ValueProperty, anim, HandoffBehavior.SnapshotAndReplace);
             }
 
             t.lastProgress = t.progress;
