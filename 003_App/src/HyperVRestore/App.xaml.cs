@@ -341,6 +341,7 @@ namespace HyperVRestore
 
             m_Watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
             m_Watcher.IncludeSubdirectories = false;
+            operationDetails = new transferDetails();
             m_Watcher.EnableRaisingEvents = true;
             m_Watcher.Created += new FileSystemEventHandler(ControlChanged);
 
@@ -387,7 +388,12 @@ namespace HyperVRestore
                     ActiveCloud.consoleError = string.Empty;
                     fileDetails = new FileDetails();
                     fileDetails.loadFlag = false;
-                    operationDetails = new transferDetails();
+                    lock (fileLock)
+                    {
+                        bool pendingPause = operationDetails.pause;
+                        operationDetails = new transferDetails();
+                        operationDetails.pause = pendingPause;
+                    }
                     fileDetails.getFileInfoError = string.Empty;
 
                     if (fileDetails.getLocalFileInfo(current))
@@ -751,6 +757,10 @@ namespace HyperVRestore
                 Console.WriteLine("Stopping..");
                 operationDetails.aborted = true;
                 copyMode = false;
+                if (operationDetails.pause)
+                {
+                    operationDetails.pauseSemaphore.Release();
+                }
             }
             
             if (pause)
