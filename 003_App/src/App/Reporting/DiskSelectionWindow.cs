@@ -245,6 +245,7 @@ namespace App.Reporting
                 }
             }
             if (e.Key != Key.Return) return;
+            if (searchThread != null && searchThread.IsAlive) return;
             StartSearch();
         }
         private void PortTextBox_LostFocus(object sender, RoutedEventArgs e)
@@ -373,6 +374,7 @@ namespace App.Reporting
             }
             catch (Exception ex)
             {
+                if (serviceClient != null) serviceClient.Abort();
                 EnableControls();
                 Logger.error(StringTable.afot(1499630536)+ex.Message, Const.ServiceEvent.Unknown,string.Empty);
             }            
