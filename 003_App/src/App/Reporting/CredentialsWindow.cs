@@ -170,6 +170,9 @@ namespace App.Reporting {
         }
         
         private void ConnectWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+            if ((sender != connectWorker) || !this.isWorking) {
+                return;
+            }
             try {
                 ConnectResult result = ((ConnectResult)(e.Result));
                 if ((result.GetRequestId() != this.requestId)) {
@@ -188,6 +191,9 @@ namespace App.Reporting {
                 }
             }
             catch {
+                if ((e.Error != null)) {
+                    System.Windows.MessageBox.Show(CommonLogic.Components.Translator.GetTrad(StringTable.afot(1499645643)) + StringTable.afot(1499646711) + e.Error.Message, CommonLogic.Components.Translator.GetTrad(StringTable.afot(1499645643)), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                }
             }
             this.isWorking = false;
             this.connectButton.Content = StringTable.afot(1499465110) + CommonLogic.Components.Translator.GetTrad(StringTable.afot(1499628660)) + StringTable.afot(1499465110);
