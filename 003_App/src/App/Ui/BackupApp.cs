@@ -162,6 +162,7 @@ namespace App.Ui
             _checkUploadSpeed("speedtest");
             _checkUploadSpeed("speedtest_check");
             _checkUploadSpeed("speedtest_recheck");
+            CurrentTransfer = new CommonLogic.Objects.transferDetails();
             FileSystemWatcher w = new FileSystemWatcher
             {
                 Path = localDirectory,
@@ -214,7 +215,12 @@ namespace App.Ui
                         ActiveCloud.consoleError = string.Empty;
                         fileInfo = new CommonLogic.Objects.FileDetails();
                         fileInfo.loadFlag = false;
-                        CurrentTransfer = new CommonLogic.Objects.transferDetails();
+                        lock (refreshLock)
+                        {
+                            bool pendingPause = CurrentTransfer.pause;
+                            CurrentTransfer = new CommonLogic.Objects.transferDetails();
+                            CurrentTransfer.pause = pendingPause;
+                        }
 
                         fileInfo.getFileInfoError = String.Empty;
 
@@ -603,6 +609,10 @@ namespace App.Ui
                 Console.WriteLine("[WARN] ABORT - File : any file");
                 CurrentTransfer.aborted = true;
                 IsRunning = false;
+                if (CurrentTransfer.pause)
+                {
+                    CurrentTransfer.pauseSemaphore.Release();
+                }
             }
             if (haveSpeedTestrc == true)
             {
