@@ -1479,6 +1479,16 @@ namespace App.RemoteDisks {
 						mayProcessError = true;
 						currentSingleInfo.success = false;
 						errors.AppendLine(e.Message);
+						try {
+							progressStream.Close();
+						}
+						catch {
+						}
+						try {
+							currentStream.Close();
+						}
+						catch {
+						}
 						break;
 					}
 
