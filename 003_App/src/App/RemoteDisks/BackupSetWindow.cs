@@ -1508,8 +1508,11 @@ namespace App.RemoteDisks {
 
 							while (remoteProcessResetCount > 0) {
 								try {
-									while (nRead > 0) {
-										fileStream.Write(writeBuffer, 0, nRead);
+									while (nRead != 0) {
+										if (nRead > 0) {
+											fileStream.Write(writeBuffer, 0, nRead);
+										}
+										nRead = -1;
 										nRead = progressStream.Read(writeBuffer, 0, writeBuffer.Length);
 										counter += nRead;
 										remoteProcessResetCount = 3;
