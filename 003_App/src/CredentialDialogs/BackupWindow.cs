@@ -474,6 +474,7 @@ namespace CredentialDialogs
                                 StringDecoder.nzz(-1487013481)
                             };
                             Console.WriteLine(string.Concat(messageParts));
+                            watchingControlFiles = false;
                             return;
                         }
                         if ((connectError != null) && (connectError.num == 1219))
@@ -1014,7 +1015,10 @@ namespace CredentialDialogs
                 catch (Exception ex)
                 {
                     Logger.error(Translator.GetTrad(StringDecoder.nzz(-1487141244)) + StringDecoder.nzz(-1487136948) + ex.Message, ServiceEvent.NullEvent, string.Empty);
-                    MessageBox.Show(StringDecoder.nzz(-1487141177) + ex.Message);
+                    if (fromGui)
+                    {
+                        MessageBox.Show(StringDecoder.nzz(-1487141177) + ex.Message);
+                    }
                 }
             }
             if (fromGui)
@@ -1040,7 +1044,7 @@ namespace CredentialDialogs
                     }
                 }
                 IniFile settings = new IniFile(backupSetPath);
-                string selection = settings.IniReadLongValue(StringDecoder.nzz(-1487134782) + GetHostKey(), StringDecoder.nzz(-1487134927));
+                string selection = settings.IniReadLongValue(StringDecoder.nzz(-1487134782) + (remoteMode ? GetHostKey() : StringDecoder.nzz(-1487137184)), StringDecoder.nzz(-1487134927));
                 char[] vmSeparator = new char[] {
                     '|'
                 };
@@ -1147,6 +1151,7 @@ namespace CredentialDialogs
                     }
                     uniqueId = Logger.getUniqueID(StringDecoder.nzz(-1487141342));
                     vssBackup.UID = uniqueId;
+                    Logger.StatusEvent -= OnLoggerStatus;
                     Logger.StatusEvent += OnLoggerStatus;
                     processedVmCount = 0;
                     totalSize = 0;
@@ -1227,6 +1232,7 @@ namespace CredentialDialogs
             else
             {
                 errorLog = new StringBuilder();
+                backupHostName = GetHostKey();
                 string token = string.Empty;
                 serviceChallenge = serviceClient.GenerateString();
                 string keyText = Encoding.Default.GetString(KeyProvider.pfc());
@@ -1242,6 +1248,16 @@ namespace CredentialDialogs
                 if (token == StringDecoder.nzz(-1487140473) || token == StringDecoder.nzz(-1487140469))
                 {
                     Logger.message(StringDecoder.nzz(-1487140417) + token, ServiceEvent.NullEvent, string.Empty);
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
+                    if (fromGui)
+                    {
+                        Logger.error(Translator.GetTrad(StringDecoder.nzz(-1487140397)), ServiceEvent.NullEvent, string.Empty);
+                        startButton.Dispatcher.Invoke(new Action(EnableStartButton));
+                        return;
+                    }
                     throw new Exception(Translator.GetTrad(StringDecoder.nzz(-1487140397)));
                 }
                 int selectedCount = 0;
@@ -1347,6 +1363,10 @@ namespace CredentialDialogs
                 }
                 if (selectedCount == 0)
                 {
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     Console.WriteLine(StringDecoder.nzz(-1487140366));
                     try
                     {
@@ -1363,6 +1383,10 @@ namespace CredentialDialogs
                 catch (Exception ex)
                 {
                     Logger.error(StringDecoder.nzz(-1487140588) + ex.Message, ServiceEvent.NullEvent, string.Empty);
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     Console.WriteLine(StringDecoder.nzz(-1487136368) + Translator.GetTrad(StringDecoder.nzz(-1487140397)) + StringDecoder.nzz(-1487136948) + ex.Message);
                     try
                     {
@@ -1392,7 +1416,7 @@ namespace CredentialDialogs
                 if (reachability == ServiceRemotePathReachability.Reachable)
                 {
                     currentBackupType = BackupMethod.remote;
-                    remainingVms = vmsToBackup.Length;
+                    remainingVms = selectedCount;
                     serviceClient.StartLocalBackup(token, uniqueId, backupsToKeep);
                     waitingForRemoteBackup = true;
                     try
@@ -1407,6 +1431,10 @@ namespace CredentialDialogs
                     {
                         waitingForRemoteBackup = false;
                         Console.WriteLine(StringDecoder.nzz(-1487136368) + ex.Message);
+                    }
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
                     }
                     return;
                 }
@@ -1439,6 +1467,10 @@ namespace CredentialDialogs
                 SingleVMFileInfo[] fileInfos = serviceClient.GetFileList(token, backupGuid);
                 if (fileInfos == null || fileInfos.Length == 0)
                 {
+                    lock (beatLock)
+                    {
+                        keepBeating = false;
+                    }
                     try
                     {
                         serviceClient.Close();
@@ -1458,7 +1490,7 @@ namespace CredentialDialogs
                 }
                 catch
                 { }
-                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), instanceContext, 1);
+                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
                 serviceClient.Subscribe(uniqueId);
                 ServiceFileStreamClient streamClient = serviceManager.npp(GetHostKey(), GetServicePort());
                 List<SingleVMFileInfo> files = fileInfos.OfType<SingleVMFileInfo>().ToList();
@@ -1570,6 +1602,12 @@ namespace CredentialDialogs
                             failed = true;
                             currentVm.success = false;
                             errorLog.AppendLine(ex.Message);
+                            try
+                            {
+                                remoteStream.Close();
+                            }
+                            catch
+                            { }
                             break;
                         }
                         Logger.message(fileName, ServiceEvent.AdvancedHyperVBackupVMGUIDMessage, uniqueId);
@@ -1587,6 +1625,10 @@ namespace CredentialDialogs
                                 {
                                     try
                                     {
+                                        if (read < 0)
+                                        {
+                                            throw new IOException();
+                                        }
                                         while (read > 0)
                                         {
                                             localStream.Write(buffer, 0, read);
@@ -1616,6 +1658,11 @@ namespace CredentialDialogs
                                             throw;
                                         }
                                         Logger.message(StringDecoder.nzz(-1487140803) + retries.ToString() + StringDecoder.nzz(-1487013481), ServiceEvent.NullEvent, string.Empty);
+                                        if (read > 0)
+                                        {
+                                            received -= read;
+                                        }
+                                        read = -1;
                                         try
                                         {
                                             serviceClient.Ping();
@@ -1624,7 +1671,7 @@ namespace CredentialDialogs
                                         {
                                             try
                                             {
-                                                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), instanceContext, 1);
+                                                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
                                                 serviceClient.Subscribe(uniqueId);
                                                 Logger.message(StringDecoder.nzz(-1487140766), ServiceEvent.NullEvent, string.Empty);
                                             }
@@ -1635,14 +1682,18 @@ namespace CredentialDialogs
                                         }
                                         try
                                         {
+                                            localStream.Position = received;
                                             streamClient.ResumeFile(backupGuid, token, fileKey, received, out remoteStream);
                                             progressStream = new ProgressStream(remoteStream);
                                             progressStream.setMsToWait(5000);
                                             progressStream.ProgressChanged += OnProgressChanged;
+                                            read = progressStream.Read(buffer, 0, buffer.Length);
+                                            received += read;
                                             Logger.message(StringDecoder.nzz(-1487139966), ServiceEvent.NullEvent, string.Empty);
                                         }
                                         catch
                                         {
+                                            read = -1;
                                             Thread.Sleep(2000);
                                         }
                                     }
@@ -2235,7 +2286,7 @@ namespace CredentialDialogs
                         }
                         else
                         {
-                            backupStatusLabel.Content = Translator.GetTrad(a.ErrorText);
+                            backupStatusLabel.Dispatcher.Invoke(new Action(() => backupStatusLabel.Content = Translator.GetTrad(a.ErrorText)));
                         }
                         break;
                     case ServiceEvent.AdvancedHyperVBackupProgressMessage:
@@ -2245,7 +2296,7 @@ namespace CredentialDialogs
                         }
                         else
                         {
-                            backupProgressBar.Value = a.Progress;
+                            backupProgressBar.Dispatcher.Invoke(new Action(() => backupProgressBar.Value = a.Progress));
                         }
                         break;
                     case ServiceEvent.AdvancedHyperVBackupErrorMessage:
@@ -2776,7 +2827,7 @@ namespace CredentialDialogs
             if (e.DataObject.GetDataPresent(typeof(string)))
             {
                 string text = (string)e.DataObject.GetData(typeof(string));
-                if (IsBlockedPortInput(text) == false)
+                if (IsBlockedPortInput(text))
                 {
                     e.CancelCommand();
                 }

@@ -80,6 +80,7 @@ namespace HyperVRestore
                         Logger.message("Téléchargement de la version " + ServiceVersion.GetSmallServiceVersion(), ServiceEvent.MessageBox);
 
                         this.txtBlockServiceConnection.Dispatcher.Invoke((Action)(() => { this.txtBlockServiceConnection.Text = Translator.GetTrad("Téléchargement-..."); }));
+                        this.UpdatePhastStream = new MemoryStream();
                         pgs.CopyTo(UpdatePhastStream);
                     }
 
@@ -167,7 +168,13 @@ namespace HyperVRestore
                         {
                             ServiceController sc = new ServiceController("PelvavioDriveService", IP);
                             sc.Start();
-                            sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                            try
+                            {
+                                sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
+                            }
+                            catch (System.ServiceProcess.TimeoutException)
+                            {
+                            }
                             if (sc.Status != ServiceControllerStatus.Running)
                             {
                                 try
