@@ -9,7 +9,7 @@ using Xunit;
 namespace Uranium.Tests.App
 {
     /// <summary>
-    /// Issue 9: the Azure Blob provider against the Azure Storage emulator (azurite on 127.0.0.1:10000, started by .ci/run),
+    /// The Azure Blob provider against the Azure Storage emulator (azurite on 127.0.0.1:10000, started by .ci/run),
     /// with the emulator's well-known development account.
     /// </summary>
     public class CloudProviderTests

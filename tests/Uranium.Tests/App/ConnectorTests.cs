@@ -5,7 +5,7 @@ using AppHyperV = app::Virtualization.HyperV;
 
 namespace Uranium.Tests.App
 {
-    /// <summary>Issue 7: the connector (BackupServiceClient) opens the service client and checks the service version.</summary>
+    /// <summary>The connector (BackupServiceClient) opens the service client and checks the service version.</summary>
     [Collection("Hyper-V stand-in")]
     public class ConnectorTests
     {

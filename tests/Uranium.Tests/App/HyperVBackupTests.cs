@@ -12,7 +12,7 @@ namespace Uranium.Tests.App
     [CollectionDefinition("Hyper-V stand-in", DisableParallelization = true)]
     public class HyperVStandInCollection { }
 
-    /// <summary>Issue 7: the backup of Hyper-V VMs, locally and through the backup service.</summary>
+    /// <summary>The backup of Hyper-V VMs, locally and through the backup service.</summary>
     [Collection("Hyper-V stand-in")]
     public class HyperVBackupTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Uranium.Tests.App
 {
-    /// <summary>Issue 8: a VM restored from a backup folder, locally and through the backup service.</summary>
+    /// <summary>A VM restored from a backup folder, locally and through the backup service.</summary>
     [Collection("Hyper-V stand-in")]
     public class HyperVRestoreTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Uranium.Tests.App
 {
-    /// <summary>Issue 7: the token the program asks the backup service for, and the calls that need it.</summary>
+    /// <summary>The token the program asks the backup service for, and the calls that need it.</summary>
     [Collection("Hyper-V stand-in")]
     public class ServiceTokenTests
     {
