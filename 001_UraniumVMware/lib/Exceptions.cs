@@ -2,11 +2,11 @@ using System;
 
 public sealed class ConfigException : Exception
 {
-    public enum ej { NotCompatible, CompatibilityUnknown }
+    public enum Reason { NotCompatible, CompatibilityUnknown }
 
-    public ej Kind;
+    public Reason Kind;
 
-    public ConfigException(ej kind, string message) : base(message)
+    public ConfigException(Reason kind, string message) : base(message)
     {
         Kind = kind;
     }

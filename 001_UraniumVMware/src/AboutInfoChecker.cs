@@ -235,7 +235,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288340));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288340));
 				}
 				break;
 			// Group 1 is dropped, so a build listed only there passes for 7 and throws for 8.
@@ -257,7 +257,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288351));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288351));
 				}
 				break;
 			case 9:
@@ -277,7 +277,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288366));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288366));
 				}
 				break;
 			case 10:
@@ -296,7 +296,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288379));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288379));
 				}
 				break;
 			case 11:
@@ -314,7 +314,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288396));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288396));
 				}
 				break;
 			// Same groups as case 11, so hardware versions 11 and 12 accept exactly the same
@@ -334,7 +334,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288396));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288396));
 				}
 				break;
 			case 13:
@@ -351,7 +351,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288407));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288407));
 				}
 				break;
 			case 14:
@@ -367,7 +367,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288424));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288424));
 				}
 				break;
 			case 15:
@@ -382,7 +382,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288437));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288437));
 				}
 				break;
 			// Same groups as case 15, so 15 and 16 accept exactly the same builds.
@@ -398,7 +398,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288437));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288437));
 				}
 				break;
 			case 17:
@@ -412,7 +412,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288456));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288456));
 				}
 				break;
 			case 18:
@@ -425,7 +425,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288467));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288467));
 				}
 				break;
 			case 19:
@@ -437,7 +437,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288484));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288484));
 				}
 				break;
 			// Group 12 is skipped as well as the earlier ones, so a build listed only in group 12
@@ -449,7 +449,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288497));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288497));
 				}
 				break;
 			// Only the last group is accepted, so any build from groups 1 to 14 throws for
@@ -459,7 +459,7 @@ public sealed class AboutInfoChecker
 				list.Add((int[])AboutInfoChecker.buildGroup15);
 				if (!AboutInfoChecker.ContainsAnyValue(buildNumber, list))
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, StringTable.ni(-651288512));
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, StringTable.ni(-651288512));
 				}
 				break;
 			// Hardware versions with no case here, including 4, which RequireMinimumVersion does
@@ -480,7 +480,7 @@ public sealed class AboutInfoChecker
 			Logger.error(ex2, ServiceEvent.None, string.Empty);
 			// ThrowCompatibilityError always throws, so execution never continues past this call
 			// and nothing after an exception can return true.
-			AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, build);
+			AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, build);
 			ProjectData.ClearProjectError();
 		}
 		// Reached only when the build is in the groups allowed for the hardware version.
@@ -509,19 +509,19 @@ public sealed class AboutInfoChecker
 			case 4:
 				if (Convert.ToInt32(array[0]) < 3)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			case 7:
 				if (Convert.ToInt32(array[0]) < 4)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			case 8:
 				if (Convert.ToInt32(array[0]) < 5)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			case 9:
@@ -530,11 +530,11 @@ public sealed class AboutInfoChecker
 				// the version needs at least two parts; a one-part version ends in the catch.
 				if (Convert.ToInt32(array[0]) < 5)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 5 & Convert.ToInt32(array[1]) < 1)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// A major of 5 needs a minor of at least 5, so "5.1" throws and "5.5" passes; majors
@@ -542,11 +542,11 @@ public sealed class AboutInfoChecker
 			case 10:
 				if (Convert.ToInt32(array[0]) < 5)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 5 & Convert.ToInt32(array[1]) < 5)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// Hardware versions 11 and 12 share the same rule: any major of 6 or more passes,
@@ -554,24 +554,24 @@ public sealed class AboutInfoChecker
 			case 11:
 				if (Convert.ToInt32(array[0]) < 6)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			case 12:
 				if (Convert.ToInt32(array[0]) < 6)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// A major of 6 needs a minor of at least 5, so "6.0" throws and "6.5" passes.
 			case 13:
 				if (Convert.ToInt32(array[0]) < 6)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 6 & Convert.ToInt32(array[1]) < 5)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// Cases 14 to 16 share the same rule: "6.5" throws, while "6.7" or any major of 7 and
@@ -579,38 +579,38 @@ public sealed class AboutInfoChecker
 			case 14:
 				if (Convert.ToInt32(array[0]) < 6)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 6 & Convert.ToInt32(array[1]) < 7)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			case 15:
 				if (Convert.ToInt32(array[0]) < 6)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 6 & Convert.ToInt32(array[1]) < 7)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			case 16:
 				if (Convert.ToInt32(array[0]) < 6)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 6 & Convert.ToInt32(array[1]) < 7)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// Any major of 7 or more passes without reading the minor.
 			case 17:
 				if (Convert.ToInt32(array[0]) < 7)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// Any 7.x passes except exactly 7.0.0, so "7.0.1" passes. Because & evaluates all
@@ -619,29 +619,29 @@ public sealed class AboutInfoChecker
 			case 18:
 				if (Convert.ToInt32(array[0]) < 7)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 7 & Convert.ToInt32(array[1]) == 0 & Convert.ToInt32(array[2]) == 0)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// 7.0 needs a patch of at least 2: "7.0.1" throws, while "7.0.2" and "7.1.0" pass.
 			case 19:
 				if (Convert.ToInt32(array[0]) < 7)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 7 & Convert.ToInt32(array[1]) == 0 & Convert.ToInt32(array[2]) < 2)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// Only the major is read, and it must be 8 or more.
 			case 20:
 				if (Convert.ToInt32(array[0]) < 8)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// 8.0 needs a patch of at least 2: "8.0.1" throws, "8.0.2" passes, and majors below 8
@@ -649,18 +649,18 @@ public sealed class AboutInfoChecker
 			case 21:
 				if (Convert.ToInt32(array[0]) < 8)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				else if (Convert.ToInt32(array[0]) == 8 & Convert.ToInt32(array[1]) == 0 & Convert.ToInt32(array[2]) < 2)
 				{
-					AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+					AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 				}
 				break;
 			// Hardware versions with no rule here, such as 5, 6 or anything above 21, raise
 			// CompatibilityUnknown. Because this throw is inside the try, the catch below logs it
 			// and raises NotCompatible in its place, so callers see that kind.
 			default:
-				AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.CompatibilityUnknown, hardwareVersion, version);
+				AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.CompatibilityUnknown, hardwareVersion, version);
 				break;
 			}
 		}
@@ -673,7 +673,7 @@ public sealed class AboutInfoChecker
 			Exception ex2 = ex;
 			Logger.alert(StringTable.ni(-651287615) + ex2.Message, ServiceEvent.None, string.Empty);
 			Logger.error(ex2, ServiceEvent.None, string.Empty);
-			AboutInfoChecker.ThrowCompatibilityError(ConfigException.ej.NotCompatible, hardwareVersion, version);
+			AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 			ProjectData.ClearProjectError();
 		}
 	}
@@ -682,7 +682,7 @@ public sealed class AboutInfoChecker
 	/// Never returns. The message is hardwareVersion, then a fixed separator from StringTable, then
 	/// detail. Callers rely on the throw, since none of them return or break after calling it.
 	/// </summary>
-	public static void ThrowCompatibilityError(ConfigException.ej kind, string hardwareVersion, string detail)
+	public static void ThrowCompatibilityError(ConfigException.Reason kind, string hardwareVersion, string detail)
 	{
 		throw new ConfigException(kind, hardwareVersion + StringTable.ni(-651287687) + detail);
 	}
