@@ -207,7 +207,7 @@ public sealed class VmReporter
                 string datacenterKey = EscapeField(AppConfig.ServiceContext.Service.GetProperty(datacenter, StringTable.ni(-651287823)).ToString())
                     + StringTable.ni(-651281275) + EscapeField(datacenter.Value);
                 string vmKey = StringTable.ni(-651290510) + EscapeField(vmName);
-                d.ge(datacenterKey, vmKey, diskData.Trim('|'));
+                ReportWriter.WriteRecord(datacenterKey, vmKey, diskData.Trim('|'));
             }
 
             string hostKey = EscapeField(AppConfig.ServiceContext.Service.GetProperty(datacenter, StringTable.ni(-651287823)).ToString())
@@ -218,7 +218,7 @@ public sealed class VmReporter
                 EscapeField(Conversions.ToString(NewLateBinding.LateGet(hostRef, null, StringTable.ni(-651290525), new object[0], null, null, null))),
                 StringTable.ni(-651281275),
                 EscapeField(Conversions.ToString((int) GetHostState((VimApi_60.ManagedObjectReference) hostRef))));
-            d.ge(hostKey, hostRecord, vmData.Trim('|'));
+            ReportWriter.WriteRecord(hostKey, hostRecord, vmData.Trim('|'));
         }
 
         try
@@ -270,13 +270,13 @@ public sealed class VmReporter
                 EscapeField(Conversions.ToString(NewLateBinding.LateGet(hostRef, null, StringTable.ni(-651290525), new object[0], null, null, null))),
                 StringTable.ni(-651281275),
                 EscapeField(Conversions.ToString((int) GetHostState((VimApi_60.ManagedObjectReference) hostRef))));
-            d.ge(text3, text4, text.Trim('|'));
+            ReportWriter.WriteRecord(text3, text4, text.Trim('|'));
         }
     }
 
     public void WriteHostHeader()
     {
-        d.ge(EscapeField(StringTable.ni(-651290604)), EscapeField(AppConfig.ServiceContext.Connection.GetServiceContent().about.version), EscapeField(AppConfig.ServiceContext.Connection.GetServiceContent().about.build));
+        ReportWriter.WriteRecord(EscapeField(StringTable.ni(-651290604)), EscapeField(AppConfig.ServiceContext.Connection.GetServiceContent().about.version), EscapeField(AppConfig.ServiceContext.Connection.GetServiceContent().about.build));
     }
 }
 
