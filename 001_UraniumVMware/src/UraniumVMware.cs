@@ -531,23 +531,23 @@ internal static class TypeInfoHelper
 		return type;
 	}
 
-	public static ModifierStack<Range> GetTypeModifiers(Type type)
+	public static Stack<TypeModifier> GetTypeModifiers(Type type)
 	{
-		ModifierStack<Range> result = new ModifierStack<Range>();
+		Stack<TypeModifier> result = new Stack<TypeModifier>();
 
 		while (true)
 		{
 			if (type.IsArray)
 			{
-				result.Push(new Range { Start = KindArray, End = type.GetArrayRank() });
+				result.Push(new TypeModifier { Kind = KindArray, Rank = type.GetArrayRank() });
 			}
 			else if (type.IsByRef)
 			{
-				result.Push(new Range { Start = KindByRef });
+				result.Push(new TypeModifier { Kind = KindByRef });
 			}
 			else if (type.IsPointer)
 			{
-				result.Push(new Range { Start = KindPointer });
+				result.Push(new TypeModifier { Kind = KindPointer });
 			}
 			else
 			{
@@ -559,26 +559,26 @@ internal static class TypeInfoHelper
 		return result;
 	}
 
-	public static ModifierStack<Range> ParseTypeModifiers(string typeName)
+	public static Stack<TypeModifier> ParseTypeModifiers(string typeName)
 	{
 		string work = typeName;
 		int index;
-		ModifierStack<Range> result = new ModifierStack<Range>();
+		Stack<TypeModifier> result = new Stack<TypeModifier>();
 		while (true)
 		{
 			if (work.EndsWith("&", StringComparison.Ordinal))
 			{
-				result.Push(new Range() { Start = KindByRef });
+				result.Push(new TypeModifier() { Kind = KindByRef });
 				work = work.Substring(0, work.Length - 1);
 			}
 			else if (work.EndsWith("*", StringComparison.Ordinal))
 			{
-				result.Push(new Range() { Start = KindPointer });
+				result.Push(new TypeModifier() { Kind = KindPointer });
 				work = work.Substring(0, work.Length - 1);
 			}
 			else if (work.EndsWith("[]", StringComparison.Ordinal))
 			{
-				result.Push(new Range() { Start = KindArray, End = 1 });
+				result.Push(new TypeModifier() { Kind = KindArray, Rank = 1 });
 				work = work.Substring(0, work.Length - 2);
 			}
 			else if (work.EndsWith("]", StringComparison.Ordinal))
@@ -606,7 +606,7 @@ internal static class TypeInfoHelper
 				}
 				work = work.Substring(0, startIndex);
 
-				result.Push(new Range() { Start = KindArray, End = rank });
+				result.Push(new TypeModifier() { Kind = KindArray, Rank = rank });
 			}
 			else
 			{
@@ -617,24 +617,24 @@ internal static class TypeInfoHelper
 		return result;
 	}
 
-	public static Type ApplyTypeModifiers(Type type, ModifierStack<Range> atis)
+	public static Type ApplyTypeModifiers(Type type, Stack<TypeModifier> modifiers)
 	{
 		Type result = type;
 
 
-		while (atis.Count > 0)
+		while (modifiers.Count > 0)
 		{
-			Range ati = atis.Pop();
-			switch (ati.Start)
+			TypeModifier modifier = modifiers.Pop();
+			switch (modifier.Kind)
 			{
 				case KindArray:
-					switch (ati.End)
+					switch (modifier.Rank)
 					{
 						case 1:
 							result = result.MakeArrayType();
 							break;
 						default:
-							result = result.MakeArrayType(ati.End);
+							result = result.MakeArrayType(modifier.Rank);
 							break;
 					}
 					break;
