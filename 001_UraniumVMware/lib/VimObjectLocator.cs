@@ -17,7 +17,7 @@ public static class VimObjectLocator
                 return (ManagedObjectReference)pair[0];
             }
         }
-        throw new VimException(3, name, writeLog);
+        throw new VimException((int)AbortSettings.BackupErrorCode.VMNOTFOUND, name, writeLog);
     }
 
     public static string GetInventoryPath(ManagedObjectReference obj)

@@ -211,7 +211,7 @@ public sealed class BackupJob
         context = null;
         if (VmHandle.GetPowerStateCode(ref context) == 1)
         {
-            throw new ErrorCodeException(13, vmName);
+            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.SUSPENDED, vmName);
         }
         try
         {
@@ -220,7 +220,7 @@ public sealed class BackupJob
         }
         catch (ConfigException configError)
         {
-            throw new ErrorCodeException(14, configError.Message);
+            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VMNOTCOMPATIBLE, configError.Message);
         }
         vmInventoryPath = VimObjectLocator.GetInventoryPath(VmHandle.GetReference());
         if (FlushBeforeBackup)
@@ -281,7 +281,7 @@ public sealed class BackupJob
                 }
                 if (!infoDownloaded)
                 {
-                    throw new ErrorCodeException(64, StringTable.ni(-651292504));
+                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.USER_INTERVENTION_REQUIRED, StringTable.ni(-651292504));
                 }
                 CommonLogic.Components.IniFile iniFile = new CommonLogic.Components.IniFile(Path.Combine(tempDirectory, StringTable.ni(-651288894)));
                 string startTicks = iniFile.IniReadValue(StringTable.ni(-651288950), StringTable.ni(-651288961));
@@ -298,7 +298,7 @@ public sealed class BackupJob
                     }
                     catch (Exception destroyError)
                     {
-                        throw new ErrorCodeException(62, destroyError.Message);
+                        throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.CANNOT_DELETE_VM, destroyError.Message);
                     }
                 }
                 else
@@ -306,7 +306,7 @@ public sealed class BackupJob
                     DateTime previousEnd = new DateTime(Convert.ToInt64(endValue));
                     if (replica.IsStaleOrInactive(previousEnd, ref AppConfig.DestinationContext) | lockDownloaded)
                     {
-                        throw new ErrorCodeException(64, StringTable.ni(-651289024));
+                        throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.USER_INTERVENTION_REQUIRED, StringTable.ni(-651289024));
                     }
                 }
                 foreach (string section in iniFile.ListSections())
@@ -349,13 +349,13 @@ public sealed class BackupJob
                             }
                             else
                             {
-                                throw new ErrorCodeException(64, StringTable.ni(-651292396));
+                                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.USER_INTERVENTION_REQUIRED, StringTable.ni(-651292396));
                             }
                         }
                         catch (Exception retryError)
                         {
                             CommonLogic.Components.Logger.error(StringTable.ni(-651292442) + retryError.Message, default(ServiceEvent), string.Empty);
-                            throw new ErrorCodeException(64, StringTable.ni(-651292396));
+                            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.USER_INTERVENTION_REQUIRED, StringTable.ni(-651292396));
                         }
                     }
                 }
@@ -396,7 +396,7 @@ public sealed class BackupJob
         {
             if (!VmHandle.IsHaEnabled())
             {
-                throw new ErrorCodeException(21, string.Empty);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.REQUIREDCBT, string.Empty);
             }
             configSpec = new VirtualMachineConfigSpec();
             configSpec.changeTrackingEnabled = true;
@@ -405,7 +405,7 @@ public sealed class BackupJob
             {
                 if (VmHandle.HasSnapshots())
                 {
-                    throw new ErrorCodeException(22, string.Empty);
+                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.SNAPSHOT_PRESENT, string.Empty);
                 }
                 reconfigureTask = AppConfig.ServiceContext.Connection.GetService().ReconfigVM_Task(VmHandle.GetReference(), configSpec);
                 AppConfig.ServiceContext.Service.WaitForTask(reconfigureTask);
@@ -486,12 +486,12 @@ public sealed class BackupJob
         {
             if (soapError.Detail.FirstChild.Name != StringTable.ni(-651291722))
             {
-                throw new ErrorCodeException(10, soapError.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, soapError.Message);
             }
         }
         catch (Exception directoryError)
         {
-            throw new ErrorCodeException(10, directoryError.Message);
+            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, directoryError.Message);
         }
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291749));
         CommonLogic.Components.Logger.message(StringTable.ni(-651291759) + replicaDirectory, default(ServiceEvent), string.Empty);
@@ -619,7 +619,7 @@ public sealed class BackupJob
         catch (Exception probeError)
         {
             CommonLogic.Components.Logger.error(StringTable.ni(-651291844) + probeError.Message + StringTable.ni(-651291876) + probeUrl, default(ServiceEvent), string.Empty);
-            throw new ErrorCodeException(11, probeError.Message);
+            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.AUTHENTICATION, probeError.Message);
         }
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291890) + journal.GetTableName() + StringTable.ni(-651281275) + selection.traversalName);
         CommonLogic.Components.Logger.message(StringTable.ni(-651291899), default(ServiceEvent), string.Empty);
@@ -638,7 +638,7 @@ public sealed class BackupJob
         }
         catch (Exception registerError)
         {
-            throw new ErrorCodeException(15, registerError.Message);
+            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.REGISTERVM, registerError.Message);
         }
         replica = new VirtualMachine(selection.traversalName, VimObjectLocator.FindObjectByPath(selection.traversalName, ref AppConfig.DestinationContext, true, true));
         if (Microsoft.VisualBasic.Conversion.Val(AppConfig.DestinationContext.Connection.GetServiceContent().about.apiVersion[0]) >= 4)
@@ -681,7 +681,7 @@ public sealed class BackupJob
                 {
                     VmHandle.RemoveLastSnapshot();
                 }
-                throw new ErrorCodeException(23, StringTable.ni(-651283871) + certificateError.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, StringTable.ni(-651283871) + certificateError.Message);
             }
             sourceThumbprint = Regex.Replace(sourceThumbprint, StringTable.ni(-651283908), StringTable.ni(-651283919)).TrimEnd();
         }
@@ -733,7 +733,7 @@ public sealed class BackupJob
             {
                 VmHandle.RemoveLastSnapshot();
             }
-            throw new ErrorCodeException(23, connectionError.Message);
+            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, connectionError.Message);
         }
         sourceConnection.ClassEvent += new EventHandler<ClassEventArgs>(OnClassEvent);
         try
@@ -1104,7 +1104,7 @@ public sealed class BackupJob
                         }
                         catch (Exception directoryError)
                         {
-                            throw new ErrorCodeException(10, directoryError.Message);
+                            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, directoryError.Message);
                         }
                     }
                     CommonLogic.Components.Logger.message(StringTable.ni(-651290672) + diskConfig.diskFileName, default(ServiceEvent), string.Empty);
@@ -1260,7 +1260,7 @@ public sealed class BackupJob
                         catch (Exception certificateError)
                         {
                             CommonLogic.Components.Logger.error(StringTable.ni(-651283820) + certificateError.Message, default(ServiceEvent), string.Empty);
-                            throw new ErrorCodeException(23, StringTable.ni(-651283871) + certificateError.Message);
+                            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, StringTable.ni(-651283871) + certificateError.Message);
                         }
                         targetThumbprint = Regex.Replace(targetThumbprint, StringTable.ni(-651283908), StringTable.ni(-651283919)).TrimEnd();
                     }
@@ -1273,7 +1273,7 @@ public sealed class BackupJob
                     {
                         targetConnection.CloseConnection(true);
                         Console.WriteLine(connectionError.Message);
-                        throw new ErrorCodeException(23, connectionError.Message);
+                        throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, connectionError.Message);
                     }
                     string targetDiskPath = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + diskConfig.name + StringTable.ni(-651286604);
                     currentDiskName = targetDiskPath;
@@ -1408,7 +1408,7 @@ public sealed class BackupJob
             }
             if (!anyDiskReplicated)
             {
-                throw new ErrorCodeException(23, replicationError.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, replicationError.Message);
             }
         }
         try

@@ -141,7 +141,7 @@ public sealed class DiskBackupJob
         }
         catch (Exception ex)
         {
-            throw new VimException(4, ex.Message, true);
+            throw new VimException((int)AbortSettings.BackupErrorCode.CREATINGLOCALDIR, ex.Message, true);
         }
     }
 
@@ -280,7 +280,7 @@ public sealed class DiskBackupJob
         context = null;
         if (targetVm.GetPowerStateCode(ref context) == 1)
         {
-            throw new VimException(13, jobTag, true);
+            throw new VimException((int)AbortSettings.BackupErrorCode.SUSPENDED, jobTag, true);
         }
 
         inventoryPath = VimObjectLocator.GetInventoryPath(targetVm.GetReference());
@@ -301,14 +301,14 @@ public sealed class DiskBackupJob
         {
             if (!targetVm.IsHaEnabled())
             {
-                throw new VimException(21, string.Empty, true);
+                throw new VimException((int)AbortSettings.BackupErrorCode.REQUIREDCBT, string.Empty, true);
             }
 
             if (!targetVm.IsTemplate())
             {
                 if (targetVm.HasSnapshots())
                 {
-                    throw new VimException(22, string.Empty, true);
+                    throw new VimException((int)AbortSettings.BackupErrorCode.SNAPSHOT_PRESENT, string.Empty, true);
                 }
                 ReconfigureChangeTracking(true);
             }
@@ -568,7 +568,7 @@ public sealed class DiskBackupJob
                     {
                         RemoveBackupSnapshot(snapshotTag);
                     }
-                    throw new VimException(23, "Can not initiate SSL connectios with vCenter" + ex.Message, true);
+                    throw new VimException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, "Can not initiate SSL connectios with vCenter" + ex.Message, true);
                 }
 
                 // Format the sslThumbprint
@@ -628,7 +628,7 @@ public sealed class DiskBackupJob
                 {
                     RemoveBackupSnapshot(snapshotTag);
                 }
-                throw new VimException(23, ex.Message, true);
+                throw new VimException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex.Message, true);
             }
 
             myVMware.ClassEvent += new EventHandler<ClassEventArgs>(_myVMware_classEvent);
@@ -1151,7 +1151,7 @@ public sealed class DiskBackupJob
                     }
                     AppConfig.ServiceContext.ServiceClient.Disconnect();
                 }
-                throw new VimException(23, ex.Message, true);
+                throw new VimException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex.Message, true);
             }
 
             try

@@ -55,7 +55,7 @@ public sealed class SnapshotInfo
 				throw new Exception(error.Message);
 			}
 			CommonLogic.Components.Logger.alert(StringTable.ni(-651293599) + error.Message, ServiceEvent.Unknown, string.Empty);
-			throw new VimException(16, error.Message, true);
+			throw new VimException((int)AbortSettings.BackupErrorCode.SNAPSHOT, error.Message, true);
 		}
 		this.name = snapshotName;
 		this.description = snapshotDescription;
@@ -84,7 +84,7 @@ public sealed class SnapshotInfo
 		{
 			ProjectData.SetProjectError(ex);
 			Exception error = ex;
-			throw new VimException(16, error.Message, true);
+			throw new VimException((int)AbortSettings.BackupErrorCode.SNAPSHOT, error.Message, true);
 		}
 	}
 }

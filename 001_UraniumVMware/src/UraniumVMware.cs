@@ -437,7 +437,7 @@ public sealed class BackupJob2
 		{
 			ProjectData.SetProjectError(ex6);
 			Exception ge = ex6;
-			throw new VimException(8, ge.Message, true);
+			throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ge.Message, true);
 		}
 		return Conversions.ToString(errorit);
 	}
@@ -699,7 +699,7 @@ public sealed class BackupReader
 				}
 				else
 				{
-					throw new VimException(8, ge.Message, true);
+					throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ge.Message, true);
 				}
 			}
 

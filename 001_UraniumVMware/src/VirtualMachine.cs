@@ -694,7 +694,7 @@ public sealed class VirtualMachine
             bool flag2 = formater;
             if (flag2)
             {
-                throw new VimException(20, string.Empty, true);
+                throw new VimException((int)AbortSettings.BackupErrorCode.REQUIREDTHIN, string.Empty, true);
             }
             array = this.GetLegacyDiskFileNames(ref context);
         }
@@ -809,7 +809,7 @@ public sealed class VirtualMachine
                         if (flag14)
                         {
                             CommonLogic.Components.Logger.alert(Conversions.ToString(Operators.ConcatenateObject("Changed Block Tracking is Enabled : ", NewLateBinding.LateGet(objectValue, null, "changeId", new object[0], null, null, null))), CommonLogic.Const.ServiceEvent.None, string.Empty);
-                            throw new VimException(9, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null)), true);
+                            throw new VimException((int)AbortSettings.BackupErrorCode.DISKNOTSNAP, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null)), true);
                         }
                         if (formater)
                         {

@@ -336,7 +336,7 @@ namespace UraniumVMware
          }
          catch (Exception ex)
          {
-            throw new VimException(8, ex.Message);
+            throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex.Message);
          }
          return foundIncorrect.ToString();
       }

@@ -60,7 +60,7 @@ namespace UraniumVMware
         // Prepare exception with version
         public void ThrowVersionError(string version)
         {
-            throw new ErrorCodeException(14, version + ResourceStrings.Get(1700740415) + AppConfig.ServiceContext.Connection.GetServiceContent().about.version);
+            throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VMNOTCOMPATIBLE, version + ResourceStrings.Get(1700740415) + AppConfig.ServiceContext.Connection.GetServiceContent().about.version);
         }
 
         // Check version
@@ -234,7 +234,7 @@ namespace UraniumVMware
                 ProjectData.SetProjectError(ex1);
                 Exception ex = ex1;
                 CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734632), CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                throw new ErrorCodeException(8, ex.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex.Message);
             }
 
             currentJobData = new BackupJournal();
@@ -249,7 +249,7 @@ namespace UraniumVMware
             {
                 ProjectData.SetProjectError(ex1);
                 Exception ex = ex1;
-                throw new ErrorCodeException(10, ex.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, ex.Message);
             }
 
             ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700734570));
@@ -288,7 +288,7 @@ namespace UraniumVMware
                     if (!File.Exists(file.Substring(0, checked(file.Length - 9))))
                     {
                         CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734936) + file.Substring(0, checked(file.Length - 9)), CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                        throw new ErrorCodeException(8, ResourceStrings.Get(1700734893) + file.Substring(0, checked(file.Length - 9)));
+                        throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.XmlNotFound, ResourceStrings.Get(1700734893) + file.Substring(0, checked(file.Length - 9)));
                     }
 
                     var backConfig = new BackupConfiguration();
@@ -301,7 +301,7 @@ namespace UraniumVMware
                         ProjectData.SetProjectError(ex1);
                         Exception ex = ex1;
                         CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734853) + ex.Message, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                        throw new ErrorCodeException(8, ex.Message);
+                        throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex.Message);
                     }
 
                     string changeId = file.Substring(checked(file.LastIndexOf(ResourceStrings.Get(1700739267)) + 1));
@@ -486,7 +486,7 @@ namespace UraniumVMware
             {
                 ProjectData.SetProjectError(ex1);
                 Exception ex = ex1;
-                throw new ErrorCodeException(11, ex.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.AUTHENTICATION, ex.Message);
             }
 
             AppConfig.ServiceContext.Connection.Refresh();
@@ -508,7 +508,7 @@ namespace UraniumVMware
             {
                 ProjectData.SetProjectError(ex1);
                 Exception registerException = ex1;
-                throw new ErrorCodeException(15, registerException.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.REGISTERVM, registerException.Message);
             }
 
             if (hasIncrementalBackup)
@@ -546,7 +546,7 @@ namespace UraniumVMware
                     Exception ex = ex1;
                     esxiClient.CloseConnection();
                     Console.WriteLine(ex.Message);
-                    throw new ErrorCodeException(23, ex.Message);
+                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex.Message);
                 }
 
                 esxiClient.ClassEvent += OnClassEvent;
@@ -638,7 +638,7 @@ namespace UraniumVMware
                                     Exception ex = ex1;
                                     esxiClient.CloseConnection();
                                     Console.WriteLine(ex.Message);
-                                    throw new ErrorCodeException(23, ex.Message);
+                                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex.Message);
                                 }
 
                                 bDataProcessing = false;
