@@ -294,8 +294,7 @@ public sealed class BackupJob2
 										if (baseRef == null || File.Exists(Path.Combine(baseRef.path, thd.diskName) + ".thd-xml"))
 										{
 											var fname = Path.Combine(result, thd.fileName);
-											bool retvalue = BackupReader.RefreshDiskChangeId(ref thd, fname, diskinfo);
-											if (!retvalue)
+											if (!BackupReader.RefreshDiskChangeId(ref thd, fname, diskinfo))
 											{
 												ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 												Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
@@ -436,8 +435,7 @@ public sealed class BackupJob2
 		catch (Exception ex6)
 		{
 			ProjectData.SetProjectError(ex6);
-			Exception ge = ex6;
-			throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ge.Message, true);
+			throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex6.Message, true);
 		}
 		return Conversions.ToString(errorit);
 	}
@@ -692,14 +690,13 @@ public sealed class BackupReader
 			}
 			catch (Exception ex)
 			{
-				Exception ge = ex;
 				if (multiException)
 				{
-					throw new Exception(ge.Message);
+					throw new Exception(ex.Message);
 				}
 				else
 				{
-					throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ge.Message, true);
+					throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex.Message, true);
 				}
 			}
 
@@ -709,8 +706,7 @@ public sealed class BackupReader
 		}
 		catch (Exception ex0)
 		{
-			Exception ge = ex0;
-			Logger.error("refChange error in folder:" + wFolder + "\nparamout:" + ge.Message, ServiceEvent.aCOMMSG, string.Empty);
+			Logger.error("refChange error in folder:" + wFolder + "\nparamout:" + ex0.Message, ServiceEvent.aCOMMSG, string.Empty);
 			throw;
 		}
 	}

@@ -67,8 +67,7 @@ public sealed class VirtualMachine
     {
         this.Snapshots.Clear();
         VirtualMachineSnapshotInfo virtualMachineSnapshotInfo = (VirtualMachineSnapshotInfo)AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "snapshot");
-        bool flag = virtualMachineSnapshotInfo != null;
-        if (flag)
+        if (virtualMachineSnapshotInfo != null)
         {
             this.Snapshots.Add(virtualMachineSnapshotInfo.rootSnapshotList[0]);
             VirtualMachineSnapshotTree[] childSnapshotList = virtualMachineSnapshotInfo.rootSnapshotList[0].childSnapshotList;
@@ -83,8 +82,7 @@ public sealed class VirtualMachine
     public bool HasSnapshots()
     {
         bool result;
-        bool condition = this.Snapshots.Count == 0;
-        if (condition)
+        if (this.Snapshots.Count == 0)
         {
             result = false;
         }
@@ -100,8 +98,7 @@ public sealed class VirtualMachine
         ConsoleFileLogger.WriteLogLine(StringTable.GetString(-651292924));
         for (int i = this.Snapshots.Count - 1; i >= 0; i--)
         {
-            bool condition = Operators.CompareString(((SnapshotInfo)this.Snapshots[i]).GetName(), snapshotName, false) == 0;
-            if (condition)
+            if (Operators.CompareString(((SnapshotInfo)this.Snapshots[i]).GetName(), snapshotName, false) == 0)
             {
                 this.Snapshots.Remove((SnapshotInfo)this.Snapshots[i]);
             }
@@ -114,11 +111,9 @@ public sealed class VirtualMachine
         ConsoleFileLogger.WriteLogLine(StringTable.GetString(-651292924));
         for (int i = this.Snapshots.Count - 1; i >= 0; i--)
         {
-            bool flag = ((SnapshotInfo)this.Snapshots[i]).GetName().StartsWith(prefix);
-            if (flag)
+            if (((SnapshotInfo)this.Snapshots[i]).GetName().StartsWith(prefix))
             {
-                bool condition = DateTime.Compare(((SnapshotInfo)this.Snapshots[i]).createTime, DateTime.Now.AddDays(-1.0)) < 0;
-                if (condition)
+                if (DateTime.Compare(((SnapshotInfo)this.Snapshots[i]).createTime, DateTime.Now.AddDays(-1.0)) < 0)
                 {
                     this.Snapshots.Remove((SnapshotInfo)this.Snapshots[i]);
                 }
@@ -163,8 +158,7 @@ public sealed class VirtualMachine
     public void ShutdownGuestOrPowerOff()
     {
         ServiceContext context = null;
-        bool flag = this.GetPowerStateCode(ref context) == 0;
-        if (flag)
+        if (this.GetPowerStateCode(ref context) == 0)
         {
             return;
         }
@@ -179,8 +173,7 @@ public sealed class VirtualMachine
             context = null;
         }
         context = null;
-        bool flag2 = this.GetPowerStateCode(ref context) != 0;
-        if (flag2)
+        if (this.GetPowerStateCode(ref context) != 0)
         {
             AppConfig.ServiceContext.Connection.GetService().PowerOffVM_Task(this.MoRef);
             Thread.Sleep(5000);
@@ -196,8 +189,7 @@ public sealed class VirtualMachine
     {
         ConsoleFileLogger.WriteLogLine("Putting Disk(s) Online " + this.name);
         ServiceContext context = null;
-        bool flag = this.GetPowerStateCode(ref context) == 0;
-        if (flag)
+        if (this.GetPowerStateCode(ref context) == 0)
         {
             AppConfig.ServiceContext.Connection.GetService().PowerOnVM_Task(this.MoRef, null);
         }
@@ -236,9 +228,8 @@ public sealed class VirtualMachine
         {
             context = AppConfig.ServiceContext;
         }
-        bool condition = Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "configStatus"), false), Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "runtime.bootTime"), false)), this.GetPowerStateCode(ref context) == 2), this.GetPowerStateCode(ref context) == 1));
         bool result;
-        if (condition)
+        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "configStatus"), false), Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "runtime.bootTime"), false)), this.GetPowerStateCode(ref context) == 2), this.GetPowerStateCode(ref context) == 1)))
         {
             result = true;
         }
@@ -259,12 +250,10 @@ public sealed class VirtualMachine
             while (enumerator.MoveNext())
             {
                 VirtualMachineFileLayoutExFileInfo virtualMachineFileLayoutExFileInfo = (VirtualMachineFileLayoutExFileInfo)enumerator.Current;
-                bool flag = disksOnly;
-                if (flag)
+                if (disksOnly)
                 {
                     string type = virtualMachineFileLayoutExFileInfo.type;
-                    bool flag2 = Operators.CompareString(type, "diskDescriptor", false) == 0 || Operators.CompareString(type, "diskExtent", false) == 0 || Operators.CompareString(type, "rdm", false) == 0;
-                    if (flag2)
+                    if (Operators.CompareString(type, "diskDescriptor", false) == 0 || Operators.CompareString(type, "diskExtent", false) == 0 || Operators.CompareString(type, "rdm", false) == 0)
                     {
                         arrayList.Add(virtualMachineFileLayoutExFileInfo.name);
                     }
@@ -272,8 +261,7 @@ public sealed class VirtualMachine
                 else
                 {
                     string type = virtualMachineFileLayoutExFileInfo.type;
-                    bool flag2 = Operators.CompareString(type, "diskDescriptor", false) == 0 || Operators.CompareString(type, "diskExtent", false) == 0 || Operators.CompareString(type, StringTable.GetString(-651293156), false) == 0 || Operators.CompareString(type, StringTable.GetString(-651293173), false) == 0 || Operators.CompareString(type, StringTable.GetString(-651296266), false) == 0 || Operators.CompareString(type, "rdm", false) == 0;
-                    if (flag2)
+                    if (Operators.CompareString(type, "diskDescriptor", false) == 0 || Operators.CompareString(type, "diskExtent", false) == 0 || Operators.CompareString(type, StringTable.GetString(-651293156), false) == 0 || Operators.CompareString(type, StringTable.GetString(-651293173), false) == 0 || Operators.CompareString(type, StringTable.GetString(-651296266), false) == 0 || Operators.CompareString(type, "rdm", false) == 0)
                     {
                         arrayList.Add(virtualMachineFileLayoutExFileInfo.name);
                     }
@@ -309,8 +297,7 @@ public sealed class VirtualMachine
             array2 = virtualMachineFileLayoutSnapshotLayout.snapshotFile;
             foreach (string text2 in array2)
             {
-                bool flag = text2.EndsWith(".vmsn");
-                if (flag)
+                if (text2.EndsWith(".vmsn"))
                 {
                     arrayList.Add(text2);
                 }
@@ -334,8 +321,7 @@ public sealed class VirtualMachine
             {
                 VirtualMachineFileLayoutExFileInfo virtualMachineFileLayoutExFileInfo = (VirtualMachineFileLayoutExFileInfo)enumerator.Current;
                 string type = virtualMachineFileLayoutExFileInfo.type;
-                bool flag = Operators.CompareString(type, "diskDescriptor", false) == 0 || Operators.CompareString(type, "diskExtent", false) == 0;
-                if (flag)
+                if (Operators.CompareString(type, "diskDescriptor", false) == 0 || Operators.CompareString(type, "diskExtent", false) == 0)
                 {
                     arrayList.Add(virtualMachineFileLayoutExFileInfo.name);
                 }
@@ -362,8 +348,7 @@ public sealed class VirtualMachine
             {
                 VirtualMachineFileLayoutExFileInfo virtualMachineFileLayoutExFileInfo = (VirtualMachineFileLayoutExFileInfo)enumerator.Current;
                 string type = virtualMachineFileLayoutExFileInfo.type;
-                bool flag = Operators.CompareString(type, "diskDescriptor", false) == 0;
-                if (flag)
+                if (Operators.CompareString(type, "diskDescriptor", false) == 0)
                 {
                     list.Add(new ThinDiskInfo(virtualMachineFileLayoutExFileInfo.name, virtualMachineFileLayoutExFileInfo.key, string.Empty, "-1", string.Empty, string.Empty, -100, string.Empty));
                 }
@@ -389,14 +374,11 @@ public sealed class VirtualMachine
             while (enumerator.MoveNext())
             {
                 VirtualDevice virtualDevice = (VirtualDevice)enumerator.Current;
-                bool flag = virtualDevice is VirtualDisk;
-                if (flag)
+                if (virtualDevice is VirtualDisk)
                 {
-                    bool flag2 = virtualDevice.backing is VirtualDiskFlatVer2BackingInfo;
-                    if (flag2)
+                    if (virtualDevice.backing is VirtualDiskFlatVer2BackingInfo)
                     {
-                        bool flag3 = ((VirtualDiskFlatVer2BackingInfo)virtualDevice.backing).uuid == null;
-                        if (flag3)
+                        if (((VirtualDiskFlatVer2BackingInfo)virtualDevice.backing).uuid == null)
                         {
                             list.Add(new VirtualMachine.DiskFileEntry
                             {
@@ -405,14 +387,11 @@ public sealed class VirtualMachine
                             });
                         }
                     }
-                    bool flag4 = virtualDevice.backing is VirtualDiskFlatVer1BackingInfo;
-                    if (!flag4)
+                    if (!(virtualDevice.backing is VirtualDiskFlatVer1BackingInfo))
                     {
-                        bool flag5 = virtualDevice.backing is VirtualDiskPartitionedRawDiskVer2BackingInfo;
-                        if (flag5)
+                        if (virtualDevice.backing is VirtualDiskPartitionedRawDiskVer2BackingInfo)
                         {
-                            bool flag6 = ((VirtualDiskRawDiskVer2BackingInfo)virtualDevice.backing).uuid == null;
-                            if (flag6)
+                            if (((VirtualDiskRawDiskVer2BackingInfo)virtualDevice.backing).uuid == null)
                             {
                                 list.Add(new VirtualMachine.DiskFileEntry
                                 {
@@ -421,11 +400,9 @@ public sealed class VirtualMachine
                                 });
                             }
                         }
-                        bool flag7 = virtualDevice.backing is VirtualDiskRawDiskMappingVer1BackingInfo;
-                        if (flag7)
+                        if (virtualDevice.backing is VirtualDiskRawDiskMappingVer1BackingInfo)
                         {
-                            bool flag8 = ((VirtualDiskRawDiskMappingVer1BackingInfo)virtualDevice.backing).uuid == null;
-                            if (flag8)
+                            if (((VirtualDiskRawDiskMappingVer1BackingInfo)virtualDevice.backing).uuid == null)
                             {
                                 list.Add(new VirtualMachine.DiskFileEntry
                                 {
@@ -434,11 +411,9 @@ public sealed class VirtualMachine
                                 });
                             }
                         }
-                        bool flag9 = virtualDevice.backing is VirtualDiskRawDiskVer2BackingInfo;
-                        if (flag9)
+                        if (virtualDevice.backing is VirtualDiskRawDiskVer2BackingInfo)
                         {
-                            bool flag10 = ((VirtualDiskRawDiskVer2BackingInfo)virtualDevice.backing).uuid == null;
-                            if (flag10)
+                            if (((VirtualDiskRawDiskVer2BackingInfo)virtualDevice.backing).uuid == null)
                             {
                                 list.Add(new VirtualMachine.DiskFileEntry
                                 {
@@ -447,14 +422,11 @@ public sealed class VirtualMachine
                                 });
                             }
                         }
-                        bool flag11 = !(virtualDevice.backing is VirtualDiskSparseVer1BackingInfo);
-                        if (flag11)
+                        if (!(virtualDevice.backing is VirtualDiskSparseVer1BackingInfo))
                         {
-                            bool flag12 = virtualDevice.backing is VirtualDiskSparseVer2BackingInfo;
-                            if (flag12)
+                            if (virtualDevice.backing is VirtualDiskSparseVer2BackingInfo)
                             {
-                                bool flag13 = ((VirtualDiskSparseVer2BackingInfo)virtualDevice.backing).uuid == null;
-                                if (flag13)
+                                if (((VirtualDiskSparseVer2BackingInfo)virtualDevice.backing).uuid == null)
                                 {
                                     list.Add(new VirtualMachine.DiskFileEntry
                                     {
@@ -501,8 +473,7 @@ public sealed class VirtualMachine
         catch (MethodFaultException ex)
         {
             ProjectData.SetProjectError(ex);
-            bool flag = ex.Fault.GetType() != typeof(FileNotFound);
-            if (flag)
+            if (ex.Fault.GetType() != typeof(FileNotFound))
             {
                 throw;
             }
@@ -520,53 +491,45 @@ public sealed class VirtualMachine
             while (enumerator.MoveNext())
             {
                 VirtualDevice virtualDevice = (VirtualDevice)enumerator.Current;
-                bool flag = virtualDevice is VirtualDisk;
-                if (flag)
+                if (virtualDevice is VirtualDisk)
                 {
                     object objectValue = null;
                     string uuid = string.Empty;
-                    bool flag2 = virtualDevice.backing is VirtualDiskFlatVer2BackingInfo;
-                    if (flag2)
+                    if (virtualDevice.backing is VirtualDiskFlatVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskFlatVer2BackingInfo();
                         objectValue = virtualDevice.backing;
                         uuid = ((VirtualDiskFlatVer2BackingInfo)objectValue).uuid;
                     }
-                    bool flag3 = virtualDevice.backing is VirtualDiskFlatVer1BackingInfo;
-                    if (flag3)
+                    if (virtualDevice.backing is VirtualDiskFlatVer1BackingInfo)
                     {
                         objectValue = new VirtualDiskFlatVer1BackingInfo();
                         objectValue = virtualDevice.backing;
                     }
-                    bool flag4 = virtualDevice.backing is VirtualDiskPartitionedRawDiskVer2BackingInfo;
-                    if (flag4)
+                    if (virtualDevice.backing is VirtualDiskPartitionedRawDiskVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskPartitionedRawDiskVer2BackingInfo();
                         objectValue = virtualDevice.backing;
                         uuid = ((VirtualDiskRawDiskVer2BackingInfo)((VirtualDiskPartitionedRawDiskVer2BackingInfo)objectValue)).uuid;
                     }
-                    bool flag5 = virtualDevice.backing is VirtualDiskRawDiskMappingVer1BackingInfo;
-                    if (flag5)
+                    if (virtualDevice.backing is VirtualDiskRawDiskMappingVer1BackingInfo)
                     {
                         objectValue = new VirtualDiskRawDiskMappingVer1BackingInfo();
                         objectValue = virtualDevice.backing;
                         uuid = ((VirtualDiskRawDiskMappingVer1BackingInfo)objectValue).uuid;
                     }
-                    bool flag6 = virtualDevice.backing is VirtualDiskRawDiskVer2BackingInfo;
-                    if (flag6)
+                    if (virtualDevice.backing is VirtualDiskRawDiskVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskRawDiskVer2BackingInfo();
                         objectValue = virtualDevice.backing;
                         uuid = ((VirtualDiskRawDiskVer2BackingInfo)objectValue).uuid;
                     }
-                    bool flag7 = virtualDevice.backing is VirtualDiskSparseVer1BackingInfo;
-                    if (flag7)
+                    if (virtualDevice.backing is VirtualDiskSparseVer1BackingInfo)
                     {
                         objectValue = new VirtualDiskSparseVer1BackingInfo();
                         objectValue = virtualDevice.backing;
                     }
-                    bool flag8 = virtualDevice.backing is VirtualDiskSparseVer2BackingInfo;
-                    if (flag8)
+                    if (virtualDevice.backing is VirtualDiskSparseVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskSparseVer2BackingInfo();
                         objectValue = virtualDevice.backing;
@@ -605,8 +568,7 @@ public sealed class VirtualMachine
             while (enumerator.MoveNext())
             {
                 ThinDiskInfo current = enumerator.Current;
-                bool flag = Operators.CompareString(current.uuid, uuid, false) == 0 && Conversions.ToDouble(current.unitNumber) == (double)unitNumber;
-                if (flag)
+                if (Operators.CompareString(current.uuid, uuid, false) == 0 && Conversions.ToDouble(current.unitNumber) == (double)unitNumber)
                 {
                     result = current;
                     return result;
@@ -680,19 +642,16 @@ public sealed class VirtualMachine
             context = AppConfig.ServiceContext;
         }
         string[] array = null;
-        bool condition = Conversion.Val(context.Connection.GetServiceContent().about.apiVersion[0]) >= 4.0;
-        if (condition)
+        if (Conversion.Val(context.Connection.GetServiceContent().about.apiVersion[0]) >= 4.0)
         {
-            bool flag = !formater;
-            if (flag)
+            if (!formater)
             {
                 array = this.GetDiskFileNames(ref context);
             }
         }
         else
         {
-            bool flag2 = formater;
-            if (flag2)
+            if (formater)
             {
                 throw new VimException((int)AbortSettings.BackupErrorCode.REQUIREDTHIN, string.Empty, true);
             }
@@ -709,8 +668,7 @@ public sealed class VirtualMachine
             while (enumerator.MoveNext())
             {
                 VirtualMachineFileLayoutDiskLayout virtualMachineFileLayoutDiskLayout = (VirtualMachineFileLayoutDiskLayout)enumerator.Current;
-                bool flag3 = fileList.Contains(virtualMachineFileLayoutDiskLayout.diskFile[0]) || fileList.Count == 0;
-                if (flag3)
+                if (fileList.Contains(virtualMachineFileLayoutDiskLayout.diskFile[0]) || fileList.Count == 0)
                 {
                     list.AddRange(virtualMachineFileLayoutDiskLayout.diskFile);
                     list2.Add(virtualMachineFileLayoutDiskLayout.key);
@@ -731,53 +689,45 @@ public sealed class VirtualMachine
             while (enumerator2.MoveNext())
             {
                 VirtualDevice virtualDevice = (VirtualDevice)enumerator2.Current;
-                bool flag4 = virtualDevice is VirtualDisk;
-                if (flag4)
+                if (virtualDevice is VirtualDisk)
                 {
                     object objectValue = null;
                     string text = string.Empty;
-                    bool flag5 = virtualDevice.backing is VirtualDiskFlatVer2BackingInfo;
-                    if (flag5)
+                    if (virtualDevice.backing is VirtualDiskFlatVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskFlatVer2BackingInfo();
                         objectValue = virtualDevice.backing;
                         text = ((VirtualDiskFlatVer2BackingInfo)objectValue).uuid;
                     }
-                    bool flag6 = virtualDevice.backing is VirtualDiskFlatVer1BackingInfo;
-                    if (flag6)
+                    if (virtualDevice.backing is VirtualDiskFlatVer1BackingInfo)
                     {
                         objectValue = new VirtualDiskFlatVer1BackingInfo();
                         objectValue = virtualDevice.backing;
                     }
-                    bool flag7 = virtualDevice.backing is VirtualDiskPartitionedRawDiskVer2BackingInfo;
-                    if (flag7)
+                    if (virtualDevice.backing is VirtualDiskPartitionedRawDiskVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskPartitionedRawDiskVer2BackingInfo();
                         objectValue = virtualDevice.backing;
                         text = ((VirtualDiskRawDiskVer2BackingInfo)((VirtualDiskPartitionedRawDiskVer2BackingInfo)objectValue)).uuid;
                     }
-                    bool flag8 = virtualDevice.backing is VirtualDiskRawDiskMappingVer1BackingInfo;
-                    if (flag8)
+                    if (virtualDevice.backing is VirtualDiskRawDiskMappingVer1BackingInfo)
                     {
                         objectValue = new VirtualDiskRawDiskMappingVer1BackingInfo();
                         objectValue = virtualDevice.backing;
                         text = ((VirtualDiskRawDiskMappingVer1BackingInfo)objectValue).uuid;
                     }
-                    bool flag9 = virtualDevice.backing is VirtualDiskRawDiskVer2BackingInfo;
-                    if (flag9)
+                    if (virtualDevice.backing is VirtualDiskRawDiskVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskRawDiskVer2BackingInfo();
                         objectValue = virtualDevice.backing;
                         text = ((VirtualDiskRawDiskVer2BackingInfo)objectValue).uuid;
                     }
-                    bool flag10 = virtualDevice.backing is VirtualDiskSparseVer1BackingInfo;
-                    if (flag10)
+                    if (virtualDevice.backing is VirtualDiskSparseVer1BackingInfo)
                     {
                         objectValue = new VirtualDiskSparseVer1BackingInfo();
                         objectValue = virtualDevice.backing;
                     }
-                    bool flag11 = virtualDevice.backing is VirtualDiskSparseVer2BackingInfo;
-                    if (flag11)
+                    if (virtualDevice.backing is VirtualDiskSparseVer2BackingInfo)
                     {
                         objectValue = new VirtualDiskSparseVer2BackingInfo();
                         objectValue = virtualDevice.backing;
@@ -785,8 +735,7 @@ public sealed class VirtualMachine
                     }
                     string text2 = string.Empty;
                     string text3 = string.Empty;
-                    bool flag12 = formater;
-                    if (flag12)
+                    if (formater)
                     {
                         text2 = Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null));
                         while (NewLateBinding.LateGet(objectValue, null, "parent", new object[0], null, null, null) != null)
@@ -799,14 +748,12 @@ public sealed class VirtualMachine
                         text3 = text3.Replace(" ", string.Empty);
                         list3.Add(new ThinDiskInfo(text2, virtualDevice.key, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "contentId", new object[0], null, null, null)), "-1", text3, Conversions.ToString(virtualDevice.unitNumber), virtualDevice.controllerKey, text));
                     }
-                    bool flag13 = list2.Contains(virtualDevice.key);
-                    if (flag13)
+                    if (list2.Contains(virtualDevice.key))
                     {
                         this.totalCapacity = checked(this.totalCapacity + ((VirtualDisk)virtualDevice).capacityInKB);
                         object changeId = NewLateBinding.LateGet(objectValue, null, "changeId", new object[0], null, null, null);
                         object changeTracked = NewLateBinding.LateGet(changeId, null, StringTable.GetString(-651290410), new object[] { StringTable.GetString(-651290423) }, null, null, null);
-                        bool flag14 = Conversions.ToBoolean(Operators.AndObject(changeTracked, this.GetPowerStateCode(ref context) == 2));
-                        if (flag14)
+                        if (Conversions.ToBoolean(Operators.AndObject(changeTracked, this.GetPowerStateCode(ref context) == 2)))
                         {
                             CommonLogic.Components.Logger.alert(Conversions.ToString(Operators.ConcatenateObject("Changed Block Tracking is Enabled : ", NewLateBinding.LateGet(objectValue, null, "changeId", new object[0], null, null, null))), CommonLogic.Const.ServiceEvent.None, string.Empty);
                             throw new VimException((int)AbortSettings.BackupErrorCode.DISKNOTSNAP, Conversions.ToString(NewLateBinding.LateGet(objectValue, null, "fileName", new object[0], null, null, null)), true);
@@ -826,25 +773,21 @@ public sealed class VirtualMachine
                 (enumerator2 as IDisposable).Dispose();
             }
         }
-        bool flag15 = formater;
-        if (flag15)
+        if (formater)
         {
-            bool flag16 = fileList.Count == 0;
-            if (flag16)
+            if (fileList.Count == 0)
             {
                 return list3.ToArray();
             }
         }
         else
         {
-            bool flag17 = fileList.Count == 0;
-            if (flag17)
+            if (fileList.Count == 0)
             {
                 return array;
             }
         }
-        bool flag18 = formater;
-        if (flag18)
+        if (formater)
         {
             return list3.Intersect(list4).ToArray<ThinDiskInfo>();
         }
@@ -857,8 +800,7 @@ public sealed class VirtualMachine
                 int num4 = list.Count - 1;
                 for (int k = 0; k <= num4; k++)
                 {
-                    bool flag19 = Operators.CompareString(array[j], list[k], false) == 0;
-                    if (flag19)
+                    if (Operators.CompareString(array[j], list[k], false) == 0)
                     {
                         list6.Add(array[j]);
                         list6.Add(array[j + 1]);
@@ -871,8 +813,7 @@ public sealed class VirtualMachine
 
     public bool ArraysEqual<T>(T[] arrayA, T[] arrayB)
     {
-        bool condition = arrayA.Length != arrayB.Length;
-        if (condition)
+        if (arrayA.Length != arrayB.Length)
         {
             return false;
         }
@@ -882,8 +823,7 @@ public sealed class VirtualMachine
             int num2 = arrayA.Length - 1;
             for (int i = 0; i <= num2; i++)
             {
-                bool flag = !@default.Equals(arrayA[i], arrayB[i]);
-                if (flag)
+                if (!@default.Equals(arrayA[i], arrayB[i]))
                 {
                     return false;
                 }
