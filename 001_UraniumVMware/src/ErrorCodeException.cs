@@ -6,7 +6,6 @@ public sealed class ErrorCodeException : ApplicationException
 
 	public ErrorCodeException(int code, string message) : base(message)
 	{
-		this.ErrorCode = 0;
 		this.ErrorCode = code;
 		ConsoleFileLogger.WriteLogLine(StringTable.ni(-651281266) + code.ToString() + StringTable.ni(-651281275) + message);
 	}

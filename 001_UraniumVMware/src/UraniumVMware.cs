@@ -446,7 +446,6 @@ public sealed class UploadException : ApplicationException
 
 	public UploadException(int moreinfo, string msgmore) : base(msgmore)
 	{
-		ErrorCode = 0;
 		this.ErrorCode = moreinfo;
 		ConsoleFileLogger.WriteLogLine("on-only-utility-check: " + moreinfo.ToString() + " msg: " + msgmore);
 	}

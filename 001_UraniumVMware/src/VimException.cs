@@ -7,7 +7,6 @@ public sealed class VimException : ApplicationException
 
 	public VimException(int errorCode, string message, bool writeLog = true) : base(message)
 	{
-		ErrorCode = 0;
 		ErrorCode = errorCode;
 		if (message.Contains(StringTable.Get(-651281099)))
 		{
