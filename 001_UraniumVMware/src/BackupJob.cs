@@ -467,7 +467,7 @@ public sealed class BackupJob
         else
         {
             context = null;
-            _ = (string[])(object)VmHandle.GetDiskDetails(diskFilter, false, ref context);
+            _ = (string[])VmHandle.GetDiskDetails(diskFilter, false, ref context);
         }
         if (ResetChangeTracking)
         {
@@ -588,7 +588,7 @@ public sealed class BackupJob
             }
             catch (Exception backingError)
             {
-                CommonLogic.Components.Logger.error(StringTable.ni(-651283716) + ((object)device.backing).GetType().Name + StringTable.ni(-651283762) + backingError.Message, default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.error(StringTable.ni(-651283716) + device.backing.GetType().Name + StringTable.ni(-651283762) + backingError.Message, default(ServiceEvent), string.Empty);
             }
         }
         List<ThinDiskInfo> replicaDisks = new List<ThinDiskInfo>();
@@ -1121,9 +1121,9 @@ public sealed class BackupJob
                         }
                         catch (MethodFaultException fault)
                         {
-                            if (typeof(FileFault).IsAssignableFrom(((object)fault.Fault).GetType()))
+                            if (typeof(FileFault).IsAssignableFrom(fault.Fault.GetType()))
                             {
-                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290761) + ((FileFault)(object)fault.Fault).file + StringTable.ni(-651290797) + fault.Message, default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290761) + ((FileFault)fault.Fault).file + StringTable.ni(-651290797) + fault.Message, default(ServiceEvent), string.Empty);
                             }
                             else
                             {
@@ -1555,7 +1555,7 @@ public sealed class BackupJob
             }
             catch (MethodFaultException fault)
             {
-                if (((object)fault.Fault).GetType() != typeof(FileNotFound))
+                if (fault.Fault.GetType() != typeof(FileNotFound))
                 {
                     throw;
                 }
