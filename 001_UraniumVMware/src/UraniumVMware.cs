@@ -294,8 +294,7 @@ public sealed class BackupJob2
 										if (baseRef == null || File.Exists(Path.Combine(baseRef.path, thd.diskName) + ".thd-xml"))
 										{
 											var fname = Path.Combine(result, thd.fileName);
-											bool retvalue = BackupReader.RefreshDiskChangeId(ref thd, fname, diskinfo);
-											if (!retvalue)
+											if (!BackupReader.RefreshDiskChangeId(ref thd, fname, diskinfo))
 											{
 												ConsoleFileLogger.WriteLogLine(StartModule.errno_snapNotCommit + Conversions.ToString(errno_generic) + " folder:" + result);
 												Logger.alert("We moved this folder " + result, ServiceEvent.aCOMMSG, string.Empty);
@@ -436,8 +435,7 @@ public sealed class BackupJob2
 		catch (Exception ex6)
 		{
 			ProjectData.SetProjectError(ex6);
-			Exception ge = ex6;
-			throw new VimException(8, ge.Message, true);
+			throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex6.Message, true);
 		}
 		return Conversions.ToString(errorit);
 	}
@@ -448,7 +446,6 @@ public sealed class UploadException : ApplicationException
 
 	public UploadException(int moreinfo, string msgmore) : base(msgmore)
 	{
-		ErrorCode = 0;
 		this.ErrorCode = moreinfo;
 		ConsoleFileLogger.WriteLogLine("on-only-utility-check: " + moreinfo.ToString() + " msg: " + msgmore);
 	}
@@ -531,23 +528,23 @@ internal static class TypeInfoHelper
 		return type;
 	}
 
-	public static ModifierStack<Range> GetTypeModifiers(Type type)
+	public static Stack<TypeModifier> GetTypeModifiers(Type type)
 	{
-		ModifierStack<Range> result = new ModifierStack<Range>();
+		Stack<TypeModifier> result = new Stack<TypeModifier>();
 
 		while (true)
 		{
 			if (type.IsArray)
 			{
-				result.Push(new Range { Start = KindArray, End = type.GetArrayRank() });
+				result.Push(new TypeModifier { Kind = KindArray, Rank = type.GetArrayRank() });
 			}
 			else if (type.IsByRef)
 			{
-				result.Push(new Range { Start = KindByRef });
+				result.Push(new TypeModifier { Kind = KindByRef });
 			}
 			else if (type.IsPointer)
 			{
-				result.Push(new Range { Start = KindPointer });
+				result.Push(new TypeModifier { Kind = KindPointer });
 			}
 			else
 			{
@@ -559,26 +556,26 @@ internal static class TypeInfoHelper
 		return result;
 	}
 
-	public static ModifierStack<Range> ParseTypeModifiers(string typeName)
+	public static Stack<TypeModifier> ParseTypeModifiers(string typeName)
 	{
 		string work = typeName;
 		int index;
-		ModifierStack<Range> result = new ModifierStack<Range>();
+		Stack<TypeModifier> result = new Stack<TypeModifier>();
 		while (true)
 		{
 			if (work.EndsWith("&", StringComparison.Ordinal))
 			{
-				result.Push(new Range() { Start = KindByRef });
+				result.Push(new TypeModifier() { Kind = KindByRef });
 				work = work.Substring(0, work.Length - 1);
 			}
 			else if (work.EndsWith("*", StringComparison.Ordinal))
 			{
-				result.Push(new Range() { Start = KindPointer });
+				result.Push(new TypeModifier() { Kind = KindPointer });
 				work = work.Substring(0, work.Length - 1);
 			}
 			else if (work.EndsWith("[]", StringComparison.Ordinal))
 			{
-				result.Push(new Range() { Start = KindArray, End = 1 });
+				result.Push(new TypeModifier() { Kind = KindArray, Rank = 1 });
 				work = work.Substring(0, work.Length - 2);
 			}
 			else if (work.EndsWith("]", StringComparison.Ordinal))
@@ -606,7 +603,7 @@ internal static class TypeInfoHelper
 				}
 				work = work.Substring(0, startIndex);
 
-				result.Push(new Range() { Start = KindArray, End = rank });
+				result.Push(new TypeModifier() { Kind = KindArray, Rank = rank });
 			}
 			else
 			{
@@ -617,24 +614,24 @@ internal static class TypeInfoHelper
 		return result;
 	}
 
-	public static Type ApplyTypeModifiers(Type type, ModifierStack<Range> atis)
+	public static Type ApplyTypeModifiers(Type type, Stack<TypeModifier> modifiers)
 	{
 		Type result = type;
 
 
-		while (atis.Count > 0)
+		while (modifiers.Count > 0)
 		{
-			Range ati = atis.Pop();
-			switch (ati.Start)
+			TypeModifier modifier = modifiers.Pop();
+			switch (modifier.Kind)
 			{
 				case KindArray:
-					switch (ati.End)
+					switch (modifier.Rank)
 					{
 						case 1:
 							result = result.MakeArrayType();
 							break;
 						default:
-							result = result.MakeArrayType(ati.End);
+							result = result.MakeArrayType(modifier.Rank);
 							break;
 					}
 					break;
@@ -692,14 +689,13 @@ public sealed class BackupReader
 			}
 			catch (Exception ex)
 			{
-				Exception ge = ex;
 				if (multiException)
 				{
-					throw new Exception(ge.Message);
+					throw new Exception(ex.Message);
 				}
 				else
 				{
-					throw new VimException(8, ge.Message, true);
+					throw new VimException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex.Message, true);
 				}
 			}
 
@@ -709,8 +705,7 @@ public sealed class BackupReader
 		}
 		catch (Exception ex0)
 		{
-			Exception ge = ex0;
-			Logger.error("refChange error in folder:" + wFolder + "\nparamout:" + ge.Message, ServiceEvent.aCOMMSG, string.Empty);
+			Logger.error("refChange error in folder:" + wFolder + "\nparamout:" + ex0.Message, ServiceEvent.aCOMMSG, string.Empty);
 			throw;
 		}
 	}
