@@ -16,7 +16,6 @@ namespace HyperVRestore
         public string FileName { get { return selectedPath; } }
         public void SetPickFolders(bool value) { folderMode = value; }
         public void SetFolderMode(bool value) { folderMode = value; }
-        public void ahxs(bool value) { folderMode = value; }
         public void SetTitle(string value) { title = value; }
 
         public PickerResult ShowDialog()
@@ -33,8 +32,6 @@ namespace HyperVRestore
         }
 
         public PickerResult ShowPicker() { return ShowDialog(); }
-        public PickerResult ajvi() { return ShowDialog(); }
         public string GetSelectedPath() { return selectedPath; }
-        public string ajus() { return selectedPath; }
     }
 }

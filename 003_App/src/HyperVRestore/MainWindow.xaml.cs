@@ -957,13 +957,13 @@ public sealed partial class CloudExplorerWindow : Window
             try
             {
                 FolderPicker picker = new FolderPicker();
-                picker.ahxs(true);
-                PickerResult result = picker.ajvi();
+                picker.SetFolderMode(true);
+                PickerResult result = picker.ShowPicker();
                 if (result != PickerResult.OK)
                 {
                     return;
                 }
-                localFolder = picker.ajus();
+                localFolder = picker.GetSelectedPath();
             }
             catch (Exception)
             {

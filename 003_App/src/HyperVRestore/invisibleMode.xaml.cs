@@ -2288,13 +2288,13 @@ namespace HyperVRestore {
             try
             {
                 FolderPicker picker = new FolderPicker();
-                picker.ahxs(true);
-                PickerResult result = picker.ajvi();
+                picker.SetFolderMode(true);
+                PickerResult result = picker.ShowPicker();
                 if ((result != PickerResult.Ok))
                 {
                     return;
                 }
-                choosenPath = picker.ajus();
+                choosenPath = picker.GetSelectedPath();
             }
             catch (Exception)
             {
