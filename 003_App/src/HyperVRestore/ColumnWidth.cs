@@ -43,7 +43,7 @@ namespace HyperVRestore
             if (column == null)
                 return false;
 
-            return pyh(column, WidthProperty);
+            return HasLocalValue(column, WidthProperty);
         }
         //
         // Summary:
@@ -58,7 +58,7 @@ namespace HyperVRestore
         //     Width attached property is not set for the given column.
         public static Nullable<double> GetNullableWidth(GridViewColumn column)
         {
-            return pyi(column, WidthProperty);
+            return GetNullableValue(column, WidthProperty);
         }
         //
         // Summary:
