@@ -13,13 +13,13 @@ namespace HyperVRestore
         }
 
         /// <summary>The GUID of the node's VM.</summary>
-        public string agfc()
+        public string GetItemId()
         {
             return itemId;
         }
 
         /// <summary>Whether the node was expanded.</summary>
-        public bool agfe()
+        public bool IsExpanded()
         {
             return expanded;
         }

@@ -2506,9 +2506,9 @@ namespace HyperVRestore {
                 }
                 foreach (TreeItemState expandRefresh in expandedToRefresh)
                 {
-                    if ((expandRefresh.agfc() == current.GUID))
+                    if ((expandRefresh.GetItemId() == current.GUID))
                     {
-                        if ((expandRefresh.agfe() == false))
+                        if ((expandRefresh.IsExpanded() == false))
                         {
                             break;
                         }
