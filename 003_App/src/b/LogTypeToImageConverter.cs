@@ -7,7 +7,7 @@ namespace b {
     using System.Windows.Data;
     using CommonLogic.Components;
 
-    public sealed class dje_q94HKD35BJEQ7C2DT22K39JPS8AVKCRU22XCKBZ9HR7L94X9KHXAN7C2GPSHMS4TL4BYU7WNJ2PFCS_ejd : IValueConverter {
+    public sealed class LogTypeToImageConverter : IValueConverter {
         /// <summary>
         /// Converts a Log Type to the expected Log image
         /// </summary>
