@@ -86,7 +86,7 @@ namespace HyperVRestore
             mainUIThread = SynchronizationContext.Current;
             InitializeComponent();
             TitleLabel.Content = CommonLogic.Components.Translator.GetTrad("#0000013");
-            VersionLabel.Content = String.Format(CommonLogic.Components.Translator.GetTrad("#0000020"), AppConstants_o.VERSION);
+            VersionLabel.Content = String.Format(CommonLogic.Components.Translator.GetTrad("#0000020"), AppConstants.VERSION);
             SelectBackupButton.Content = CommonLogic.Components.Translator.GetTrad("#0000059");
             SourceLabel.Content = CommonLogic.Components.Translator.GetTrad("#0000019");
             VmNameLabel.Content = CommonLogic.Components.Translator.GetTrad("#0000036");
@@ -552,11 +552,11 @@ namespace HyperVRestore
                 }
                 if (CustomPathRadio.IsChecked == true)
                 {
-                    Feedback.sendFeedback(AppConstants_o.FEEDBACK_NAME, CommonLogic.Const.FeedbackScreens_o.BTN_RESTORE_DIFF);
+                    Feedback.sendFeedback(AppConstants.FEEDBACK_NAME, CommonLogic.Const.FeedbackScreens.BTN_RESTORE_DIFF);
                 }
                 else
                 {
-                    Feedback.sendFeedback(AppConstants_o.FEEDBACK_NAME, CommonLogic.Const.FeedbackScreens_o.BTN_RESTORE_SAME);
+                    Feedback.sendFeedback(AppConstants.FEEDBACK_NAME, CommonLogic.Const.FeedbackScreens.BTN_RESTORE_SAME);
                 }
                 CreateWorkerThread();
                 restoreThread.SetApartmentState(ApartmentState.STA);
