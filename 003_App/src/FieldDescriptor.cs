@@ -1,4 +1,4 @@
-/// <summary>A field of FieldRegistry: its id and its position, which oco() gives for the sort.</summary>
+/// <summary>A field of FieldRegistry: its id and its position, which GetPosition() gives for the sort.</summary>
 internal sealed class FieldDescriptor
 {
     private readonly int id;
@@ -15,7 +15,7 @@ internal sealed class FieldDescriptor
         return id;
     }
 
-    public int oco()
+    public int GetPosition()
     {
         return position;
     }

@@ -1,6 +1,6 @@
 /*
  * Holds a fixed set of FieldDescriptor instances, one per public readonly field, each built in the
- * constructor from two integers. It hands them out as an array ordered by each descriptor's oco()
+ * constructor from two integers. It hands them out as an array ordered by each descriptor's GetPosition()
  * value. GetSortedFields finds the descriptors by reflection through EnumerateFields, so every
  * public instance field declared on the class counts, whatever its name, and the two private
  * fields are skipped. The sorted array is built once under a lock on the instance and then cached,
@@ -22,7 +22,7 @@ using System.Reflection;
         /// Every public field must be a FieldDescriptor and must be assigned in the constructor.
         /// EnumerateFields casts each public field value to FieldDescriptor, so a public field of
         /// any other type throws InvalidCastException. An unassigned one yields null, which makes
-        /// the sort's comparison call oco() on null and throw.
+        /// the sort's comparison call GetPosition() on null and throw.
         /// </summary>
         public readonly FieldDescriptor rwi;
         public readonly FieldDescriptor rwj;
@@ -253,7 +253,7 @@ using System.Reflection;
         /// Builds every descriptor from a pair of integers. The first takes both positive and
         /// negative values, and the second lies between 0 and 12 across this set, most often 10.
         /// The assignment order here has no effect on what GetSortedFields returns, because that
-        /// method reorders the descriptors by oco() afterwards.
+        /// method reorders the descriptors by GetPosition() afterwards.
         /// </summary>
         public FieldRegistry() {
             // Each new registry creates its own descriptor objects, so two FieldRegistry instances
@@ -504,7 +504,7 @@ using System.Reflection;
         }
 
         /// <summary>
-        /// Returns the descriptors in ascending oco() order; for example, descriptors whose oco()
+        /// Returns the descriptors in ascending GetPosition() order; for example, descriptors whose GetPosition()
         /// gives 7, 2 and 5 come back in the order 2, 5, 7. The result is the cached array itself,
         /// not a copy, so a caller that writes into it changes what every later caller sees.
         /// </summary>
@@ -525,11 +525,11 @@ using System.Reflection;
                         foreach (FieldDescriptor field in this.EnumerateFields()) {
                             fields.Add(field);
                         }
-                        // Sorts ascending by comparing oco() values with CompareTo. List.Sort is
-                        // not stable, so descriptors with equal oco() values can end up in any
-                        // relative order. A null descriptor throws here when oco() is called on
+                        // Sorts ascending by comparing GetPosition() values with CompareTo. List.Sort is
+                        // not stable, so descriptors with equal GetPosition() values can end up in any
+                        // relative order. A null descriptor throws here when GetPosition() is called on
                         // it.
-                        fields.Sort((left, right) => left.oco().CompareTo(right.oco()));
+                        fields.Sort((left, right) => left.GetPosition().CompareTo(right.GetPosition()));
                         // The field is set in one step from a finished array and is never
                         // reassigned after this, so the order stays fixed for the life of the
                         // instance.
