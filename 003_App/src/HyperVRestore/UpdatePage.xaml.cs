@@ -29,13 +29,13 @@ namespace HyperVRestore
         private Thread DownloadThread;
         private double mbcomplete = 0;
         private long totalbytes;
-        public UraniumServiceClientClient usc;
-        public ServiceFileStreamClient sfs;
+        public UraniumServiceClientClient serviceClient;
+        public ServiceFileStreamClient fileStreamClient;
         public InstanceContext callbackInstance;
 
         public UpdateResult UpdateRetVal = UpdateResult.Unset;
 
-        public UpdateWindow(UraniumServiceClientClient usc, ServiceFileStreamClient sfs, InstanceContext callback)
+        public UpdateWindow(UraniumServiceClientClient serviceClient, ServiceFileStreamClient fileStreamClient, InstanceContext callback)
         {
             InitializeComponent();
             lblInfoText.Text = Translator.GetTrad("Info");
@@ -44,8 +44,8 @@ namespace HyperVRestore
             uc_header.Title = Translator.GetTrad("Update-application");
             
             this.progain.Value = 0;
-            this.usc = usc;
-            this.sfs = sfs;
+            this.serviceClient = serviceClient;
+            this.fileStreamClient = fileStreamClient;
             this.callbackInstance = callback;
         }
 
@@ -56,8 +56,8 @@ namespace HyperVRestore
 
         private UpdateResult UpdatePelvavioDrive()
         {
-            string IP = usc.Endpoint.Address.Uri.Host;
-            int Port = usc.Endpoint.Address.Uri.Port;
+            string IP = serviceClient.Endpoint.Address.Uri.Host;
+            int Port = serviceClient.Endpoint.Address.Uri.Port;
             string Host = Port.ToString();
 
             try
@@ -112,13 +112,13 @@ namespace HyperVRestore
                 MD5VersionCheck = PelvavioCryptoUtils.AES128_Encrypt(MD5VersionCheck, KeyCollector.RequestKey(KeyCollector.KeyType.AESWCF_Verfication));
 
                 string newonlykey = string.Empty;
-                string shortkey = usc.GenerateString();
+                string shortkey = serviceClient.GenerateString();
                 string auth = Encoding.Default.GetString(EncodingKeyProvider.ute());
-                newonlykey = Token.DecodeToken(usc.GetToken(Token.CallServiceForToken(auth, shortkey)));
+                newonlykey = Token.DecodeToken(serviceClient.GetToken(Token.CallServiceForToken(auth, shortkey)));
                 Logger.message("on passe en UpdateSignUpdate pour recup le path", ServiceEvent.MessageBox);
 
                 // on update le service !
-                string ret = usc.PrepareUpdate(newonlykey, MD5VersionCheck);
+                string ret = serviceClient.PrepareUpdate(newonlykey, MD5VersionCheck);
 
                 if (ret == "DATAFAILED")
                 {
@@ -135,7 +135,7 @@ namespace HyperVRestore
                 {
                     this.txtBlockServiceConnection.Dispatcher.Invoke((Action)(() => { this.txtBlockServiceConnection.Text = Translator.GetTrad("Téléchargement-du-flux-de-mise-à-jour"); }));
                     this.UpdatePhastStream.Seek(0, SeekOrigin.Begin);
-                    bool retVal = this.sfs.Upload(Path.Combine(ret, "NewVersion.exe"), newonlykey, this.UpdatePhastStream);
+                    bool retVal = this.fileStreamClient.Upload(Path.Combine(ret, "NewVersion.exe"), newonlykey, this.UpdatePhastStream);
                     UpdatePhastStream.Close();
                     if (!retVal)
                     {
@@ -144,7 +144,7 @@ namespace HyperVRestore
                     this.progain.Dispatcher.Invoke((Action)(() => { this.progain.Value = coef + coef2; }));
                     Logger.message("update copiée, demande d'install au service", ServiceEvent.MessageBox);
 
-                    string BatchPath = this.usc.ExecuteUpdate();
+                    string BatchPath = this.serviceClient.ExecuteUpdate();
 
                     if (BatchPath == "UPDATITY_FAILD")
                     {
