@@ -11,6 +11,7 @@ using System.Security.Permissions;
 using System.Linq;
 using System.Collections.Specialized;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 
 [System.Runtime.InteropServices.ComVisible(false)]
 public sealed class NamedItemCollection
@@ -19,7 +20,7 @@ public sealed class NamedItemCollection
    
     NotifyCollectionChangedEventHandler _notificationHandler;
 
-    ObservableList<IShortcutSaver> _items;
+    ObservableCollection<IShortcutSaver> _items;
 
     static NotifyCollectionChangedEventHandler NotificationHandler;
 
@@ -34,16 +35,16 @@ public sealed class NamedItemCollection
 
         Name = name;
 
-        SetItems(new ObservableList<IShortcutSaver>());
+        SetItems(new ObservableCollection<IShortcutSaver>());
         GetItems().CollectionChanged += new NotifyCollectionChangedEventHandler(OnItemsCollectionChanged);
     }
 
-    internal ObservableList<IShortcutSaver> GetItems()
+    internal ObservableCollection<IShortcutSaver> GetItems()
     {
         return _items;
     }
 
-    private void SetItems(ObservableList<IShortcutSaver> value)
+    private void SetItems(ObservableCollection<IShortcutSaver> value)
     {
         _items = value;
     }
