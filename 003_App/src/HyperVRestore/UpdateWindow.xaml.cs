@@ -19,7 +19,7 @@ using Virtualization.HyperV;
 namespace HyperVRestore
 {
     /// <summary>
-    /// Interaction logic for UpdatePage.xaml
+    /// Interaction logic for UpdateWindow.xaml
     /// </summary>
     public sealed partial class UpdateWindow : Window
     {

@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 namespace HyperVRestore
 {
     /// <summary>
-    /// Logique d'interaction pour RadioButton.xaml
+    /// Logique d'interaction pour LinkItemControl.xaml
     /// </summary>
     [ComVisible(false)]
     public sealed partial class LinkItemControl : UserControl, INotifyPropertyChanged

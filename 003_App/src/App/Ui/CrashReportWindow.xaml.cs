@@ -16,7 +16,7 @@ namespace App.Ui
     using CommonLogic.Legacy;
 
     /// <summary>
-    /// Logica di interazione per feedback.xaml
+    /// Logica di interazione per CrashReportWindow.xaml
     /// </summary>
     public sealed partial class CrashReportWindow : Window
     {

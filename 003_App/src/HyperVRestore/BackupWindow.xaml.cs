@@ -21,7 +21,7 @@ namespace HyperVRestore {
     
     
     /// <summary>
-    /// Logique d'interaction pour invisibleMode.xaml
+    /// Logique d'interaction pour BackupWindow.xaml
     /// </summary>
     [System.ServiceModel.CallbackBehavior(ConcurrencyMode = System.ServiceModel.ConcurrencyMode.Single, UseSynchronizationContext = false)]
     public sealed partial class BackupWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged, UraniumServiceClientCallback
