@@ -45,7 +45,7 @@ namespace HyperVRestore
             Console.WriteLine("Unhanlded Exception:");
             Console.WriteLine("Exception info:");
             Console.WriteLine("Message: " + exceptionobject.Message);
-            Console.WriteLine("Is the runtime terminating? {0}", (object)ehandler.IsTerminating);
+            Console.WriteLine("Is the runtime terminating? {0}", ehandler.IsTerminating);
             Console.WriteLine("Sender type: ");
             Console.WriteLine("Sender value: ");
             Console.WriteLine("");

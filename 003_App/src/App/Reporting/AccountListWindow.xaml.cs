@@ -41,16 +41,16 @@ namespace App.Reporting {
                 this.rootWindow.Icon = ((System.Windows.Media.ImageSource)(new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Resources/ralvotia-corp-48x48x32.png", UriKind.RelativeOrAbsolute))));
             }
             this.rootWindow.Title = CommonLogic.Components.Translator.GetTrad("G28PZFV8/Login");
-            this.nameColumn.Header = ((object)(CommonLogic.Components.Translator.GetTrad("96DM637F/Account_Name")));
-            this.okButton.Content = ((object)("OK"));
-            this.selectButton.Content = ((object)(CommonLogic.Components.Translator.GetTrad("8R8DT5VN/Select")));
-            this.cancelButton.Content = ((object)(CommonLogic.Components.Translator.GetTrad("XLW4XKGX/Create")));
-            this.addButton.Content = ((object)(CommonLogic.Components.Translator.GetTrad("N4EGE7EG/Cancel")));
-            this.removeButton.Content = ((object)(CommonLogic.Components.Translator.GetTrad("ER9PC3YZ/Remove")));
+            this.nameColumn.Header = CommonLogic.Components.Translator.GetTrad("96DM637F/Account_Name");
+            this.okButton.Content = "OK";
+            this.selectButton.Content = CommonLogic.Components.Translator.GetTrad("8R8DT5VN/Select");
+            this.cancelButton.Content = CommonLogic.Components.Translator.GetTrad("XLW4XKGX/Create");
+            this.addButton.Content = CommonLogic.Components.Translator.GetTrad("N4EGE7EG/Cancel");
+            this.removeButton.Content = CommonLogic.Components.Translator.GetTrad("ER9PC3YZ/Remove");
             this.usernameLabel.Text = CommonLogic.Components.Translator.GetTrad("6YUAJ69F/Username");
             this.passwordLabel.Text = CommonLogic.Components.Translator.GetTrad("RNSDZF59/Password");
-            this.localEmulatorCheck.Content = ((object)(CommonLogic.Components.Translator.GetTrad("TFN96ZTD/Local_Instance")));
-            this.credentialsTab.Header = ((object)(CommonLogic.Components.Translator.GetTrad("QGYKS9TY/Google_Account")));
+            this.localEmulatorCheck.Content = CommonLogic.Components.Translator.GetTrad("TFN96ZTD/Local_Instance");
+            this.credentialsTab.Header = CommonLogic.Components.Translator.GetTrad("QGYKS9TY/Google_Account");
             this.accountList.Items.Clear();
             try {
                 using (System.IO.Stream stream = System.IO.File.Open(this.dataFolder + "glocoin_accounts.bin", System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite)) {
