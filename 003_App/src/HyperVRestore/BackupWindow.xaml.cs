@@ -21,7 +21,7 @@ namespace HyperVRestore {
     
     
     /// <summary>
-    /// Logique d'interaction pour invisibleMode.xaml
+    /// Logique d'interaction pour BackupWindow.xaml
     /// </summary>
     [System.ServiceModel.CallbackBehavior(ConcurrencyMode = System.ServiceModel.ConcurrencyMode.Single, UseSynchronizationContext = false)]
     public sealed partial class BackupWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged, UraniumServiceClientCallback
@@ -2288,13 +2288,13 @@ namespace HyperVRestore {
             try
             {
                 FolderPicker picker = new FolderPicker();
-                picker.ahxs(true);
-                PickerResult result = picker.ajvi();
+                picker.SetFolderMode(true);
+                PickerResult result = picker.ShowPicker();
                 if ((result != PickerResult.Ok))
                 {
                     return;
                 }
-                choosenPath = picker.ajus();
+                choosenPath = picker.GetSelectedPath();
             }
             catch (Exception)
             {
@@ -2506,9 +2506,9 @@ namespace HyperVRestore {
                 }
                 foreach (TreeItemState expandRefresh in expandedToRefresh)
                 {
-                    if ((expandRefresh.agfc() == current.GUID))
+                    if ((expandRefresh.GetItemId() == current.GUID))
                     {
-                        if ((expandRefresh.agfe() == false))
+                        if ((expandRefresh.IsExpanded() == false))
                         {
                             break;
                         }
