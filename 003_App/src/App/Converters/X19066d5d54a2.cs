@@ -312,16 +312,16 @@ namespace App.Converters
         private void txtServerIP_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (this.disksView.SelectedItem != null && isIpAddressValid(this.txtSourcePath.Text))
-                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + this.txtSourcePath.Text.Substring(Math.Min(3, this.txtSourcePath.Text.Length));
+                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).GetDrive() + this.txtSourcePath.Text.Substring(Math.Min(3, this.txtSourcePath.Text.Length));
         }
         private void disksView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (this.disksView.SelectedItem == null)
                 return;
             if (isIpAddressValid(this.txtSourcePath.Text))
-                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + this.txtSourcePath.Text.Substring(Math.Min(3, this.txtSourcePath.Text.Length));
+                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).GetDrive() + this.txtSourcePath.Text.Substring(Math.Min(3, this.txtSourcePath.Text.Length));
             else
-                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).qlg() + @"\";
+                txtSourcePath.Text = ((DiskListEntry)this.disksView.SelectedItem).GetDrive() + @"\";
         }
         private bool isIpAddressValid(string networkPath)
         {

@@ -392,7 +392,7 @@ namespace App.RemoteDisks
             {
                 // Keeps everything after the first three characters ("X:\") and puts the selected
                 // drive's prefix in front. This assumes the text starts with a drive root.
-                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).xkl() + DiskPathTextBox.Text.Substring(3);
+                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).GetDrive() + DiskPathTextBox.Text.Substring(3);
             }
         }
 
@@ -402,12 +402,12 @@ namespace App.RemoteDisks
 
             if (IsValidPath(DiskPathTextBox.Text))
             {
-                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).xkl() + DiskPathTextBox.Text.Substring(3);
+                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).GetDrive() + DiskPathTextBox.Text.Substring(3);
                 return;
             }
 
             // With no valid path yet, the field becomes just the prefix of the selected drive.
-            DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).xkl() + string.Empty;
+            DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).GetDrive() + string.Empty;
         }
 
         private bool IsValidPath(string path)

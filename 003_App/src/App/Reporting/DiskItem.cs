@@ -1,6 +1,6 @@
 namespace App.Reporting
 {
-    /// <summary>A row of the disk list of DiskSelectionWindow: the drive (akrr), its display name and sizes.</summary>
+    /// <summary>A row of the disk list of DiskSelectionWindow: the drive (GetDrive), its display name and sizes.</summary>
     public sealed class DiskItem
     {
         private readonly string drive;
@@ -17,7 +17,7 @@ namespace App.Reporting
         public string FreeSpace { get; private set; }
         public string TotalSpace { get; private set; }
 
-        public string akrr()
+        public string GetDrive()
         {
             return drive;
         }

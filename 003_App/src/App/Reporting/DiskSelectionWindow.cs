@@ -293,18 +293,18 @@ namespace App.Reporting
             if (DiskListView.SelectedItem == null) return;
             if (IsContent(PathTextBox.Text))
             {
-                PathTextBox.Text = ((DiskItem) DiskListView.SelectedItem).akrr() + PathTextBox.Text.Substring(3);
+                PathTextBox.Text = ((DiskItem) DiskListView.SelectedItem).GetDrive() + PathTextBox.Text.Substring(3);
             }
             else
             {
-                PathTextBox.Text = ((DiskItem)DiskListView.SelectedItem).akrr() + StringTable.afot(1499630185);
+                PathTextBox.Text = ((DiskItem)DiskListView.SelectedItem).GetDrive() + StringTable.afot(1499630185);
             }
         }
         private void PathChanged(object sender, TextChangedEventArgs e)
         {
             if (DiskListView.SelectedItem != null && IsContent(PathTextBox.Text))
             {
-                PathTextBox.Text = ((DiskItem)DiskListView.SelectedItem).akrr() + PathTextBox.Text.Substring(3);
+                PathTextBox.Text = ((DiskItem)DiskListView.SelectedItem).GetDrive() + PathTextBox.Text.Substring(3);
             }
         }
         private Boolean IsContent(string path)

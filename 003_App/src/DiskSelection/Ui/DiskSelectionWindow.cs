@@ -321,11 +321,11 @@ namespace DiskSelection.Ui
 
             if(SelectedPathTextBox.Text.Length >= 3 && isValidUriIP(SelectedPathTextBox.Text))
             {
-                SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).sgh() + SelectedPathTextBox.Text.Substring(3);
+                SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).GetDrive() + SelectedPathTextBox.Text.Substring(3);
             }
             else
             {
-                SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).sgh() + "\\EBackup_VHDX";
+                SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).GetDrive() + "\\EBackup_VHDX";
             }
         }
 
@@ -333,7 +333,7 @@ namespace DiskSelection.Ui
         {
             if (listDevices.SelectedItem != null && SelectedPathTextBox.Text.Length >= 3 && isValidUriIP(SelectedPathTextBox.Text))
             {
-                SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).sgh() + SelectedPathTextBox.Text.Substring(3);
+                SelectedPathTextBox.Text = ((DiskListItem)listDevices.SelectedItem).GetDrive() + SelectedPathTextBox.Text.Substring(3);
             }
         }
 
