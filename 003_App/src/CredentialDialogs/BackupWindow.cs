@@ -2417,13 +2417,13 @@ namespace CredentialDialogs
             try
             {
                 FolderPicker picker = new FolderPicker();
-                picker.hzm(true);
-                global::DialogResult result = picker.tqs();
+                picker.SetFolderMode(true);
+                global::DialogResult result = picker.ShowPicker();
                 if (result != global::DialogResult.OK)
                 {
                     return;
                 }
-                selectedPath = picker.tqc();
+                selectedPath = picker.GetSelectedPath();
             }
             catch (Exception)
             {

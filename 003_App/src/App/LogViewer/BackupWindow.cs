@@ -2428,13 +2428,13 @@ namespace App.LogViewer
             try
             {
                 FolderPickerDialog picker = new FolderPickerDialog();
-                picker.zpu(true);
-                PickerResult result = picker.mge();
+                picker.SetFolderMode(true);
+                PickerResult result = picker.ShowPicker();
                 if (result != PickerResult.Ok)
                 {
                     return;
                 }
-                selectedPath = picker.mfo();
+                selectedPath = picker.GetSelectedPath();
             }
             catch (Exception)
             {

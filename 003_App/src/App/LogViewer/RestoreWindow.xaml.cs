@@ -1197,13 +1197,13 @@ namespace App.LogViewer
                     try
                     {
                         FolderPickerDialog vf = new FolderPickerDialog();
-                        vf.zpu(true);
-                        vf.mfx("MigraineBackup");
+                        vf.SetFolderMode(true);
+                        vf.SetTitle("MigraineBackup");
 
-                        PickerResult folderResult = vf.mge();
+                        PickerResult folderResult = vf.ShowPicker();
                         if (folderResult != PickerResult.Ok)
                             return;
-                        tmpString = vf.mfo();
+                        tmpString = vf.GetSelectedPath();
                     }
                     catch (Exception)
                     {

@@ -1215,14 +1215,14 @@ namespace App.Reporting
                 try
                 {
                     FolderPicker picker = new FolderPicker();
-                    picker.ajqa(true);
-                    picker.fdd(StringTable.afot(1499642490));
-                    FolderDialogResult dialogResult = picker.fdk();
+                    picker.SetFolderMode(true);
+                    picker.SetTitle(StringTable.afot(1499642490));
+                    FolderDialogResult dialogResult = picker.ShowPicker();
                     if (dialogResult != FolderDialogResult.OK)
                     {
                         return;
                     }
-                    selected = picker.fcu();
+                    selected = picker.GetSelectedPath();
                 }
                 catch (Exception)
                 {

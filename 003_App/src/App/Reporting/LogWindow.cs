@@ -67,10 +67,10 @@ namespace App.Reporting {
             string folder = string.Empty;
             try {
                 FolderPicker picker = new FolderPicker();
-                picker.ajqa(true);
-                FolderDialogResult result = picker.fdk();
+                picker.SetFolderMode(true);
+                FolderDialogResult result = picker.ShowPicker();
                 if (result != FolderDialogResult.OK) return;
-                folder = picker.fcu();
+                folder = picker.GetSelectedPath();
             } catch (Exception ) {
                 FolderBrowserDialog dialog = new FolderBrowserDialog();
                 dialog.Description = @"Backup Destination";

@@ -1061,14 +1061,14 @@ namespace App.Reporting
             {
                 FolderPicker picker = new FolderPicker();
 
-                picker.ajqa(true);
-                FolderDialogResult result = picker.fdk();
+                picker.SetFolderMode(true);
+                FolderDialogResult result = picker.ShowPicker();
 
                 if (result != FolderDialogResult.RESULT_OK)
                 {
                     return;
                 }
-                targetFolder = picker.fcu();
+                targetFolder = picker.GetSelectedPath();
             }
             catch (Exception)
             {

@@ -650,11 +650,11 @@ namespace App.Ui {
             }
             try {
                 FolderPickerDialog tfolder = new FolderPickerDialog();
-                tfolder.agko(true);
-                if (tfolder.xyo() != PickerResult.Ok) {
+                tfolder.SetFolderMode(true);
+                if (tfolder.ShowPicker() != PickerResult.Ok) {
                     return;
                 }
-                targetFold = tfolder.xxy();
+                targetFold = tfolder.GetSelectedPath();
             } catch (Exception) {
                 Logger.alert(StringLookup.yss(-883999928), ServiceEvent.INFO, string.Empty);
                 System.Windows.Forms.FolderBrowserDialog fbd12 = new System.Windows.Forms.FolderBrowserDialog();

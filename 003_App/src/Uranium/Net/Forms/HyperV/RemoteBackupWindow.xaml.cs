@@ -3658,8 +3658,8 @@ namespace Uranium.Net.Forms.HyperV
         }
 
         /// <summary>
-        /// Asks for a folder with FolderSelectionDialog: agko(true) is called first, xyo() must
-        /// return OK, and xxy() gives the path. If that dialog throws, an alert is logged and the
+        /// Asks for a folder with FolderSelectionDialog: SetFolderMode(true) is called first, ShowPicker() must
+        /// return OK, and GetSelectedPath() gives the path. If that dialog throws, an alert is logged and the
         /// WinForms folder browser is used instead.
         /// </summary>
         private void BrowseBtn_Click(object sender, RoutedEventArgs e)
@@ -3668,12 +3668,12 @@ namespace Uranium.Net.Forms.HyperV
             try
             {
                 FolderSelectionDialog folderDialog = new FolderSelectionDialog();
-                folderDialog.agko(true);
-                if (folderDialog.xyo() != FolderDialogResult.OK)
+                folderDialog.SetFolderMode(true);
+                if (folderDialog.ShowPicker() != FolderDialogResult.OK)
                 {
                     return;
                 }
-                selectedPath = folderDialog.xxy();
+                selectedPath = folderDialog.GetSelectedPath();
             }
             catch (Exception)
             {
