@@ -357,7 +357,7 @@ namespace Converters
         private bool reportNewFolders;
         /// <summary>
         /// Window position in whole pixels, captured by InitializeWorkerThreads and handed to the
-        /// service connector as pmx and pmy before a remote load.
+        /// service connector as windowTop and windowLeft before a remote load.
         /// </summary>
         public int windowTop;
         public int windowLeft;
@@ -598,8 +598,8 @@ namespace Converters
                         try
                         {
                             // The stored port is tried first. If that throws, the catch falls back
-                            // to pnj, which yields a port, and a result of zero counts as failure.
-                            HyperVBackupWindow.serviceClient = this.serviceConnector.png(hostNameForBackup, this.GetServicePort().ToString(), this.instanceContext, 1);
+                            // to GetServicePortNumber, which yields a port, and a result of zero counts as failure.
+                            HyperVBackupWindow.serviceClient = this.serviceConnector.OpenServiceClient(hostNameForBackup, this.GetServicePort().ToString(), this.instanceContext, 1);
                         }
                         catch (Exception connectException)
                         {
@@ -611,7 +611,7 @@ namespace Converters
                                 }
 
                                 new ServiceHelper();
-                                this.SetServicePort(this.serviceConnector.pnj(hostNameForBackup, new InstanceContext(this)));
+                                this.SetServicePort(this.serviceConnector.GetServicePortNumber(hostNameForBackup, new InstanceContext(this)));
 
                                 // Zero rethrows the first connection error, so the outer handler
                                 // reports the host as unreachable.
@@ -632,8 +632,8 @@ namespace Converters
                             iniFile.IniWriteValue(at.ecz(690701804) + hostNameForBackup, at.ecz(690701388), this.GetServicePort().ToString());
                         }
 
-                        // A non-empty text from pnh is an error and ends the run.
-                        string serviceError = this.serviceConnector.pnh(HyperVBackupWindow.serviceClient, hostNameForBackup);
+                        // A non-empty text from CheckServiceVersion is an error and ends the run.
+                        string serviceError = this.serviceConnector.CheckServiceVersion(HyperVBackupWindow.serviceClient, hostNameForBackup);
 
                         if (serviceError.Length != 0)
                         {
@@ -1212,12 +1212,12 @@ namespace Converters
             if (interactive && this.remoteMode)
             {
                 this.serviceConnector = new ServiceConnector();
-                this.serviceConnector.pnb(new EventHandler<ServiceConnector.ServiceConnectionEventArgs>(this.ServiceConnector_StatusChanged));
-                this.serviceConnector.pmw = true;
-                this.serviceConnector.pmx = this.windowTop;
-                this.serviceConnector.pmy = this.windowLeft;
+                this.serviceConnector.AddStatusHandler(new EventHandler<ServiceConnector.ServiceConnectionEventArgs>(this.ServiceConnector_StatusChanged));
+                this.serviceConnector.useManualWindowPosition = true;
+                this.serviceConnector.windowTop = this.windowTop;
+                this.serviceConnector.windowLeft = this.windowLeft;
                 // Holds the number typed in portTextBox, or 47500 when the text is not a number,
-                // and is passed to pni below.
+                // and is passed to EnsureServiceConnection below.
                 int bandwidthLimit = 47500;
                 this.portTextBox.Dispatcher.Invoke(new Action(delegate
                 {
@@ -1245,9 +1245,9 @@ namespace Converters
                         skipBandwidthCheck = true;
                     }
                 }), new object[0]);
-                HyperVBackupWindow.serviceClient = this.serviceConnector.pni(this.requestedHostName, new InstanceContext(this), bandwidthLimit, skipBandwidthCheck);
-                // The port box is read again after connecting; if it differs from pmv, the box is
-                // updated to show pmv.
+                HyperVBackupWindow.serviceClient = this.serviceConnector.EnsureServiceConnection(this.requestedHostName, new InstanceContext(this), bandwidthLimit, skipBandwidthCheck);
+                // The port box is read again after connecting; if it differs from servicePort, the box is
+                // updated to show servicePort.
                 bandwidthLimit = 0;
 
                 try
@@ -1264,13 +1264,13 @@ namespace Converters
                         }
                     }), new object[0]);
 
-                    // pmv is text, so Convert.ToInt32 throws if it is not a number; the empty
+                    // servicePort is text, so Convert.ToInt32 throws if it is not a number; the empty
                     // catch then leaves the box alone.
-                    if (HyperVBackupWindow.serviceClient != null && bandwidthLimit != Convert.ToInt32(this.serviceConnector.pmv))
+                    if (HyperVBackupWindow.serviceClient != null && bandwidthLimit != Convert.ToInt32(this.serviceConnector.servicePort))
                     {
                         this.portTextBox.Dispatcher.Invoke(new Action(delegate
                         {
-                            this.portTextBox.Text = this.serviceConnector.pmv;
+                            this.portTextBox.Text = this.serviceConnector.servicePort;
                         }), new object[0]);
                     }
                 }
@@ -1280,7 +1280,7 @@ namespace Converters
 
                 // A failed connection leaves loadedVMs empty and hides the loading overlay, and
                 // host and port keep their previous values.
-                if (!this.serviceConnector.pmu || HyperVBackupWindow.serviceClient == null)
+                if (!this.serviceConnector.serviceConnected || HyperVBackupWindow.serviceClient == null)
                 {
                     this.loadingBorder.Dispatcher.Invoke(new Action(this.HideLoadingPanels), new object[0]);
                     this.loadingProgressBar.Dispatcher.Invoke(new Action(delegate
@@ -1292,7 +1292,7 @@ namespace Converters
                 // Host and port are committed only after success, and previousHostName lets the
                 // next load to the same host pass skipBandwidthCheck.
                 this.SetHostName(this.requestedHostName);
-                this.SetServicePort(Convert.ToInt32(this.serviceConnector.pmv));
+                this.SetServicePort(Convert.ToInt32(this.serviceConnector.servicePort));
                 this.previousHostName = this.GetHostName();
             }
 
@@ -1417,7 +1417,7 @@ namespace Converters
                             {
                             }
                             Thread.Sleep(1000);
-                            HyperVBackupWindow.serviceClient = this.serviceConnector.png(this.GetHostName(), this.GetServicePort().ToString(), new InstanceContext(this), 1);
+                            HyperVBackupWindow.serviceClient = this.serviceConnector.OpenServiceClient(this.GetHostName(), this.GetServicePort().ToString(), new InstanceContext(this), 1);
                         }
                     }
 
@@ -1609,14 +1609,14 @@ namespace Converters
         }
 
         /// <summary>
-        /// The connector raises this off the UI thread while connecting, so the text from e.pnn()
+        /// The connector raises this off the UI thread while connecting, so the text from e.GetMessage()
         /// is put on the loading label through the dispatcher.
         /// </summary>
         private void ServiceConnector_StatusChanged(object sender, ServiceConnector.ServiceConnectionEventArgs e)
         {
             this.loadingLabel.Dispatcher.Invoke(new Action(delegate
             {
-                this.loadingLabel.Content = e.pnn();
+                this.loadingLabel.Content = e.GetMessage();
             }), new object[0]);
         }
 
@@ -2074,7 +2074,7 @@ namespace Converters
             bool checkFileResults = true;
             PathParser pathParser = new PathParser();
 
-            // The file list is fetched over a fresh client, built with 20 passed to png, and a new
+            // The file list is fetched over a fresh client, built with 20 passed to OpenServiceClient, and a new
             // subscription. An empty list ends the run with the nothing-to-do notice.
             try
             {
@@ -2084,7 +2084,7 @@ namespace Converters
             {
             }
 
-            HyperVBackupWindow.serviceClient = this.serviceConnector.png(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
+            HyperVBackupWindow.serviceClient = this.serviceConnector.OpenServiceClient(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
             HyperVBackupWindow.serviceClient.Subscribe(HyperVBackupWindow.uniqueId);
             Virtualization.HyperV.SingleVMFileInfo[] fileList = HyperVBackupWindow.serviceClient.GetFileList(token, this.backupGuid);
             if (fileList == null || fileList.Length == 0)
@@ -2116,10 +2116,10 @@ namespace Converters
 
             // The client is rebuilt again with instanceContext and 1, and then the file-stream
             // client is created from the connected host and port.
-            HyperVBackupWindow.serviceClient = this.serviceConnector.png(this.backupHostName, this.GetServicePort().ToString(), this.instanceContext, 1);
+            HyperVBackupWindow.serviceClient = this.serviceConnector.OpenServiceClient(this.backupHostName, this.GetServicePort().ToString(), this.instanceContext, 1);
             HyperVBackupWindow.serviceClient.Subscribe(HyperVBackupWindow.uniqueId);
 
-            Virtualization.HyperV.ServiceFileStreamClient serviceFileStreamClient = this.serviceConnector.pnf(this.GetHostName(), this.GetServicePort());
+            Virtualization.HyperV.ServiceFileStreamClient serviceFileStreamClient = this.serviceConnector.CreateFileStreamClient(this.GetHostName(), this.GetServicePort());
             List<Virtualization.HyperV.SingleVMFileInfo> files = fileList.OfType<Virtualization.HyperV.SingleVMFileInfo>().ToList<Virtualization.HyperV.SingleVMFileInfo>();
             // Entries inside a VM folder have their first separator after the folder name replaced
             // by a fixed text, and are run through pathParser.ParsePath. This puts them in the
@@ -2375,7 +2375,7 @@ namespace Converters
                                     {
                                         try
                                         {
-                                            HyperVBackupWindow.serviceClient = this.serviceConnector.png(this.backupHostName, this.GetServicePort().ToString(), this.instanceContext, 1);
+                                            HyperVBackupWindow.serviceClient = this.serviceConnector.OpenServiceClient(this.backupHostName, this.GetServicePort().ToString(), this.instanceContext, 1);
                                             HyperVBackupWindow.serviceClient.Subscribe(HyperVBackupWindow.uniqueId);
                                             Logger.message(at.ecz(690704064), ServiceEvent.General, string.Empty);
                                         }
@@ -4244,7 +4244,7 @@ namespace Converters
                     catch
                     {
                     }
-                    HyperVBackupWindow.serviceClient = this.serviceConnector.png(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
+                    HyperVBackupWindow.serviceClient = this.serviceConnector.OpenServiceClient(this.backupHostName, this.GetServicePort().ToString(), new InstanceContext(this), 20);
                     HyperVBackupWindow.serviceClient.Subscribe(HyperVBackupWindow.uniqueId);
                 }
                 Thread.Sleep(60000);

@@ -323,7 +323,7 @@ namespace CredentialDialogs
                         instanceContext = new InstanceContext(this);
                         try
                         {
-                            serviceClient = serviceManager.npq(hostName, GetServicePort().ToString(), instanceContext, 1);
+                            serviceClient = serviceManager.OpenServiceClient(hostName, GetServicePort().ToString(), instanceContext, 1);
                         }
                         catch (Exception ex)
                         {
@@ -334,7 +334,7 @@ namespace CredentialDialogs
                                     Console.WriteLine(StringDecoder.nzz(-1487134875) + Translator.GetTrad(StringDecoder.nzz(-1487135049)));
                                 }
                                 new ServiceHelper();
-                                SetServicePort(serviceManager.npt(hostName, new InstanceContext(this)));
+                                SetServicePort(serviceManager.GetServicePortNumber(hostName, new InstanceContext(this)));
                                 if (GetServicePort() == 0)
                                 {
                                     throw ex;
@@ -348,7 +348,7 @@ namespace CredentialDialogs
                             }
                             setFile.IniWriteValue(StringDecoder.nzz(-1487134958) + hostName, StringDecoder.nzz(-1487134862), GetServicePort().ToString());
                         }
-                        string connectionError = serviceManager.npr(serviceClient, hostName);
+                        string connectionError = serviceManager.CheckServiceVersion(serviceClient, hostName);
                         if (connectionError.Length != 0)
                         {
                             Console.WriteLine(StringDecoder.nzz(-1487136368) + connectionError);
@@ -769,13 +769,13 @@ namespace CredentialDialogs
             if (fromGui && remoteMode)
             {
                 serviceManager = new BackupServiceManager();
-                serviceManager.npl((object sender, BackupServiceManager.ServiceEventArgs e) =>
+                serviceManager.AddStatusHandler((object sender, BackupServiceManager.ServiceEventArgs e) =>
                 {
-                    statusLabel.Dispatcher.Invoke(new Action(() => statusLabel.Content = e.npx()));
+                    statusLabel.Dispatcher.Invoke(new Action(() => statusLabel.Content = e.GetMessage()));
                 });
-                serviceManager.npf = true;
-                serviceManager.npg = windowTop;
-                serviceManager.nph = windowLeft;
+                serviceManager.useManualWindowPosition = true;
+                serviceManager.windowTop = windowTop;
+                serviceManager.windowLeft = windowLeft;
                 int port = 47500;
                 portTextBox.Dispatcher.Invoke(new Action(() =>
                 {
@@ -797,7 +797,7 @@ namespace CredentialDialogs
                         sameHost = true;
                     }
                 }));
-                serviceClient = serviceManager.nps(targetHost, new InstanceContext(this), port, sameHost);
+                serviceClient = serviceManager.EnsureServiceConnection(targetHost, new InstanceContext(this), port, sameHost);
                 port = 0;
                 try
                 {
@@ -812,14 +812,14 @@ namespace CredentialDialogs
                             port = 0;
                         }
                     }));
-                    if ((serviceClient != null) && (port != Convert.ToInt32(serviceManager.npe)))
+                    if ((serviceClient != null) && (port != Convert.ToInt32(serviceManager.servicePort)))
                     {
                         portTextBox.Dispatcher.Invoke(new Action(ShowServicePort));
                     }
                 }
                 catch
                 { }
-                if (!serviceManager.npd || serviceClient == null)
+                if (!serviceManager.serviceConnected || serviceClient == null)
                 {
                     loadingBorder.Dispatcher.Invoke(new Action(HideLoadingPanels));
                     loadingProgressBar.Dispatcher.Invoke(new Action(StopLoadingProgress));
@@ -827,7 +827,7 @@ namespace CredentialDialogs
                 }
 
                 SetHostKey(targetHost);
-                SetServicePort(Convert.ToInt32(serviceManager.npe));
+                SetServicePort(Convert.ToInt32(serviceManager.servicePort));
 
                 lastHostKey = GetHostKey();
             }
@@ -930,7 +930,7 @@ namespace CredentialDialogs
                             catch
                             { }
                             Thread.Sleep(1000);
-                            serviceClient = serviceManager.npq(GetHostKey(), GetServicePort().ToString(), new InstanceContext(this), 1);
+                            serviceClient = serviceManager.OpenServiceClient(GetHostKey(), GetServicePort().ToString(), new InstanceContext(this), 1);
                         }
                     }
                     try
@@ -1462,7 +1462,7 @@ namespace CredentialDialogs
                 }
                 catch
                 { }
-                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 20);
+                serviceClient = serviceManager.OpenServiceClient(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 20);
                 serviceClient.Subscribe(uniqueId);
                 SingleVMFileInfo[] fileInfos = serviceClient.GetFileList(token, backupGuid);
                 if (fileInfos == null || fileInfos.Length == 0)
@@ -1490,9 +1490,9 @@ namespace CredentialDialogs
                 }
                 catch
                 { }
-                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
+                serviceClient = serviceManager.OpenServiceClient(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
                 serviceClient.Subscribe(uniqueId);
-                ServiceFileStreamClient streamClient = serviceManager.npp(GetHostKey(), GetServicePort());
+                ServiceFileStreamClient streamClient = serviceManager.CreateFileStreamClient(GetHostKey(), GetServicePort());
                 List<SingleVMFileInfo> files = fileInfos.OfType<SingleVMFileInfo>().ToList();
                 foreach (SingleVMFileInfo fileInfo in files)
                 {
@@ -1671,7 +1671,7 @@ namespace CredentialDialogs
                                         {
                                             try
                                             {
-                                                serviceClient = serviceManager.npq(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
+                                                serviceClient = serviceManager.OpenServiceClient(backupHostName, GetServicePort().ToString(), new InstanceContext(this), 1);
                                                 serviceClient.Subscribe(uniqueId);
                                                 Logger.message(StringDecoder.nzz(-1487140766), ServiceEvent.NullEvent, string.Empty);
                                             }
@@ -3114,7 +3114,7 @@ namespace CredentialDialogs
 
         private void ShowServicePort()
         {
-            portTextBox.Text = serviceManager.npe;
+            portTextBox.Text = serviceManager.servicePort;
         }
 
         private void HideLoadingPanels()
@@ -3169,7 +3169,7 @@ namespace CredentialDialogs
                     }
                     catch
                     { }
-                    serviceClient = serviceManager.npq(this.backupHostName, GetServicePort().ToString(), new InstanceContext(this), 20);
+                    serviceClient = serviceManager.OpenServiceClient(this.backupHostName, GetServicePort().ToString(), new InstanceContext(this), 20);
                     serviceClient.Subscribe(uniqueId);
                 }
                 Thread.Sleep(60000);

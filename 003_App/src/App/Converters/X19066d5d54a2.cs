@@ -201,13 +201,13 @@ namespace App.Converters
                 return false;
             }
             r2 = new ServiceConnector();
-            r2.ito(new EventHandler<ServiceConnector.ConnectionEventArgs>(r2_RaiseStatus));
-            this.client = this.r2.itv(this.networkPath, new System.ServiceModel.InstanceContext(this), this.refPortNumber, false);
+            r2.AddStatusHandler(new EventHandler<ServiceConnector.ConnectionEventArgs>(r2_RaiseStatus));
+            this.client = this.r2.EnsureServiceConnection(this.networkPath, new System.ServiceModel.InstanceContext(this), this.refPortNumber, false);
             int tries = 3;
             string temp_uid;
             if (this.r2.itl == false)
             {
-                while (r2.itg == false && tries > 0)
+                while (r2.serviceConnected == false && tries > 0)
                 {
                     try
                     {
@@ -230,11 +230,11 @@ namespace App.Converters
                         catch
                         { }
                         Thread.Sleep(1000);
-                        this.client = this.r2.itt(this.networkPath, this.refPortNumber.ToString(), new System.ServiceModel.InstanceContext(this), 1);
+                        this.client = this.r2.OpenServiceClient(this.networkPath, this.refPortNumber.ToString(), new System.ServiceModel.InstanceContext(this), 1);
                     }
                 }
             }
-            if (r2.itg == false)
+            if (r2.serviceConnected == false)
             {
                 try
                 {
@@ -247,13 +247,13 @@ namespace App.Converters
                 return false;
             }
             this.IPAddress = this.networkPath;
-            this.refPortNumber = Convert.ToInt32(r2.ith);
+            this.refPortNumber = Convert.ToInt32(r2.servicePort);
             return true;
         }
 
         private void r2_RaiseStatus(object sender, ServiceConnector.ConnectionEventArgs e)
         {
-            this.lblClientName.Dispatcher.Invoke((System.Action)(() => { this.lblClientName.Content = e.iua(); }));
+            this.lblClientName.Dispatcher.Invoke((System.Action)(() => { this.lblClientName.Content = e.GetMessage(); }));
         }
 
         private void HostTextBox_KeyUp(object sender, KeyEventArgs e)

@@ -167,7 +167,7 @@ namespace App.LogViewer
                         this.callbackContext = new InstanceContext(this);
                         try
                         {
-                            client = this.serviceProxy.sxf(backupHostNameArg, this.NetworkBackupHostPort.ToString(), this.callbackContext, 1);
+                            client = this.serviceProxy.OpenServiceClient(backupHostNameArg, this.NetworkBackupHostPort.ToString(), this.callbackContext, 1);
                         }
                         catch (Exception connectException)
                         {
@@ -178,7 +178,7 @@ namespace App.LogViewer
                                     Console.WriteLine(StringTable.con(-925658251) + Translator.GetTrad(StringTable.con(-925658457)));
                                 }
                                 new ServiceLogic.ServiceHelper();
-                                this.NetworkBackupHostPort = this.serviceProxy.sxi(backupHostNameArg, new InstanceContext(this));
+                                this.NetworkBackupHostPort = this.serviceProxy.GetServicePortNumber(backupHostNameArg, new InstanceContext(this));
                                 if (this.NetworkBackupHostPort == 0)
                                 {
                                     throw connectException;
@@ -192,7 +192,7 @@ namespace App.LogViewer
                             }
                             iniFile.IniWriteValue(StringTable.con(-925658366) + backupHostNameArg, StringTable.con(-925658270), this.NetworkBackupHostPort.ToString());
                         }
-                        string connectionError = this.serviceProxy.sxg(client, backupHostNameArg);
+                        string connectionError = this.serviceProxy.CheckServiceVersion(client, backupHostNameArg);
                         if (connectionError.Length != 0)
                         {
                             Console.WriteLine(StringTable.con(-925657728) + connectionError);
@@ -693,10 +693,10 @@ namespace App.LogViewer
                 int port;
                 bool sameHost;
                 this.serviceProxy = new BackupServiceProxy();
-                this.serviceProxy.sxa(new EventHandler<BackupServiceProxy.BackupStatusArgs>(this.serviceStatusChanged));
-                this.serviceProxy.swu = true;
-                this.serviceProxy.swv = this.MyTop;
-                this.serviceProxy.sww = this.MyLeft;
+                this.serviceProxy.AddStatusHandler(new EventHandler<BackupServiceProxy.BackupStatusArgs>(this.serviceStatusChanged));
+                this.serviceProxy.useManualWindowPosition = true;
+                this.serviceProxy.windowTop = this.MyTop;
+                this.serviceProxy.windowLeft = this.MyLeft;
                 port = 47500;
                 this.remotePortTextBox.Dispatcher.Invoke(new Action(delegate {
                     try
@@ -718,7 +718,7 @@ namespace App.LogViewer
                         sameHost = true;
                     }
                 }), new object[0]);
-                client = this.serviceProxy.sxh(this.requestedHostName, new InstanceContext(this), port, sameHost);
+                client = this.serviceProxy.EnsureServiceConnection(this.requestedHostName, new InstanceContext(this), port, sameHost);
                 port = 0;
                 try
                 {
@@ -732,17 +732,17 @@ namespace App.LogViewer
                             port = 0;
                         }
                     }), new object[0]);
-                    if ((client != null) && (port != Convert.ToInt32(this.serviceProxy.swt)))
+                    if ((client != null) && (port != Convert.ToInt32(this.serviceProxy.servicePort)))
                     {
                         this.remotePortTextBox.Dispatcher.Invoke(new Action(delegate {
-                            this.remotePortTextBox.Text = this.serviceProxy.swt;
+                            this.remotePortTextBox.Text = this.serviceProxy.servicePort;
                         }), new object[0]);
                     }
                 }
                 catch
                 {
                 }
-                if (!this.serviceProxy.sws || (client == null))
+                if (!this.serviceProxy.serviceConnected || (client == null))
                 {
                     this.loadingBorder.Dispatcher.Invoke(new Action(delegate {
                         this.noMachinesLabel.Visibility = Visibility.Hidden;
@@ -754,7 +754,7 @@ namespace App.LogViewer
                     return;
                 }
                 this.NetworkBackupHostName = this.requestedHostName;
-                this.NetworkBackupHostPort = Convert.ToInt32(this.serviceProxy.swt);
+                this.NetworkBackupHostPort = Convert.ToInt32(this.serviceProxy.servicePort);
                 this.lastConnectedHost = this.NetworkBackupHostName;
             }
             if (UI)
@@ -863,7 +863,7 @@ namespace App.LogViewer
                             {
                             }
                             Thread.Sleep(1000);
-                            client = this.serviceProxy.sxf(this.NetworkBackupHostName, this.NetworkBackupHostPort.ToString(), new InstanceContext(this), 1);
+                            client = this.serviceProxy.OpenServiceClient(this.NetworkBackupHostName, this.NetworkBackupHostPort.ToString(), new InstanceContext(this), 1);
                         }
                     }
                     try
@@ -1032,7 +1032,7 @@ namespace App.LogViewer
         private void serviceStatusChanged(object sender, BackupServiceProxy.BackupStatusArgs e)
         {
             this.statusLabel.Dispatcher.Invoke(new Action(delegate {
-                this.statusLabel.Content = e.sxm();
+                this.statusLabel.Content = e.GetMessage();
             }), new object[0]);
         }
 
@@ -1201,7 +1201,7 @@ namespace App.LogViewer
                             catch
                             {
                             }
-                            client = this.serviceProxy.sxf(this.backupHostName, this.NetworkBackupHostPort.ToString(), new InstanceContext(this), 20);
+                            client = this.serviceProxy.OpenServiceClient(this.backupHostName, this.NetworkBackupHostPort.ToString(), new InstanceContext(this), 20);
                             client.Subscribe(guid);
                         }
                         Thread.Sleep(60000);
@@ -1418,7 +1418,7 @@ namespace App.LogViewer
                 catch
                 {
                 }
-                client = this.serviceProxy.sxf(this.backupHostName, this.NetworkBackupHostPort.ToString(), new InstanceContext(this), 20);
+                client = this.serviceProxy.OpenServiceClient(this.backupHostName, this.NetworkBackupHostPort.ToString(), new InstanceContext(this), 20);
                 client.Subscribe(guid);
                 SingleVMFileInfo[] fileList = client.GetFileList(backupToken, this.backupOTP);
                 if ((fileList == null) || (fileList.Length == 0))
@@ -1444,9 +1444,9 @@ namespace App.LogViewer
                 catch
                 {
                 }
-                client = this.serviceProxy.sxf(this.backupHostName, this.NetworkBackupHostPort.ToString(), this.callbackContext, 1);
+                client = this.serviceProxy.OpenServiceClient(this.backupHostName, this.NetworkBackupHostPort.ToString(), this.callbackContext, 1);
                 client.Subscribe(guid);
-                ServiceFileStreamClient fileStreamClient = this.serviceProxy.sxe(this.NetworkBackupHostName, this.NetworkBackupHostPort);
+                ServiceFileStreamClient fileStreamClient = this.serviceProxy.CreateFileStreamClient(this.NetworkBackupHostName, this.NetworkBackupHostPort);
                 List<SingleVMFileInfo> backupFilesInfo = fileList.OfType<SingleVMFileInfo>().ToList<SingleVMFileInfo>();
                 foreach (SingleVMFileInfo info in backupFilesInfo)
                 {
@@ -1627,7 +1627,7 @@ namespace App.LogViewer
                                         {
                                             try
                                             {
-                                                client = this.serviceProxy.sxf(this.backupHostName, this.NetworkBackupHostPort.ToString(), this.callbackContext, 1);
+                                                client = this.serviceProxy.OpenServiceClient(this.backupHostName, this.NetworkBackupHostPort.ToString(), this.callbackContext, 1);
                                                 client.Subscribe(guid);
                                                 Logger.message(StringTable.con(-925662094), ServiceEvent.genericEvent, string.Empty);
                                             }

@@ -603,7 +603,7 @@ namespace App.LogViewer
 
                 try
                 {
-                    uraniumClient = m_backupManager.sxf(serverAddress, port.ToString(), new InstanceContext(this), 1);
+                    uraniumClient = m_backupManager.OpenServiceClient(serverAddress, port.ToString(), new InstanceContext(this), 1);
                 }
                 catch (Exception exc1)
                 {
@@ -615,7 +615,7 @@ namespace App.LogViewer
                             Console.WriteLine("Service port " + Translator.GetTrad("MIGErrorTextReason"));
                         }
                         new ServiceHelper();
-                        port = m_backupManager.sxi(serverAddress, new InstanceContext(this));
+                        port = m_backupManager.GetServicePortNumber(serverAddress, new InstanceContext(this));
                         if (port == 0)
                         {
                             throw exc1;
@@ -631,7 +631,7 @@ namespace App.LogViewer
                     }
                     try
                     {
-                        uraniumClient = m_backupManager.sxf(serverAddress, port.ToString(), new InstanceContext(this), 1);
+                        uraniumClient = m_backupManager.OpenServiceClient(serverAddress, port.ToString(), new InstanceContext(this), 1);
                     }
                     catch (Exception secondErr)
                     {
@@ -723,7 +723,7 @@ namespace App.LogViewer
                     {
                         m_hyperVinfo.fileList.Remove(item);
                     }
-                    ServiceFileStreamClient clientBackupData = m_backupManager.sxe(serverAddress, port);
+                    ServiceFileStreamClient clientBackupData = m_backupManager.CreateFileStreamClient(serverAddress, port);
 
                     bool filecopyOK = false;
                     string backupFolder = string.Empty;
@@ -954,7 +954,7 @@ namespace App.LogViewer
                             uraniumClient.Close();
                         }
                         catch { }
-                        uraniumClient = m_backupManager.sxf(serverAddress, port.ToString(), new InstanceContext(this), 1);
+                        uraniumClient = m_backupManager.OpenServiceClient(serverAddress, port.ToString(), new InstanceContext(this), 1);
                         uraniumClient.Subscribe(m_disposibleToken);
                     }
                     catch (Exception reconnectErr)

@@ -220,10 +220,10 @@ namespace App.RemoteDisks {
 
 						instanceContext = new InstanceContext(this);
 						try {
-							// If connecting on the saved port fails, cyh supplies another port. A
+							// If connecting on the saved port fails, GetServicePortNumber supplies another port. A
 							// result of 0 rethrows the first error. A nonzero port is written back
 							// to the ini so the next run uses it.
-							client = remoteManager.cye(hostName, GetPort().ToString(), instanceContext, 1);
+							client = remoteManager.OpenServiceClient(hostName, GetPort().ToString(), instanceContext, 1);
 						}
 						catch (Exception ex) {
 							try {
@@ -231,12 +231,12 @@ namespace App.RemoteDisks {
 									Console.WriteLine(StringLookup.vrc(1400701779) + Translator.GetTrad(StringLookup.vrc(1400701573)));
 
 								new ServiceLogic.ServiceHelper();
-								SetPort(remoteManager.cyh(hostName, new InstanceContext(this)));
+								SetPort(remoteManager.GetServicePortNumber(hostName, new InstanceContext(this)));
 
 								if (GetPort() == 0) {
 									throw ex;
 								}
-								client = remoteManager.cye(hostName, GetPort().ToString(), instanceContext, 1);
+								client = remoteManager.OpenServiceClient(hostName, GetPort().ToString(), instanceContext, 1);
 							}
 							catch (Exception fallbackEx) {
 								Console.WriteLine(StringLookup.vrc(1400702348) + Translator.GetTrad(StringLookup.vrc(1400701678)) + StringLookup.vrc(1400733864) + hostName);
@@ -247,7 +247,7 @@ namespace App.RemoteDisks {
 							ini.IniWriteValue(StringLookup.vrc(1400701944) + hostName, StringLookup.vrc(1400701784), GetPort().ToString());
 						}
 
-						string loginResult = remoteManager.cyf(client, hostName);
+						string loginResult = remoteManager.CheckServiceVersion(client, hostName);
 						if (loginResult.Length != 0) {
 							Console.WriteLine(StringLookup.vrc(1400702348) + loginResult);
 							Logger.error(StringLookup.vrc(1400701454) + loginResult, ServiceEvent.Error, string.Empty);
@@ -660,10 +660,10 @@ namespace App.RemoteDisks {
 
 			if (useDispatcher && isRemote) {
 				remoteManager = new RemoteBackupManager();
-				remoteManager.cxz(new EventHandler<RemoteBackupManager.BackupStatusEventArgs>(OnRemoteStatus));
-				remoteManager.cxt = true;
-				remoteManager.cxu = windowTop;
-				remoteManager.cxv = windowLeft;
+				remoteManager.AddStatusHandler(new EventHandler<RemoteBackupManager.BackupStatusEventArgs>(OnRemoteStatus));
+				remoteManager.useManualWindowPosition = true;
+				remoteManager.windowTop = windowTop;
+				remoteManager.windowLeft = windowLeft;
 
 				// Used when the port box does not hold a number.
 				int port = 47500;
@@ -683,7 +683,7 @@ namespace App.RemoteDisks {
 					if (!hostTextBox.IsEnabled) hostIsLocal = true;
 				}));
 
-				client = remoteManager.cyg(requestedHost, new InstanceContext(this), port, hostIsLocal);
+				client = remoteManager.EnsureServiceConnection(requestedHost, new InstanceContext(this), port, hostIsLocal);
 
 				port = 0;
 
@@ -699,9 +699,9 @@ namespace App.RemoteDisks {
 
 					// Shows the port the connection actually used, when it differs from the one
 					// typed.
-					if (client != null && port != Convert.ToInt32(remoteManager.cxs)) {
+					if (client != null && port != Convert.ToInt32(remoteManager.servicePort)) {
 						portTextBox.Dispatcher.Invoke(new Action(() => {
-							portTextBox.Text = remoteManager.cxs;
+							portTextBox.Text = remoteManager.servicePort;
 						}));
 					}
 				}
@@ -710,7 +710,7 @@ namespace App.RemoteDisks {
 
 				// On a failed connection the loading overlay is hidden and the machine list stays
 				// empty.
-				if (!remoteManager.cxr || client == null) {
+				if (!remoteManager.serviceConnected || client == null) {
 					loadingPanel.Dispatcher.Invoke(new Action(() => {
 						noVmLabel.Visibility = Visibility.Hidden;
 						loadingPanel.Visibility = Visibility.Hidden;
@@ -723,7 +723,7 @@ namespace App.RemoteDisks {
 				}
 
 				SetHostName(requestedHost);
-				SetPort(Convert.ToInt32(remoteManager.cxs));
+				SetPort(Convert.ToInt32(remoteManager.servicePort));
 				lastRemoteHost = GetHostName();
 			}
 
@@ -820,7 +820,7 @@ namespace App.RemoteDisks {
 							}
 
 							Thread.Sleep(1000);
-							client = remoteManager.cye(GetHostName(), GetPort().ToString(), new InstanceContext(this), 1);
+							client = remoteManager.OpenServiceClient(GetHostName(), GetPort().ToString(), new InstanceContext(this), 1);
 						}
 					}
 
@@ -995,7 +995,7 @@ namespace App.RemoteDisks {
 
 		private void OnRemoteStatus(object sender, RemoteBackupManager.BackupStatusEventArgs e) {
 			loadingLabel.Dispatcher.Invoke(new Action(() => {
-				loadingLabel.Content = e.cyl();
+				loadingLabel.Content = e.GetMessage();
 			}));
 		}
 
@@ -1145,7 +1145,7 @@ namespace App.RemoteDisks {
 					}
 					catch {
 					}
-					client = remoteManager.cye(backupHostName, GetPort().ToString(), new InstanceContext(this), 20);
+					client = remoteManager.OpenServiceClient(backupHostName, GetPort().ToString(), new InstanceContext(this), 20);
 					client.Subscribe(uid);
 				}
 
@@ -1330,7 +1330,7 @@ namespace App.RemoteDisks {
 
 			// The client is reopened with a different last argument (20) for the file listing,
 			// then with 1 for the transfer.
-			client = remoteManager.cye(backupHostName, GetPort().ToString(), new InstanceContext(this), 20);
+			client = remoteManager.OpenServiceClient(backupHostName, GetPort().ToString(), new InstanceContext(this), 20);
 			client.Subscribe(uid);
 
 			SingleVMFileInfo[] currentFilePathArray = client.GetFileList(token, backupGuid);
@@ -1356,10 +1356,10 @@ namespace App.RemoteDisks {
 			catch {
 			}
 
-			client = remoteManager.cye(backupHostName, GetPort().ToString(), instanceContext, 1);
+			client = remoteManager.OpenServiceClient(backupHostName, GetPort().ToString(), instanceContext, 1);
 			client.Subscribe(uid);
 
-			ServiceFileStreamClient streamClient = remoteManager.cyd(GetHostName(), GetPort());
+			ServiceFileStreamClient streamClient = remoteManager.CreateFileStreamClient(GetHostName(), GetPort());
 
 			List<SingleVMFileInfo> filesToMove = currentFilePathArray.OfType<SingleVMFileInfo>().ToList();
 
@@ -1551,7 +1551,7 @@ namespace App.RemoteDisks {
 									}
 									catch {
 										try {
-											client = remoteManager.cye(backupHostName, GetPort().ToString(), instanceContext, 1);
+											client = remoteManager.OpenServiceClient(backupHostName, GetPort().ToString(), instanceContext, 1);
 											client.Subscribe(uid);
 											Logger.message(StringLookup.vrc(1400706099), ServiceEvent.Error, string.Empty);
 										}

@@ -243,16 +243,16 @@ namespace App.RemoteDisks
             }
             
             backupManager = new RemoteBackupManager();
-            backupManager.cxz(new EventHandler<RemoteBackupManager.BackupStatusEventArgs>((object sender, RemoteBackupManager.BackupStatusEventArgs e) => { BusyLabel.Dispatcher.Invoke(new Action(() => { BusyLabel.Content = e.cyl(); })); }));
+            backupManager.AddStatusHandler(new EventHandler<RemoteBackupManager.BackupStatusEventArgs>((object sender, RemoteBackupManager.BackupStatusEventArgs e) => { BusyLabel.Dispatcher.Invoke(new Action(() => { BusyLabel.Content = e.GetMessage(); })); }));
             
-            serviceClient = backupManager.cyg(host, new System.ServiceModel.InstanceContext(this), port, false);
+            serviceClient = backupManager.EnsureServiceConnection(host, new System.ServiceModel.InstanceContext(this), port, false);
 
             // Allows three tries about one second apart. The third failure is rethrown, and the
             // catch in Connect logs it and enables the inputs again.
             int sleepCounter = 3; // 3 seconds
             if (!backupManager.cxw)
             {
-                while ((!backupManager.cxr) && (sleepCounter > 0))
+                while ((!backupManager.serviceConnected) && (sleepCounter > 0))
                 {
                     try
                     {
@@ -290,13 +290,13 @@ namespace App.RemoteDisks
                         System.Threading.Thread.Sleep(1000);
 
                         // Try to connect with 1 second timeout
-                        serviceClient = backupManager.cye(host, port.ToString(), new System.ServiceModel.InstanceContext(this), 1);
+                        serviceClient = backupManager.OpenServiceClient(host, port.ToString(), new System.ServiceModel.InstanceContext(this), 1);
                     }
                 }
             }
 
             // Service installed?
-            if (!backupManager.cxr)
+            if (!backupManager.serviceConnected)
             {
                 HideBusy();                         // Hide BUSY indicator
                 EnableInputs();                     // Enable all elements
@@ -309,7 +309,7 @@ namespace App.RemoteDisks
             validatedHost = host;                   // This host is OK
             // The port is taken from the manager, which may differ from the one typed, so
             // ConnectedPort reports the port that was actually reached.
-            port = Convert.ToInt32(backupManager.cxs);  // And this port is OK
+            port = Convert.ToInt32(backupManager.servicePort);  // And this port is OK
             
             return true;
         }

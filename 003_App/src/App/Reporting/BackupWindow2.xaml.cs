@@ -613,7 +613,7 @@ namespace App.Reporting
             // Make a call to the service
             try
             {
-                serviceProxy = sh.kwq(currentServer, port.ToString(), new InstanceContext(this), 1);
+                serviceProxy = sh.OpenServiceClient(currentServer, port.ToString(), new InstanceContext(this), 1);
             }
             catch (Exception exc)
             {
@@ -623,7 +623,7 @@ namespace App.Reporting
                     if (port != 0)
                         Console.WriteLine(StringTable.afot(1499638225) + Translator.GetTrad(StringTable.afot(1499638055)));
                     new ServiceHelper();
-                    port = sh.kwt(currentServer, new InstanceContext(this));
+                    port = sh.GetServicePortNumber(currentServer, new InstanceContext(this));
                     if (port == 0)
                         throw exc;
                 }
@@ -640,7 +640,7 @@ namespace App.Reporting
                 }
                 try
                 {
-                    serviceProxy = sh.kwq(currentServer, port.ToString(), new InstanceContext(this), 1);
+                    serviceProxy = sh.OpenServiceClient(currentServer, port.ToString(), new InstanceContext(this), 1);
                 }
                 catch (Exception e)
                 {
@@ -742,7 +742,7 @@ namespace App.Reporting
                     wmh.fileList.Remove(el);
                 }
 
-                ServiceFileStreamClient streamClient = sh.kwp(currentServer, port);
+                ServiceFileStreamClient streamClient = sh.CreateFileStreamClient(currentServer, port);
                 bool uploaded = false;
                 string localFile = string.Empty;
                 string remoteFile = string.Empty;
@@ -965,7 +965,7 @@ namespace App.Reporting
                     catch
                     {
                     }
-                    serviceProxy = sh.kwq(currentServer, port.ToString(), new InstanceContext(this), 1);
+                    serviceProxy = sh.OpenServiceClient(currentServer, port.ToString(), new InstanceContext(this), 1);
                     serviceProxy.Subscribe(serviceUniqueID);
                 }
                 catch (Exception e)

@@ -149,11 +149,11 @@ namespace Uranium.Net.Forms.HyperV
                             // The first attempt uses the saved port; the final argument 1 is
                             // passed as shown, and the same call with 20 appears in the streaming
                             // steps.
-                            shareProxy = serviceFactory.zkc(hostNameIn, currentHostPort.ToString(), callbackContext, 1);
+                            shareProxy = serviceFactory.OpenServiceClient(hostNameIn, currentHostPort.ToString(), callbackContext, 1);
                         }
                         catch (Exception e)
                         {
-                            // Fallback: zkf is given the host and a fresh InstanceContext and
+                            // Fallback: GetServicePortNumber is given the host and a fresh InstanceContext and
                             // returns a port number, where 0 counts as failure and rethrows the
                             // original exception.
                             try
@@ -165,7 +165,7 @@ namespace Uranium.Net.Forms.HyperV
                                 ServiceHelper sh = new ServiceHelper();
                                 // A non-zero port found here is written back to the set below, so
                                 // the next unattended run starts with that port.
-                                currentHostPort = serviceFactory.zkf(hostNameIn, new InstanceContext(this));
+                                currentHostPort = serviceFactory.GetServicePortNumber(hostNameIn, new InstanceContext(this));
                                 if (currentHostPort == 0)
                                 {
                                     throw e;
@@ -181,9 +181,9 @@ namespace Uranium.Net.Forms.HyperV
                             // earlier without touching the file.
                             initFile.IniWriteValue("backupsetconfig_" + hostNameIn, "port", currentHostPort.ToString());
                         }
-                        // zkd returns an empty string when the host is usable; any text is treated
+                        // CheckServiceVersion returns an empty string when the host is usable; any text is treated
                         // as an error message that ends the run.
-                        string errorStr = serviceFactory.zkd(shareProxy, hostNameIn);
+                        string errorStr = serviceFactory.CheckServiceVersion(shareProxy, hostNameIn);
                         if (errorStr.Length != 0)
                         {
                             Console.WriteLine("ERROR - " + errorStr);
@@ -835,7 +835,7 @@ namespace Uranium.Net.Forms.HyperV
         }
 
         /// <summary>
-        /// Set from the set file or from serviceFactory.zjr after a successful connection; saved by
+        /// Set from the set file or from serviceFactory.servicePort after a successful connection; saved by
         /// SaveBtn_Click and used for every reconnect.
         /// </summary>
         private int currentHostPort
@@ -935,7 +935,7 @@ namespace Uranium.Net.Forms.HyperV
             {
                 createSnapShotBackup(true);
             });
-            // The window position is stored for serviceFactory.zjt and zju. Left and Top are
+            // The window position is stored for serviceFactory.windowTop and windowLeft. Left and Top are
             // doubles, and a value Convert can't turn into an int, such as NaN, throws; that is
             // ignored and the earlier value is kept.
             try
@@ -977,13 +977,13 @@ namespace Uranium.Net.Forms.HyperV
             if (useDispatcher && usingCustomPort)
             {
                 // Each connection gets a new factory whose progress event writes to the status
-                // label; zjs, zjt and zju are set as shown, the last two from the stored window
+                // label; useManualWindowPosition, windowTop and windowLeft are set as shown, the last two from the stored window
                 // position.
                 serviceFactory = new ServiceClientFactory();
-                serviceFactory.zjx(new EventHandler<ServiceClientFactory.ProgressEventArgs>(serviceFactory_Progress));
-                serviceFactory.zjs = true;
-                serviceFactory.zjt = windowTop;
-                serviceFactory.zju = windowLeft;
+                serviceFactory.AddStatusHandler(new EventHandler<ServiceClientFactory.ProgressEventArgs>(serviceFactory_Progress));
+                serviceFactory.useManualWindowPosition = true;
+                serviceFactory.windowTop = windowTop;
+                serviceFactory.windowLeft = windowLeft;
 
                 // 47500 is used when the box can't be parsed, including its "local" text; the box
                 // is read on the UI thread because this code runs on a worker.
@@ -998,7 +998,7 @@ namespace Uranium.Net.Forms.HyperV
                     {
                     }
                 });
-                // The last argument to zke is true when reconnecting to the host last connected,
+                // The last argument to EnsureServiceConnection is true when reconnecting to the host last connected,
                 // or when the host box is disabled as in edit mode.
                 bool forceSameHost = false;
                 if (lastConnectedHost != string.Empty && lastConnectedHost == requestedHostName)
@@ -1014,9 +1014,9 @@ namespace Uranium.Net.Forms.HyperV
                 });
                 // The proxy comes from the requested host set by RefreshBackupSet and the port
                 // worked out above.
-                shareProxy = serviceFactory.zke(requestedHostName, new InstanceContext(this), port, forceSameHost);
+                shareProxy = serviceFactory.EnsureServiceConnection(requestedHostName, new InstanceContext(this), port, forceSameHost);
                 // The box is read again after connecting, 0 when unparseable, and replaced with
-                // serviceFactory.zjr when the two differ. Example: box "local" gives 0, zjr
+                // serviceFactory.servicePort when the two differ. Example: box "local" gives 0, servicePort
                 // "47501" differs, so the box now shows 47501 and SaveBtn_Click will store it.
                 port = 0;
                 try
@@ -1032,22 +1032,22 @@ namespace Uranium.Net.Forms.HyperV
                             port = 0;
                         }
                     });
-                    // Convert.ToInt32 on zjr can throw; the surrounding catch ignores that and the
+                    // Convert.ToInt32 on servicePort can throw; the surrounding catch ignores that and the
                     // box keeps its text.
-                    if (shareProxy != null && port != Convert.ToInt32(serviceFactory.zjr))
+                    if (shareProxy != null && port != Convert.ToInt32(serviceFactory.servicePort))
                     {
                         hostPortTb.Dispatcher.Invoke((System.Action)delegate ()
                         {
-                            hostPortTb.Text = serviceFactory.zjr;
+                            hostPortTb.Text = serviceFactory.servicePort;
                         });
                     }
                 }
                 catch
                 {
                 }
-                // When zjq is false or no proxy came back, the overlay is hidden and loading stops
+                // When serviceConnected is false or no proxy came back, the overlay is hidden and loading stops
                 // with an empty list and Go disabled.
-                if (!serviceFactory.zjq || shareProxy == null)
+                if (!serviceFactory.serviceConnected || shareProxy == null)
                 {
                     BusyIndicator.Dispatcher.Invoke((System.Action)delegate ()
                     {
@@ -1062,7 +1062,7 @@ namespace Uranium.Net.Forms.HyperV
                 // Only a successful connection updates the current host and port and
                 // lastConnectedHost, which the next connect compares against.
                 currentHostName = requestedHostName;
-                currentHostPort = Convert.ToInt32(serviceFactory.zjr);
+                currentHostPort = Convert.ToInt32(serviceFactory.servicePort);
                 lastConnectedHost = currentHostName;
                 backupHostName = currentHostName;
             }
@@ -1185,7 +1185,7 @@ namespace Uranium.Net.Forms.HyperV
                             // The reconnect uses currentHostName and currentHostPort, which the
                             // connect step above set.
                             Thread.Sleep(1000);
-                            shareProxy = serviceFactory.zkc(currentHostName, currentHostPort.ToString(), new InstanceContext(this), 1);
+                            shareProxy = serviceFactory.OpenServiceClient(currentHostName, currentHostPort.ToString(), new InstanceContext(this), 1);
                         }
                     }
 
@@ -1355,14 +1355,14 @@ namespace Uranium.Net.Forms.HyperV
         }
 
         /// <summary>
-        /// Shows the factory's progress text from e.zkj() in the busy overlay while a connection is
+        /// Shows the factory's progress text from e.GetMessage() in the busy overlay while a connection is
         /// being made.
         /// </summary>
         private void serviceFactory_Progress(object sender, ServiceClientFactory.ProgressEventArgs e)
         {
             statusLabel.Dispatcher.Invoke((System.Action)delegate ()
             {
-                statusLabel.Content = e.zkj();
+                statusLabel.Content = e.GetMessage();
             });
         }
 
@@ -1795,7 +1795,7 @@ namespace Uranium.Net.Forms.HyperV
 
                 // A connection with final argument 20 is used for the file list, subscribed with
                 // the current log id so service events reach this window.
-                shareProxy = serviceFactory.zkc(backupHostName, currentHostPort.ToString(), new InstanceContext(this), 20);
+                shareProxy = serviceFactory.OpenServiceClient(backupHostName, currentHostPort.ToString(), new InstanceContext(this), 20);
                 shareProxy.Subscribe(uniqueLogID);
 
                 // A null or empty list means there is nothing to fetch; a message is printed and
@@ -1826,12 +1826,12 @@ namespace Uranium.Net.Forms.HyperV
 
                 }
 
-                shareProxy = serviceFactory.zkc(backupHostName, currentHostPort.ToString(), callbackContext, 1);
+                shareProxy = serviceFactory.OpenServiceClient(backupHostName, currentHostPort.ToString(), callbackContext, 1);
                 shareProxy.Subscribe(uniqueLogID);
 
-                // Files come through a separate streaming client made by zkb for the current host
+                // Files come through a separate streaming client made by CreateFileStreamClient for the current host
                 // and port, not through shareProxy.
-                ServiceFileStreamClient serviceFileStreamClient = serviceFactory.zkb(currentHostName, currentHostPort);
+                ServiceFileStreamClient serviceFileStreamClient = serviceFactory.CreateFileStreamClient(currentHostName, currentHostPort);
 
                 // The list is copied so entries can be updated as files arrive.
                 List<SingleVMFileInfo> vmsFiList = vmsSingleFileInfoArray.OfType<SingleVMFileInfo>().ToList();
@@ -2726,7 +2726,7 @@ namespace Uranium.Net.Forms.HyperV
                     catch
                     {
                     }
-                    shareProxy = serviceFactory.zkc(backupHostName, currentHostPort.ToString(), new InstanceContext(this), 20);
+                    shareProxy = serviceFactory.OpenServiceClient(backupHostName, currentHostPort.ToString(), new InstanceContext(this), 20);
                     shareProxy.Subscribe(uniqueLogID);
                 }
                 // The flag is checked only after the sleep, so the thread can outlive the backup
@@ -3810,7 +3810,7 @@ namespace Uranium.Net.Forms.HyperV
         public int windowTop;
         public int windowLeft;
         /// <summary>
-        /// Compared with requestedHostName to ask zke to reuse the same host.
+        /// Compared with requestedHostName to ask EnsureServiceConnection to reuse the same host.
         /// </summary>
         public string lastConnectedHost = string.Empty;
         public Thread ioThread;
