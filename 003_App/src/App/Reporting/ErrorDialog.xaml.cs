@@ -17,7 +17,7 @@ using ServiceLogic;
 namespace App.Reporting
 {
     /// <summary>
-    /// Lógica de interacción para UraniumConsole.xaml
+    /// Lógica de interacción para ErrorDialog.xaml
     /// </summary>
     public sealed partial class ErrorDialog : Window
     {
