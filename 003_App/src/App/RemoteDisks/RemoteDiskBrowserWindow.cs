@@ -243,16 +243,16 @@ namespace App.RemoteDisks
             }
             
             backupManager = new RemoteBackupManager();
-            backupManager.cxz(new EventHandler<RemoteBackupManager.BackupStatusEventArgs>((object sender, RemoteBackupManager.BackupStatusEventArgs e) => { BusyLabel.Dispatcher.Invoke(new Action(() => { BusyLabel.Content = e.cyl(); })); }));
+            backupManager.AddStatusHandler(new EventHandler<RemoteBackupManager.BackupStatusEventArgs>((object sender, RemoteBackupManager.BackupStatusEventArgs e) => { BusyLabel.Dispatcher.Invoke(new Action(() => { BusyLabel.Content = e.GetMessage(); })); }));
             
-            serviceClient = backupManager.cyg(host, new System.ServiceModel.InstanceContext(this), port, false);
+            serviceClient = backupManager.EnsureServiceConnection(host, new System.ServiceModel.InstanceContext(this), port, false);
 
             // Allows three tries about one second apart. The third failure is rethrown, and the
             // catch in Connect logs it and enables the inputs again.
             int sleepCounter = 3; // 3 seconds
             if (!backupManager.cxw)
             {
-                while ((!backupManager.cxr) && (sleepCounter > 0))
+                while ((!backupManager.serviceConnected) && (sleepCounter > 0))
                 {
                     try
                     {
@@ -290,13 +290,13 @@ namespace App.RemoteDisks
                         System.Threading.Thread.Sleep(1000);
 
                         // Try to connect with 1 second timeout
-                        serviceClient = backupManager.cye(host, port.ToString(), new System.ServiceModel.InstanceContext(this), 1);
+                        serviceClient = backupManager.OpenServiceClient(host, port.ToString(), new System.ServiceModel.InstanceContext(this), 1);
                     }
                 }
             }
 
             // Service installed?
-            if (!backupManager.cxr)
+            if (!backupManager.serviceConnected)
             {
                 HideBusy();                         // Hide BUSY indicator
                 EnableInputs();                     // Enable all elements
@@ -309,7 +309,7 @@ namespace App.RemoteDisks
             validatedHost = host;                   // This host is OK
             // The port is taken from the manager, which may differ from the one typed, so
             // ConnectedPort reports the port that was actually reached.
-            port = Convert.ToInt32(backupManager.cxs);  // And this port is OK
+            port = Convert.ToInt32(backupManager.servicePort);  // And this port is OK
             
             return true;
         }
@@ -392,7 +392,7 @@ namespace App.RemoteDisks
             {
                 // Keeps everything after the first three characters ("X:\") and puts the selected
                 // drive's prefix in front. This assumes the text starts with a drive root.
-                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).xkl() + DiskPathTextBox.Text.Substring(3);
+                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).GetDrive() + DiskPathTextBox.Text.Substring(3);
             }
         }
 
@@ -402,12 +402,12 @@ namespace App.RemoteDisks
 
             if (IsValidPath(DiskPathTextBox.Text))
             {
-                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).xkl() + DiskPathTextBox.Text.Substring(3);
+                DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).GetDrive() + DiskPathTextBox.Text.Substring(3);
                 return;
             }
 
             // With no valid path yet, the field becomes just the prefix of the selected drive.
-            DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).xkl() + string.Empty;
+            DiskPathTextBox.Text = ((DiskListItem)DiskListView.SelectedItem).GetDrive() + string.Empty;
         }
 
         private bool IsValidPath(string path)
