@@ -394,14 +394,14 @@ public sealed class BackupJob
         ManagedObjectReference reconfigureTask = null;
         if (UseChangeTracking)
         {
-            if (!VmHandle.IsHaEnabled())
+            if (!VmHandle.IsChangeTrackingSupported())
             {
                 throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.REQUIREDCBT, string.Empty);
             }
             configSpec = new VirtualMachineConfigSpec();
             configSpec.changeTrackingEnabled = true;
             configSpec.changeTrackingEnabledSpecified = true;
-            if (!VmHandle.IsTemplate())
+            if (!VmHandle.IsChangeTrackingEnabled())
             {
                 if (VmHandle.HasSnapshots())
                 {

@@ -299,12 +299,12 @@ public sealed class DiskBackupJob
 
         if (useChangeTracking | keepCount > 0)
         {
-            if (!targetVm.IsHaEnabled())
+            if (!targetVm.IsChangeTrackingSupported())
             {
                 throw new VimException((int)AbortSettings.BackupErrorCode.REQUIREDCBT, string.Empty, true);
             }
 
-            if (!targetVm.IsTemplate())
+            if (!targetVm.IsChangeTrackingEnabled())
             {
                 if (targetVm.HasSnapshots())
                 {

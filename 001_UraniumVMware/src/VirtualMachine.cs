@@ -583,12 +583,12 @@ public sealed class VirtualMachine
         return result;
     }
 
-    public bool IsTemplate()
+    public bool IsChangeTrackingEnabled()
     {
         return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.changeTrackingEnabled"));
     }
 
-    public bool IsHaEnabled()
+    public bool IsChangeTrackingSupported()
     {
         return Conversions.ToBoolean(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "capability.changeTrackingSupported"));
     }
