@@ -134,11 +134,11 @@ public sealed class BackupJob
         }
         if (basePath == null)
         {
-            CommonLogic.Components.Logger.alert(StringTable.ni(-651288833), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.alert(StringTable.ni(-651288833), ServiceEvent.Unknown, string.Empty);
         }
         if (vmName == null)
         {
-            CommonLogic.Components.Logger.alert(StringTable.ni(-651281312), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.alert(StringTable.ni(-651281312), ServiceEvent.Unknown, string.Empty);
         }
         return StringTable.ni(-651286939) + parentName + StringTable.ni(-651288861) + folderName;
     }
@@ -167,7 +167,7 @@ public sealed class BackupJob
             {
                 throw;
             }
-            CommonLogic.Components.Logger.message(StringTable.ni(-651288149), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.message(StringTable.ni(-651288149), ServiceEvent.Unknown, string.Empty);
             try
             {
                 AppConfig.ServiceContext.Connection.Disconnect();
@@ -340,7 +340,7 @@ public sealed class BackupJob
                     }
                     catch (Exception detailsError)
                     {
-                        CommonLogic.Components.Logger.error(StringTable.ni(-651292350) + detailsError.Message, default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.error(StringTable.ni(-651292350) + detailsError.Message, ServiceEvent.Unknown, string.Empty);
                         try
                         {
                             if (AppConfig.DestinationContext.Connection.ServerUrl == AppConfig.ServiceContext.Connection.ServerUrl)
@@ -354,7 +354,7 @@ public sealed class BackupJob
                         }
                         catch (Exception retryError)
                         {
-                            CommonLogic.Components.Logger.error(StringTable.ni(-651292442) + retryError.Message, default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.error(StringTable.ni(-651292442) + retryError.Message, ServiceEvent.Unknown, string.Empty);
                             throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.USER_INTERVENTION_REQUIRED, StringTable.ni(-651292396));
                         }
                     }
@@ -369,7 +369,7 @@ public sealed class BackupJob
         {
             VmHandle.LoadSnapshots();
             VmHandle.RemoveOldSnapshotsByPrefix(StringTable.ni(-651280625));
-            CommonLogic.Components.Logger.message(StringTable.ni(-651292574), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.message(StringTable.ni(-651292574), ServiceEvent.Unknown, string.Empty);
         }
         if (UseChangeTracking)
         {
@@ -387,7 +387,7 @@ public sealed class BackupJob
             }
             catch (Exception connectError)
             {
-                CommonLogic.Components.Logger.alert(StringTable.ni(-651292615) + connectError.Message, default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.alert(StringTable.ni(-651292615) + connectError.Message, ServiceEvent.Unknown, string.Empty);
             }
         }
         VirtualMachineConfigSpec configSpec = null;
@@ -494,14 +494,14 @@ public sealed class BackupJob
             throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, directoryError.Message);
         }
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291749));
-        CommonLogic.Components.Logger.message(StringTable.ni(-651291759) + replicaDirectory, default(ServiceEvent), string.Empty);
+        CommonLogic.Components.Logger.message(StringTable.ni(-651291759) + replicaDirectory, ServiceEvent.Unknown, string.Empty);
         foreach (string snapshotFile in snapshotFiles)
         {
             journal.AddEntry(snapshotFile, vmInventoryPath);
         }
         if (CleanUpOnFinish)
         {
-            CommonLogic.Components.Logger.message(StringTable.ni(-651283984), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.message(StringTable.ni(-651283984), ServiceEvent.Unknown, string.Empty);
             VmHandle.CreateSnapshot(StringTable.ni(-651280625) + snapshotName, StringTable.ni(-651284018), false, KeepSnapshots);
         }
         string lastSnapshotValue = string.Empty;
@@ -527,60 +527,60 @@ public sealed class BackupJob
             object backing = null;
             if (device.backing is VirtualDiskFlatVer2BackingInfo)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284081), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284081), ServiceEvent.Unknown, string.Empty);
                 backing = device.backing;
             }
             if (device.backing is VirtualDiskFlatVer1BackingInfo)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284134), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284134), ServiceEvent.Unknown, string.Empty);
                 backing = device.backing;
             }
             if (device.backing is VirtualDiskPartitionedRawDiskVer2BackingInfo)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284183), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284183), ServiceEvent.Unknown, string.Empty);
                 backing = device.backing;
             }
             if (device.backing is VirtualDiskRawDiskMappingVer1BackingInfo)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284250), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284250), ServiceEvent.Unknown, string.Empty);
                 backing = device.backing;
             }
             if (device.backing is VirtualDiskRawDiskVer2BackingInfo)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284309), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284309), ServiceEvent.Unknown, string.Empty);
                 backing = device.backing;
             }
             if (device.backing is VirtualDiskSparseVer1BackingInfo)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284363), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284363), ServiceEvent.Unknown, string.Empty);
                 backing = device.backing;
             }
             if (device.backing is VirtualDiskSparseVer2BackingInfo)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284418), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284418), ServiceEvent.Unknown, string.Empty);
                 backing = device.backing;
             }
             try
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651284469), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651284469), ServiceEvent.Unknown, string.Empty);
                 if (backing != null)
                 {
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651283479), default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651283479), ServiceEvent.Unknown, string.Empty);
                     string snapshotChangeId = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(backing, null, StringTable.ni(-651283513), new object[0], null, null, null));
                     while (Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(backing, null, StringTable.ni(-651283564), new object[0], null, null, null) != null)
                     {
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651283530), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651283530), ServiceEvent.Unknown, string.Empty);
                         backing = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(backing, null, StringTable.ni(-651283564), new object[0], null, null, null);
                     }
                     string backingHash = HashHelper.EncryptMD5standardAlberto(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(backing, null, StringTable.ni(-651283575), new object[0], null, null, null)), false);
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651283592) + backingHash, default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651283592) + backingHash, ServiceEvent.Unknown, string.Empty);
                     foreach (ThinDiskInfo sourceDisk in sourceDisks)
                     {
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651283628) + sourceDisk.hash, default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651283628) + sourceDisk.hash, ServiceEvent.Unknown, string.Empty);
                         if (sourceDisk.hash == backingHash)
                         {
-                            CommonLogic.Components.Logger.message(StringTable.ni(-651283664) + sourceDisk.changeId, default(ServiceEvent), string.Empty);
-                            CommonLogic.Components.Logger.message(StringTable.ni(-651283694) + snapshotChangeId, default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.message(StringTable.ni(-651283664) + sourceDisk.changeId, ServiceEvent.Unknown, string.Empty);
+                            CommonLogic.Components.Logger.message(StringTable.ni(-651283694) + snapshotChangeId, ServiceEvent.Unknown, string.Empty);
                             sourceDisk.changeId = snapshotChangeId;
                         }
                     }
@@ -588,7 +588,7 @@ public sealed class BackupJob
             }
             catch (Exception backingError)
             {
-                CommonLogic.Components.Logger.error(StringTable.ni(-651283716) + device.backing.GetType().Name + StringTable.ni(-651283762) + backingError.Message, default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.error(StringTable.ni(-651283716) + device.backing.GetType().Name + StringTable.ni(-651283762) + backingError.Message, ServiceEvent.Unknown, string.Empty);
             }
         }
         List<ThinDiskInfo> replicaDisks = new List<ThinDiskInfo>();
@@ -600,7 +600,7 @@ public sealed class BackupJob
             }
             catch (Exception)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651291792), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651291792), ServiceEvent.Unknown, string.Empty);
                 replica = null;
                 replicaDisks = null;
                 fullBackup = true;
@@ -618,11 +618,11 @@ public sealed class BackupJob
         }
         catch (Exception probeError)
         {
-            CommonLogic.Components.Logger.error(StringTable.ni(-651291844) + probeError.Message + StringTable.ni(-651291876) + probeUrl, default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.error(StringTable.ni(-651291844) + probeError.Message + StringTable.ni(-651291876) + probeUrl, ServiceEvent.Unknown, string.Empty);
             throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.AUTHENTICATION, probeError.Message);
         }
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291890) + journal.GetTableName() + StringTable.ni(-651281275) + selection.traversalName);
-        CommonLogic.Components.Logger.message(StringTable.ni(-651291899), default(ServiceEvent), string.Empty);
+        CommonLogic.Components.Logger.message(StringTable.ni(-651291899), ServiceEvent.Unknown, string.Empty);
         UploadBatch.UploadFileList(snapshotFiles, vmInventoryPath, false, selection.parentName, rootPath, selection.traversalName);
         ConsoleFileLogger.WriteLogLine(StringTable.ni(-651291930));
         AppConfig.DestinationContext.Connection.Connect();
@@ -660,7 +660,7 @@ public sealed class BackupJob
             infoStream.Position = 0L;
             downloader.UploadStream(infoWriter.BaseStream, UrlHelper.BuildLegacyUrl(StringTable.ni(-651288894), selection.traversalName, selection.parentName, selection.rootName, AppConfig.DestinationContext), AppConfig.DestinationContext.Connection.Username, AppConfig.DestinationContext.Connection.Password, StringTable.ni(-651287519));
         }
-        CommonLogic.Components.Logger.message(StringTable.ni(-651283772), default(ServiceEvent), string.Empty);
+        CommonLogic.Components.Logger.message(StringTable.ni(-651283772), ServiceEvent.Unknown, string.Empty);
         sourceConnection = new ESXiClass();
         string sourceThumbprint = string.Empty;
         if (VDDKStatic.version == VDDKStatic.VDDKVersion.Esxi40)
@@ -676,7 +676,7 @@ public sealed class BackupJob
             }
             catch (Exception certificateError)
             {
-                CommonLogic.Components.Logger.error(StringTable.ni(-651283820) + certificateError.Message, default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.error(StringTable.ni(-651283820) + certificateError.Message, ServiceEvent.Unknown, string.Empty);
                 if (CleanUpOnFinish)
                 {
                     VmHandle.RemoveLastSnapshot();
@@ -722,12 +722,12 @@ public sealed class BackupJob
                     snapshotId = null;
                     break;
             }
-            CommonLogic.Components.Logger.message(StringTable.ni(-651283929), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.message(StringTable.ni(-651283929), ServiceEvent.Unknown, string.Empty);
             sourceConnection.InitializeConnection(VmHandle.MoRef.Value, snapshotId, UserName, Password, HostAddress, true, 1u, 0u, sourceThumbprint, string.Empty, string.Empty, string.Empty);
         }
         catch (Exception connectionError)
         {
-            CommonLogic.Components.Logger.error(StringTable.ni(-651282981) + connectionError.Message, default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.error(StringTable.ni(-651282981) + connectionError.Message, ServiceEvent.Unknown, string.Empty);
             sourceConnection.CloseConnection(true);
             if (CleanUpOnFinish)
             {
@@ -763,7 +763,7 @@ public sealed class BackupJob
                     AppConfig.ServiceContext.Connection.Connect();
                     AppConfig.DestinationContext.Connection.Connect();
                     BackupConfiguration diskConfig = new BackupConfiguration();
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651283113) + disk.diskName, default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651283113) + disk.diskName, ServiceEvent.Unknown, string.Empty);
                     IntPtr sourceDiskHandle;
                     try
                     {
@@ -782,7 +782,7 @@ public sealed class BackupJob
                         }
                         if (snapshotFound)
                         {
-                            CommonLogic.Components.Logger.error(StringTable.ni(-651283387) + initError.Message, default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.error(StringTable.ni(-651283387) + initError.Message, ServiceEvent.Unknown, string.Empty);
                         }
                         else
                         {
@@ -792,25 +792,25 @@ public sealed class BackupJob
                             {
                                 snapshotList = snapshotList + snapshot.snapshotReference.Value + StringTable.ni(-651282572);
                             }
-                            CommonLogic.Components.Logger.error(snapshotMissing + StringTable.ni(-651282579) + lastSnapshotValue + StringTable.ni(-651282614) + snapshotList, default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.error(snapshotMissing + StringTable.ni(-651282579) + lastSnapshotValue + StringTable.ni(-651282614) + snapshotList, ServiceEvent.Unknown, string.Empty);
                             throw new Exception(snapshotMissing);
                         }
                         throw;
                     }
                     DiskChangeInfo changeInfo = null;
                     long offset = 0L;
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651283205), default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651283205), ServiceEvent.Unknown, string.Empty);
                     long diskSize = sourceConnection.GetDiskSize(sourceDiskHandle);
                     totalSectors = 0L;
                     IntPtr targetDiskHandle = IntPtr.Zero;
                     sourceConnection.InitializeSectorsCount();
                     do
                     {
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651282640), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651282640), ServiceEvent.Unknown, string.Empty);
                         switch (changeState)
                         {
                             case ChangeState.FullThickRequired:
-                                CommonLogic.Components.Logger.message(StringTable.ni(-651282655), default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.message(StringTable.ni(-651282655), ServiceEvent.Unknown, string.Empty);
                                 diskConfig.changedAreas.Add(new Virtualization.ESXi.ChangedArea(0L, diskSize));
                                 if (!firstPass)
                                 {
@@ -822,8 +822,8 @@ public sealed class BackupJob
                             case ChangeState.FullThinRequired:
                                 try
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651282714), default(ServiceEvent), string.Empty);
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651282756) + disk.diskName + StringTable.ni(-651282786) + disk.path + StringTable.ni(-651291204) + fullBackup.ToString() + StringTable.ni(-651291296) + disk.changeId + StringTable.ni(-651291330) + disk.oldChangeId, default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651282714), ServiceEvent.Unknown, string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651282756) + disk.diskName + StringTable.ni(-651282786) + disk.path + StringTable.ni(-651291204) + fullBackup.ToString() + StringTable.ni(-651291296) + disk.changeId + StringTable.ni(-651291330) + disk.oldChangeId, ServiceEvent.Unknown, string.Empty);
                                     changeInfo = QueryChangedDiskArea(VmHandle.GetReference(), lastSnapshot.snapshotReference, disk.key, offset, StringTable.ni(-651281934));
                                     disk.oldChangeId = StringTable.ni(-651281934);
                                     retry = false;
@@ -831,7 +831,7 @@ public sealed class BackupJob
                                 }
                                 catch (Exception thinError)
                                 {
-                                    CommonLogic.Components.Logger.alert(StringTable.ni(-651286031) + thinError.Message, default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.alert(StringTable.ni(-651286031) + thinError.Message, ServiceEvent.Unknown, string.Empty);
                                     retry = true;
                                     changeState = ChangeState.FullThickRequired;
                                     sourceConnection.CloseDisk(sourceDiskHandle);
@@ -867,17 +867,17 @@ public sealed class BackupJob
                                 catch (Exception)
                                 {
                                     disk.oldChangeId = StringTable.ni(-651281934);
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651291365), default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651291365), ServiceEvent.Unknown, string.Empty);
                                 }
                                 try
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651286069), default(ServiceEvent), string.Empty);
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651282756) + disk.diskName + StringTable.ni(-651282786) + disk.path + StringTable.ni(-651291437) + fullBackup.ToString() + StringTable.ni(-651291296) + disk.changeId + StringTable.ni(-651291330) + disk.oldChangeId, default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651286069), ServiceEvent.Unknown, string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651282756) + disk.diskName + StringTable.ni(-651282786) + disk.path + StringTable.ni(-651291437) + fullBackup.ToString() + StringTable.ni(-651291296) + disk.changeId + StringTable.ni(-651291330) + disk.oldChangeId, ServiceEvent.Unknown, string.Empty);
                                     changeInfo = QueryChangedDiskArea(VmHandle.GetReference(), lastSnapshot.snapshotReference, disk.key, offset, fullBackup ? StringTable.ni(-651281934) : disk.oldChangeId);
                                 }
                                 catch (Exception queryError)
                                 {
-                                    CommonLogic.Components.Logger.alert(StringTable.ni(-651286031) + queryError.Message, default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.alert(StringTable.ni(-651286031) + queryError.Message, ServiceEvent.Unknown, string.Empty);
                                     retry = true;
                                     if (VmHandle.Snapshots.Count > 1 | ResetChangeTracking)
                                     {
@@ -917,27 +917,27 @@ public sealed class BackupJob
                         firstPass = false;
                         if (disk.path == null)
                         {
-                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286192), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286192), ServiceEvent.Unknown, string.Empty);
                         }
                         diskConfig.path = disk.path;
                         if (disk.hash == null)
                         {
-                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286230), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286230), ServiceEvent.Unknown, string.Empty);
                         }
                         diskConfig.diskHash = disk.hash;
                         if (disk.diskName == null)
                         {
-                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286268), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286268), ServiceEvent.Unknown, string.Empty);
                         }
                         diskConfig.diskFileName = disk.fileName;
                         if (disk.oldChangeId == null)
                         {
-                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286309), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286309), ServiceEvent.Unknown, string.Empty);
                         }
                         diskConfig.oldChangeId = disk.oldChangeId;
                         if (disk.changeId == null)
                         {
-                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286358), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286358), ServiceEvent.Unknown, string.Empty);
                         }
                         diskConfig.changeId = disk.changeId;
                         diskConfig.capacity = diskSize;
@@ -945,7 +945,7 @@ public sealed class BackupJob
                         diskConfig.uuid = disk.uuid;
                         if (VmHandle == null)
                         {
-                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286399), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.alert(StringTable.ni(-651286399), ServiceEvent.Unknown, string.Empty);
                         }
                         try
                         {
@@ -979,16 +979,16 @@ public sealed class BackupJob
                             }
                             if (disk.unitNumber == null)
                             {
-                                CommonLogic.Components.Logger.alert(StringTable.ni(-651286508), default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.alert(StringTable.ni(-651286508), ServiceEvent.Unknown, string.Empty);
                             }
-                            CommonLogic.Components.Logger.message(StringTable.ni(-651285509) + disk.key.ToString() + StringTable.ni(-651283197) + disk.unitNumber + StringTable.ni(-651285538) + virtualDisk.key.ToString() + StringTable.ni(-651283197) + virtualDisk.unitNumber.ToString(), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.message(StringTable.ni(-651285509) + disk.key.ToString() + StringTable.ni(-651283197) + disk.unitNumber + StringTable.ni(-651285538) + virtualDisk.key.ToString() + StringTable.ni(-651283197) + virtualDisk.unitNumber.ToString(), ServiceEvent.Unknown, string.Empty);
                             diskConfig.controllerKey = virtualDisk.controllerKey;
                             diskConfig.deviceKey = virtualDisk.key;
                             diskConfig.unitNumber = virtualDisk.unitNumber;
                             if (virtualDisk.backing == null)
                             {
                                 string label = (device.deviceInfo == null || device.deviceInfo.label == null) ? StringTable.ni(-651285592) : device.deviceInfo.label;
-                                CommonLogic.Components.Logger.message(StringTable.ni(-651285561) + label + StringTable.ni(-651285621), default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.message(StringTable.ni(-651285561) + label + StringTable.ni(-651285621), ServiceEvent.Unknown, string.Empty);
                             }
                             if (virtualDisk.backing != null && virtualDisk.backing is VirtualDiskFlatVer2BackingInfo)
                             {
@@ -999,7 +999,7 @@ public sealed class BackupJob
                             {
                                 if (virtualDisk.backing == null)
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285637), default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285637), ServiceEvent.Unknown, string.Empty);
                                 }
                                 diskConfig.thinProvisioned = true;
                             }
@@ -1008,7 +1008,7 @@ public sealed class BackupJob
                             {
                                 if (controllerDevice is VirtualIDEController)
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285666), default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285666), ServiceEvent.Unknown, string.Empty);
                                     VirtualIDEController ideController = (VirtualIDEController)controllerDevice;
                                     if (ideController.key == virtualDisk.controllerKey)
                                     {
@@ -1018,7 +1018,7 @@ public sealed class BackupJob
                                 }
                                 if (controllerDevice is VirtualBusLogicController)
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285691), default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285691), ServiceEvent.Unknown, string.Empty);
                                     VirtualBusLogicController busLogicController = (VirtualBusLogicController)controllerDevice;
                                     if (busLogicController.key == virtualDisk.controllerKey)
                                     {
@@ -1028,7 +1028,7 @@ public sealed class BackupJob
                                 }
                                 if (controllerDevice is VirtualLsiLogicController)
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285726), default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285726), ServiceEvent.Unknown, string.Empty);
                                     VirtualLsiLogicController lsiLogicController = (VirtualLsiLogicController)controllerDevice;
                                     if (lsiLogicController.key == virtualDisk.controllerKey)
                                     {
@@ -1038,7 +1038,7 @@ public sealed class BackupJob
                                 }
                                 if (controllerDevice is VirtualLsiLogicSASController)
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285757), default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285757), ServiceEvent.Unknown, string.Empty);
                                     VirtualLsiLogicSASController sasController = (VirtualLsiLogicSASController)controllerDevice;
                                     if (sasController.key == virtualDisk.controllerKey)
                                     {
@@ -1048,7 +1048,7 @@ public sealed class BackupJob
                                 }
                                 if (controllerDevice is ParaVirtualSCSIController)
                                 {
-                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285796), default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.message(StringTable.ni(-651285796), ServiceEvent.Unknown, string.Empty);
                                     ParaVirtualSCSIController paraVirtualController = (ParaVirtualSCSIController)controllerDevice;
                                     if (paraVirtualController.key == virtualDisk.controllerKey)
                                     {
@@ -1059,7 +1059,7 @@ public sealed class BackupJob
                             }
                             if (diskConfig.controller == ControllerType.Unknown)
                             {
-                                CommonLogic.Components.Logger.alert(StringTable.ni(-651285827), default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.alert(StringTable.ni(-651285827), ServiceEvent.Unknown, string.Empty);
                             }
                         }
                         totalSectors = sourceConnection.AddDiskSectorInfo(diskConfig, sourceDiskHandle);
@@ -1069,7 +1069,7 @@ public sealed class BackupJob
                             break;
                         }
                         offset = checked(changeInfo.startOffset + changeInfo.length);
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651285853), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651285853), ServiceEvent.Unknown, string.Empty);
                     }
                     while (offset < diskSize);
                     if (restartPass)
@@ -1082,15 +1082,15 @@ public sealed class BackupJob
                     if (CommonLogic.Components.Logger.advancedLog.GetValueOrDefault())
                     {
                         long changedBytes = 0L;
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651291522) + changeState.ToString() + StringTable.ni(-651287999), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651291522) + changeState.ToString() + StringTable.ni(-651287999), ServiceEvent.Unknown, string.Empty);
                         foreach (Virtualization.ESXi.ChangedArea area in diskConfig.changedAreas)
                         {
-                            CommonLogic.Components.Logger.message(area.start.ToString() + StringTable.ni(-651282973) + area.length.ToString(), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.message(area.start.ToString() + StringTable.ni(-651282973) + area.length.ToString(), ServiceEvent.Unknown, string.Empty);
                             changedBytes = checked(changedBytes + area.length);
                         }
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651291549) + changedBytes.ToString() + StringTable.ni(-651291572) + diskSize.ToString() + StringTable.ni(-651291593) + totalSectors.ToString(), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651291549) + changedBytes.ToString() + StringTable.ni(-651291572) + diskSize.ToString() + StringTable.ni(-651291593) + totalSectors.ToString(), ServiceEvent.Unknown, string.Empty);
                     }
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651291622), default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651291622), ServiceEvent.Unknown, string.Empty);
                     if (usedFileNames.Contains(diskConfig.diskFileName))
                     {
                         string duplicateFolder = StringTable.ni(-651291647) + duplicateCounter.ToString();
@@ -1099,7 +1099,7 @@ public sealed class BackupJob
                         selection.traversalName = selection.traversalName + StringTable.ni(-651283197) + duplicateFolder;
                         try
                         {
-                            CommonLogic.Components.Logger.message(StringTable.ni(-651290636), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.message(StringTable.ni(-651290636), ServiceEvent.Unknown, string.Empty);
                             AppConfig.DestinationContext.Connection.GetService().MakeDirectory(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, selection.rootObject, false, false);
                         }
                         catch (Exception directoryError)
@@ -1107,14 +1107,14 @@ public sealed class BackupJob
                             throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, directoryError.Message);
                         }
                     }
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651290672) + diskConfig.diskFileName, default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651290672) + diskConfig.diskFileName, ServiceEvent.Unknown, string.Empty);
                     usedFileNames.Add(diskConfig.diskFileName);
                     string diskFolder = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197);
                     if (fullBackup)
                     {
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651290693), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651290693), ServiceEvent.Unknown, string.Empty);
                         ReconfigureDisk(diskConfig, replica, BackupOperation.Remove, selection.parentObject, diskFolder, selection.rootObject);
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651290727), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651290727), ServiceEvent.Unknown, string.Empty);
                         try
                         {
                             ReconfigureDisk(diskConfig, replica, BackupOperation.Add, selection.parentObject, diskFolder, null);
@@ -1123,11 +1123,11 @@ public sealed class BackupJob
                         {
                             if (typeof(FileFault).IsAssignableFrom(fault.Fault.GetType()))
                             {
-                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290761) + ((FileFault)fault.Fault).file + StringTable.ni(-651290797) + fault.Message, default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290761) + ((FileFault)fault.Fault).file + StringTable.ni(-651290797) + fault.Message, ServiceEvent.Unknown, string.Empty);
                             }
                             else
                             {
-                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290813) + fault.Message, default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290813) + fault.Message, ServiceEvent.Unknown, string.Empty);
                             }
                             ManagedObjectReference datastoreBrowser = (ManagedObjectReference)AppConfig.DestinationContext.Service.GetProperty(selection.parentObject, StringTable.ni(-651290841));
                             ManagedObjectReference searchTask = AppConfig.DestinationContext.Connection.GetService().SearchDatastore_Task(datastoreBrowser, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, null);
@@ -1144,7 +1144,7 @@ public sealed class BackupJob
                                 {
                                     continue;
                                 }
-                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290855) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + foundFile.path + StringTable.ni(-651290887) + diskConfig.diskFileName, default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.alert(StringTable.ni(-651290855) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + foundFile.path + StringTable.ni(-651290887) + diskConfig.diskFileName, ServiceEvent.Unknown, string.Empty);
                                 string foundPath = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + foundFile.path;
                                 ManagedObjectReference deleteTask = AppConfig.DestinationContext.Connection.GetService().DeleteDatastoreFile_Task(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, foundPath, selection.rootObject);
                                 try
@@ -1153,9 +1153,9 @@ public sealed class BackupJob
                                 }
                                 catch (Exception)
                                 {
-                                    CommonLogic.Components.Logger.alert(StringTable.ni(-651290909) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + foundFile.path, default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.alert(StringTable.ni(-651290909) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197) + foundFile.path, ServiceEvent.Unknown, string.Empty);
                                 }
-                                CommonLogic.Components.Logger.message(StringTable.ni(-651290931), default(ServiceEvent), string.Empty);
+                                CommonLogic.Components.Logger.message(StringTable.ni(-651290931), ServiceEvent.Unknown, string.Empty);
                             }
                             ReconfigureDisk(diskConfig, replica, BackupOperation.Add, selection.parentObject, diskFolder, null);
                         }
@@ -1194,10 +1194,10 @@ public sealed class BackupJob
                         {
                             presentOnReplica = false;
                         }
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651290944) + existedBefore.ToString() + StringTable.ni(-651290984) + presentOnReplica.ToString(), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651290944) + existedBefore.ToString() + StringTable.ni(-651290984) + presentOnReplica.ToString(), ServiceEvent.Unknown, string.Empty);
                         if (existedBefore && presentOnReplica)
                         {
-                            CommonLogic.Components.Logger.message(StringTable.ni(-651290991) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.message(StringTable.ni(-651290991) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197), ServiceEvent.Unknown, string.Empty);
                             try
                             {
                                 ReconfigureDisk(diskConfig, replica, BackupOperation.Edit, selection.parentObject, diskFolder, null);
@@ -1225,19 +1225,19 @@ public sealed class BackupJob
                                 catch (Exception retryError)
                                 {
                                     string failureMessage = string.Empty;
-                                    CommonLogic.Components.Logger.error(failureMessage + StringTable.ni(-651291007) + editError.Message + StringTable.ni(-651291026) + retryError.Message, default(ServiceEvent), string.Empty);
+                                    CommonLogic.Components.Logger.error(failureMessage + StringTable.ni(-651291007) + editError.Message + StringTable.ni(-651291026) + retryError.Message, ServiceEvent.Unknown, string.Empty);
                                     throw new Exception(failureMessage);
                                 }
                             }
                         }
                         else if (existedBefore && !presentOnReplica)
                         {
-                            CommonLogic.Components.Logger.message(StringTable.ni(-651291041) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.message(StringTable.ni(-651291041) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197), ServiceEvent.Unknown, string.Empty);
                             ReconfigureDisk(diskConfig, replica, BackupOperation.Remove, selection.parentObject, diskFolder, null);
                         }
                         else if (!existedBefore && presentOnReplica)
                         {
-                            CommonLogic.Components.Logger.message(StringTable.ni(-651291060) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197), default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.message(StringTable.ni(-651291060) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197), ServiceEvent.Unknown, string.Empty);
                             ReconfigureDisk(diskConfig, replica, BackupOperation.Add, selection.parentObject, diskFolder, null);
                         }
                     }
@@ -1259,14 +1259,14 @@ public sealed class BackupJob
                         }
                         catch (Exception certificateError)
                         {
-                            CommonLogic.Components.Logger.error(StringTable.ni(-651283820) + certificateError.Message, default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.error(StringTable.ni(-651283820) + certificateError.Message, ServiceEvent.Unknown, string.Empty);
                             throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, StringTable.ni(-651283871) + certificateError.Message);
                         }
                         targetThumbprint = Regex.Replace(targetThumbprint, StringTable.ni(-651283908), StringTable.ni(-651283919)).TrimEnd();
                     }
                     try
                     {
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651291075), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651291075), ServiceEvent.Unknown, string.Empty);
                         targetConnection.InitializeConnection(replica.MoRef.Value, null, selection.selectSetName, selection.specName, selection.propertyPath, false, 1u, 0u, targetThumbprint, string.Empty, string.Empty, string.Empty);
                     }
                     catch (Exception connectionError)
@@ -1295,7 +1295,7 @@ public sealed class BackupJob
                     try
                     {
                         SetReplicaStartTime(DateTime.Now);
-                        CommonLogic.Components.Logger.message(StringTable.ni(-651285936), default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.message(StringTable.ni(-651285936), ServiceEvent.Unknown, string.Empty);
                         sourceConnection.ReplicaDisk(sourceDiskHandle, targetDiskHandle);
                     }
                     catch (Exception replicaError)
@@ -1309,15 +1309,15 @@ public sealed class BackupJob
                         if (!MatchesWholeString(disk.path) | !MatchesWholeString(selection.traversalName))
                         {
                             string invalidNameMessage = StringTable.ni(-651285958);
-                            CommonLogic.Components.Logger.error(StringTable.ni(-651285029) + replicaError.Message, default(ServiceEvent), string.Empty);
+                            CommonLogic.Components.Logger.error(StringTable.ni(-651285029) + replicaError.Message, ServiceEvent.Unknown, string.Empty);
                             throw new Exception(invalidNameMessage);
                         }
-                        CommonLogic.Components.Logger.error(StringTable.ni(-651285100) + replicaError.Message, default(ServiceEvent), string.Empty);
+                        CommonLogic.Components.Logger.error(StringTable.ni(-651285100) + replicaError.Message, ServiceEvent.Unknown, string.Empty);
                         throw;
                     }
                     isReplicating = false;
                     completedDisk = disk;
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651294230), default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651294230), ServiceEvent.Unknown, string.Empty);
                     anyDiskReplicated = true;
                     targetConnection.ConsolidateDisk(targetDiskHandle);
                     ConsoleFileLogger.WriteProgress(currentDiskName, totalSectors, totalSectors);
@@ -1327,7 +1327,7 @@ public sealed class BackupJob
         }
         catch (ConfigurationFailureException abortError)
         {
-            CommonLogic.Components.Logger.message(StringTable.ni(-651285271), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.message(StringTable.ni(-651285271), ServiceEvent.Unknown, string.Empty);
             try
             {
                 sourceConnection.CloseConnection(true);
@@ -1343,7 +1343,7 @@ public sealed class BackupJob
                 {
                     VmHandle.LoadSnapshots();
                     VmHandle.RemoveSnapshotsNamed(StringTable.ni(-651280625) + snapshotName);
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651294271), default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651294271), ServiceEvent.Unknown, string.Empty);
                 }
                 catch (Exception)
                 {
@@ -1354,14 +1354,14 @@ public sealed class BackupJob
         }
         catch (ApplicationFailure resetError)
         {
-            CommonLogic.Components.Logger.message(StringTable.ni(-651285338), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.message(StringTable.ni(-651285338), ServiceEvent.Unknown, string.Empty);
             try
             {
                 sourceConnection.CloseConnection(true);
             }
             catch (Exception)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651285361), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651285361), ServiceEvent.Unknown, string.Empty);
             }
             if (CleanUpOnFinish)
             {
@@ -1371,7 +1371,7 @@ public sealed class BackupJob
                 {
                     VmHandle.LoadSnapshots();
                     VmHandle.RemoveSnapshotsNamed(StringTable.ni(-651280625) + snapshotName);
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651294316), default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651294316), ServiceEvent.Unknown, string.Empty);
                 }
                 catch (Exception)
                 {
@@ -1382,14 +1382,14 @@ public sealed class BackupJob
         }
         catch (Exception replicationError)
         {
-            CommonLogic.Components.Logger.error(StringTable.ni(-651285437) + replicationError.Message, default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.error(StringTable.ni(-651285437) + replicationError.Message, ServiceEvent.Unknown, string.Empty);
             try
             {
                 sourceConnection.CloseConnection(true);
             }
             catch (Exception)
             {
-                CommonLogic.Components.Logger.message(StringTable.ni(-651285466), default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.message(StringTable.ni(-651285466), ServiceEvent.Unknown, string.Empty);
             }
             if (CleanUpOnFinish)
             {
@@ -1399,7 +1399,7 @@ public sealed class BackupJob
                 {
                     VmHandle.LoadSnapshots();
                     VmHandle.RemoveSnapshotsNamed(StringTable.ni(-651280625) + snapshotName);
-                    CommonLogic.Components.Logger.message(StringTable.ni(-651294357), default(ServiceEvent), string.Empty);
+                    CommonLogic.Components.Logger.message(StringTable.ni(-651294357), ServiceEvent.Unknown, string.Empty);
                 }
                 catch (Exception)
                 {
@@ -1417,7 +1417,7 @@ public sealed class BackupJob
         }
         catch (Exception closeError)
         {
-            CommonLogic.Components.Logger.alert(StringTable.ni(-651284518) + closeError.Message, default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.alert(StringTable.ni(-651284518) + closeError.Message, ServiceEvent.Unknown, string.Empty);
         }
         AppConfig.ServiceContext.Connection.Connect();
         if (CleanUpOnFinish)
@@ -1425,7 +1425,7 @@ public sealed class BackupJob
             VmHandle.RemoveLastSnapshot();
             VmHandle.LoadSnapshots();
             VmHandle.RemoveSnapshotsNamed(StringTable.ni(-651280625) + snapshotName);
-            CommonLogic.Components.Logger.message(StringTable.ni(-651294402), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.message(StringTable.ni(-651294402), ServiceEvent.Unknown, string.Empty);
         }
         AppConfig.DestinationContext.Connection.Connect();
         string sourceFullName = AppConfig.ServiceContext.Connection.GetServiceContent().about.fullName;
@@ -1462,7 +1462,7 @@ public sealed class BackupJob
         if (requiredSpace > freeSpace / 1024d)
         {
             double freeKilobytes = freeSpace / 1024d;
-            CommonLogic.Components.Logger.alert(StringTable.ni(-651281373) + requiredSpace.ToString() + StringTable.ni(-651280415) + freeKilobytes.ToString() + StringTable.ni(-651280446), default(ServiceEvent), string.Empty);
+            CommonLogic.Components.Logger.alert(StringTable.ni(-651281373) + requiredSpace.ToString() + StringTable.ni(-651280415) + freeKilobytes.ToString() + StringTable.ni(-651280446), ServiceEvent.Unknown, string.Empty);
             throw new ErrorCodeException(10, StringTable.ni(-651280455));
         }
     }
@@ -1495,7 +1495,7 @@ public sealed class BackupJob
             }
             catch (Exception deleteError)
             {
-                CommonLogic.Components.Logger.alert(StringTable.ni(-651294462) + deleteError.Message, default(ServiceEvent), string.Empty);
+                CommonLogic.Components.Logger.alert(StringTable.ni(-651294462) + deleteError.Message, ServiceEvent.Unknown, string.Empty);
             }
             ThinDiskInfo existingDisk = replica.FindDiskInfo(diskConfig.unitNumber, diskConfig.uuid, ref AppConfig.DestinationContext);
             if (existingDisk == null)

@@ -67,7 +67,7 @@ public sealed class IniFile
 		{
 			ProjectData.SetProjectError(ex);
 			Exception error = ex;
-			Logger.error(StringTable.ni(-651286988) + FilePath + StringTable.ni(-651287021) + error.Message, default(ServiceEvent), string.Empty);
+			Logger.error(StringTable.ni(-651286988) + FilePath + StringTable.ni(-651287021) + error.Message, ServiceEvent.Unknown, string.Empty);
 			ProjectData.ClearProjectError();
 		}
 	}

@@ -26,7 +26,7 @@ namespace HyperVRestore
     {
         #region Attributes & Props
 
-        private const ServiceEvent LogEvent = default(ServiceEvent);
+        private const ServiceEvent LogEvent = ServiceEvent.Unknown;
 
         private SynchronizationContext mainUIThread;
 

@@ -15,15 +15,13 @@ namespace b {
             try {
                 var logType = (Logger.logType)value;
 
-                // default(Logger.logType) is the kind whose underlying value is zero; every other
-                // kind takes this branch.
-                if (logType != default(Logger.logType)) {
+                // Every kind but Normal takes this branch.
+                if (logType != Logger.logType.Normal) {
                     return (string)xc.ifv(730606149);
                 }
                 return (string)xc.ifv(730606168);
             } catch {
-                // A null or non-logType value makes the cast throw, so it gets the zero kind's
-                // image.
+                // A null or non-logType value makes the cast throw, so it gets Normal's image.
                 return (string)xc.ifv(730606168);
             }
         }

@@ -12,7 +12,7 @@ namespace App.LogViewer
 			try
 			{
 				Logger.logType type = (Logger.logType)value;
-				if(type != default(Logger.logType))
+				if(type != Logger.logType.Normal)
 				{
 					return StringTable.GetString(-925659130);
 				}
