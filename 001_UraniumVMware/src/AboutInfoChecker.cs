@@ -475,9 +475,8 @@ public sealed class AboutInfoChecker
 			// then replaced by a new NotCompatible error whose detail is the build number rather
 			// than the text chosen for that case.
 			ProjectData.SetProjectError(ex);
-			Exception ex2 = ex;
-			Logger.alert(StringTable.ni(-651288525) + hardwareVersion + StringTable.ni(-651287587) + build + StringTable.ni(-651287606) + ex2.Message, ServiceEvent.None, string.Empty);
-			Logger.error(ex2, ServiceEvent.None, string.Empty);
+			Logger.alert(StringTable.ni(-651288525) + hardwareVersion + StringTable.ni(-651287587) + build + StringTable.ni(-651287606) + ex.Message, ServiceEvent.None, string.Empty);
+			Logger.error(ex, ServiceEvent.None, string.Empty);
 			// ThrowCompatibilityError always throws, so execution never continues past this call
 			// and nothing after an exception can return true.
 			AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, build);
@@ -670,9 +669,8 @@ public sealed class AboutInfoChecker
 			// as well as the ConfigException from the cases above. It logs them and always
 			// rethrows as NotCompatible, with the full version string as the detail.
 			ProjectData.SetProjectError(ex);
-			Exception ex2 = ex;
-			Logger.alert(StringTable.ni(-651287615) + ex2.Message, ServiceEvent.None, string.Empty);
-			Logger.error(ex2, ServiceEvent.None, string.Empty);
+			Logger.alert(StringTable.ni(-651287615) + ex.Message, ServiceEvent.None, string.Empty);
+			Logger.error(ex, ServiceEvent.None, string.Empty);
 			AboutInfoChecker.ThrowCompatibilityError(ConfigException.Reason.NotCompatible, hardwareVersion, version);
 			ProjectData.ClearProjectError();
 		}

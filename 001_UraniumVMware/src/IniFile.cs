@@ -66,8 +66,7 @@ public sealed class IniFile
 		catch (Exception ex)
 		{
 			ProjectData.SetProjectError(ex);
-			Exception error = ex;
-			Logger.error(StringTable.ni(-651286988) + FilePath + StringTable.ni(-651287021) + error.Message, ServiceEvent.Unknown, string.Empty);
+			Logger.error(StringTable.ni(-651286988) + FilePath + StringTable.ni(-651287021) + ex.Message, ServiceEvent.Unknown, string.Empty);
 			ProjectData.ClearProjectError();
 		}
 	}

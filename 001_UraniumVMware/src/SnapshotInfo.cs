@@ -48,14 +48,13 @@ public sealed class SnapshotInfo
 		catch (Exception ex)
 		{
 			ProjectData.SetProjectError(ex);
-			Exception error = ex;
 			if (rethrowPlain)
 			{
-				CommonLogic.Components.Logger.message(StringTable.ni(-651293599) + error.Message, ServiceEvent.Unknown, string.Empty);
-				throw new Exception(error.Message);
+				CommonLogic.Components.Logger.message(StringTable.ni(-651293599) + ex.Message, ServiceEvent.Unknown, string.Empty);
+				throw new Exception(ex.Message);
 			}
-			CommonLogic.Components.Logger.alert(StringTable.ni(-651293599) + error.Message, ServiceEvent.Unknown, string.Empty);
-			throw new VimException((int)AbortSettings.BackupErrorCode.SNAPSHOT, error.Message, true);
+			CommonLogic.Components.Logger.alert(StringTable.ni(-651293599) + ex.Message, ServiceEvent.Unknown, string.Empty);
+			throw new VimException((int)AbortSettings.BackupErrorCode.SNAPSHOT, ex.Message, true);
 		}
 		this.name = snapshotName;
 		this.description = snapshotDescription;
@@ -83,8 +82,7 @@ public sealed class SnapshotInfo
 		catch (Exception ex)
 		{
 			ProjectData.SetProjectError(ex);
-			Exception error = ex;
-			throw new VimException((int)AbortSettings.BackupErrorCode.SNAPSHOT, error.Message, true);
+			throw new VimException((int)AbortSettings.BackupErrorCode.SNAPSHOT, ex.Message, true);
 		}
 	}
 }

@@ -65,8 +65,7 @@ public sealed class UploadBatch
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-						ConsoleFileLogger.WriteLogLine(ex2.Message);
+						ConsoleFileLogger.WriteLogLine(ex.Message);
 						Thread.Sleep(5000);
 						num = checked(num + 1);
 						if (num > 20)
@@ -86,9 +85,8 @@ public sealed class UploadBatch
 		catch (Exception ex3)
 		{
 			ProjectData.SetProjectError(ex3);
-			Exception ex4 = ex3;
 			int procCode = Conversions.ToInteger(Interaction.IIf(isExport, 7, 6));
-			throw new VimException(procCode, "Failed to Import items. Source Path: '" + sourceUrl + "'" + ". Message: '" + ex4.Message + "'.", true);
+			throw new VimException(procCode, "Failed to Import items. Source Path: '" + sourceUrl + "'" + ". Message: '" + ex3.Message + "'.", true);
 		}
 		ConsoleFileLogger.WriteLogLine(Conversions.ToString(Interaction.IIf(isExport, "Exporting Items to OVF succeeded", "Importing Items to OVF Succeeded")));
 	}
@@ -130,8 +128,7 @@ public sealed class UploadBatch
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-					throw new UploadException(12, ex2.Message);
+					throw new UploadException(12, ex.Message);
 				}
 			}
 		}
@@ -178,8 +175,7 @@ public sealed class UploadBatch
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-						ConsoleFileLogger.WriteLogLine(ex2.Message);
+						ConsoleFileLogger.WriteLogLine(ex.Message);
 						Thread.Sleep(5000);
 						num = checked(num + 1);
 						if (num > 20)
@@ -199,9 +195,8 @@ public sealed class UploadBatch
 		catch (Exception ex3)
 		{
 			ProjectData.SetProjectError(ex3);
-			Exception ex4 = ex3;
 			int procCode = Conversions.ToInteger(Interaction.IIf(isExport, 7, 6));
-			throw new VimException(procCode, "Failed to Import items. Source Path: '" + sourceUrl + "'" + ". Message: '" + ex4.Message + "'.", true);
+			throw new VimException(procCode, "Failed to Import items. Source Path: '" + sourceUrl + "'" + ". Message: '" + ex3.Message + "'.", true);
 		}
 		ConsoleFileLogger.WriteLogLine(Conversions.ToString(Interaction.IIf(isExport, "Export Succeeded", "Import Succeeded")));
 	}

@@ -145,9 +145,8 @@ namespace UraniumVMware
             catch (Exception exception1)
             {
                 ProjectData.SetProjectError(exception1);
-                Exception ex = exception1;
-                CommonLogic.Components.Logger.alert(ResourceStrings.Get(1700734695) + ex.Message, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                CommonLogic.Components.Logger.error(ex, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
+                CommonLogic.Components.Logger.alert(ResourceStrings.Get(1700734695) + exception1.Message, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
+                CommonLogic.Components.Logger.error(exception1, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
                 ThrowVersionError(version);
                 ProjectData.ClearProjectError();
             }
@@ -232,9 +231,8 @@ namespace UraniumVMware
             catch (Exception ex1)
             {
                 ProjectData.SetProjectError(ex1);
-                Exception ex = ex1;
                 CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734632), CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex1.Message);
             }
 
             currentJobData = new BackupJournal();
@@ -248,8 +246,7 @@ namespace UraniumVMware
             catch (Exception ex1)
             {
                 ProjectData.SetProjectError(ex1);
-                Exception ex = ex1;
-                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, ex.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.MAKINGDIR, ex1.Message);
             }
 
             ConsoleFileLogger.WriteLogLine(ResourceStrings.Get(1700734570));
@@ -299,9 +296,8 @@ namespace UraniumVMware
                     catch (Exception ex1)
                     {
                         ProjectData.SetProjectError(ex1);
-                        Exception ex = ex1;
-                        CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734853) + ex.Message, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
-                        throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex.Message);
+                        CommonLogic.Components.Logger.error(ResourceStrings.Get(1700734853) + ex1.Message, CommonLogic.Const.ServiceEvent.RestoreWarning, string.Empty);
+                        throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.XmlNotFound, ex1.Message);
                     }
 
                     string changeId = file.Substring(checked(file.LastIndexOf(ResourceStrings.Get(1700739267)) + 1));
@@ -485,8 +481,7 @@ namespace UraniumVMware
             catch (Exception ex1)
             {
                 ProjectData.SetProjectError(ex1);
-                Exception ex = ex1;
-                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.AUTHENTICATION, ex.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.AUTHENTICATION, ex1.Message);
             }
 
             AppConfig.ServiceContext.Connection.Refresh();
@@ -507,8 +502,7 @@ namespace UraniumVMware
             catch (Exception ex1)
             {
                 ProjectData.SetProjectError(ex1);
-                Exception registerException = ex1;
-                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.REGISTERVM, registerException.Message);
+                throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.REGISTERVM, ex1.Message);
             }
 
             if (hasIncrementalBackup)
@@ -543,10 +537,9 @@ namespace UraniumVMware
                 catch (Exception ex1)
                 {
                     ProjectData.SetProjectError(ex1);
-                    Exception ex = ex1;
                     esxiClient.CloseConnection();
-                    Console.WriteLine(ex.Message);
-                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex.Message);
+                    Console.WriteLine(ex1.Message);
+                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex1.Message);
                 }
 
                 esxiClient.ClassEvent += OnClassEvent;
@@ -635,10 +628,9 @@ namespace UraniumVMware
                                 catch (Exception ex1)
                                 {
                                     ProjectData.SetProjectError(ex1);
-                                    Exception ex = ex1;
                                     esxiClient.CloseConnection();
-                                    Console.WriteLine(ex.Message);
-                                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex.Message);
+                                    Console.WriteLine(ex1.Message);
+                                    throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, ex1.Message);
                                 }
 
                                 bDataProcessing = false;
