@@ -144,8 +144,8 @@ public sealed class BackupJob2
 								string oldhash = string.Empty;
 								try
 								{
-									BackupJournal pvm = BackupReader.OpenBackup(currSnapFolder, true);
-									baseDate = pvm.GetTimestamp();
+									BackupJournal journal = BackupReader.OpenBackup(currSnapFolder, true);
+									baseDate = journal.GetTimestamp();
 
 									bool valid = true;
 									List<Disk> folderDisks = new List<Disk>();

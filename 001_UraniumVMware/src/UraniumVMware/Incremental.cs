@@ -99,20 +99,20 @@ namespace UraniumVMware
                      diskOldChangeId = string.Empty;
                      diskChangeId = string.Empty;
 
-                     foreach (ThinDiskInfo tdi in Disks)
+                     foreach (ThinDiskInfo thinDisk in Disks)
                      {
-                        string strTestPath = System.IO.Path.Combine(vmBackup, tdi.diskName) + "-ctk.vmdk";
+                        string strTestPath = System.IO.Path.Combine(vmBackup, thinDisk.diskName) + "-ctk.vmdk";
                         if (strTestPath.ToUpperInvariant().EndsWith(".VMDK"))
                         {
                            strTestPath = strTestPath.Substring(0, strTestPath.Length - 4) + "-ctk.json";
                            if (System.IO.File.Exists(strTestPath) && System.IO.File.Exists(strTestPath + ".save"))
                            {
-                              BackupConfiguration bu = new BackupConfiguration();
+                              BackupConfiguration diskConfig = new BackupConfiguration();
                               try
                               {
-                                 bu.ReadSaveFile(strTestPath + ".save");
-                                 diskChangeId = bu.changeId;
-                                 diskOldChangeId = bu.oldChangeId;
+                                 diskConfig.ReadSaveFile(strTestPath + ".save");
+                                 diskChangeId = diskConfig.changeId;
+                                 diskOldChangeId = diskConfig.oldChangeId;
                               }
                               catch (Exception)
                               {
@@ -126,7 +126,7 @@ namespace UraniumVMware
                               diskOldChangeId = "no_backup_date";
                            }
                         }
-                        diskArray.Add(new Disk(tdi.fileName, diskChangeId, diskOldChangeId));
+                        diskArray.Add(new Disk(thinDisk.fileName, diskChangeId, diskOldChangeId));
                      }
 
                      if (isValid)
@@ -224,16 +224,16 @@ namespace UraniumVMware
                   try
                   {
                      BackupJournal lastBackupDate = BackupReader.OpenBackup(vmSub, true);
-                     foreach (ThinDiskInfo tdi in Disks)
+                     foreach (ThinDiskInfo thinDisk in Disks)
                      {
-                        if (lastIncData != null && !(System.IO.File.Exists(System.IO.Path.Combine(lastIncData.path, tdi.diskName) + "-ctk.vmdk")))
+                        if (lastIncData != null && !(System.IO.File.Exists(System.IO.Path.Combine(lastIncData.path, thinDisk.diskName) + "-ctk.vmdk")))
                         {
-                           tdi.oldChangeId = "no_backup_date";
+                           thinDisk.oldChangeId = "no_backup_date";
                         }
                         else
                         {
-                           ThinDiskInfo diskInfo = tdi;
-                           string strThinPath = System.IO.Path.Combine(vmSub, tdi.fileName);
+                           ThinDiskInfo diskInfo = thinDisk;
+                           string strThinPath = System.IO.Path.Combine(vmSub, thinDisk.fileName);
 
                            if(!BackupReader.RefreshDiskChangeId(ref diskInfo, strThinPath, lastBackupDate))
                            {
@@ -264,16 +264,16 @@ namespace UraniumVMware
                   try
                   {
                      BackupJournal lastBackupDate = BackupReader.OpenBackup(vmSub, true);
-                     foreach (ThinDiskInfo tdi in Disks)
+                     foreach (ThinDiskInfo thinDisk in Disks)
                      {
-                        if (!(System.IO.File.Exists(System.IO.Path.Combine(lastIncData.path, tdi.diskName) + "-ctk.vmdk")))
+                        if (!(System.IO.File.Exists(System.IO.Path.Combine(lastIncData.path, thinDisk.diskName) + "-ctk.vmdk")))
                         {
-                           tdi.oldChangeId = "no_backup_date";
+                           thinDisk.oldChangeId = "no_backup_date";
                         }
                         else
                         {
-                           ThinDiskInfo diskInfo = tdi;
-                           string strThinPath = System.IO.Path.Combine(lastIncData.path, tdi.fileName);
+                           ThinDiskInfo diskInfo = thinDisk;
+                           string strThinPath = System.IO.Path.Combine(lastIncData.path, thinDisk.fileName);
 
                            if (!(BackupReader.RefreshDiskChangeId(ref diskInfo, strThinPath, lastBackupDate)))
                            {
@@ -301,16 +301,16 @@ namespace UraniumVMware
                {
                   BackupJournal lastBackupDate = BackupReader.OpenBackup(vmSub, true);
 
-                  foreach (ThinDiskInfo tdi in Disks)
+                  foreach (ThinDiskInfo thinDisk in Disks)
                   {
-                     string strThinPath = System.IO.Path.Combine(vmSub, tdi.fileName);
-                     if(!(System.IO.File.Exists(System.IO.Path.Combine(vmSub, tdi.diskName) + "-ctk.vmdk")))
+                     string strThinPath = System.IO.Path.Combine(vmSub, thinDisk.fileName);
+                     if(!(System.IO.File.Exists(System.IO.Path.Combine(vmSub, thinDisk.diskName) + "-ctk.vmdk")))
                      {
-                        tdi.oldChangeId = "no_backup_date";
+                        thinDisk.oldChangeId = "no_backup_date";
                      }
                      else
                      {
-                        ThinDiskInfo diskInfo = tdi;
+                        ThinDiskInfo diskInfo = thinDisk;
                         if(!(BackupReader.RefreshDiskChangeId(ref diskInfo, strThinPath, lastBackupDate)))
                         {
                            ConsoleFileLogger.WriteLogLine("De directory op pad " + "201" + " is niet toegankelijk : " + vmSub);

@@ -50,8 +50,8 @@ namespace HyperVRestore
             Console.WriteLine("Sender value: ");
             Console.WriteLine("");
             Logger.error("Unhanlded Exception:" +  exceptionobject.Message);
-            App.Ui.CrashReportWindow fmex = new App.Ui.CrashReportWindow();
-            fmex.ShowDialog();
+            App.Ui.CrashReportWindow crashReport = new App.Ui.CrashReportWindow();
+            crashReport.ShowDialog();
             Environment.Exit(0);
         }
         private static void UnhandledException_AppDomain_GUI(object sender, UnhandledExceptionEventArgs ehandler)
@@ -60,8 +60,8 @@ namespace HyperVRestore
             Logger.alert("GUI abnormal termination");
             Logger.error(exceptionobject);
             Console.WriteLine("Unhanlded Exception:" + Translator.GetTrad("_uProblem") + ";" + exceptionobject.Message);
-            App.Ui.CrashReportWindow fmex = new App.Ui.CrashReportWindow();
-            fmex.ShowDialog();
+            App.Ui.CrashReportWindow crashReport = new App.Ui.CrashReportWindow();
+            crashReport.ShowDialog();
             Environment.Exit(0);
         }
 

@@ -289,9 +289,9 @@ namespace HyperVRestore {
                         }
                     }
                     string configStr = inif.IniReadLongValue(("server.logFile." + selectedServiceOrUser), "5359");
-                    char[] obj = { '|' };
+                    char[] pipeSeparator = { '|' };
                     {
-                        string[] configSplit = configStr.Split(obj);
+                        string[] configSplit = configStr.Split(pipeSeparator);
                         foreach (string str in configSplit)
                         {
                             string tmpStr = str;
@@ -1059,14 +1059,14 @@ namespace HyperVRestore {
                 {
                     CommonLogic.Components.IniFile inif = new CommonLogic.Components.IniFile(this.backupSetPath);
                     string configStr = inif.IniReadLongValue(("server.logFile." + (this.isRemote ? this.GetConnectedHost() : "@@local@@")), "5359");
-                    char[] obj = { '|' };
+                    char[] pipeSeparator = { '|' };
                     {
-                        string[] configSplit = configStr.Split(obj);
+                        string[] configSplit = configStr.Split(pipeSeparator);
                         foreach (string str in configSplit)
                         {
                             string tmpStr = str;
-                            char[] obk = { '.' };
-                            string[] subStrSplit = tmpStr.Split(obk);
+                            char[] dotSeparator = { '.' };
+                            string[] subStrSplit = tmpStr.Split(dotSeparator);
                             foreach (HyperVClass.VirtualMachine vm in this.loadedVMs)
                             {
                                 if ((vm.GUID == subStrSplit[0]))
@@ -2458,21 +2458,21 @@ namespace HyperVRestore {
 
         private void HdCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            HyperVClass.VirtualHD chd;
-            chd = ((HyperVClass.VirtualHD)(((CheckBox)(sender)).DataContext));
-            bool vmenb = false;
+            HyperVClass.VirtualHD changedDisk;
+            changedDisk = ((HyperVClass.VirtualHD)(((CheckBox)(sender)).DataContext));
+            bool vmFound = false;
             foreach (HyperVClass.VirtualMachine vm in this.loadedVMs)
             {
                 foreach (HyperVClass.VirtualHD hd in vm.observableHdList)
                 {
-                    if ((hd.path == chd.path))
+                    if ((hd.path == changedDisk.path))
                     {
                         vm.backupEnabled = true;
-                        vmenb = true;
+                        vmFound = true;
                         break;
                     }
                 }
-                if (vmenb)
+                if (vmFound)
                 {
                     break;
                 }
@@ -2761,7 +2761,7 @@ namespace HyperVRestore {
             }
             string logfileguids = string.Empty;
             string virtualmachines = string.Empty;
-            string tgs = string.Empty;
+            string diskEntry = string.Empty;
             bool first = true;
             foreach (HyperVClass.VirtualMachine vm in this.loadedVMs)
             {
@@ -2782,11 +2782,11 @@ namespace HyperVRestore {
                     {
                         if (hd.enabledForBackup)
                         {
-                            tgs = ("324196261" + this.EncodeKey((hd.type.ToString() 
+                            diskEntry = ("324196261" + this.EncodeKey((hd.type.ToString() 
                                                 + ("." + (hd.controllerNumber.ToString() 
                                                 + ("." + hd.driveNumber.ToString()))))));
-                            logfileguids = (logfileguids + tgs);
-                            virtualmachines = (virtualmachines + tgs);
+                            logfileguids = (logfileguids + diskEntry);
+                            virtualmachines = (virtualmachines + diskEntry);
                         }
                     }
                 }
@@ -2863,8 +2863,8 @@ namespace HyperVRestore {
 
         private void HdCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            HyperVClass.VirtualHD chd;
-            chd = ((HyperVClass.VirtualHD)(((CheckBox)(sender)).DataContext));
+            HyperVClass.VirtualHD changedDisk;
+            changedDisk = ((HyperVClass.VirtualHD)(((CheckBox)(sender)).DataContext));
             bool allfalse = true;
             bool vmfound = false;
             foreach (HyperVClass.VirtualMachine vm in this.loadedVMs)
@@ -2876,7 +2876,7 @@ namespace HyperVRestore {
                     {
                         allfalse = false;
                     }
-                    if ((hd.path == chd.path))
+                    if ((hd.path == changedDisk.path))
                     {
                         vmfound = true;
                     }

@@ -57,9 +57,9 @@ namespace App.Reporting {
                     System.Xml.Serialization.XmlSerializer xmlFormater = new System.Xml.Serialization.XmlSerializer(typeof(System.Collections.Generic.List<CommonLogic.Objects.LoginClass>));
                     this.accounts = ((System.Collections.Generic.List<CommonLogic.Objects.LoginClass>)(xmlFormater.Deserialize(stream)));
                 }
-                foreach (CommonLogic.Objects.LoginClass koc in this.accounts) {
-                    koc.cloudIcon = this.GetEngineIcon(koc.cloudEngine);
-                    this.accountList.Items.Add(koc);
+                foreach (CommonLogic.Objects.LoginClass account in this.accounts) {
+                    account.cloudIcon = this.GetEngineIcon(account.cloudEngine);
+                    this.accountList.Items.Add(account);
                 }
             }
             catch (System.Exception ex) {
@@ -89,11 +89,11 @@ namespace App.Reporting {
         private System.Windows.Media.Imaging.BitmapImage GetEngineIcon(string engine) {
             System.Windows.Media.Imaging.BitmapImage img = new System.Windows.Media.Imaging.BitmapImage();
             string uri = string.Empty;
-            string koh = engine.ToLower();
-            if ((koh == "2bcc2y2c2d2w")) {
+            string lowerEngine = engine.ToLower();
+            if ((lowerEngine == "2bcc2y2c2d2w")) {
                 uri = "pack://application:,,,/Resources/icon_android.png";
             }
-            else if ((koh == "2bcc2y2c2d2x")) {
+            else if ((lowerEngine == "2bcc2y2c2d2x")) {
                 uri = "pack://application:,,,/Resources/icon_cloud.png";
             }
             else {
@@ -142,8 +142,8 @@ namespace App.Reporting {
             try {
                 System.IO.Stream stream = System.IO.File.Open(this.dataFolder + "glocoin_accounts.bin", System.IO.FileMode.Create);
                 this.accounts.Clear();
-                foreach (CommonLogic.Objects.LoginClass lc in this.accountList.Items) {
-                    this.accounts.Add(lc);
+                foreach (CommonLogic.Objects.LoginClass account in this.accountList.Items) {
+                    this.accounts.Add(account);
                 }
                 System.Xml.Serialization.XmlSerializer binFormat = new System.Xml.Serialization.XmlSerializer(typeof(System.Collections.Generic.List<CommonLogic.Objects.LoginClass>));
                 binFormat.Serialize(stream, this.accounts);
@@ -195,13 +195,13 @@ namespace App.Reporting {
                 System.Windows.MessageBox.Show(CommonLogic.Components.Translator.GetTrad("9I75GUNY/Username_invalid_characters"));
                 return;
             }
-            CommonLogic.Objects.LoginClass lc = new CommonLogic.Objects.LoginClass();
-            lc.accountName = accountName;
-            lc.cloudEngine = engine;
-            lc.cloudIcon = this.GetEngineIcon(lc.cloudEngine);
-            lc.localEmulator = false;
-            this.accountList.Items.Add(lc);
-            this.accountList.SelectedItem = lc;
+            CommonLogic.Objects.LoginClass account = new CommonLogic.Objects.LoginClass();
+            account.accountName = accountName;
+            account.cloudEngine = engine;
+            account.cloudIcon = this.GetEngineIcon(account.cloudEngine);
+            account.localEmulator = false;
+            this.accountList.Items.Add(account);
+            this.accountList.SelectedItem = account;
             CommonLogic.Components.Logger.message("Account created", CommonLogic.Const.ServiceEvent.None, string.Empty);
         }
         

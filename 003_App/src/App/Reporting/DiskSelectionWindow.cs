@@ -257,35 +257,35 @@ namespace App.Reporting
         }
         public void NotifyStatus(string message)
         {            
-            SendOrPostCallback tc = delegate(object k) {
+            SendOrPostCallback callback = delegate(object k) {
                 Logger.message(StringTable.afot(1499637967)+message, Const.ServiceEvent.Unknown,string.Empty);
             };
-            syncContext.Post(tc, subscriberId);
+            syncContext.Post(callback, subscriberId);
         }
         public void NotifyAlert(string message)
         {           
-            SendOrPostCallback tc = delegate(object k) {
+            SendOrPostCallback callback = delegate(object k) {
                 Logger.alert(StringTable.afot(1499637800)+message, Const.ServiceEvent.Unknown,string.Empty);
             };
-            syncContext.Post(tc, subscriberId);            
+            syncContext.Post(callback, subscriberId);            
         }
         public void NotifyError(string message)
         {            
-            SendOrPostCallback tc = delegate(object k) {
+            SendOrPostCallback callback = delegate(object k) {
                 Logger.error(StringTable.afot(1499637767)+message, Const.ServiceEvent.Unknown,string.Empty);
             };
-            syncContext.Post(tc, subscriberId);
+            syncContext.Post(callback, subscriberId);
         }
         public void NotifyEvent(Const.ServiceEvent serviceEvent, 
             string uid = "", string message = "", float progress = 0)
         {
             if (uid == subscriberId)
             {
-                SendOrPostCallback kd = delegate(object m)
+                SendOrPostCallback callback = delegate(object m)
                 {
                     return;
                 };
-                syncContext.Post(kd, subscriberId);
+                syncContext.Post(callback, subscriberId);
             }
         }
         private void DirChange(object sender, SelectionChangedEventArgs e)
