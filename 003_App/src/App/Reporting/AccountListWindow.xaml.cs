@@ -34,11 +34,11 @@ namespace App.Reporting {
             this.InitializeComponent();
             if (useAlternateIcon) {
                 this.useAlternateIcon = true;
-                this.rootWindow.Icon = ((System.Windows.Media.ImageSource)(new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Resources/ndush-corp-48x48x32.pn" +
-                                "g", UriKind.RelativeOrAbsolute))));
+                this.rootWindow.Icon = new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Resources/ndush-corp-48x48x32.pn" +
+                                "g", UriKind.RelativeOrAbsolute));
             }
             else {
-                this.rootWindow.Icon = ((System.Windows.Media.ImageSource)(new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Resources/ralvotia-corp-48x48x32.png", UriKind.RelativeOrAbsolute))));
+                this.rootWindow.Icon = new System.Windows.Media.Imaging.BitmapImage(new System.Uri("pack://application:,,,/Resources/ralvotia-corp-48x48x32.png", UriKind.RelativeOrAbsolute));
             }
             this.rootWindow.Title = CommonLogic.Components.Translator.GetTrad("G28PZFV8/Login");
             this.nameColumn.Header = CommonLogic.Components.Translator.GetTrad("96DM637F/Account_Name");
