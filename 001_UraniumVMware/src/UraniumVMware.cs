@@ -307,8 +307,11 @@ public sealed class BackupJob2
 											thd.oldChangeId = StartModule.unknowChangeId;
 										}
 									}
-									ResultPath = Path.Combine(result, RunDate.ToString(StartModule.shortDate));
-                                    IsPending = false;
+									if (!errorit)
+									{
+										ResultPath = Path.Combine(result, RunDate.ToString(StartModule.shortDate));
+										IsPending = false;
+									}
                                 }
 								catch (Exception ex3)
 								{
@@ -371,9 +374,11 @@ public sealed class BackupJob2
 									ProjectData.ClearProjectError();
 								}
 
-								ResultPath = Path.Combine(result, RunDate.ToString(StartModule.shortDate));
-
-								IsPending = false;
+								if (!errorit)
+								{
+									ResultPath = Path.Combine(result, RunDate.ToString(StartModule.shortDate));
+									IsPending = false;
+								}
 							}
 						}
 						else

@@ -159,5 +159,27 @@ namespace Uranium.Tests.VMware
             Assert.Equal(Path.Combine(full, "02012026_100000"), chain.ResultPath.Replace('\\', '/'));
             Directory.Delete(dest, true);
         }
+
+        [Fact]
+        public void ChainWithAFullBackupWithoutItsChangeFileStaysPending()
+        {
+            string dest = Path.Combine(Path.GetTempPath(), "chain-" + Guid.NewGuid().ToString("N"));
+            string full = Path.Combine(dest, "vm1", "01012026_100000");
+            Directory.CreateDirectory(Path.Combine(full, "01012026_110000"));
+            BackupJournal journal = new BackupJournal("vm1");
+            journal.SetHeader("VMware ESXi", "vmx-13", false);
+            journal.Save(Path.Combine(full, "vm1.xml"));
+
+            BackupJob2 chain = new BackupJob2();
+            chain.BaseFolder = dest;
+            chain.VmName = "vm1";
+            chain.Disks = new[] { new ThinDiskInfo("[datastore1] vm1/vm1.vmdk", 2000, string.Empty, "52 vm1/2", "vm1.vmdk", "0", 1000, "u0") };
+            chain.MinimumChainLength = 2;
+            chain.RunDate = new DateTime(2026, 1, 2, 10, 0, 0);
+            Assert.Equal("True", chain.ResolveIncremental());
+            Assert.True(chain.IsPending);
+            Assert.Equal(string.Empty, chain.ResultPath);
+            Directory.Delete(dest, true);
+        }
     }
 }
