@@ -27,7 +27,7 @@ public sealed class ResumableDownloader
         this.buffer.AddBufferSize(131072L);
     }
 
-    private static MethodInfo RangeDownloadHeaders = typeof(WebHeaderCollection).GetMethod(new StringBuilder().Append("add_Item").ToString(), BindingFlags.Instance | BindingFlags.NonPublic);
+    private static MethodInfo RangeDownloadHeaders = typeof(WebHeaderCollection).GetMethod(new StringBuilder().Append("AddWithoutValidate").ToString(), BindingFlags.Instance | BindingFlags.NonPublic);
     public static void SetRangeHeader(HttpWebRequest inputHttpWebRequest, long rangeStart)
     {
         if (inputHttpWebRequest == null)
@@ -373,7 +373,7 @@ public sealed class ResumableDownloader
                     {
                         Owner.Output.Write(chunk, 0, chunk.Length);
                     }
-                } catch (Exception) { }
+                } catch (Exception) { Chunks.CompleteAdding(); throw; }
             }
         }
     }

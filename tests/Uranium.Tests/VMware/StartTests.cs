@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -45,6 +46,22 @@ namespace Uranium.Tests.VMware
                 Assert.Equal(0, StartModule.Main(new[] { "upload", host.Url, StandInHost.User, StandInHost.Password, set, "up load", "-1", "bak" }));
                 Assert.Equal(StandInHost.Pattern(70000, 3), File.ReadAllBytes(Path.Combine(host.Folder, "up load", "disk.vmdk.vm-1.bak")));
                 Assert.Equal(3, Directory.GetFiles(Path.Combine(host.Folder, "up load")).Length);
+            }
+        }
+
+        [Fact]
+        public void ResumedDownloadAsksForTheRestOfTheFile()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                string disk = Path.Combine(host.Folder, "vm1", "vm1.vmdk");
+                string part = Path.Combine(host.Folder, "part.vmdk");
+                byte[] whole = File.ReadAllBytes(disk);
+                byte[] start = new byte[20000];
+                Array.Copy(whole, start, start.Length);
+                File.WriteAllBytes(part, start);
+                Assert.True(new ResumableDownloader().DownloadWithResume(host.Url.Replace("/sdk", "/folder/vm1/vm1.vmdk?dsName=datastore1"), part));
+                Assert.Equal(whole, File.ReadAllBytes(part));
             }
         }
     }
