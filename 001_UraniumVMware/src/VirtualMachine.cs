@@ -60,7 +60,7 @@ public sealed class VirtualMachine
 
     public string GetVmPath()
     {
-        return Conversions.ToString(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.hardware.device"));
+        return Conversions.ToString(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.files.vmPathName"));
     }
 
     public void LoadSnapshots()
@@ -219,7 +219,7 @@ public sealed class VirtualMachine
 
     public DateTime GetTimestamp()
     {
-        return Conversions.ToDate(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "configStatus"));
+        return Conversions.ToDate(AppConfig.ServiceContext.Service.GetProperty(this.MoRef, "config.modified"));
     }
 
     public bool IsStaleOrInactive(DateTime since, ref ServiceContext context)
@@ -229,7 +229,7 @@ public sealed class VirtualMachine
             context = AppConfig.ServiceContext;
         }
         bool result;
-        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "configStatus"), false), Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "runtime.bootTime"), false)), this.GetPowerStateCode(ref context) == 2), this.GetPowerStateCode(ref context) == 1)))
+        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "config.modified"), false), Operators.CompareObjectLess(since, context.Service.GetProperty(this.MoRef, "runtime.bootTime"), false)), this.GetPowerStateCode(ref context) == 2), this.GetPowerStateCode(ref context) == 1)))
         {
             result = true;
         }

@@ -276,6 +276,7 @@ namespace EsxiStandIn
                     case "config.version": return vmx.TryGetValue("virtualHW.version", out value) ? "vmx-" + value : "vmx-13";
                     case "config.changeTrackingEnabled": return vmx.TryGetValue("ctkEnabled", out value) && value.ToUpperInvariant() == "TRUE";
                     case "config.files.vmPathName": return DsPath(VmxPath(folder));
+                    case "config.modified": return File.GetLastWriteTimeUtc(VmxPath(folder));
                     case "capability.changeTrackingSupported": return true;
                     case "guest.hostName": return vmx.TryGetValue("guestinfo.hostname", out value) ? value : null;
                     case "parent": return Ref("Folder", "ha-folder-vm");

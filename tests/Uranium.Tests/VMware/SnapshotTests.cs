@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace Uranium.Tests.VMware
@@ -24,6 +25,19 @@ namespace Uranium.Tests.VMware
                 vm.LoadSnapshots();
                 Assert.Single(vm.Snapshots);
                 Assert.Equal("keep", ((SnapshotInfo)vm.Snapshots[0]).GetName());
+            }
+        }
+
+        [Fact]
+        public void VirtualMachineReadsItsPathAndChangeTimeFromTheHost()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                AppConfig.ServiceContext.Connection.Connect();
+                ServiceContext context = null;
+                VirtualMachine vm = new VirtualMachine("vm1", VimObjectLocator.FindObjectByPath("vm1", ref context, true, false));
+                Assert.Equal("[datastore1] vm1/vm1.vmx", vm.GetVmPath());
+                Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(host.Folder, "vm1", "vm1.vmx")), vm.GetTimestamp().ToUniversalTime());
             }
         }
     }
