@@ -572,7 +572,7 @@ public sealed class DiskBackupJob
                 }
 
                 // Format the sslThumbprint
-                sslThumbprint = Regex.Replace(sslThumbprint, "(.{2})", "$1:").TrimEnd();
+                sslThumbprint = Regex.Replace(sslThumbprint, "(.{2})", "$1:").TrimEnd(':');
             }
 
             try
@@ -1252,7 +1252,7 @@ public sealed class DiskBackupJob
                 catch (Exception retryEx)
                 {
                     Array protocols = Enum.GetValues(typeof(SecurityProtocolType));
-                    if (protocolLimit <= 1)
+                    if (protocolLimit <= Array.IndexOf(protocols, SecurityProtocolType.Tls))
                     {
                         Logger.error("Cannot reconnect to vSphere: " + retryEx.Message);
                         reconnecting = false;
@@ -1311,6 +1311,10 @@ public sealed class DiskBackupJob
                 saveAttempts--;
                 Thread.Sleep(1000);
                 Logger.alert("Cannot save the backup journal: " + ex.Message + " Retries left: " + saveAttempts.ToString());
+                if (saveAttempts == 0)
+                {
+                    throw;
+                }
             }
         }
 
