@@ -683,7 +683,7 @@ public sealed class BackupJob
                 }
                 throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, StringTable.ni(-651283871) + certificateError.Message);
             }
-            sourceThumbprint = Regex.Replace(sourceThumbprint, StringTable.ni(-651283908), StringTable.ni(-651283919)).TrimEnd();
+            sourceThumbprint = Regex.Replace(sourceThumbprint, StringTable.ni(-651283908), StringTable.ni(-651283919)).TrimEnd(':');
         }
         try
         {
@@ -740,22 +740,22 @@ public sealed class BackupJob
         {
             bool firstPass = true;
             bool retry = false;
-            ThinDiskInfo completedDisk = null;
+            List<ThinDiskInfo> completedDisks = new List<ThinDiskInfo>();
             do
             {
-                if (completedDisk != null)
+                if (completedDisks.Count > 0)
                 {
                     List<ThinDiskInfo> remainingDisks = new List<ThinDiskInfo>();
                     foreach (ThinDiskInfo candidate in sourceDisks)
                     {
-                        if (candidate.GetHashCode() != completedDisk.GetHashCode())
+                        if (!completedDisks.Exists(completed => completed.GetHashCode() == candidate.GetHashCode()))
                         {
                             remainingDisks.Add(candidate);
                         }
                     }
                     sourceDisks = remainingDisks.ToArray();
                     changeState = ChangeState.NoError;
-                    completedDisk = null;
+                    completedDisks.Clear();
                 }
                 bool restartPass = false;
                 foreach (ThinDiskInfo disk in sourceDisks)
@@ -1096,11 +1096,11 @@ public sealed class BackupJob
                         string duplicateFolder = StringTable.ni(-651291647) + duplicateCounter.ToString();
                         duplicateCounter = checked(duplicateCounter + 1);
                         diskConfig.diskFileName = duplicateFolder + StringTable.ni(-651283197) + diskConfig.diskFileName;
-                        selection.traversalName = selection.traversalName + StringTable.ni(-651283197) + duplicateFolder;
+                        string duplicatePath = selection.traversalName + StringTable.ni(-651283197) + duplicateFolder;
                         try
                         {
                             CommonLogic.Components.Logger.message(StringTable.ni(-651290636), ServiceEvent.Unknown, string.Empty);
-                            AppConfig.DestinationContext.Connection.GetService().MakeDirectory(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName, selection.rootObject, false, false);
+                            AppConfig.DestinationContext.Connection.GetService().MakeDirectory(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + duplicatePath, selection.rootObject, false, false);
                         }
                         catch (Exception directoryError)
                         {
@@ -1316,7 +1316,7 @@ public sealed class BackupJob
                         throw;
                     }
                     isReplicating = false;
-                    completedDisk = disk;
+                    completedDisks.Add(disk);
                     CommonLogic.Components.Logger.message(StringTable.ni(-651294230), ServiceEvent.Unknown, string.Empty);
                     anyDiskReplicated = true;
                     targetConnection.ConsolidateDisk(targetDiskHandle);
