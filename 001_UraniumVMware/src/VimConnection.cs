@@ -142,7 +142,7 @@ public sealed partial class VimConnection
                                 datastore.Description = Conversions.ToString(AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current3, StringTable.Get(-651287823)));
                                 DatastoreInfo datastoreInfo = (DatastoreInfo)AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current3, StringTable.Get(-651287836));
                                 datastore.BytesDone = datastoreInfo.freeSpace;
-                                datastore.BytesTotal = datastoreInfo.maxFileSize;
+                                datastore.BytesTotal = Conversions.ToLong(AppConfig.ServiceContext.TaskWaiter.GetProperty((VimApi_60.ManagedObjectReference)current3, "summary.capacity"));
                                 datastores.Add(datastore);
                             }
                         }

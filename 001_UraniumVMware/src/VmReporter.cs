@@ -245,7 +245,7 @@ public sealed class VmReporter
             string text = string.Empty;
             VimApi_60.ManagedObjectReference[] datastores = (VimApi_60.ManagedObjectReference[])
                 AppConfig.ServiceContext.Service.GetProperty((VimApi_60.ManagedObjectReference) hostRef, StringTable.ni(-651287807));
-            for (int i = 0; i < datastores.Length; i = checked(i + 1))
+            for (int i = 0; datastores != null && i < datastores.Length; i = checked(i + 1))
             {
                 VimApi_60.ManagedObjectReference datastore = datastores[i];
                 text = string.Concat(
@@ -258,10 +258,7 @@ public sealed class VmReporter
                     StringTable.ni(-651281275));
             }
 
-            VimApi_60.ManagedObjectReference ancestor = (VimApi_60.ManagedObjectReference)
-                AppConfig.ServiceContext.Service.GetProperty((VimApi_60.ManagedObjectReference) hostRef, StringTable.ni(-651283564));
-            ancestor = (VimApi_60.ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(ancestor, StringTable.ni(-651283564));
-            ancestor = (VimApi_60.ManagedObjectReference) AppConfig.ServiceContext.Service.GetProperty(ancestor, StringTable.ni(-651283564));
+            VimApi_60.ManagedObjectReference ancestor = FindAncestorReference((VimApi_60.ManagedObjectReference) hostRef);
             string text3 = EscapeField(Conversions.ToString(AppConfig.ServiceContext.Service.GetProperty(ancestor, StringTable.ni(-651287823))))
                 + StringTable.ni(-651281275) + EscapeField(ancestor.Value);
             string text4 = string.Concat(
