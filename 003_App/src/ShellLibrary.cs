@@ -214,11 +214,11 @@ public sealed class ShellLibrary :
     /// </summary>
     private static Guid[] libraryFolderTypeGuids =
         {
-        new Guid("DE2B70EC-9BF7-4A93-BD3D-243A9BF4B684"), // GenericFolder
-        new Guid("5FA96407-7E77-483C-AC93-691D05850DE8"), // Docs 
+        new Guid("5C4F28B5-F869-4E84-8E60-F11DB97C5CC7"), // GenericFolder
+        new Guid("7D49D726-3C21-4F05-99AA-FDC2C9474656"), // Docs 
         new Guid("94D6DDCC-4A68-4175-A374-BD584A510B78"), // Music 
         new Guid("B3690E58-E961-423B-B687-386EBFD83239"), // Pictures 
-        new Guid("5282D131-B1A8-4B5F-8E0E-B3F7B2E550E9"), // Videos
+        new Guid("5FA96407-7E77-483C-AC93-691D05850DE8"), // Videos
     };
 
     /// <summary>

@@ -223,7 +223,7 @@ namespace App.RemoteDisks
             bool pauseFirst = false;
             bool canceled = false;
             bool pauseSecond = false;
-            String[] files = Directory.GetFiles(WorkingDirectory, "valid.user");
+            String[] files = Directory.GetFiles(WorkingDirectory, "*.user");
             foreach (String file in files)
             {
                 if (file.EndsWith("CANCELED.user"))
