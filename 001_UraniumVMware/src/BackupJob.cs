@@ -1262,7 +1262,7 @@ public sealed class BackupJob
                             CommonLogic.Components.Logger.error(StringTable.ni(-651283820) + certificateError.Message, ServiceEvent.Unknown, string.Empty);
                             throw new ErrorCodeException((int)AbortSettings.BackupErrorCode.VDDK_ERROR, StringTable.ni(-651283871) + certificateError.Message);
                         }
-                        targetThumbprint = Regex.Replace(targetThumbprint, StringTable.ni(-651283908), StringTable.ni(-651283919)).TrimEnd();
+                        targetThumbprint = Regex.Replace(targetThumbprint, StringTable.ni(-651283908), StringTable.ni(-651283919)).TrimEnd(':');
                     }
                     try
                     {
