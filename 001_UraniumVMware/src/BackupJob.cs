@@ -758,6 +758,7 @@ public sealed class BackupJob
                     completedDisks.Clear();
                 }
                 bool restartPass = false;
+                retry = false;
                 foreach (ThinDiskInfo disk in sourceDisks)
                 {
                     AppConfig.ServiceContext.Connection.Connect();
@@ -1096,6 +1097,7 @@ public sealed class BackupJob
                         string duplicateFolder = StringTable.ni(-651291647) + duplicateCounter.ToString();
                         duplicateCounter = checked(duplicateCounter + 1);
                         diskConfig.diskFileName = duplicateFolder + StringTable.ni(-651283197) + diskConfig.diskFileName;
+                        diskConfig.name = duplicateFolder + StringTable.ni(-651283197) + diskConfig.name;
                         string duplicatePath = selection.traversalName + StringTable.ni(-651283197) + duplicateFolder;
                         try
                         {
