@@ -752,7 +752,7 @@ public sealed class VirtualMachine
                     {
                         this.totalCapacity = checked(this.totalCapacity + ((VirtualDisk)virtualDevice).capacityInKB);
                         object changeId = NewLateBinding.LateGet(objectValue, null, "changeId", new object[0], null, null, null);
-                        object changeTracked = NewLateBinding.LateGet(changeId, null, StringTable.GetString(-651290410), new object[] { StringTable.GetString(-651290423) }, null, null, null);
+                        object changeTracked = changeId == null ? (object)false : NewLateBinding.LateGet(changeId, null, StringTable.GetString(-651290410), new object[] { StringTable.GetString(-651290423) }, null, null, null);
                         if (Conversions.ToBoolean(Operators.AndObject(changeTracked, this.GetPowerStateCode(ref context) == 2)))
                         {
                             CommonLogic.Components.Logger.alert(Conversions.ToString(Operators.ConcatenateObject("Changed Block Tracking is Enabled : ", NewLateBinding.LateGet(objectValue, null, "changeId", new object[0], null, null, null))), CommonLogic.Const.ServiceEvent.None, string.Empty);

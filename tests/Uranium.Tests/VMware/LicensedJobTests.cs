@@ -36,6 +36,20 @@ namespace Uranium.Tests.VMware
             }
         }
 
+        [Fact]
+        public void BackupWithoutTrackingCopiesTheDisksThenStopsAtTheHiddenJournalPath()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                AppConfig.ServiceContext.Connection.Connect();
+                string dest = Path.Combine(host.Folder, "dest");
+                Assert.Throws<ArgumentOutOfRangeException>(() => StartModule.Run("backup", Args(host, "backup", "vm1", dest, "1", "0", "-", "nolock")));
+                ThreadWorker.Stop();
+                string[] copied = Directory.GetFiles(Path.Combine(dest, "vm1"), "vm1.vmdk", SearchOption.AllDirectories);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(host.Folder, "vm1", "vm1.vmdk")), File.ReadAllBytes(Assert.Single(copied)));
+            }
+        }
+
         /// <summary>Leaves vm1 without disks, so that a backup goes past the hidden disk check; returns its .vmx.</summary>
         private static string WithoutDisks(StandInHost host)
         {
