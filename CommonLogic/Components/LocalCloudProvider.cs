@@ -178,7 +178,7 @@ namespace CommonLogic.Components
             return blobName.Length > 0 && GetBlob(remotePath).Exists();
         }
 
-        /// <summary>Copies between the streams in chunks, counting currentFileByteDone and honouring pause and abort.</summary>
+        /// <summary>Copies between the streams in chunks, counting currentFileByteDone and honouring pause and abort; an abort is left in consoleError, as a failed file is.</summary>
         private bool Transfer(Stream input, Stream output, transferDetails transfer)
         {
             byte[] buffer = new byte[ChunkSize];
@@ -194,6 +194,7 @@ namespace CommonLogic.Components
                 if (transfer.aborted)
                 {
                     transfer.status = transferDetails.currentStatus.Aborted;
+                    consoleError = transfer.status.ToString();
                     return false;
                 }
                 output.Write(buffer, 0, count);

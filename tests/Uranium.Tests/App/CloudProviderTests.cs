@@ -131,6 +131,7 @@ namespace Uranium.Tests.App
                 stopped.aborted = true;
                 cloud.Upload(stopped);
                 Assert.Equal(transferDetails.currentStatus.Aborted, stopped.status);
+                Assert.NotEqual(string.Empty, cloud.consoleError);
                 Assert.False(cloud.fileExists(container + "/data/c.txt"));
             }
             finally
