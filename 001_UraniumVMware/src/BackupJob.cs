@@ -517,8 +517,8 @@ public sealed class BackupJob
         {
             iniConfig.bckType = BackupIniConfiguration.BackupType.Full;
         }
-        SnapshotInfo lastSnapshot = (SnapshotInfo)VmHandle.Snapshots[checked(VmHandle.Snapshots.Count - 1)];
-        foreach (VirtualDevice device in (IEnumerable)AppConfig.ServiceContext.Service.GetProperty(lastSnapshot.GetSnapshotReference(), StringTable.ni(-651284054)))
+        SnapshotInfo lastSnapshot = VmHandle.Snapshots.Count > 0 ? (SnapshotInfo)VmHandle.Snapshots[checked(VmHandle.Snapshots.Count - 1)] : null;
+        foreach (VirtualDevice device in lastSnapshot == null ? new VirtualDevice[0] : (IEnumerable)AppConfig.ServiceContext.Service.GetProperty(lastSnapshot.GetSnapshotReference(), StringTable.ni(-651284054)))
         {
             if (!(device is VirtualDisk))
             {

@@ -458,6 +458,7 @@ public sealed class ResumableDownloader
 
                         using (FileStream streamLocal = new FileStream(saveFilePath, tempFileMode, FileAccess.Write, FileShare.Write))
                         {
+                            streamLocal.SetLength(totalLength);
                             streamLocal.Seek(partStart, SeekOrigin.Current);
 
                             do

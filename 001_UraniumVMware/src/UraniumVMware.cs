@@ -159,7 +159,7 @@ public sealed class BackupJob2
 										if (changingFolder.ToUpperInvariant().EndsWith(ESXi.MultipartVirtualDisk.ExtraFileExtension.ToUpperInvariant()))
 										{
 											// i have already a .thd-xml
-											changingFolder = changingFolder.Substring(0, changingFolder.Length - 4) + ".thd";
+											changingFolder = changingFolder.Substring(0, changingFolder.Length - 4);
 											bool presente = false;
 											if (File.Exists(changingFolder) & File.Exists(changingFolder + ".xml"))
 											{

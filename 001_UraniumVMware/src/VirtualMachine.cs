@@ -606,7 +606,7 @@ public sealed class VirtualMachine
             foreach (string addressPath in diskLayout.diskFile)
             {
                 arrayList.Add(addressPath);
-                string datastoreName = UrlHelper.EscapeValue(addressPath.Substring(addressPath.IndexOf(":") + 1, addressPath.IndexOf("]") - 1));
+                string datastoreName = UrlHelper.EscapeValue(addressPath.Substring(addressPath.IndexOf("[") + 1, addressPath.IndexOf("]") - 1));
                 string vmdkName = UrlHelper.EscapeValue(addressPath.Substring(addressPath.IndexOf("]") + 2));
                 string datacenterPath = UrlHelper.EscapeValue(VimObjectLocator.GetInventoryPath(this.MoRef));
                 string eqVmdkPath = addressPath.Substring(addressPath.LastIndexOf("/") + 1);

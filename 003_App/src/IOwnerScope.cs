@@ -12,7 +12,7 @@ internal abstract class IOwnerScope
 
     protected ErrorLocation scope;
 
-    public IOwnerScope(ContextKind scope)
+    public IOwnerScope(ErrorLocation scope)
     {
         this.scope = scope;
     }

@@ -146,27 +146,39 @@ namespace Uranium.Tests.VMware
 
     public class IncrementalChainTests
     {
-        [Fact]
-        public void ChainResolvesTheLastChangeIdOfTheFullBackup()
+        private static void SaveJournal(string folder)
         {
-            string dest = Path.Combine(Path.GetTempPath(), "chain-" + Guid.NewGuid().ToString("N"));
-            string full = Path.Combine(dest, "vm1", "01012026_100000");
-            Directory.CreateDirectory(full);
             BackupJournal journal = new BackupJournal("vm1");
             journal.SetHeader("VMware ESXi", "vmx-13", false);
-            journal.Save(Path.Combine(full, "vm1.xml"));
-            ThinDiskInfo disk = new ThinDiskInfo("[datastore1] vm1/vm1.vmdk", 2000, string.Empty, "52 vm1/2", "vm1.vmdk", "0", 1000, "u0");
-            BackupConfiguration saved = new BackupConfiguration();
-            saved.changeId = "52 vm1/1";
-            saved.controller = ControllerType.LsiLogic;
-            File.WriteAllText(Path.Combine(full, disk.hash + MultipartVirtualDisk.ExtraFileExtension), saved.GenerateSaveFile(BackupConfiguration.SettingsSections.HardDiskN, disk.hash));
+            journal.Save(Path.Combine(folder, "vm1.xml"));
+        }
 
+        /// <summary>The chain of vm1 under dest, for a run on 2 January 2026, with chains of two backups.</summary>
+        private static BackupJob2 NewChain(string dest, ThinDiskInfo disk)
+        {
             BackupJob2 chain = new BackupJob2();
             chain.BaseFolder = dest;
             chain.VmName = "vm1";
             chain.Disks = new[] { disk };
             chain.MinimumChainLength = 2;
             chain.RunDate = new DateTime(2026, 1, 2, 10, 0, 0);
+            return chain;
+        }
+
+        [Fact]
+        public void ChainResolvesTheLastChangeIdOfTheFullBackup()
+        {
+            string dest = Path.Combine(Path.GetTempPath(), "chain-" + Guid.NewGuid().ToString("N"));
+            string full = Path.Combine(dest, "vm1", "01012026_100000");
+            Directory.CreateDirectory(full);
+            SaveJournal(full);
+            ThinDiskInfo disk = new ThinDiskInfo("[datastore1] vm1/vm1.vmdk", 2000, string.Empty, "52 vm1/2", "vm1.vmdk", "0", 1000, "u0");
+            BackupConfiguration saved = new BackupConfiguration();
+            saved.changeId = "52 vm1/1";
+            saved.controller = ControllerType.LsiLogic;
+            File.WriteAllText(Path.Combine(full, disk.hash + MultipartVirtualDisk.ExtraFileExtension), saved.GenerateSaveFile(BackupConfiguration.SettingsSections.HardDiskN, disk.hash));
+
+            BackupJob2 chain = NewChain(dest, disk);
             Assert.Equal("False", chain.ResolveIncremental());
             Assert.False(chain.IsPending);
             Assert.Equal("52 vm1/1", disk.oldChangeId);
@@ -180,19 +192,39 @@ namespace Uranium.Tests.VMware
             string dest = Path.Combine(Path.GetTempPath(), "chain-" + Guid.NewGuid().ToString("N"));
             string full = Path.Combine(dest, "vm1", "01012026_100000");
             Directory.CreateDirectory(Path.Combine(full, "01012026_110000"));
-            BackupJournal journal = new BackupJournal("vm1");
-            journal.SetHeader("VMware ESXi", "vmx-13", false);
-            journal.Save(Path.Combine(full, "vm1.xml"));
+            SaveJournal(full);
 
-            BackupJob2 chain = new BackupJob2();
-            chain.BaseFolder = dest;
-            chain.VmName = "vm1";
-            chain.Disks = new[] { new ThinDiskInfo("[datastore1] vm1/vm1.vmdk", 2000, string.Empty, "52 vm1/2", "vm1.vmdk", "0", 1000, "u0") };
-            chain.MinimumChainLength = 2;
-            chain.RunDate = new DateTime(2026, 1, 2, 10, 0, 0);
+            BackupJob2 chain = NewChain(dest, new ThinDiskInfo("[datastore1] vm1/vm1.vmdk", 2000, string.Empty, "52 vm1/2", "vm1.vmdk", "0", 1000, "u0"));
             Assert.Equal("True", chain.ResolveIncremental());
             Assert.True(chain.IsPending);
             Assert.Equal(string.Empty, chain.ResultPath);
+            Directory.Delete(dest, true);
+        }
+
+        [Fact]
+        public void ChainSkipsAnIncrementalThatDoesNotFollowTheOneBefore()
+        {
+            string dest = Path.Combine(Path.GetTempPath(), "chain-" + Guid.NewGuid().ToString("N"));
+            string full = Path.Combine(dest, "vm1", "01012026_100000");
+            string[] changes = { "52 vm1/1", "52 vm1/2", "52 vm1/9", "52 vm1/3" };
+            string[] incrementals = { Path.Combine(full, "01012026_110000"), Path.Combine(full, "01012026_120000") };
+            for (int i = 0; i < incrementals.Length; i++)
+            {
+                Directory.CreateDirectory(incrementals[i]);
+                SaveJournal(incrementals[i]);
+                BackupConfiguration saved = new BackupConfiguration();
+                saved.oldChangeId = changes[2 * i];
+                saved.changeId = changes[2 * i + 1];
+                saved.controller = ControllerType.LsiLogic;
+                File.WriteAllText(Path.Combine(incrementals[i], "vm1.vmdk.thd"), string.Empty);
+                File.WriteAllText(Path.Combine(incrementals[i], "vm1.vmdk.thd.xml"), saved.GenerateSaveFile(BackupConfiguration.SettingsSections.HardDiskN, "vm1.vmdk"));
+            }
+            SaveJournal(full);
+
+            BackupJob2 chain = NewChain(dest, new ThinDiskInfo("[datastore1] vm1/vm1.vmdk", 2000, string.Empty, "52 vm1/4", "vm1.vmdk", "0", 1000, "u0"));
+            Assert.Equal("False", chain.ResolveIncremental());
+            Assert.Equal(incrementals[1], Assert.Single(chain.SkippedPaths).Replace('\\', '/'));
+            Assert.False(chain.IsPending);
             Directory.Delete(dest, true);
         }
     }

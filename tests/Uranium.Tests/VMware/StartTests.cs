@@ -64,5 +64,19 @@ namespace Uranium.Tests.VMware
                 Assert.Equal(whole, File.ReadAllBytes(part));
             }
         }
+
+        [Fact]
+        public void DownloadOverALargerOlderFileKeepsOnlyTheNewBytes()
+        {
+            using (StandInHost host = new StandInHost())
+            {
+                byte[] whole = StandInHost.Pattern(11 * 1024 * 1024, 5);
+                File.WriteAllBytes(Path.Combine(host.Folder, "vm1", "big.vmdk"), whole);
+                string target = Path.Combine(host.Folder, "big.vmdk");
+                File.WriteAllBytes(target, new byte[12 * 1024 * 1024]);
+                Assert.True(new ResumableDownloader().DownloadInParallel(host.Url.Replace("/sdk", "/folder/vm1/big.vmdk?dsName=datastore1"), target));
+                Assert.Equal(whole, File.ReadAllBytes(target));
+            }
+        }
     }
 }
