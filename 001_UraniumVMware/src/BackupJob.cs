@@ -1092,17 +1092,17 @@ public sealed class BackupJob
                         CommonLogic.Components.Logger.message(StringTable.ni(-651291549) + changedBytes.ToString() + StringTable.ni(-651291572) + diskSize.ToString() + StringTable.ni(-651291593) + totalSectors.ToString(), ServiceEvent.Unknown, string.Empty);
                     }
                     CommonLogic.Components.Logger.message(StringTable.ni(-651291622), ServiceEvent.Unknown, string.Empty);
+                    string diskFolder = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197);
                     if (usedFileNames.Contains(diskConfig.diskFileName))
                     {
                         string duplicateFolder = StringTable.ni(-651291647) + duplicateCounter.ToString();
                         duplicateCounter = checked(duplicateCounter + 1);
                         diskConfig.diskFileName = duplicateFolder + StringTable.ni(-651283197) + diskConfig.diskFileName;
                         diskConfig.name = duplicateFolder + StringTable.ni(-651283197) + diskConfig.name;
-                        string duplicatePath = selection.traversalName + StringTable.ni(-651283197) + duplicateFolder;
                         try
                         {
                             CommonLogic.Components.Logger.message(StringTable.ni(-651290636), ServiceEvent.Unknown, string.Empty);
-                            AppConfig.DestinationContext.Connection.GetService().MakeDirectory(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + duplicatePath, selection.rootObject, false, false);
+                            AppConfig.DestinationContext.Connection.GetService().MakeDirectory(AppConfig.DestinationContext.Connection.GetServiceContent().fileManager, diskFolder + duplicateFolder, selection.rootObject, false, false);
                         }
                         catch (Exception directoryError)
                         {
@@ -1111,7 +1111,6 @@ public sealed class BackupJob
                     }
                     CommonLogic.Components.Logger.message(StringTable.ni(-651290672) + diskConfig.diskFileName, ServiceEvent.Unknown, string.Empty);
                     usedFileNames.Add(diskConfig.diskFileName);
-                    string diskFolder = StringTable.ni(-651286939) + selection.parentName + StringTable.ni(-651288861) + selection.traversalName + StringTable.ni(-651283197);
                     if (fullBackup)
                     {
                         CommonLogic.Components.Logger.message(StringTable.ni(-651290693), ServiceEvent.Unknown, string.Empty);

@@ -16,8 +16,6 @@ public sealed class ConsoleFileLogger
 			{
 				writer.Write(DateAndTime.Now.ToString(StringTable.ni(-651289616)) + StringTable.ni(-651281275));
 				writer.WriteLine(message);
-				writer.Flush();
-				writer.Close();
 			}
 			Console.Write(DateAndTime.Now.ToString(StringTable.ni(-651289616)) + StringTable.ni(-651281275));
 			Console.WriteLine(message);
