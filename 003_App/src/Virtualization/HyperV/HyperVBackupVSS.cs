@@ -106,11 +106,12 @@ namespace Virtualization.HyperV
         {
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             byte[] buffer = new byte[65536];
-            using (FileStream input = File.OpenRead(source))
+            using (ProgressStream input = new ProgressStream(File.OpenRead(source)))
             using (FileStream output = File.Create(target))
             {
                 int count;
-                long length = input.Length;
+                input.setMsToWait(5000);
+                input.ProgressChanged += (sender, e) => Logger.triggerEvent(ServiceEvent.TransferProgress, UID, string.Empty, e.ProgressPercentage);
                 while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     if (paused)
@@ -121,7 +122,6 @@ namespace Virtualization.HyperV
                     if (aborted)
                         return false;
                     output.Write(buffer, 0, count);
-                    Logger.triggerEvent(ServiceEvent.TransferProgress, UID, string.Empty, output.Position * 100.0 / length);
                 }
             }
             return true;
