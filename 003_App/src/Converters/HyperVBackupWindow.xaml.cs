@@ -2089,6 +2089,7 @@ namespace Converters
             Virtualization.HyperV.SingleVMFileInfo[] fileList = HyperVBackupWindow.serviceClient.GetFileList(token, this.backupGuid);
             if (fileList == null || fileList.Length == 0)
             {
+                this.StopHeartbeat();
                 try
                 {
                     HyperVBackupWindow.serviceClient.Close();
@@ -2401,7 +2402,6 @@ namespace Converters
                                     }
                                     catch
                                     {
-                                        read = -1;
                                         Thread.Sleep(2000);
                                     }
                                 }

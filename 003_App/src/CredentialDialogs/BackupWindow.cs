@@ -1693,7 +1693,6 @@ namespace CredentialDialogs
                                         }
                                         catch
                                         {
-                                            read = -1;
                                             Thread.Sleep(2000);
                                         }
                                     }
