@@ -120,6 +120,7 @@ namespace App.RemoteDisks
         /// </summary>
         private void Connect()
         {
+            if ((connectThread != null) && connectThread.IsAlive) return;
             host = AddressTextBox.Text;
             
             try
@@ -443,7 +444,6 @@ namespace App.RemoteDisks
             }
 
             if (e.Key != Key.Return) return;
-            if ((connectThread != null) && connectThread.IsAlive) return;
             Connect();
         }
 

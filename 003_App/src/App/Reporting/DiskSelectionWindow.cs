@@ -102,6 +102,7 @@ namespace App.Reporting
             SearchProgressBar.Dispatcher.Invoke(new Action(StartProgressAnimation));
         }
         private void StartSearch() {
+            if (searchThread != null && searchThread.IsAlive) return;
             host = HostTextBox.Text;
             try
             {
@@ -245,7 +246,6 @@ namespace App.Reporting
                 }
             }
             if (e.Key != Key.Return) return;
-            if (searchThread != null && searchThread.IsAlive) return;
             StartSearch();
         }
         private void PortTextBox_LostFocus(object sender, RoutedEventArgs e)
