@@ -5,14 +5,10 @@
  */
 using System;
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Text;
 
 internal static class NetworkGuard
 {
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool FreeLibrary(IntPtr hModule);
     public static bool IsWindowsNt()
     {
         // Requires the NT platform and major version 5 or higher.
@@ -84,7 +80,7 @@ internal static class NetworkGuard
         finally
         {
             if (libraryHandle != IntPtr.Zero)
-                FreeLibrary(libraryHandle);
+                NativeMethods2.FreeLibrary(libraryHandle);
         }
     }
 }
