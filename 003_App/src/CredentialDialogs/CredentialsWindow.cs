@@ -395,22 +395,15 @@ namespace CredentialDialogs
             }
             else
             {
-                if (ServiceClient == null)
+                if (ServiceClient == null && UserNameBox.Text.Length == 0)
                 {
-                    if (UserNameBox.Text.Length == 0)
+                    SetUserName(SourceLabel.Content.ToString().Substring(2));
+                    try
                     {
-                        SetUserName(SourceLabel.Content.ToString().Substring(2));
-                        try
-                        {
-                            SetUserName(GetUserName().Substring(0, GetUserName().IndexOf('\\')));
-                        }
-                        catch
-                        {
-                        }
+                        SetUserName(GetUserName().Substring(0, GetUserName().IndexOf('\\')));
                     }
-                    else
+                    catch
                     {
-                        SetUserName(UserNameBox.Text);
                     }
                 }
                 else

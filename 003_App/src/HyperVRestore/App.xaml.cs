@@ -374,7 +374,6 @@ namespace HyperVRestore
 
                 ActiveCloud.connect();
                 current = call.threadlessGetNext();
-                operationDetails = new transferDetails();
 
                 fileDetails.loadFlag = false;
                 remotePath = string.Empty;

@@ -1630,13 +1630,6 @@ namespace HyperVRestore {
                                 catch
                                 {
                                 }
-                                try
-                                {
-                                    fileData.Close();
-                                }
-                                catch
-                                {
-                                }
                                 break;
                             }
                             CommonLogic.Components.Logger.message(filePathAndName, CommonLogic.Const.ServiceEvent.ActualFile, this.statusId);

@@ -187,7 +187,6 @@ namespace HyperVRestore
                     {
                         XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
                         VMinfo = (HyperVBackupInformation)serializer.Deserialize(stream);
-                        stream.Close();
                     }
                     path = fileName.Substring(0, fileName.LastIndexOf('\\'));
                     backupFileBox.Text = fileName;

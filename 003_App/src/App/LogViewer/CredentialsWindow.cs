@@ -140,21 +140,14 @@ namespace App.LogViewer {
             }
             else
             {
-                if (this.ServiceClient == null)
+                if (this.ServiceClient == null && this.textBoxDomain.Text.Length == 0)
                 {
-                    if (this.textBoxDomain.Text.Length == 0)
+                    this.SetSavedDomain(this.SharePathLabel.Content.ToString().Substring(2));
+                    try
                     {
-                        this.SetSavedDomain(this.SharePathLabel.Content.ToString().Substring(2));
-                        try
-                        {
-                            SetSavedDomain(GetSavedDomain().Substring(0, GetSavedDomain().IndexOf('\\')));
-                        }
-                        catch { }
+                        SetSavedDomain(GetSavedDomain().Substring(0, GetSavedDomain().IndexOf('\\')));
                     }
-                    else
-                    {
-                        SetSavedDomain(this.textBoxDomain.Text);
-                    }
+                    catch { }
                 }
                 else
                 {

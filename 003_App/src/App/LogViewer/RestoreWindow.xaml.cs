@@ -1353,7 +1353,6 @@ namespace App.LogViewer
                             fileOpened = true;
                             XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
                             loadedInfo = (HyperVBackupInformation)serializer.Deserialize(XmlReader.Create(stream));
-                            stream.Close();
                         }
                         if (!HasPlainPathSegments(loadedInfo))
                         {

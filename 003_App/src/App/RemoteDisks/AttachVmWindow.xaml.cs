@@ -240,11 +240,6 @@ namespace App.RemoteDisks
                     // Any failure in the cast or the message is swallowed, so the button state
                     // below is always reset.
                     var output = (ConnectResult) e1.Result;
-                    if (output.GetRequestId() != _bwCredentialTestUid)
-                    {
-                        return;
-                    }
-
                     if (output.GetError() == null)
                     {
                         MessageBox.Show(Translator.GetTrad(misc.STR_credentials_ok), Translator.GetTrad(misc.STR_information), MessageBoxButton.OK, MessageBoxImage.Asterisk);

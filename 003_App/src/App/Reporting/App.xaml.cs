@@ -366,7 +366,6 @@ namespace App.Reporting
 
         cloudService.connect();
         nextEl = st.threadlessGetNext();
-        currentTransfer = new transferDetails();
         FileDetails lfile = new FileDetails();
         lfile.loadFlag = false;
         cpath = string.Empty;

@@ -200,7 +200,6 @@ namespace App.Ui
                 ActiveCloud.connect();
                 fileName = ex.threadlessGetNext();
 
-                CurrentTransfer = new CommonLogic.Objects.transferDetails();
                 fileInfo = new CommonLogic.Objects.FileDetails();
                 fileInfo.loadFlag = false;
                 remoteFile = string.Empty;

@@ -172,12 +172,6 @@ namespace DiskSelection.Ui
                                 Logger.alert("disks tostring " + ex1.Message);
                             }
                         }
-       
-                        try
-                        {
-                            serviceClient.Close();
-                        }
-                        catch { }
 
                         ConnectedHost = lastConnectedHost;
                         ConnectedPort = servicePort;

@@ -330,7 +330,6 @@ namespace Uranium.Net.Forms.HyperV {
                     using (System.IO.Stream stream = System.IO.File.Open(fileName, System.IO.FileMode.Open)) {
                         XmlSerializer serializer = new XmlSerializer(typeof(HyperVBackupInformation));
                         restore = (HyperVBackupInformation)serializer.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }));
-                        stream.Close();
                     }
                     xmlFolder = fileName.Substring(0, fileName.LastIndexOf('\\'));
                     textBox_source.Text = fileName;
